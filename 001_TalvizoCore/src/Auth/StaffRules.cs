@@ -87,7 +87,7 @@ public static class StaffRules
 
     /// <summary>True for the commands that get special handling when aimed at a world's owner.</summary>
     public static bool IsOwnerCommand(StaffCommand command) =>
-        command is StaffCommand.Kick or StaffCommand.Pull or StaffCommand.Gift or StaffCommand.Give or StaffCommand.Take;
+        command is StaffCommand.Kick or StaffCommand.Pull or StaffCommand.Give or StaffCommand.Take;
 
     /// <summary>True if a staffer of rank <paramref name="actor"/> may act on an account of rank <paramref name="target"/> (strictly outranks).</summary>
     public static bool Outranks(StaffRole actor, StaffRole target) => actor > target;

@@ -88,6 +88,6 @@ public sealed class ClientInventoryMirror
         // A null item id on the wire clears the slot.
         _slots[slot.Slot] = slot.ItemId is null
             ? null
-            : new ItemStack(slot.ItemId, slot.Quantity, slot.Weight);
+            : new ItemStack(slot.ItemId, slot.Quantity, (int)slot.Weight);
     }
 }

@@ -98,8 +98,8 @@ namespace Talvizo.Core.Items
             for (int i = 0; i < Capacity && left > 0 && !def.Weighed; i++) if (slots[i] is { } s && s.ItemId == def.Id)
             {
                 met = true;
-                var topped = Math.Min(left, def.StackLimit - s.Quantity);
-                if (topped > 0) { slots[i] = s with { Quantity = s.Quantity + topped }; touched.Add(i); left -= topped; }
+                var added = Math.Min(left, def.StackLimit - s.Quantity);
+                if (added > 0) { slots[i] = s with { Quantity = s.Quantity + added }; touched.Add(i); left -= added; }
             }
             // An item already held only tops up its stack; gear stays where it is.
             if (met && !HotbarAllows(def)) return left;
@@ -182,7 +182,7 @@ namespace Talvizo.Core.Items
             if (def is null) return null;
             if (!def.Weighed) return stack.Weight == 0 ? PlanAdd(stack.ItemId, stack.Quantity) : null;
             // A weighed item must weigh between 1 and MaxWeight; a weight of 0 is refused.
-            if (stack.Quantity != 1 || stack.Weight is < 1 or > MaxWeight) return null;
+            if (stack.Quantity != 1 || stack.Weight is < 1 or > ItemStack.MaxWeight) return null;
             var after = (ItemStack?[])_slots.Clone();
             var touched = new SortedSet<int>();
             return Fill(after, def, 1, touched, stack.Weight) == 0

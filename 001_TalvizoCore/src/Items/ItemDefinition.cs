@@ -129,4 +129,7 @@ public sealed record ItemDefinition(
 
     /// <summary>Whether this is a tile, a wearable, a paint or a varnish.</summary>
     public bool Grownable => IsTile || Kind == ItemKind.Wearable || Paint is not null || Varnish;
+
+    /// <summary>Whether each one carries a weight of its own: a fish. Weighed items never stack.</summary>
+    public bool Weighed => Fish is not null;
 }

@@ -63,9 +63,3 @@ public sealed class PlayerVitals
         _safeSeconds = 0;
     }
 }
-public enum VitalsEvent
-{
-    None,
-    Damaged,
-    Died,
-}

@@ -23,7 +23,7 @@ public static class ChatHelp
             "In your own world: /kick <name> (out for an hour), /kill <name>, /pull <name>, /pullall, /killall",
         };
         var tools = Enum.GetValues<StaffCommand>()
-            .Where(c => role >= StaffRole.Jr && role >= StaffRules.Needs(c))
+            .Where(c => role >= StaffRole.Helper && role >= StaffRules.Needs(c))
             .Select(StaffCommandParser.Usage).ToList();
         // This line is added only when at least one tool applies.
         if (tools.Count > 0) lines.Add($"{role} tools: {string.Join(", ", tools)}");

@@ -134,8 +134,6 @@ public sealed record DropBatch(IReadOnlyList<string> Items, IReadOnlyList<Batche
 	public override int GetHashCode() => HashCode.Combine(Items.Count, Drops.Count);
 }
 
-public enum DropRemovedReason : byte { PickedUp, Despawned }
-
 /// <summary>Server -> client. A dropped item is gone (someone picked it up, or it despawned).</summary>
 public sealed record DropRemoved(uint DropId, DropRemovedReason Reason) : IServerMessage
 {

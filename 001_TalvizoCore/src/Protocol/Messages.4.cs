@@ -1,7 +1,5 @@
 using System.Buffers.Binary;
-using Talvizo.Core.Crafting;
 using Talvizo.Core.Items;
-using Talvizo.Core.Personality;
 using Talvizo.Core.World;
 
 namespace Talvizo.Core.Protocol;

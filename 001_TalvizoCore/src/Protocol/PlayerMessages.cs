@@ -78,7 +78,7 @@ public sealed record PlayerSnapshot(uint ServerTick, uint AckInputSequence, IRea
             var flags = r.ReadU8();
             // A snapshot with both ChargingHold and FiringMaxThrow set is rejected as malformed,
             // not just one with bits outside KnownFlags.
-            if ((flags & ~KnownFlags) != 0 || (flags & (int)(PlayerFlags.ChargingHold | PlayerFlags.FiringMaxThrow)) == (int)(PlayerFlags.ChargingHold | PlayerFlags.FiringMaxThrow))
+            if ((flags & ~KnownFlags) != 0 || (flags & (int)(PlayerFlags.Sitting | PlayerFlags.Lying)) == (int)(PlayerFlags.Sitting | PlayerFlags.Lying))
             {
                 throw new ProtocolException($"Unknown player flags 0x{flags:X2}.");
             }

@@ -36,8 +36,8 @@ public static class MovementSimulator
         // Ice: on the floor, the controlled part of the speed has inertia and only
         // the walker's knockback slides fully (objPlayer Step_0, scrMove...Slip).
         if (s.OnFloor && StandingOnSlippery(s, grid, m))
-            moveSpeed = MoveToward(s.Vx - s.KnockbackX, moveSpeed, m.IceAcceleration * Time.SecondsPerTick);
-        s.KnockbackX = MoveToward(s.KnockbackX, 0f, m.KnockbackDecay * Time.SecondsPerTick);
+            moveSpeed = MoveToward(s.Vx - s.KnockbackX, moveSpeed, m.IceAcceleration * SimulationClock.TickSeconds);
+        s.KnockbackX = MoveToward(s.KnockbackX, 0f, m.KnockbackDecay * SimulationClock.TickSeconds);
         s.Vx = moveSpeed + s.KnockbackX;
         if (direction != 0) s.FacingLeft = direction < 0;
         var down = input.HasFlag(InputBits.Down);
@@ -54,13 +54,13 @@ public static class MovementSimulator
         {
             // water current (scrSetBlockData "flow"): your own weight at least,
             // glides with no button held (objPlayer Step_0, scrMoveYSwim)
-            s.Vy = Math.Max(Math.Max(s.Vy, 0f) + m.Gravity * Time.SecondsPerTick, m.DownflowSpeed);
+            s.Vy = Math.Max(Math.Max(s.Vy, 0f) + m.Gravity * SimulationClock.TickSeconds, m.DownflowSpeed);
             s.AirJumpUsed = true;                      // no double jump out of a flow
         }
         else if (inSwim)
         {
             // buoyancy off the tile's data: sink, or rise to Jump and release to float
-            s.Vy = jumpPressed ? -m.SwimUpSpeed : Math.Min(s.Vy + m.SinkGravity * Time.SecondsPerTick, m.MaxSinkSpeed);
+            s.Vy = jumpPressed ? -m.SwimUpSpeed : Math.Min(s.Vy + m.SinkGravity * SimulationClock.TickSeconds, m.MaxSinkSpeed);
             s.AirJumpUsed = false;                     // the extra Jump is back in the water
         }
         else if (OnClimbable(s, grid, m))
@@ -78,7 +78,7 @@ public static class MovementSimulator
             // Holding Jump while still rising uses the lighter gravity, so a longer press gives a
             // higher jump.
             var gravity = jumpPressed && s.Vy < 0 ? m.JumpHeldGravity : m.Gravity;
-            s.Vy = Math.Min(s.Vy + gravity * Time.SecondsPerTick, m.MaxFallSpeed);
+            s.Vy = Math.Min(s.Vy + gravity * SimulationClock.TickSeconds, m.MaxFallSpeed);
         }
 
         // This clamp also bounds the swim and climb speeds, which skip the fall cap above.
@@ -90,8 +90,8 @@ public static class MovementSimulator
 
         // X moves before Y, so a diagonal move that meets a corner is settled on the horizontal
         // axis first.
-        MoveX(ref s, s.Vx * Time.SecondsPerTick, grid, m, mayPassGate);
-        MoveY(ref s, s.Vy * Time.SecondsPerTick, grid, m, down, jumpPressed, mayPassGate);
+        MoveX(ref s, s.Vx * SimulationClock.TickSeconds, grid, m, mayPassGate);
+        MoveY(ref s, s.Vy * SimulationClock.TickSeconds, grid, m, down, jumpPressed, mayPassGate);
     }
 
     /// <summary>Noclip flight (objPlayer, the "fast" branch): the game ignores every
@@ -112,8 +112,8 @@ public static class MovementSimulator
         s.JumpHeld = input.HasFlag(InputBits.Jump); s.AirJumpUsed = false;
         var world = grid.Dimensions;
         // Only the world's edges limit flight, and the box stays wholly inside them.
-        s.X = Math.Clamp(s.X + s.Vx * Time.SecondsPerTick, m.HalfWidth, world.Width * Tile - m.HalfWidth);
-        s.Y = Math.Clamp(s.Y + s.Vy * Time.SecondsPerTick, m.HalfHeight, world.Height * Tile - m.HalfHeight);
+        s.X = Math.Clamp(s.X + s.Vx * SimulationClock.TickSeconds, m.HalfWidth, world.Width * Tile - m.HalfWidth);
+        s.Y = Math.Clamp(s.Y + s.Vy * SimulationClock.TickSeconds, m.HalfHeight, world.Height * Tile - m.HalfHeight);
     }
 
     private static bool InBlock(PlayerState s, TileGrid grid, MovementSettings m, Func<string, bool> kind)

@@ -77,7 +77,7 @@ public sealed class PlayerSimulation
         }
         MovementSimulator.Step(ref State, input, grid, _movement, MayPassGate);
         if (HurtTicksLeft > 0) HurtTicksLeft--;
-        _bounceCooldown = Math.Max(0, _bounceCooldown - Time.SecondsPerTick);
+        _bounceCooldown = Math.Max(0, _bounceCooldown - SimulationClock.TickSeconds);
 
         var halfWidth = _movement.HalfWidth;
         var halfHeight = _movement.HalfHeight;
@@ -116,7 +116,7 @@ public sealed class PlayerSimulation
         }
 
         // Damage goes on while touching even during the bounce cooldown.
-        return Vitals.Update(Time.SecondsPerTick, touching, pain ? _hazards.PainTickDamage : null) switch
+        return Vitals.Update(SimulationClock.TickSeconds, touching, pain ? _hazards.PainTickDamage : null) switch
         {
             // the flash on the body
             VitalsEvent.Damaged => BurnEvent(),
