@@ -90,7 +90,7 @@ public partial class Reconnector : Node
                 // Cancel() has already disconnected the client, so return without emitting
                 // anything.
                 if (_finished) return; // Cancel() while the request was in flight
-                if (result is { Status: AuthStatus.Success })
+                if (result is { Status: AuthStatus.Ok })
                 {
                     // Store the rotated token before joining, so Rejoined hands over the fresh one
                     // and any later reconnect resumes with it.
@@ -105,7 +105,7 @@ public partial class Reconnector : Node
                     // (RateLimited, though, may not be about resuming at all - it fires for logins too, and this
                     // client doesn't track which attempt a response answered - so it falls through to retry instead
                     // of condemning a perfectly good session.)
-                    Finish(result.Status == AuthStatus.TooManyAttempts
+                    Finish(result.Status == AuthStatus.RateLimited
                         ? "Too many reconnect attempts. Please log in again."
                         : "Your session expired (or the server restarted). Please log in again.", loggedIn: false);
                     _client.DisconnectFromServer();
@@ -175,7 +175,7 @@ public partial class Reconnector : Node
             _awaitingJoin = false;
             // Success sets _finished directly instead of calling Finish, so GaveUp never fires
             // after Rejoined.
-            if (join.Status == JoinStatus.Success) { _finished = true; Rejoined?.Invoke(join, _token); }
+            if (join.Status == JoinStatus.Ok) { _finished = true; Rejoined?.Invoke(join, _token); }
             else Finish($"Reconnected, but couldn't rejoin {_world} ({join.Status}).", loggedIn: true);
         }
     }

@@ -2,15 +2,10 @@ namespace Talvizo.Client.Ui;
 
 using System.Linq;
 using Godot;
-using Talvizo.Client.Gameplay;
-using Talvizo.Client.Net;
-using Talvizo.Client.Persistence;
 using Talvizo.Client.Presentation;
 using Talvizo.Core;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Protocol;
-using Talvizo.Core.World.Locks;
-using Player = Talvizo.Client.Gameplay.Player;
 
 /// <summary>
 /// The whole interface from server data: the haunted run clock, the staff history, the item rain

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Talvizo.Client.Net;
 using Talvizo.Client.Presentation;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Items;

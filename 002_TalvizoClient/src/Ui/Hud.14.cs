@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using Talvizo.Core;
 using Talvizo.Core.Auth;
-using Talvizo.Core.Economy;
 using Talvizo.Core.Protocol;
 
 namespace Talvizo.Client.Ui;

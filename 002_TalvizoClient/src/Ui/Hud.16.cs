@@ -4,12 +4,7 @@ using System.Text.Json;
 using Godot;
 using Talvizo.Core;
 using Talvizo.Core.Items;
-using Talvizo.Core.Mail;
-using Talvizo.Core.Mining;
-using Talvizo.Core.Network;
 using Talvizo.Core.Protocol;
-using Talvizo.Core.Trading;
-using Talvizo.Core.Wear;
 using Talvizo.Core.World;
 
 namespace Talvizo.Client.Ui;

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Talvizo.Client.Presentation;
-using Talvizo.Core.Data;
 using Talvizo.Core.Items;
-using Talvizo.Core.Maps;
 using Talvizo.Core.Protocol;
 using Godot;
 

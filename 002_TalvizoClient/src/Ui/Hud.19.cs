@@ -288,21 +288,4 @@ public partial class Hud : CanvasLayer
     private sealed record SlotView(SlotPanel Panel, TextureRect Icon, Label Count, ColorRect WornMark);
 
     private sealed record Tip(TutorialClip.Kind Kind, string First, string Second, string Head, string Text);
-
-    private sealed partial record StoreLook
-    {
-        public StoreLook(string Id, Color Paper, Color Tile, Color Well, Color Text, Color Muted, Color Accent, Color Bad)
-        {
-            this.Id = Id;
-            this.Paper = Paper;
-            this.Tile = Tile;
-            this.Well = Well;
-            this.Text = Text;
-            this.Muted = Muted;
-            this.Accent = Accent;
-            this.Bad = Bad;
-        }
-
-        public string Id { get; init; }
-    }
 }

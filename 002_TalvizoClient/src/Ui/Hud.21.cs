@@ -17,13 +17,4 @@ public partial class Hud : CanvasLayer
     }
 
     public enum HandTool { Item, Fist, Wrench }
-
-    /// <summary>
-    /// Godot signal; emitted with the chosen hotbar slot.
-    /// </summary>
-    [Signal]
-    public delegate void HotbarSelectionChangedEventHandler(int index);
-
-    [Signal]
-    public delegate void InventoryToggledEventHandler(bool visible);
 }

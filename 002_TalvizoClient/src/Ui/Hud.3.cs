@@ -1,6 +1,5 @@
 using Godot;
 using Talvizo.Client.Presentation;
-using Talvizo.Client.World;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Protocol;
 using System;

@@ -1,5 +1,9 @@
 namespace Talvizo.Client.Ui;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 using Godot;
 
 using Talvizo.Client.Presentation;

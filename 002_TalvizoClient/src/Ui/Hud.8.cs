@@ -5,7 +5,6 @@ using Godot;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Items;
 using Talvizo.Core.Protocol;
-using Talvizo.Client.Net;
 using Talvizo.Client.Presentation;
 
 namespace Talvizo.Client.Ui;

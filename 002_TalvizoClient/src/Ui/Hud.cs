@@ -386,12 +386,6 @@ public partial class Hud : CanvasLayer
     StoreSection? _storeTab;
     StorePick? _storePick;
 
-    static FontVariation _boldFont = new()
-    {
-        BaseFont = ThemeDB.FallbackFont,
-        OpentypeFeatures = new Godot.Collections.Dictionary { { "weight", 900 } }
-    };
-
     const double PatientBoxSecondsAfterEnd = 5;
     PanelContainer _surgeryPanel = null!;
     TextureRect _surgeryIcon = null!;

@@ -234,7 +234,7 @@ public partial class LoginScreen : Control
         // the server hanging up on that, so the server's words win and the bare
         // reason would only overwrite them.
         bool serverSpoke = _pending == PendingAction.None
-            && _client.LastNoticeCode == NoticeCode.ServerShutdown;
+            && _client.LastNoticeCode == NoticeCode.ShuttingDown;
         Done(serverSpoke ? null : reason);
     }
 
@@ -368,7 +368,7 @@ public partial class LoginScreen : Control
                     _confirm.Text = "";
                 }
                 Done(r.Status == AuthStatus.Ok ? "Account created. You can log in now."
-                     : r.Status == AuthStatus.VersionMismatch ? _client.LastNoticeText ?? Describe(r.Status)
+                     : r.Status == AuthStatus.UpdateRequired ? _client.LastNoticeText ?? Describe(r.Status)
                      : Describe(r.Status));
                 break;
             // Case order matters: the two switching cases must come before the plain LoginResult
@@ -412,7 +412,7 @@ public partial class LoginScreen : Control
             {
                 // A ban or a version mismatch gets the server's own wording when
                 // it sent one; everything else the standard sentence.
-                bool serverWords = l.Status is AuthStatus.Banned or AuthStatus.VersionMismatch;
+                bool serverWords = l.Status is AuthStatus.Banned or AuthStatus.UpdateRequired;
                 if (_pending != PendingAction.TokenLogin)
                 {
                     // After a refused password login the password box is emptied, so the next try
@@ -426,8 +426,8 @@ public partial class LoginScreen : Control
                 // hint goes, the tick turns off, and the password form is right
                 // there. A rate limit, a busy or already-logged-in reply, or a
                 // version mismatch says nothing about the token, so it stays.
-                if (l.Status is not (AuthStatus.GlobalRateLimited or AuthStatus.Already
-                        or AuthStatus.Busy or AuthStatus.VersionMismatch))
+                if (l.Status is not (AuthStatus.RateLimited or AuthStatus.AlreadyAuthenticated
+                        or AuthStatus.Busy or AuthStatus.UpdateRequired))
                 {
                     RememberedLogin.Forget(RememberPath);
                     _token = null;
@@ -437,7 +437,7 @@ public partial class LoginScreen : Control
                     ShowSavedHint();
                 }
                 string? notice = serverWords ? _client.LastNoticeText : null;
-                string text = notice ?? (l.Status == AuthStatus.BadCredentials
+                string text = notice ?? (l.Status == AuthStatus.InvalidCredentials
                     ? "Your saved login has run out. Log in with your password."
                     : Describe(l.Status));
                 Done(text);
@@ -473,18 +473,18 @@ public partial class LoginScreen : Control
     /// </summary>
     private static string Describe(AuthStatus status) => status switch
     {
-        AuthStatus.BadCredentials => "Wrong username or password.",
-        AuthStatus.Taken => "That username is taken.",
-        AuthStatus.BadName => "Usernames are 3-20 letters, digits or _.",
-        AuthStatus.BadPassword => "Passwords need at least 8 characters and can't be your username.",
-        AuthStatus.GlobalRateLimited => "Too many attempts. Wait a few minutes and try again.",
+        AuthStatus.InvalidCredentials => "Wrong username or password.",
+        AuthStatus.NameTaken => "That username is taken.",
+        AuthStatus.InvalidUsername => "Usernames are 3-20 letters, digits or _.",
+        AuthStatus.InvalidPassword => "Passwords need at least 8 characters and can't be your username.",
+        AuthStatus.RateLimited => "Too many attempts. Wait a few minutes and try again.",
         AuthStatus.Busy => "Still working on your last request…",
-        AuthStatus.Already => "Already logged in.",
+        AuthStatus.AlreadyAuthenticated => "Already logged in.",
         AuthStatus.Banned => "This account is banned.",
-        AuthStatus.NameBlocked => "That username isn't allowed. Please pick another.",
-        AuthStatus.IpCap => "This computer or internet connection already has 3 accounts: log in with one of them.",
-        AuthStatus.Full => "Too many players are already playing from your internet connection (3 at most).",
-        AuthStatus.VersionMismatch => "Your game is a different version from the server's. Get the new game from whoever hosts the server.",
+        AuthStatus.NameNotAllowed => "That username isn't allowed. Please pick another.",
+        AuthStatus.TooManyAccounts => "This computer or internet connection already has 3 accounts: log in with one of them.",
+        AuthStatus.TooManyFromAddress => "Too many players are already playing from your internet connection (3 at most).",
+        AuthStatus.UpdateRequired => "Your game is a different version from the server's. Get the new game from whoever hosts the server.",
         _ => "The server had a problem. Try again later.",
     };
 }

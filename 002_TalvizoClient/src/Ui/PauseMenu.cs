@@ -1,6 +1,5 @@
 using System.Linq;
 using Godot;
-using Talvizo.Core.Persistence;
 using Talvizo.Core.Protocol;
 
 namespace Talvizo.Client.Ui;
@@ -14,10 +13,10 @@ public partial class PauseMenu : Control
     private static readonly (BugKind Kind, string Label)[] BugKinds =
     {
         (BugKind.Gameplay, "Gameplay (moving, breaking, building)"),
-        (BugKind.Items, "Items, store or trading"),
-        (BugKind.Worlds, "Worlds, doors or locks"),
-        (BugKind.Players, "Chat or other players"),
-        (BugKind.Client, "Graphics or sound"),
+        (BugKind.ItemsOrTrading, "Items, store or trading"),
+        (BugKind.WorldsOrLocks, "Worlds, doors or locks"),
+        (BugKind.ChatOrPlayers, "Chat or other players"),
+        (BugKind.Graphics, "Graphics or sound"),
         (BugKind.Crash, "Crash or freeze"),
         (BugKind.Other, "Something else"),
     };

@@ -347,7 +347,7 @@ public partial class WorldSelectScreen : Control
         // free to try again. Status null keeps the current text until the switch below replaces
         // it.
         EndPending(status: null);
-        if (result.Status == JoinStatus.Accepted)
+        if (result.Status == JoinStatus.Ok)
         {
             Joined?.Invoke(result);
             return;
@@ -356,10 +356,10 @@ public partial class WorldSelectScreen : Control
         _status.Text = result.Status switch
         {
             JoinStatus.InvalidName => "New world names are 2-24 letters or digits.",
-            JoinStatus.Full => "That world is full right now.",
-            JoinStatus.CapReached => "The server can't load more worlds right now. Try an existing one.",
+            JoinStatus.WorldFull => "That world is full right now.",
+            JoinStatus.WorldLimitReached => "The server can't load more worlds right now. Try an existing one.",
             JoinStatus.RateLimited => "You've created a lot of worlds recently. Try an existing one.",
-            JoinStatus.Banned => "That world is closed to you.",
+            JoinStatus.NoEntry => "That world is closed to you.",
             JoinStatus.Busy => "Still entering a world. Try again in a moment.",
             _ => $"Couldn't enter the world ({result.Status}).",
         };

@@ -11,6 +11,7 @@ using Talvizo.Core.Boot;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.Updates;
 using Talvizo.Shared.Networking;
+using Mutex = System.Threading.Mutex;
 
 namespace Talvizo.Boot;
 
@@ -83,7 +84,7 @@ public partial class Boot : Node
         // Files left in the old user folder are copied across to the current one. Only ever for
         // the player build and never for a run pointed at its own output folder; an already-moved
         // folder (or a fresh one) just makes this a check of the names.
-        if (_options.Mode != RunMode.ClientTestWorld && _options.SmokeTestOutputDir is null)
+        if (_options.Mode != RunMode.Server && _options.SmokeTestOutputDir is null)
         {
             // The copy only adds missing files and returns their names; an empty list means there
             // was nothing to move.
@@ -103,7 +104,7 @@ public partial class Boot : Node
 
         switch (_options.Mode)
         {
-            case RunMode.ClientTestWorld:
+            case RunMode.Server:
                 // The server's own argument reaching the client build is a mistake, not a mode.
                 GD.PushError("This is the player build: it has no server in it. Use the server package to host.");
                 GetTree().Quit(2);
@@ -469,7 +470,7 @@ public partial class Boot : Node
 
         // The server ended this connection on purpose: coming back would only meet the same answer.
         var abandoned = _client.LastNoticeCode is NoticeCode.UpdateRequired
-            or NoticeCode.WorldMoved or NoticeCode.Moderated;
+            or NoticeCode.SessionReplaced or NoticeCode.Kicked;
         // Only a drop while inside the world is retried; from the world list or elsewhere the
         // player goes back to the login.
         var onHome = _screen is ClientWorld;

@@ -1,0 +1,31 @@
+using Talvizo.Core.Boot;
+using Xunit;
+
+namespace Talvizo.Tests.Core;
+
+public class LaunchOptionsTests
+{
+    [Fact]
+    public void Client_flags_are_read()
+    {
+        var result = LaunchOptionsParser.Parse(["--connect", "ws://127.0.0.1:9000", "--smoke-test", "/tmp/s", "--net-test", "quick"]);
+
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal(RunMode.Client, result.Options!.Mode);
+        Assert.Equal("ws://127.0.0.1:9000", result.Options.ConnectUrl);
+        Assert.Equal(NetTestScenario.Quick, result.Options.NetTest);
+    }
+
+    [Theory]
+    [InlineData("--bogus")]
+    [InlineData("--port", "7")]
+    [InlineData("--net-test", "quick")]
+    [InlineData("--connect", "ws://example.com:7777")]
+    public void A_bad_flag_a_server_only_flag_or_a_missing_partner_is_refused(params string[] args)
+    {
+        var result = LaunchOptionsParser.Parse(args);
+
+        Assert.False(result.Ok);
+        Assert.False(string.IsNullOrEmpty(result.Error));
+    }
+}
