@@ -28,4 +28,17 @@ public class LaunchOptionsTests
         Assert.False(result.Ok);
         Assert.False(string.IsNullOrEmpty(result.Error));
     }
+
+    [Theory]
+    [InlineData("ws://localhost:7777", true)]
+    [InlineData("ws://[::1]:7777", true)]
+    [InlineData("wss://play.example.net:443", true)]
+    [InlineData("ws://10.1.2.3:7777", false)]
+    [InlineData("http://localhost:7777", false)]
+    [InlineData("not a url", false)]
+    public void Plain_ws_goes_only_to_this_machine_and_wss_anywhere(string url, bool allowed)
+    {
+        Assert.Equal(allowed, TransportPolicy.IsAllowedClientUrl(url, out var reason));
+        Assert.Equal(allowed, reason is null);
+    }
 }
