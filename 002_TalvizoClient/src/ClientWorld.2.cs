@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Talvizo.Client.Diagnostics.GameReports;
-using Talvizo.Client.Game;
 using Talvizo.Client.Networking;
 using Talvizo.Client.Presentation;
 using Talvizo.Client.Ui;
@@ -171,6 +169,8 @@ public partial class ClientWorld : Node2D
             AddChild(Drops);
             Drops.Initialize(Assets);
             Drops.Items = Items;
+            Drops.HaveRoomFor = HaveRoomFor;
+            Drops.Touching = TouchingOurBody;
             Drops.NoRoom += (itemId, nothing) =>
             {
                 // Gems are named "gems" instead of by their item definition. An unknown id falls
@@ -231,7 +231,7 @@ public partial class ClientWorld : Node2D
         // notifications rather than by polling them.
         Doors = new DoorsView { Name = "Doors", ZIndex = 1 };
         AddChild(Doors);
-        Doors.Initialize(Assets, Items, online: Mirror is not null ? FrontShown : Offline.Grid.Get,
+        Doors.Initialize(Assets, Items, cellAt: Mirror is not null ? FrontShown : Offline.Grid.Get,
             BodiesShown);
         Doors.SoundWanted += (id, at) => Sounds.PlayAt(id, at);
         Mannequins = new MannequinsView { Name = "Mannequins" };
@@ -240,12 +240,12 @@ public partial class ClientWorld : Node2D
         Mannequins.Initialize(Assets, SlotOf, t => Items?.Get(Mirror is not null ? FrontShown(t) : Offline.Grid.Get(t)));
         Monitors = new MonitorsView { Name = "Monitors", ZIndex = 1 };
         AddChild(Monitors);
-        Monitors.Initialize(Assets, Items, online: Mirror is not null ? FrontShown : Offline.Grid.Get,
-            textOf: t => TileTexts.GetValueOrDefault(t), ownFeet: () => LocalAvatar?.Position);
+        Monitors.Initialize(Assets, Items, cellAt: Mirror is not null ? FrontShown : Offline.Grid.Get,
+            textAt: t => TileTexts.GetValueOrDefault(t), body: () => LocalAvatar?.Position);
         Sequences = new SequencesView { Name = "Sequences" };
         AddChild(Sequences);
-        Sequences.Initialize(Assets.Catalog, online: Mirror is not null ? FrontShown : Offline.Grid.Get,
-            put: (c, id) => Renderer.SetTile(c, BehindPlayers(id)));
+        Sequences.Initialize(Assets.Catalog, cellAt: Mirror is not null ? FrontShown : Offline.Grid.Get,
+            draw: (c, id) => Renderer.SetTile(c, BehindPlayers(id)));
         // Instantiated after the views above, so it sits later in the child order and draws over
         // any same-z sibling added before it.
         LocalAvatar = GD.Load<PackedScene>("res://scenes/player/PlayerAvatar.tscn").Instantiate<PlayerAvatar>();
@@ -301,7 +301,7 @@ public partial class ClientWorld : Node2D
             // Nothing is requested while the player's own name is still empty.
             Hud.OwnTotalsRequested += () => { if (OwnName.Length > 0) Net!.Send(new ProfileRequest(OwnName)); };
             Hud.StaffCommandRequested += request => Net!.Send(request);
-            Hud.EventRequested += name => Net!.Send(new StaffCommandRequest(StaffCommand.SummonEvent, "", 0, name));
+            Hud.EventRequested += name => Net!.Send(new StaffCommandRequest(StaffCommand.Event, "", 0, name));
             Hud.FriendRequested += name => Net!.Send(new FriendRequest(name));
             Hud.FriendResponded += (name, accept) => Net!.Send(new FriendRespond(name, accept));
             Hud.FriendRemoved += name => Net!.Send(new FriendRemove(name));

@@ -157,6 +157,34 @@ public partial class ClientWorld : Node2D
     }
 
 
+    /// <summary>
+    /// Every frame: the info plate, the predictions, the bag, the wrench marks, a held punch,
+    /// use or reel, and the samplers' reports.
+    /// </summary>
+    public override void _Process(double delta)
+    {
+        if (Controller is null) return;                     // _Ready quit before the world was built
+        UpdateInfoBox();
+        CheckPredictions();
+        KeepBagSorted();
+        UpdateWrenchMarks();
+        LocalPlayerController.FrozenByStaff = Frozen;
+        bool primary = Input.IsActionPressed("primary_action"), place = Input.IsActionPressed("place_action");
+        // Letting go ends the hold and the click that cast.
+        if (!primary && !place) _holdUntilRelease = _castThisClick = false;
+        else if (!_holdUntilRelease && WorldTakesClicks && GetViewport().GuiGetHoveredControl() is null
+                 && HoveredTile() is { } tile)
+        {
+            if (OwnLineOut) { if (!_castThisClick) ReelIn(); }
+            else if (place || Hud.Tool == Hud.HandTool.Item) RequestUseHeld(tile);
+            else if (Hud.Tool == Hud.HandTool.Fist) RequestPunch(tile);
+        }
+        if (_frames.Add(delta) is { } frames) Net?.Send(frames);
+        if (_net.PingDue(delta, Time.GetTicksMsec()) is { } ping) Net?.Send(ping);
+        if (_net.ReportDue(delta) is { } report) Net?.Send(report);
+    }
+
+
 
     /// <summary>
 
@@ -318,11 +346,11 @@ public partial class ClientWorld : Node2D
 
         // world name instead, which keeps the hotbar responsive.
 
-        if (used?.Tool is ToolEffect.Accessory or ToolEffect.HairTrim)
+        if (used?.Tool is ToolEffect.CleanSlate or ToolEffect.WorldSwap)
 
         {
 
-            Hud.AskWorldName(Hud.SelectedHotbarIndex, used.Tool == ToolEffect.HairTrim);
+            Hud.AskWorldName(Hud.SelectedHotbarIndex, used.Tool == ToolEffect.WorldSwap);
 
             // Holding until release keeps the held button from opening the name prompt again on
             // every repeat.
@@ -340,7 +368,7 @@ public partial class ClientWorld : Node2D
 
         // too rather than left to the server's rejection.
 
-        if (used?.Tool == ToolEffect.Water)
+        if (used?.Tool == ToolEffect.Snowball)
 
         {
 
@@ -374,7 +402,7 @@ public partial class ClientWorld : Node2D
 
         // at the end of the cast.
 
-        if (used?.Tool == ToolEffect.Fishing)
+        if (used?.Tool == ToolEffect.Bait)
 
         {
 
@@ -406,7 +434,7 @@ public partial class ClientWorld : Node2D
 
         // An event banner's button opens the current event's shop.
 
-        if (used?.Tool == ToolEffect.Event)
+        if (used?.Tool == ToolEffect.Horn)
 
         {
 
@@ -505,9 +533,9 @@ public partial class ClientWorld : Node2D
 
         bool isBackground = used.Kind == ItemKind.Background;
 
-        bool ontoTree = (used.Kind == ItemKind.Seed || used.IsGrowthMist) && Trees.Has(tile);
+        bool ontoTree = (used.Kind == ItemKind.Seed || used.GrowthMist is not null) && Trees.Has(tile);
 
-        bool acts = used.Tool == ToolEffect.Axe && Mirror.Grid.Properties.IsSwim(Mirror.Grid.Get(tile));
+        bool acts = used.Tool == ToolEffect.Bucket && Mirror.Grid.Properties.IsSwim(Mirror.Grid.Get(tile));
 
         // Placing is blocked on an occupied layer unless the item acts on what is there: a seed or
         // mist onto a tree, or an axe onto water.
@@ -558,7 +586,7 @@ public partial class ClientWorld : Node2D
             ? Color.FromHtml(hex) : (Color?)null;
 
         // Front paint goes to both the renderer and the front layer so the two stay in step.
-        if (paint.Layer == TileLayer.Wall) Background.SetPaint(at, color);
+        if (paint.Layer == TileLayer.Background) Background.SetPaint(at, color);
 
         else { Renderer.SetPaint(at, color); FrontLayer.SetPaint(at, color); }
 
@@ -672,7 +700,7 @@ public partial class ClientWorld : Node2D
         // avatar's position is floored to a tile, so x = 70 px lands on tile 2.
         if ((clickedPlayer ?? Remotes?.PlayerIdAt(at)) is { } seated
 
-            && Mirror is not null && Remotes!.AvatarOf(seated) is { SeatShown: SeatKind.Hospital } gowned
+            && Mirror is not null && Remotes!.AvatarOf(seated) is { SeatShown: SeatKind.Lie } gowned
 
             && Items?.Get(Mirror.Grid.Get(new TileCoord((int)Mathf.Floor(gowned.Position.X / 32f),
 
@@ -702,11 +730,11 @@ public partial class ClientWorld : Node2D
 
             Net.Send(new ProfileRequest(name));          // theirs, arrives as ProfileShown
 
-            // isOwnExpanse is set only when the local name is known and matches the realm owner
+            // ownsWorld is set only when the local name is known and matches the realm owner
             // ignoring case.
             Hud.ShowPlayerPanel(name, role,
 
-                isOwn: false, isOwnExpanse: OwnName.Length > 0 && string.Equals(Locks.Realm?.OwnerName, OwnName, StringComparison.OrdinalIgnoreCase));
+                self: false, ownsWorld: OwnName.Length > 0 && string.Equals(Locks.Realm?.OwnerName, OwnName, StringComparison.OrdinalIgnoreCase));
 
             return;
 
@@ -724,7 +752,7 @@ public partial class ClientWorld : Node2D
 
             Net.Send(new ProfileRequest(OwnName));
 
-            Hud.ShowPlayerPanel(OwnName, OwnRole, isOwn: true, isOwnExpanse: false);
+            Hud.ShowPlayerPanel(OwnName, OwnRole, self: true, ownsWorld: false);
 
             return;
 
@@ -758,7 +786,7 @@ public partial class ClientWorld : Node2D
 
         // that carries text opens the editor.
 
-        if (Items?.Get(Mirror.Grid.Get(tile)) is { Text: TileTextKind.Label } labelled)
+        if (Items?.Get(Mirror.Grid.Get(tile)) is { Text: TileTextKind.Monitor } labelled)
 
         {
 
@@ -768,7 +796,7 @@ public partial class ClientWorld : Node2D
 
         }
 
-        if (Items?.Get(Mirror.Grid.Get(tile)) is { Text: TileTextKind.Note } noted)
+        if (Items?.Get(Mirror.Grid.Get(tile)) is { Text: TileTextKind.Trophy } noted)
 
         {
 
@@ -779,7 +807,7 @@ public partial class ClientWorld : Node2D
 
         }
 
-        // Label and Note were handled above, and ItemRain has its own panel below, so this opens
+        // Monitor and Trophy were handled above, and ItemRain has its own panel below, so this opens
         // the editor for every other text kind.
         if (Items?.Get(Mirror.Grid.Get(tile)) is { } texted
 

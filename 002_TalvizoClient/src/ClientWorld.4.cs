@@ -3,7 +3,6 @@ using Godot;
 using Talvizo.Client.Networking;
 using Talvizo.Client.Presentation;
 using Talvizo.Client.Ui;
-using Talvizo.Core.Content;
 using Talvizo.Core.Items;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.Simulation;
@@ -17,16 +16,12 @@ namespace Talvizo.Client;
 /// </summary>
 public partial class ClientWorld : Node2D
 {
-    public NetClient Net { get; set; } = null!;
-
     /// <summary>
     /// Deterministic test hook: when set, the hovered tile is this value rather
     /// than the real mouse position, so smoke tests can exercise placement.
     /// Null in normal play.
     /// </summary>
     public TileCoord? HoveredTileOverride { get; set; }
-
-    private ulong _lastInventoryRequestMs;
 
     // ---- presentation -------------------------------------------------
 
@@ -41,7 +36,7 @@ public partial class ClientWorld : Node2D
             Effects.Burst(tile, before, true);
             Sounds.PlayAt("break", TileCentre(tile), 0f, 0.08f);
         }
-        else if (before is not null && Items?.Get(before) is { SlotPays: SlotPayout.OnFirstBreak } def && after == def.SlotCooling)
+        else if (before is not null && Items?.Get(before) is { SlotPays: SlotPayout.Bait } def && after == def.SlotCooling)
         {
             Sounds.PlayAt("tackle.open", TileCentre(tile), 0f, 0.08f);
         }

@@ -6,17 +6,13 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Godot;
-using Talvizo.Client.Platform;
 using Talvizo.Client.Presentation;
 using Talvizo.Client.Ui;
 using Talvizo.Shared.Content;
-using Talvizo.Core.Captcha;
-using Talvizo.Core.Combat;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.Simulation;
 using Talvizo.Core.Items;
 using Talvizo.Core.World;
-using Talvizo.Core.World.Terrain;
 
 namespace Talvizo.Client;
 
@@ -157,7 +153,7 @@ public partial class ClientWorld : Node2D
                         break;
                     // The delta could not be applied to the local copy, so a full inventory is
                     // requested rather than guessing.
-                    case InventoryUpdate.ResyncRequired:
+                    case InventoryUpdate.NeedsSnapshot:
                         RequestInventorySnapshot();
                         break;
                 }
@@ -252,8 +248,8 @@ public partial class ClientWorld : Node2D
                 // Our own line is out until the server says the cast is over.
                 if (fishing.PlayerId == (Joined?.YourPlayerId ?? 0))
                 {
-                    // Any phase except Idle or Reeled counts as the line still being out.
-                    OwnLineOut = fishing.Phase is not (FishingPhase.Idle or FishingPhase.Reeled);
+                    // Any phase except None counts as the line still being out.
+                    OwnLineOut = fishing.Phase is not FishingPhase.None;
                 }
                 break;
             case FishCaught catch_:
@@ -264,7 +260,7 @@ public partial class ClientWorld : Node2D
                 Effects.FloatText(LocalAvatar.Position + new Vector2(0, -30), said, new Color(1f, 0.92f, 0.55f, 1f));
                 Sounds.Play("fish.land", volumeDb: -3, pitchJitter: 0.08f);
                 // A notable catch is audible too.
-                if (Items?.Get(catch_.ItemId)?.Fish is >= FishTier.Golden) { Sounds.Play("fish.rare", volumeDb: -4); }
+                if (Items?.Get(catch_.ItemId)?.Fish is >= FishTier.Rare) { Sounds.Play("fish.rare", volumeDb: -4); }
                 break;
             }
             case SnowballThrown shot:
@@ -329,7 +325,7 @@ public partial class ClientWorld : Node2D
                 // dust and sound remain.
                 if (mirror.Grid.Get(coord) is { } struck)
                 {
-                    Effects.Burst(coord, struck, ore: false);
+                    Effects.Burst(coord, struck, broken: false);
                 }
                 Sounds.PlayAt("hit", TileCentre(coord), pitchJitter: 0.08f);
                 break;
@@ -347,7 +343,7 @@ public partial class ClientWorld : Node2D
                 {
                     Sounds.PlayAt("harvest", TileCentre(coord), pitchJitter: 0.08f);
                 }
-                else if (removed.Reason == TreeRemovedReason.Broken)
+                else if (removed.Reason == TreeRemovedReason.Cut)
                 {
                     Sounds.PlayAt("break", TileCentre(coord), pitchJitter: 0.08f);
                 }
@@ -428,7 +424,7 @@ public partial class ClientWorld : Node2D
             case WorldEventState evt:
                 Hud.ShowEvent(evt);
                 // The Halloween night reddens the sky while it lasts; otherwise the world's weather shows.
-                ShowSky(evt.Kind == WorldEventKind.Halloween ? "halloween" : _worldWeather);
+                ShowSky(evt.Kind == WorldEventKind.Haunting ? "halloween" : _worldWeather);
                 break;
             case PlayerDied diedMessage:
                 ShowDeath(diedMessage.PlayerId == Joined?.YourPlayerId ? LocalAvatar : Remotes?.AvatarOf(diedMessage.PlayerId),
@@ -457,14 +453,14 @@ public partial class ClientWorld : Node2D
                 PendingTransfer = transfer.WorldName;
                 break;
             case LeftWorld left:
-                // A plain disconnect raises no MovedOut here.
-                if (left.Reason == LeftWorldReason.Disconnected) { break; }
+                // A leave the player asked for raises no MovedOut here.
+                if (left.Reason == LeftWorldReason.Requested) { break; }
                 MovedOut?.Invoke(left.Reason switch
                 {
-                    LeftWorldReason.DoorLocked => LastSystemText ?? "You were removed from the world.",
-                    LeftWorldReason.Departed => "You left through the door.",
+                    LeftWorldReason.Kicked => LastSystemText ?? "You were removed from the world.",
+                    LeftWorldReason.ThroughDoor => "You left through the door.",
                     _ => LastSystemText ?? "Moving…",
-                }, left.Reason == LeftWorldReason.Departed ? null : PendingTransfer);
+                }, left.Reason == LeftWorldReason.ThroughDoor ? null : PendingTransfer);
                 break;
             case YourGear gear:
                 Gear = gear;
@@ -580,7 +576,7 @@ public partial class ClientWorld : Node2D
             case WorldWeather weather:
                 _worldWeather = weather.Weather;
                 // The Halloween night reddens the sky, and owns it until it ends — the day's weather waits.
-                if (Hud.EventShown != WorldEventKind.Halloween) { ShowSky(weather.Weather); }
+                if (Hud.EventShown != WorldEventKind.Haunting) { ShowSky(weather.Weather); }
                 break;
             case YourPatron patron:
                 Hud.SetPatron(patron);
@@ -607,7 +603,7 @@ public partial class ClientWorld : Node2D
             case AchievementUnlocked unlocked:
                 Hud.CelebrateAchievement(unlocked.Id);
                 // A feat above the lowest tier also cheers the avatar.
-                if (GameBuild.Achievements.Get(unlocked.Id) is { } feat && feat.Tier >= AchievementTier.Vaulted)
+                if (GameBuild.Achievements.Get(unlocked.Id) is { } feat && feat.Tier >= AchievementTier.Silver)
                 {
                     LocalAvatar.ShowHappy(2.5);
                 }

@@ -5,11 +5,9 @@ using Godot;
 using Talvizo.Client;
 using Talvizo.Client.Networking;
 using Talvizo.Client.Presentation;
-using Talvizo.Client.Saves;
 using Talvizo.Core.Items;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.Simulation;
-using Talvizo.Core.Vending;
 using Talvizo.Core.World;
 
 namespace Talvizo.Client;
@@ -20,68 +18,68 @@ public partial class ClientWorld : Node2D
     {
         RejectReason.OutOfReach => "Too far away.",
         RejectReason.Unbreakable => "That can't be broken.",
-        RejectReason.Blocked => "Something is in the way.",
-        RejectReason.PlaceNotAllowed => "That can't be placed.",
+        RejectReason.TileOccupied => "Something is in the way.",
+        RejectReason.NotPlaceable => "That can't be placed.",
         RejectReason.NothingThere => "Nothing in that slot.",
-        RejectReason.WrongTool => "That can't be used here.",
-        RejectReason.NotEnoughItems => "You don't have that many.",
-        RejectReason.SlotMismatch => "That slot holds something else.",
-        RejectReason.StackFull => "That stack is full.",
-        RejectReason.NotConvenient => "It hasn't finished growing.",
-        RejectReason.NoSuchRecipe => "Those seeds don't splice.",
+        RejectReason.NotUsable => "That can't be used here.",
+        RejectReason.InvalidQuantity => "You don't have that many.",
+        RejectReason.SlotConflict => "That slot holds something else.",
+        RejectReason.TargetFull => "That stack is full.",
+        RejectReason.NotReady => "It hasn't finished growing.",
+        RejectReason.NoRecipe => "Those seeds don't splice.",
         RejectReason.NotWearable => "That can't be worn.",
         RejectReason.AlreadySpliced => "That tree was already spliced.",
-        RejectReason.NotGrown => "That tree is grown: harvest it first.",
-        RejectReason.OrderUnavailable => "Today's errand is done. A new one comes at midnight (UTC).",
-        RejectReason.OrderMissingItems => "You don't have everything the errand asks for.",
+        RejectReason.TreeGrown => "That tree is grown: harvest it first.",
+        RejectReason.ErrandDone => "Today's errand is done. A new one comes at midnight (UTC).",
+        RejectReason.ErrandItemsMissing => "You don't have everything the errand asks for.",
         RejectReason.NotEnoughLaurels => "Not enough Laurels.",
         RejectReason.NotStaff => "Only staff can do that.",
-        RejectReason.TargetOutranksYou => "You can only use that on players below your role.",
-        RejectReason.YouAreMuted => "You're muted.",
-        RejectReason.CommandNotFound => "That command isn't right (check the name and numbers).",
-        RejectReason.ItemLocked => "That stays in your bag: it can't be dropped or put anywhere else.",
-        RejectReason.EventBlocked => "An event is already on here, or one ended less than 10 minutes ago.",
-        RejectReason.NotYourRequest => "There's no such friend or request.",
-        RejectReason.PlayerNotOnline => "Nobody online by that name.",
+        RejectReason.TargetOutranks => "You can only use that on players below your role.",
+        RejectReason.Muted => "You're muted.",
+        RejectReason.InvalidCommand => "That command isn't right (check the name and numbers).",
+        RejectReason.Bound => "That stays in your bag: it can't be dropped or put anywhere else.",
+        RejectReason.EventBusy => "An event is already on here, or one ended less than 10 minutes ago.",
+        RejectReason.NotFriends => "There's no such friend or request.",
+        RejectReason.FriendOffline => "Nobody online by that name.",
         RejectReason.AlreadyOwned => "You already have that: it's bought once and kept.",
         RejectReason.NotForHotbar => "Clothes can't go in the hotbar: double-click them in your bag to wear them.",
-        RejectReason.FriendsFull => "Can't add more friends right now (a list is full).",
-        RejectReason.NoLockExchange => "That doesn't convert: you need 100 for the next lock up.",
+        RejectReason.FriendLimit => "Can't add more friends right now (a list is full).",
+        RejectReason.CantConvert => "That doesn't convert: you need 100 for the next lock up.",
         RejectReason.NotTradeable => "That can't be traded.",
-        RejectReason.TraderBusy => "One of you is already trading.",
-        RejectReason.TradeStale => "The trade changed: check it again.",
-        RejectReason.MachineShort => "The machine doesn't have that many.",
-        RejectReason.PriceChanged => "The price or item changed: check it again.",
-        RejectReason.MachineNotEmpty => "Empty the machine (stock and earnings) first.",
+        RejectReason.TradeBusy => "One of you is already trading.",
+        RejectReason.TradeChanged => "The trade changed: check it again.",
+        RejectReason.VendSoldOut => "The machine doesn't have that many.",
+        RejectReason.VendPriceChanged => "The price or item changed: check it again.",
+        RejectReason.NotEmpty => "Empty the machine (stock and earnings) first.",
         RejectReason.NotEnoughLocks => "You don't have enough Realm Locks.",
-        RejectReason.OutOfStock => "Nothing for sale there yet.",
-        RejectReason.WrongProduct => "This machine sells something else: empty it first.",
-        RejectReason.BadDoorText => "That text can't go there (a door needs a world name).",
-        RejectReason.WorldOfferingFull => "You already have locks in 5" +
+        RejectReason.NotForSale => "Nothing for sale there yet.",
+        RejectReason.VendOtherItem => "This machine sells something else: empty it first.",
+        RejectReason.BadText => "That text can't go there (a door needs a world name).",
+        RejectReason.LockedWorldLimit => "You already have locks in 5" +
             " worlds (counting other accounts on this computer or internet). Take all your locks out of one first.",
-        RejectReason.DisplaySlotBusy => "That display case already shows something: take it out first.",
+        RejectReason.DisplayFull => "That display case already shows something: take it out first.",
         RejectReason.NotWorldOwner => "Only the world's owner can do that.",
-        RejectReason.TerrainFull => "Too many items are lying around in this world. Pick some up first.",
-        RejectReason.TileEntityLimit => "There's too much lying here already (5,000 at most on one block).",
-        RejectReason.TooCloseToPlayer => "Step back from the wall to drop that.",
-        RejectReason.BackpackFull => "Your bag is already as big as it gets.",
-        RejectReason.PriceMismatch => "The price changed: look again before buying.",
-        RejectReason.StackLimitReached => "You can hold one stack of each item (up to 200).",
-        RejectReason.MustStandOnGround => "Seeds need solid ground or a platform below.",
-        RejectReason.TooClose => "A tree is growing on that.",
-        RejectReason.WorldSaturated => "This world can't hold more trees.",
+        RejectReason.TooManyDrops => "Too many items are lying around in this world. Pick some up first.",
+        RejectReason.TileFull => "There's too much lying here already (5,000 at most on one block).",
+        RejectReason.TooCloseToWall => "Step back from the wall to drop that.",
+        RejectReason.BackpackMaxed => "Your bag is already as big as it gets.",
+        RejectReason.PriceChanged => "The price changed: look again before buying.",
+        RejectReason.OneStackPerItem => "You can hold one stack of each item (up to 200).",
+        RejectReason.NeedsGround => "Seeds need solid ground or a platform below.",
+        RejectReason.SupportsTree => "A tree is growing on that.",
+        RejectReason.TreeLimit => "This world can't hold more trees.",
         RejectReason.InventoryFull => "No room in your inventory.",
-        RejectReason.TileLocked => $"That area is locked.",
-        RejectReason.LockOccupied => "Somebody already has a lock there.",
-        RejectReason.WorldSaturated2 => "This world can't hold more locks.",
+        RejectReason.NoAccess => $"That area is locked.",
+        RejectReason.AlreadyLocked => "Somebody already has a lock there.",
+        RejectReason.LockLimit => "This world can't hold more locks.",
         RejectReason.NotEnoughGems => "Not enough gems.",
-        RejectReason.NotForSale => "That isn't for sale.",
-        RejectReason.ShopTargetUnknown => "No player by that name.",
-        RejectReason.ShopListFull => "That lock's list is full.",
+        RejectReason.NoSuchOffer => "That isn't for sale.",
+        RejectReason.NoSuchPlayer => "No player by that name.",
+        RejectReason.AccessListFull => "That lock's list is full.",
         RejectReason.NotYourLock => "Only the lock's owner can do that.",
         RejectReason.TooFast => "Slow down a little.",
-        RejectReason.NoMegaphone => "You need a Megaphone (in the store) to talk to everyone.",
-        RejectReason.PersistenceFailed => "The server couldn't save that. Try again.",
+        RejectReason.NeedMegaphone => "You need a Megaphone (in the store) to talk to everyone.",
+        RejectReason.ServerError => "The server couldn't save that. Try again.",
         _ => null
     };
 
@@ -206,7 +204,7 @@ public partial class ClientWorld : Node2D
 
         // An empty front cell means the hit falls on the background layer.
         bool backLayer = Mirror.Grid.Get(tile) is null;
-        TileLayer layer = backLayer ? TileLayer.Background : TileLayer.Front;
+        TileLayer layer = backLayer ? TileLayer.Background : TileLayer.Foreground;
         string? id = backLayer ? Mirror.Grid.GetBackground(tile) : Mirror.Grid.Get(tile);
         ItemDefinition? def = id == null ? null : Items.Get(id);
         if (def == null || !def.Breakable || !MayHit(tile, layer, def))
@@ -238,7 +236,7 @@ public partial class ClientWorld : Node2D
         // Any one of these keeps the hit a plain hit: not enough hits yet, a block type that waits
         // for the server, a front tile overlapping the player's body, or a tile outside the
         // tighter local reach. Holds and WellInReach only gate the break, not the hit count.
-        if (g.Hits < g.Needed || !SureToBreak(def) || (layer == TileLayer.Front && Holds(tile)) || !WellInReach(tile))
+        if (g.Hits < g.Needed || !SureToBreak(def) || (layer == TileLayer.Foreground && Holds(tile)) || !WellInReach(tile))
         {
             // Hits can exceed Needed while a break is held back, so the shown count is capped at
             // Needed.
@@ -252,8 +250,8 @@ public partial class ClientWorld : Node2D
         g.Broken = true;
         g.BrokenMs = now;
         BreaksPredicted++;
-        (layer == TileLayer.Front ? _goneFront : _goneBack).Add(tile);
-        if (layer == TileLayer.Front)
+        (layer == TileLayer.Foreground ? _goneFront : _goneBack).Add(tile);
+        if (layer == TileLayer.Foreground)
         {
             ShowTile(tile, null);
         }
@@ -295,7 +293,7 @@ public partial class ClientWorld : Node2D
         }
 
         // Only the owner of a lock may hit it. A lock with no local state counts as not yours.
-        if (layer == TileLayer.Front && def.IsLock)
+        if (layer == TileLayer.Foreground && def.IsLock)
         {
             LockState? yours = Locks?.LockAt(tile);
             return yours != null && yours.OwnerName == OwnName;
@@ -310,7 +308,7 @@ public partial class ClientWorld : Node2D
         }
 
         // A front tile with a tree standing on it stays.
-        return layer != TileLayer.Front || !Trees.Has(new TileCoord(tile.X, tile.Y - 1));
+        return layer != TileLayer.Foreground || !Trees.Has(new TileCoord(tile.X, tile.Y - 1));
     }
 
     /// <summary>
@@ -392,7 +390,7 @@ public partial class ClientWorld : Node2D
     {
         // Only a break predicted here is settled. A server break of an unpredicted tile returns
         // false and leaves the guesses alone.
-        if (!(layer == TileLayer.Front ? _goneFront : _goneBack).Remove(tile))
+        if (!(layer == TileLayer.Foreground ? _goneFront : _goneBack).Remove(tile))
         {
             return false;
         }
@@ -404,12 +402,12 @@ public partial class ClientWorld : Node2D
 
     private void UndoBreak(TileCoord tile, Guess g)
     {
-        HashSet<TileCoord> gone = g.Layer == TileLayer.Front ? _goneFront : _goneBack;
+        HashSet<TileCoord> gone = g.Layer == TileLayer.Foreground ? _goneFront : _goneBack;
         // The redraw and the undo count only apply if the tile was still hidden. An undo can run
         // again after a timeout or a refusal.
         if (gone.Remove(tile))
         {
-            if (g.Layer == TileLayer.Front)
+            if (g.Layer == TileLayer.Foreground)
             {
                 ShowTile(tile, Mirror.Grid.Get(tile));
             }

@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Talvizo.Client.Diagnostics.GameReports;
+using static Talvizo.Client.Diagnostics.GameReports;
 using Talvizo.Client.Networking;
 using Talvizo.Client.Presentation;
 using Talvizo.Client.Ui;
 using Talvizo.Core.Auth;
-using Talvizo.Core.Entities;
 using Talvizo.Core.Items;
-using Talvizo.Core.Persistence;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.World;
 using Key = Godot.Key;
@@ -157,14 +155,14 @@ public partial class ClientWorld : Node2D
     /// </summary>
     private void RequestOwnProfile() { if (OwnName.Length > 0) Net.Send(new ProfileRequest(OwnName)); }
     private void SendStaffCommand(StaffCommandRequest request) => Net.Send(request);
-    private void GiveStaff(string name) => Net.Send(new StaffCommandRequest(StaffCommand.GiveStaff, "", 0, name));
+    private void GiveStaff(string name) => Net.Send(new StaffCommandRequest(StaffCommand.Event, "", 0, name));
     private void SendFriendRequest(string name) => Net.Send(new FriendRequest(name));
     private void RespondToFriend(string name, bool accept) => Net.Send(new FriendRespond(name, accept));
     private void RemoveFriend(string name) => Net.Send(new FriendRemove(name));
     private void RequestFriendsList() => Net.Send(new FriendsListRequest());
     private void ShareLocation(bool share) => Net.Send(new SetLocationSharing(share));
     private void JoinOtherWorld(string world) => JoinElsewhere?.Invoke(world);
-    private bool IsScrap(string id) => Items?.Get(id)?.Kind == ItemKind.Scrap;
+    private bool IsWearableItem(string id) => Items?.Get(id)?.Kind == ItemKind.Wearable;
     private bool IsLegendary(string id) => Items?.Get(id)?.Legendary == true;
     private string? ItemGrows(string id) => Items?.Get(id)?.Grows;
     /// <summary>

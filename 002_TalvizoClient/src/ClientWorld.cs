@@ -97,7 +97,6 @@ public partial class ClientWorld : Node2D
     private ulong _lastReelMs;
     private long? _lastGems;
     private bool _wasAirJumpUsed;
-    public TileCoord? HoveredTileOverride { get; set; }
 
     /// <summary>False while any overlay owns the mouse — a click belongs to the
     /// panel, not the world behind it.</summary>
@@ -311,10 +310,10 @@ public partial class ClientWorld : Node2D
     public string? HoverTextAt(TileCoord tile)
     {
         var kind = Items?.Get(Grid.Get(tile))?.Text ?? TileTextKind.None;
-        // Portrait tiles hold text but never show it on the plate.
-        if (kind is TileTextKind.None or TileTextKind.Portrait) return null;
+        // Monitor tiles hold text but never show it on the plate.
+        if (kind is TileTextKind.None or TileTextKind.Monitor) return null;
         var stored = TileTexts.GetValueOrDefault(tile);
-        if (kind == TileTextKind.Instrument)
+        if (kind == TileTextKind.ItemRain)
             return "Item Rain Machine: " +
                 (Items?.Get(stored?.Split('|')[0] ?? "")?.Name ?? "nothing chosen yet");
         if (kind != TileTextKind.Door) return stored;

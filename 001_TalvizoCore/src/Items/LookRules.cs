@@ -61,6 +61,85 @@ public sealed class LookRules
 
     public static readonly LookRules Empty = new("light", Array.Empty<SkinTone>(), Array.Empty<FaceScar>(), Array.Empty<NameTitle>());
 
+    /// <summary>Parses data/looks.json: the rules, or every error found in it.</summary>
+    public static (LookRules? Rules, IReadOnlyList<string> Errors) Parse(string json)
+    {
+        JsonDocument doc;
+        try { doc = JsonDocument.Parse(json); }
+        catch (JsonException e) { return (null, new[] { $"Invalid JSON: {e.Message}" }); }
+        using (doc)
+        {
+            var root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return (null, new[] { "Root must be an object." });
+            var errors = new List<string>();
+
+            var tones = new List<SkinTone>();
+            foreach (var t in ArrayOf(root, "tones", errors))
+            {
+                var (id, name, where) = Named(t, "Tone", tones.Select(x => x.Id), errors);
+                var ramp = new List<Rgb>();
+                foreach (var c in ArrayOf(t, "ramp", errors, where))
+                {
+                    var hex = c.ValueKind == JsonValueKind.String ? c.GetString() : "";
+                    if (Regex.IsMatch(hex, "^[0-9a-fA-F]{6}$")) ramp.Add(Rgb.Parse(hex));
+                    else errors.Add($"{where}: ramp colours are 6 hex digits.");
+                }
+                // The skin recolouring and the scar colours read the first four.
+                if (ramp.Count < 4) errors.Add($"{where}: ramp needs at least 4 colours.");
+                tones.Add(new SkinTone(id, name, ramp, t.TryGetProperty("patron", out var p) && p.ValueKind == JsonValueKind.True));
+            }
+
+            var defaultTone = Str(root, "defaultTone");
+            if (tones.All(t => t.Id != defaultTone)) errors.Add("defaultTone must be one of the tones.");
+
+            var scars = new List<FaceScar>();
+            foreach (var s in ArrayOf(root, "scars", errors))
+            {
+                var (id, name, _) = Named(s, "Scar", scars.Select(x => x.Id), errors);
+                scars.Add(new FaceScar(id, name));
+            }
+
+            var titles = new List<NameTitle>();
+            foreach (var t in ArrayOf(root, "titles", errors))
+            {
+                var (id, name, where) = Named(t, "Title", titles.Select(x => x.Id), errors);
+                var statName = Str(t, "stat");
+                var stat = Enum.GetValues<Stat>().Select(x => (Stat?)x).FirstOrDefault(x => x.ToString().ToLowerInvariant() == statName);
+                if (stat == null) errors.Add($"{where}: stat must be one of {string.Join(", ", Enum.GetNames<Stat>().Select(n => n.ToLowerInvariant()))}.");
+                var needs = t.TryGetProperty("needs", out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt64(out var v) ? v : 0;
+                if (needs < 1) errors.Add($"{where}: needs must be a whole number of at least 1.");
+                var what = Str(t, "what");
+                if (what.Length == 0) errors.Add($"{where}: what is required.");
+                titles.Add(new NameTitle(id, name, stat ?? default, needs, what));
+            }
+
+            return errors.Count > 0 ? (null, errors) : (new LookRules(defaultTone, tones, scars, titles), errors);
+        }
+    }
+
+    // The entries of an array property; a missing or non-array one is reported and reads as empty.
+    private static IEnumerable<JsonElement> ArrayOf(JsonElement e, string name, List<string> errors, string where = null)
+    {
+        if (e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array) return v.EnumerateArray().ToList();
+        errors.Add(where == null ? $"'{name}' array is required." : $"{where}: '{name}' array is required.");
+        return Array.Empty<JsonElement>();
+    }
+
+    // An entry's id (checked with sanitise and against the ids before it) and its name.
+    private static (string Id, string Name, string Where) Named(JsonElement e, string kind, IEnumerable<string> before, List<string> errors)
+    {
+        var id = Str(e, "id");
+        var where = $"{kind} '{id}'";
+        if (!sanitise(id)) errors.Add($"{where}: id must be 1..20 of a-z and _.");
+        else if (before.Contains(id)) errors.Add($"{where}: defined more than once.");
+        var name = Str(e, "name");
+        if (name.Length == 0) errors.Add($"{where}: name is required.");
+        return (id, name, where);
+    }
+
+    private static string Str(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
+
     /// <summary>The tone by id, or null.</summary>
     public SkinTone Tone(string id) => Tones.FirstOrDefault(t => t.Id == id);
 

@@ -50,6 +50,68 @@ public sealed class QuestRules
     private static readonly Dictionary<string, Stat> StatNames =
         Enum.GetValues<Stat>().ToDictionary(s => s.ToString().ToLowerInvariant(), s => s);
 
+    /// <summary>Parses data/quests.json: the rules, or every error found in it.</summary>
+    public static (QuestRules? Rules, IReadOnlyList<string> Errors) Parse(string json)
+    {
+        JsonDocument doc;
+        try { doc = JsonDocument.Parse(json); }
+        catch (JsonException e) { return (null, [$"Invalid JSON: {e.Message}"]); }
+        using (doc)
+        {
+            var root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object
+                || !root.TryGetProperty("paths", out var pathList) || pathList.ValueKind != JsonValueKind.Array
+                || !root.TryGetProperty("rewards", out var rewardList) || rewardList.ValueKind != JsonValueKind.Array)
+                return (null, ["'paths' and 'rewards' arrays are required."]);
+
+            var errors = new List<string>();
+            var paths = new List<QuestPath>();
+            foreach (var p in pathList.EnumerateArray())
+            {
+                var id = Str(p, "id");
+                var where = $"Path '{id}'";
+                if (id.Length == 0) errors.Add($"{where}: id is required.");
+                else if (paths.Any(x => x.Id == id)) errors.Add($"{where}: defined more than once.");
+                var name = Str(p, "name");
+                var task = Str(p, "task");
+                var scar = Str(p, "scar");
+                if (name.Length == 0 || task.Length == 0 || scar.Length == 0)
+                    errors.Add($"{where}: name, task and scar are required.");
+
+                var stats = new List<Stat>();
+                foreach (var st in Elements(p, "stats"))
+                    if (st.ValueKind == JsonValueKind.String && StatNames.TryGetValue(st.GetString()!, out var stat)) stats.Add(stat);
+                    else errors.Add($"{where}: stats must be among {string.Join(", ", StatNames.Keys)}.");
+                if (stats.Count == 0) errors.Add($"{where}: needs at least one stat.");
+
+                var targets = Elements(p, "targets").Select(t => t.ValueKind == JsonValueKind.Number && t.TryGetInt64(out var v) ? v : 0).ToList();
+                if (targets.Count != Ranks || targets.Any(t => t < 1))
+                    errors.Add($"{where}: targets must be {Ranks} whole numbers of at least 1.");
+
+                paths.Add(new QuestPath(id, name, task, stats, targets, scar, Str(p, "icon")));
+            }
+
+            // One reward per rank: a claim reads the reward of the rank being cleared.
+            var rewards = rewardList.EnumerateArray().Select(r => new QuestReward(Num(r, "gems"), Num(r, "xp"), (int)Num(r, "laurels"))).ToList();
+            if (rewards.Count != Ranks || rewards.Any(r => r.Gems < 0 || r.Xp < 0 || r.Laurels < 0))
+                errors.Add($"rewards must be {Ranks} entries of gems, xp and laurels, none below 0.");
+
+            return errors.Count > 0 ? (null, errors) : (new QuestRules(paths, rewards), errors);
+        }
+    }
+
+    private static string Str(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
+
+    // A missing field reads as 0; a field that is not a whole number reads as -1.
+    private static long Num(JsonElement e, string name) =>
+        e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(name, out var v) ? 0
+        : v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : -1;
+
+    private static IEnumerable<JsonElement> Elements(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array
+            ? v.EnumerateArray() : [];
+
     /// <summary>
     /// Lookup is ordinal and case-sensitive; an unknown id gives null rather than throwing.
     /// </summary>

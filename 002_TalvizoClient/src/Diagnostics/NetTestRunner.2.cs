@@ -70,7 +70,7 @@ public partial class NetTestRunner : Node
 
         _client.Send(new StoreBuyRequest("free_stuff"));
         // An offer id the store does not know must be refused by the server with UnknownOffer.
-        Check("unknown_offer_refused", await NextRejection() is RejectReason.UnknownOffer, "");
+        Check("unknown_offer_refused", await NextRejection() is RejectReason.NoSuchOffer, "");
         view.Hud.HideStore();
 
         if (!bought) return;
@@ -107,7 +107,7 @@ public partial class NetTestRunner : Node
         Check(ck2, shown, $"owner={view.Hud.ShownLock?.OwnerName} tiles={view.Hud.ShownLock?.TileCount}");
 
         view.Hud.HideLock();
-        view.Hud.ShowPlayerPanel(view.OwnName, view.Hud.OwnRole, online: true, editable: false);
+        view.Hud.ShowPlayerPanel(view.OwnName, view.Hud.OwnRole, self: true, ownsWorld: false);
         view.Net.Send(new ProfileRequest(view.OwnName));
         var profile = await WaitFor(
             () => view.Hud.YourStatsShown.Any(s => s.StartsWith("Blocks placed: ") && s != "Blocks placed: 0"), 3);
@@ -118,7 +118,7 @@ public partial class NetTestRunner : Node
         var stepsAside = view.Hud.PickingForLock is not null && !view.Hud.LockPanelVisible;
         // A made-up name should be refused and the panel should come back with picking cleared.
         view.Hud.PickedForLock("nobody_here_x");
-        Check("unknown_player_refused", await NextRejection() is RejectReason.UnknownPlayer, "");
+        Check("unknown_player_refused", await NextRejection() is RejectReason.NoSuchPlayer, "");
         var back = await WaitFor(() => view.Hud.LockPanelVisible && view.Hud.PickingForLock is null, 3);
         Check("lock_add_by_clicking", stepsAside && back, $"stepsAside={stepsAside} back={back}");
 

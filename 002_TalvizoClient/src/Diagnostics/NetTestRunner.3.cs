@@ -1,15 +1,13 @@
 using System;
 using System.Threading.Tasks;
 using Godot;
-using Talvizo.Core.Chunks;
 using Talvizo.Core.Protocol;
-using Talvizo.Client.Render;
 
 namespace Talvizo.Client.Diagnostics;
 
 public partial class NetTestRunner : Node
 {
-    private async Task Ping(string name)
+    private async Task CheckPing(string name)
     {
         // Clearing the top bit keeps our own nonce apart from replies with that bit set, which the
         // loop below skips.
@@ -24,18 +22,19 @@ public partial class NetTestRunner : Node
         Check(name, r?.Nonce == nonce, $"rtt={Time.GetTicksMsec() - t0}ms");
     }
 
-    private async Task<ClientWorld> View_connect_enter(string name)
+    private async Task<ClientWorld?> JoinWorld(string name)
     {
         ClientWorld? view = null;
-        void observe(IServerMessage m) { if (m is ServerChunk) _chunkSnapshots++; }
+        void observe(IServerMessage m) { if (m is ChunkSnapshot) _chunkSnapshots++; }
         // Chunk snapshots are counted only while the join reply is awaited; the handler is
         // detached afterwards.
         _client.MessageReceived += observe;
         _client.Send(new JoinWorldRequest(name));
         var result = await Expect<JoinWorldResult>(TimeoutSeconds);
         _client.MessageReceived -= observe;
+        if (result is { Status: JoinStatus.Ok }) { view = GetParent<Talvizo.Boot.Boot>().CreateWorld(result); AddChild(view); }
         var drawn = view != null && await WaitFor(() => view.Mirror.Grid.Get(view.Spawn) == "block.spawn_door", TimeoutSeconds);
-        Check("join_world", result is { Status: JoinStatus.WelcomeNew, WorldName: { } w } && w == name.ToUpperInvariant() && drawn, $"status={result?.Status} world={result?.WorldName} player={result?.YourPlayerId} chunks={view?.Mirror?.LoadedChunks.Count}");
+        Check("join_world", result is { Status: JoinStatus.Ok, WorldName: { } w } && w == name.ToUpperInvariant() && drawn, $"status={result?.Status} world={result?.WorldName} player={result?.YourPlayerId} chunks={view?.Mirror?.LoadedChunks.Count}");
         // Facts are recorded even on failure, falling back to 0 and "".
         _facts["playerId"] = result?.YourPlayerId ?? 0u;
         _facts["world"] = result?.WorldName ?? "";

@@ -1,4 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Godot;
 using Talvizo.Core.Boot;
 using Talvizo.Core.Protocol;
@@ -9,12 +14,12 @@ public partial class NetTestRunner : Node
 {
     private const int TreeCountTarget = 900;
 
-    private async void RunTest()
+    private async Task RunTest()
     {
         var scenario = _options.NetTest;
 
         var pinned = _options.ConnectUrl;
-        if (scenario == NetTestScenario.UntrustedCertRefused)
+        if (scenario == NetTestScenario.Untrusted)
         {
             var connected = await Connect(pinned);
             // A passing result needs both a failed connect and a ConnectionId of zero, so a
@@ -36,9 +41,9 @@ public partial class NetTestRunner : Node
         var versionReject = await Expect<ProtocolVersionMismatch>();
         // A rejection message alone is not enough; the check also requires that the server dropped
         // the connection, which is why the next step reconnects.
-        var serverRefusedVersion = await WaitFor(() => _clientDisconnected);
+        var serverRefusedVersion = await WaitFor(() => _disconnected);
         Check("protocol_mismatch_rejected",
-            versionReject?.ServerVersion == GameProtocol.Version && serverRefusedVersion,
+            versionReject?.ServerVersion == ProtocolConstants.Version && serverRefusedVersion,
             $"serverVersion={versionReject?.ServerVersion} disconnected={serverRefusedVersion}");
 
         var reconnected = await Connect(pinned);
@@ -48,9 +53,9 @@ public partial class NetTestRunner : Node
         // This header carries the correct version but message id 999, so the connection stays up
         // and the server answers with UnknownMessage instead of a version rejection.
         _client.SendRawForTesting(new PacketWriter()
-            .U16(GameProtocol.Version).U16(999).U32(1).ToArray());
+            .U16(ProtocolConstants.Version).U16(999).U32(1).ToArray());
         var rejected = await Expect<ActionRejected>();
-        Check("unknown_message_rejected", rejected?.Reason == RejectReason.UnknownMessage,
+        Check("unknown_message_rejected", rejected?.Reason == RejectReason.InvalidMessage,
             $"reason={rejected?.Reason}");
 
         // ---- Account -----------------------------------------------------
@@ -63,7 +68,7 @@ public partial class NetTestRunner : Node
 
         // The verify phase MUST reuse the account and private world that the
         // churn phase wrote out before it was killed.
-        if (scenario == NetTestScenario.ChurnVerify)
+        if (scenario == NetTestScenario.PersistRead)
         {
             var creds = JsonSerializer.Deserialize<Dictionary<string, string>>(
                 File.ReadAllText(Path.Combine(Dir, CredentialsFile)))!;
@@ -78,16 +83,16 @@ public partial class NetTestRunner : Node
         // world, so no disk state is created here.
         _client.Send(new JoinWorldRequest("START"));
         var preLoginJoin = await Expect<JoinWorldResult>();
-        Check("join_before_login_refused", preLoginJoin?.Status == JoinStatus.Unauthenticated, "");
+        Check("join_before_login_refused", preLoginJoin?.Status == JoinStatus.NotLoggedIn, "");
 
         // Verify reuses an account that Churn already registered, so it skips the unknown-user and
         // register checks and goes straight to the login checks.
-        if (scenario != NetTestScenario.ChurnVerify)
+        if (scenario != NetTestScenario.PersistRead)
         {
             _client.Send(new LoginRequest(user, pass, false));
             var unknownLogin = await Expect<LoginResult>();
             Check("unknown_user_rejected",
-                unknownLogin != null && unknownLogin.Status == AuthStatus.BadCredentials
+                unknownLogin != null && unknownLogin.Status == AuthStatus.InvalidCredentials
                 && unknownLogin.SessionId == Guid.Empty,
                 $"status={unknownLogin?.Status}");
 
@@ -96,13 +101,13 @@ public partial class NetTestRunner : Node
             Check("register", registered != null && registered.Status == AuthStatus.Ok, user);
         }
 
-        if (scenario == NetTestScenario.CaseSensitiveDuplicate)
+        if (scenario == NetTestScenario.Quick)
         {
             // Upper-casing the same name must come back as Taken, which shows that name uniqueness
             // on register ignores case.
             _client.Send(new RegisterRequest(user.ToUpperInvariant(), pass));
             var dupe = await Expect<RegisterResult>();
-            Check("duplicate_name_rejected", dupe != null && dupe.Status == AuthStatus.Taken,
+            Check("duplicate_name_rejected", dupe != null && dupe.Status == AuthStatus.NameTaken,
                 $"status={dupe?.Status}");
         }
 
@@ -111,7 +116,7 @@ public partial class NetTestRunner : Node
         _client.Send(new LoginRequest(user, pass + "x", false));
         var badLogin = await Expect<LoginResult>();
         Check("wrong_password_rejected",
-            badLogin != null && badLogin.Status == AuthStatus.BadCredentials,
+            badLogin != null && badLogin.Status == AuthStatus.InvalidCredentials,
             $"status={badLogin?.Status}");
 
         _client.Send(new LoginRequest(user, pass, false));
@@ -129,7 +134,7 @@ public partial class NetTestRunner : Node
 
         // Churn runs persist these for the harness that verifies what survived
         // the kills, since the account and private world belong to the test.
-        if (scenario == NetTestScenario.Churn)
+        if (scenario == NetTestScenario.PersistWrite)
         {
             // This runs only after a successful login check, so the file always names an account
             // that exists; the Churn run is then killed before it reaches the leave step.
@@ -150,15 +155,15 @@ public partial class NetTestRunner : Node
         // fixed name so both clients meet in the same world.
         var worldName = scenario switch
         {
-            NetTestScenario.Shutdown => "QUIET",
-            NetTestScenario.EditsA or NetTestScenario.EditsB => "EDITS",
-            NetTestScenario.BuildA => "B" + world[1..],      // own buildable world
-            NetTestScenario.InventoryA => "I" + world[1..],  // own backpack/market world
-            NetTestScenario.GardenA => "G" + world[1..],     // own plant world
-            NetTestScenario.LocksA => "L" + world[1..],      // own buildable world
+            NetTestScenario.Hold => "QUIET",
+            NetTestScenario.Edits or NetTestScenario.EditsLossy => "EDITS",
+            NetTestScenario.Build => "B" + world[1..],      // own buildable world
+            NetTestScenario.Inventory => "I" + world[1..],  // own backpack/market world
+            NetTestScenario.Garden => "G" + world[1..],     // own plant world
+            NetTestScenario.Locks => "L" + world[1..],      // own buildable world
             NetTestScenario.TradeA or NetTestScenario.TradeB => "TRADE",
-            NetTestScenario.CrowdA or NetTestScenario.CrowdB => "CROWD",
-            NetTestScenario.Churn or NetTestScenario.ChurnVerify => world, // the account's own world
+            NetTestScenario.Crowd or NetTestScenario.Perf => "CROWD",
+            NetTestScenario.PersistWrite or NetTestScenario.PersistRead => world, // the account's own world
             _ => "start"
         };
 
@@ -172,7 +177,7 @@ public partial class NetTestRunner : Node
 
         switch (scenario)
         {
-            case NetTestScenario.Replicate:
+            case NetTestScenario.Linger:
                 // Give the other clients time to act and leave, then prove the
                 // connection still answers.
                 await Seconds(4);
@@ -187,14 +192,14 @@ public partial class NetTestRunner : Node
                 File.WriteAllText(Path.Combine(Dir, "ready"), "");
                 await RunWatch(view);
                 break;
-            case NetTestScenario.EditsA:
-            case NetTestScenario.EditsB:
-                await RunEdits(view, scenario == NetTestScenario.EditsB);
+            case NetTestScenario.Edits:
+            case NetTestScenario.EditsLossy:
+                await RunEdits(view, scenario == NetTestScenario.EditsLossy);
                 break;
-            case NetTestScenario.Churn:
+            case NetTestScenario.PersistWrite:
                 await RunEdits(view, false);
                 break;
-            case NetTestScenario.ChurnVerify:
+            case NetTestScenario.PersistRead:
                 // Verify runs against the SAME world a previous kill left behind,
                 // so one snapshot shows whether it loads at all.
                 await Seconds(1);
@@ -203,16 +208,16 @@ public partial class NetTestRunner : Node
                     view.Mirror.LoadedChunks.Count > 0,
                     $"chunks={view.Mirror.LoadedChunks.Count}");
                 break;
-            case NetTestScenario.BuildA:
+            case NetTestScenario.Build:
                 await RunBuild(view);
                 break;
-            case NetTestScenario.InventoryA:
+            case NetTestScenario.Inventory:
                 await RunInventory(view);
                 break;
-            case NetTestScenario.GardenA:
+            case NetTestScenario.Garden:
                 await RunGarden(view);
                 break;
-            case NetTestScenario.LocksA:
+            case NetTestScenario.Locks:
                 await RunLocks(view);
                 break;
             case NetTestScenario.TradeA:
@@ -222,10 +227,10 @@ public partial class NetTestRunner : Node
             case NetTestScenario.Resume:
                 await RunResume(view, pinned);
                 break;
-            case NetTestScenario.CrowdB:
+            case NetTestScenario.Perf:
                 await RunPerf(view);
                 break;
-            case NetTestScenario.CrowdA:
+            case NetTestScenario.Crowd:
                 // Both thresholds must hold within 30 seconds: at least 900 trees and 10000 drops.
                 // A partial world is reported with its counts.
                 var crowded = await WaitFor(() => view.Trees.Count >= TreeCountTarget
@@ -233,13 +238,13 @@ public partial class NetTestRunner : Node
                 Check("crowded_world_arrives_whole", crowded,
                     $"trees={view.Trees.Count}/{TreeCountTarget} drops={view.Drops.Count}/10000");
                 break;
-            case NetTestScenario.Shutdown:
+            case NetTestScenario.Hold:
                 File.WriteAllText(Path.Combine(Dir, "ready"), "");
                 // The wait here is 60 rather than the default, because the shutdown is started
                 // from outside only after "ready" appears.
                 var notice = await Expect<ServerNotice>(60);
-                var closed = await WaitFor(() => _clientDisconnected);
-                Check("shutdown_notice", notice?.Code == NoticeCode.ServerShutdown && closed,
+                var closed = await WaitFor(() => _disconnected);
+                Check("shutdown_notice", notice?.Code == NoticeCode.ShuttingDown && closed,
                     $"notice={notice?.Code} disconnected={closed} reason='{_disconnectReason}'");
                 // Any spawn seen whose name starts with "QA" means another test's player leaked
                 // into QUIET.

@@ -3,9 +3,7 @@ using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
-using Talvizo.Core.Inventory;
 using Talvizo.Core.Protocol;
-using Talvizo.Core.Serialization;
 using Talvizo.Core.World;
 using Env = System.Environment;
 using FileAccess = Godot.FileAccess;
@@ -19,7 +17,7 @@ namespace Talvizo.Client.Diagnostics;
 /// </summary>
 public partial class NetTestRunner : Node
 {
-    private async Task RunAsync(ClientWorld view, bool lossy)
+    private async Task RunEdits(ClientWorld view, bool lossy)
     {
         // ── tile-change delivery as observable state.
         var probe = new TileCoord(view.Spawn.X + 3, view.Spawn.Y - 3);

@@ -14,7 +14,7 @@ public partial class NetTestRunner : Node
     /// leave behind. So steps that can't go on without their inputs return early instead of
     /// checking what follows.
     /// </summary>
-    private async Task RunWorldChecks(WorldView view)
+    private async Task RunGarden(ClientWorld view)
     {
         var spawn = view.Spawn;
         // Both targets sit one row below spawn, side by side, so breaking them opens a walkable
@@ -67,7 +67,7 @@ public partial class NetTestRunner : Node
             seedSlot = to;
         }
         view.Hud.SelectHotbar(seedSlot);
-        await WaitFor(() => view.Hud.SelectedSlot == seedSlot, 2);
+        await WaitFor(() => view.Hud.SelectedHotbarIndex == seedSlot, 2);
 
         // Plant it in the second hole.
         int seedsBefore = Count(view, "seed.grass_soil");
@@ -97,7 +97,7 @@ public partial class NetTestRunner : Node
             info.Replace("\n", " | "));
 
         var grew = await WaitFor(
-            () => view.Trees.StageAt(holeB) == TreeStage.Grown, 5);
+            () => view.Trees.StageAt(holeB) == TreeStage.Mature, 5);
         Check("tree_grew", grew, $"stage={view.Trees.StageAt(holeB)}");
 
         // A grown tree's crown is drawn in its seed's colour, not the default one.
@@ -220,7 +220,7 @@ public partial class NetTestRunner : Node
             return;
         }
         view.Hud.SelectHotbar(soilSlot);
-        await WaitFor(() => view.Hud.SelectedSlot == soilSlot, 2);
+        await WaitFor(() => view.Hud.SelectedHotbarIndex == soilSlot, 2);
 
         // Plant the soil seed to get a sapling to splice onto.
         await Seconds(0.2);
@@ -232,7 +232,7 @@ public partial class NetTestRunner : Node
 
         // Grass has no recipe with it: refused, and the seed is kept.
         view.Hud.SelectHotbar(grassSlot);
-        await WaitFor(() => view.Hud.SelectedSlot == grassSlot, 2);
+        await WaitFor(() => view.Hud.SelectedHotbarIndex == grassSlot, 2);
         int grassBefore = Count(view, "seed.grass_soil");
         // Short pause before using the tile again after switching seeds.
         await Seconds(0.16);
@@ -241,12 +241,12 @@ public partial class NetTestRunner : Node
         Check(
             "splice_without_recipe_refused",
             sapling
-                && refusal == RejectReason.NoSpliceRecipe
+                && refusal == RejectReason.NoRecipe
                 && Count(view, "seed.grass_soil") == grassBefore,
             $"sapling={sapling} reason={refusal} grass {grassBefore}->{Count(view, "seed.grass_soil")}");
 
         view.Hud.SelectHotbar(stoneSlot);
-        await WaitFor(() => view.Hud.SelectedSlot == stoneSlot, 2);
+        await WaitFor(() => view.Hud.SelectedHotbarIndex == stoneSlot, 2);
         int stoneSeeds = Count(view, "seed.stone");
         await Seconds(0.16);
         view.RequestUse(soil);
@@ -269,12 +269,12 @@ public partial class NetTestRunner : Node
         // splice left it.
         Check(
             "second_splice_refused",
-            refused is RejectReason.AlreadySpliced or RejectReason.NotSpliceable
+            refused is RejectReason.AlreadySpliced or RejectReason.TreeGrown
             && Count(view, "seed.stone") == stoneSeeds - 1,
             $"reason={refused} stone {stoneSeeds - 1}->{Count(view, "seed.stone")}");
 
         bool grown = await WaitFor(
-            () => view.Trees.StageAt(soil) == TreeStage.Grown, 5);
+            () => view.Trees.StageAt(soil) == TreeStage.Mature, 5);
         await Seconds(0.3);
         var sand = Count(view, "block.sand");
         Check(
@@ -331,16 +331,16 @@ public partial class NetTestRunner : Node
         var crate = view.Hud.Offers.FirstOrDefault(o => o.OfferId == "clothing_crate");
         // Adds up the item counts across all 24 bag slots. Empty slots count as 0.
         int itemsBefore = Enumerable.Range(0, 24)
-            .Sum(i => view.Inventory[i]?.Count ?? 0);
+            .Sum(i => view.Inventory[i]?.Quantity ?? 0);
         await Seconds(0.2);
         view.Hud.RequestBuy("clothing_crate");
         // The first wait needs the offer to list exactly one roll and that item to be in the bag.
         // The second needs the bag total to have gone up.
         var received = await WaitFor(
                 () => crate?.Rolls is [var roll]
-                    && view.Inventory.Any(s => s?.ItemId == roll.ItemId), 3)
+                    && Enumerable.Range(0, 24).Any(i => roll.Odds.Any(o => view.Inventory[i]?.ItemId == o.ItemId)), 3)
             && await WaitFor(
-                () => Enumerable.Range(0, 24).Sum(i => view.Inventory[i]?.Count ?? 0) > itemsBefore, 3);
+                () => Enumerable.Range(0, 24).Sum(i => view.Inventory[i]?.Quantity ?? 0) > itemsBefore, 3);
         Check(
             "bought_a_clothing_crate",
             listed && crate?.Rolls is [{ Count: 3 }] && received,
@@ -349,7 +349,7 @@ public partial class NetTestRunner : Node
         // Finds the first slot holding more than one item, or -1 when there is none. In that case
         // the wearing step is skipped.
         int ownedSlot = Enumerable.Range(0, 24)
-            .FirstOrDefault(i => view.Inventory[i] is { } owned && owned.Count > 1, -1);
+            .FirstOrDefault(i => view.Inventory[i] is { } owned && owned.Quantity > 1, -1);
         if (ownedSlot >= 0)
         {
             // Wear it and check the avatar shows it.
@@ -362,7 +362,7 @@ public partial class NetTestRunner : Node
 
         // Open the errand note, then hand the errand in.
         view.Hud.ToggleErrands();
-        var shown = await WaitFor(() => view.Hud.ErrandVisible, 3);
+        var shown = await WaitFor(() => view.Hud.ErrandPanelVisible, 3);
         // The blocks are counted while the note is open, before the hand-in uses them.
         bool haveBoth = Count(view, "block.grass_soil") >= 1 && Count(view, "block.soil") >= 1;
         await Seconds(0.2);
@@ -389,7 +389,7 @@ public partial class NetTestRunner : Node
         _inbox.Clear();
         _client.Send(new ErrandHandInRequest());
         var twice = await NextRejection();
-        Check("errand_once_a_day", twice == RejectReason.ErrandCompleted,
+        Check("errand_once_a_day", twice == RejectReason.ErrandDone,
             $"reason={twice}");
 
         // Spend the laurels on the golden pickaxe and wear it.
@@ -398,7 +398,7 @@ public partial class NetTestRunner : Node
         var laurelsHeld = view.Hud.Laurels;
         view.Hud.RequestBuy("golden_pickaxe");
         var laurelPiece = await WaitFor(
-            () => view.Inventory.Any(s => s?.ItemId == "wear.golden_pickaxe"), 3);
+            () => SlotOf(view, "wear.golden_pickaxe") >= 0, 3);
         await Seconds(0.2);
         view.Hud.RequestEquip(SlotOf(view, "wear.golden_pickaxe"));
         // The expected bonus is the catalogue value capped at 25. It is 0 if the item or its wear

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Godot;
 using Talvizo.Client.Networking;
+using Talvizo.Client.Presentation;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.Simulation;
 using Talvizo.Core.World;
@@ -11,7 +12,7 @@ namespace Talvizo.Client.Diagnostics;
 
 public partial class NetTestRunner : Node
 {
-    private async Task HappyPath(ClientWorld view)
+    private async Task RunMove(ClientWorld view)
     {
         await Seconds(0.5);
         view.Hud.SendChat("hello-smoke from the mover");
@@ -41,7 +42,7 @@ public partial class NetTestRunner : Node
                             && view.LocalAvatar.ArmLength >= 0,
             "");
         var punched = await WaitFor(() => view.LocalAvatar.Punching
-                                          && view.LocalAvatar.ExpressionShown == ExpressionId.Punch
+                                          && view.LocalAvatar.ExpressionShown == PlayerAvatar.Expression.Punch
                                           && view.LocalAvatar.ArmLength > 18f, 0.3);
         Check("punch_face", punched, $"face={view.LocalAvatar.ExpressionShown}");
 
@@ -53,7 +54,7 @@ public partial class NetTestRunner : Node
         Check("keeps_facing_punch",
             view.LocalAvatar.FacingLeftShown && !view.LocalAvatar.Punching,
             $"left={view.LocalAvatar.FacingLeftShown}");
-        var got = await WaitFor(() => view.Effects.DustShown, 2);
+        var got = await WaitFor(() => view.Effects.DustShown > 0, 2);
         Check("dust_on_hits", got, $"dust={view.Effects.DustShown}");
 
         Check("door_says_exit", view.TileInfoFor(view.Spawn) == "EXIT",
@@ -91,7 +92,7 @@ public partial class NetTestRunner : Node
         // than anything the server has seen and cannot be dropped as stale.
         _inputSequence = view.Controller.LastAcknowledged + 10_000;
         for (var i = 0; i < 30; i++)
-            SendInputs([..Enumerable.Repeat(InputBits.MoveRight, 8)]);
+            SendInputs([..Enumerable.Repeat(InputBits.Right, 8)]);
         await Seconds(1.5);
         sampleX = MyServerX();
         var burstedBy = (sampleX ?? float.NaN) - beforeBurst;
@@ -102,7 +103,7 @@ public partial class NetTestRunner : Node
         await Seconds(0.5);
     }
 
-    private async Task DropAndResume(string url, ClientWorld view)
+    private async Task RunResume(ClientWorld view, string url)
     {
         var token = _resumeToken;
         Check("got_resume_token", token.Length >= 40, $"length={token.Length}");
@@ -112,7 +113,7 @@ public partial class NetTestRunner : Node
         // Resuming on a connection that is already logged in must report Failed, not
         // InvalidCredentials, so the token stays unused for the real resume below.
         var wrongState = await Expect<LoginResult>(TimeoutSeconds);
-        Check("resume_while_logged_in_refused", wrongState?.Status == AuthStatus.Failed, "");
+        Check("resume_while_logged_in_refused", wrongState?.Status == AuthStatus.AlreadyAuthenticated, "");
 
         var worldName = _joined.WorldName;
         // The view is freed before disconnecting so the Reconnector rejoins into a fresh state.
@@ -175,6 +176,7 @@ public partial class NetTestRunner : Node
         }
     }
 
+#if false // Out of the build: nothing calls DoorInfo, and the protocol has no tile-info request for RequestTileInfo to send.
     private async Task DoorInfo(ClientWorld view, bool asker)
     {
         if (asker)
@@ -195,4 +197,5 @@ public partial class NetTestRunner : Node
         }
         await Seconds(0.5);
     }
+#endif
 }

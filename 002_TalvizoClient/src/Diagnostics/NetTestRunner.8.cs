@@ -24,7 +24,7 @@ public partial class NetTestRunner
 
         // Only the first spawned remote is taken as the partner; with more than one other player
         // present the choice depends on spawn order.
-        var sawPartner = await WaitFor(() => view.Remotes.SpawnNames.Length >= 1, 40);
+        var sawPartner = await WaitFor(() => view.Remotes.SpawnNames.Count >= 1, 40);
         var other = sawPartner ? view.Remotes.SpawnNames[0] : "";
         Check("trade_partner_found", sawPartner, other);
         if (!sawPartner) return;
@@ -32,12 +32,10 @@ public partial class NetTestRunner
         // The tool in hand is seen by the partner, and cleared again with the fist.
         await WaitFor(() => view.Remotes.SpawnNames.Contains(other), 5);
         view.Hud.SelectTool(Hud.HandTool.Wrench);
-        // The partner's tool must end in TankTop, which ties this check to what the partner is
-        // wearing, not only to the wrench action.
-        var withWrench = await WaitFor(() => view.Remotes.Get(other) is { Action: ActionName.Wrench, Tool: not null } d
-            && d.Tool!.Value.ToString().EndsWith("TankTop"), 2);
+        // With the wrench in hand the partner carries a wrench mark, and the fist clears it.
+        var withWrench = await WaitFor(() => view.Remotes.WrenchMarksShown >= 1, 2);
         view.Hud.SelectTool(Hud.HandTool.Fist);
-        var afterFist = await WaitFor(() => view.Remotes.Get(other) is { Tool: null }, 2);
+        var afterFist = await WaitFor(() => view.Remotes.WrenchMarksShown == 0, 2);
         Check("wrench_marks_names", withWrench && afterFist,
             $"withWrench={withWrench} afterFist={afterFist}");
 
@@ -66,8 +64,8 @@ public partial class NetTestRunner
 
         view.Hud.OfferSlot(SlotOf(view, give));
         // Both offers have to show at this end.
-        var offersSeen = await WaitFor(() => view.Hud.Trade?.Mine.Any(i => i.Item == give) == true
-            && view.Hud.Trade?.Theirs.Any(i => i.Item == get) == true, TimeoutSeconds);
+        var offersSeen = await WaitFor(() => view.Hud.Trade?.Mine.Any(i => i.ItemId == give) == true
+            && view.Hud.Trade?.Theirs.Any(i => i.ItemId == get) == true, TimeoutSeconds);
         Check("trade_offers_seen", offersSeen,
             $"mine={string.Join(",", view.Hud.Trade?.Mine ?? [])} theirs={string.Join(",", view.Hud.Trade?.Theirs ?? [])}");
         if (!offersSeen) return;
@@ -86,7 +84,7 @@ public partial class NetTestRunner
         var closed = await WaitFor(() => view.Hud.Trade == null, TimeoutSeconds);
         // The inventory listing covers slots 0 to 23 and skips empty ones.
         Check("trade_completed", withheld && closed,
-            $"inventory={string.Join(",", Enumerable.Range(0, 24).Select(i => view.Hud.Slot(i)).Where(s => s != null))}");
+            $"inventory={string.Join(",", Enumerable.Range(0, 24).Select(i => view.Inventory[i]).Where(s => s != null))}");
 
         // The traded item is no longer worn after the exchange.
         Check("traded_worn_item_taken_off",

@@ -1,5 +1,4 @@
 using Godot;
-using Talvizo.Client.Net;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Protocol;
 using System;
@@ -15,7 +14,7 @@ public partial class NetTestRunner : Node
     /// Runs the remote-player checks in a fixed order against one live session and records a pass
     /// or fail for each; a failed check never stops the later ones.
     /// </summary>
-    private async Task CheckRemotePlayers(ClientWorld view)
+    private async Task RunWatch(ClientWorld view)
     {
         uint me = _joined?.YourPlayerId ?? 0u;
         uint? mover = null;
@@ -92,7 +91,7 @@ public partial class NetTestRunner : Node
             // before it is read.
             await WaitFor(() => view.Hud.Friends != null, 3d);
 
-            view.Hud.ShowPlayerPanel(other, StaffRole.None, false, false);
+            view.Hud.ShowPlayerPanel(other, StaffRole.Player, false, false);
             bool offersAdd = view.Hud.PlayerPanelActions.Contains("Add friend")
                 && !view.Hud.PlayerPanelActions.Contains("Remove friend");
 

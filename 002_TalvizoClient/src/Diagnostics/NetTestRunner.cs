@@ -2,14 +2,9 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Godot;
-using Talvizo.Avatar;
-using Talvizo.Core.Blocks;
-using Talvizo.Core.Characters;
-using Talvizo.Core.Clothing;
 using Talvizo.Core.Items;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.World;
-using Talvizo.Core.Worlds;
 using Talvizo.Client.Networking;
 
 namespace Talvizo.Client.Diagnostics;
@@ -59,12 +54,12 @@ public partial class NetTestRunner : Node
         // until the 4 seconds run out.
         var collected = await WaitFor(
             () => view.Drops.Count == 0 && Enumerable.Range(0, 24)
-                .Count(i => view.Inventory[i] is { } s && s.ItemId != Carried.ItemId && s.Quantity >= 2) == 2,
+                .Count(i => view.Inventory[i] is { } s && s.ItemId != view.Inventory[view.Hud.SelectedHotbarIndex]?.ItemId && s.Quantity >= 2) == 2,
             4.0);
         Input.ActionRelease("move_left");
 
         var two = string.Join(",", Enumerable.Range(0, 24)
-            .Where(i => view.Inventory[i] is { } s && s.ItemId != Carried.ItemId && s.Quantity >= 2)
+            .Where(i => view.Inventory[i] is { } s && s.ItemId != view.Inventory[view.Hud.SelectedHotbarIndex]?.ItemId && s.Quantity >= 2)
             .Select(i => $"{view.Inventory[i]!.Value.ItemId}x{view.Inventory[i]!.Value.Quantity}"));
         Check("collected_two", collected, $"slot={src} inventory=[{two}] drops={view.Drops.Count} pos={view.Controller.State.X:0},{view.Controller.State.Y:0}");
         if (src < 0) return;
@@ -90,7 +85,7 @@ public partial class NetTestRunner : Node
         // part of the stack, so the server has to refuse it on its own.
         _client.Send(new MoveStackRequest((byte)src, (byte)spare, (ushort)1));
         var refused = await NextRejection();
-        Check("split_refused", refused == RejectReason.MoveRefused && Held(view, src) == prior,
+        Check("split_refused", refused == RejectReason.OneStackPerItem && Held(view, src) == prior,
             $"src={Held(view, src)}");
 
         // The count is printed inside the slot's icon.
@@ -108,7 +103,7 @@ public partial class NetTestRunner : Node
         // answers NothingToMove and both slots stay as they were.
         _client.Send(new MoveStackRequest((byte)src, (byte)spare, (ushort)(prior + 50)));
         refused = await NextRejection();
-        Check("over_ask_refused", refused == RejectReason.NothingToMove, "");
+        Check("over_ask_refused", refused == RejectReason.InvalidQuantity, "");
         Check("over_ask_changed_nothing", Held(view, src) == prior && view.Inventory[spare] is null,
             $"src={Held(view, src)}");
 
@@ -189,7 +184,7 @@ public partial class NetTestRunner : Node
             (int)MathF.Floor(view.LocalAvatar.Position.Y / 32f));
         await Seconds(0.4);
         view.Wrench(me);
-        var looked = await WaitFor(() => view.Hud.LastProfile is { IsPlayer: true, ChatName: not null }, 3.0);
+        var looked = await WaitFor(() => view.Hud.PlayerPanelName == view.OwnName, 3.0);
         Check("wrench_yourself_profile", looked && view.Hud.PlayerPanelVisible,
             view.Hud.PlayerProfileShown.Replace("\n", " | "));
         view.Hud.PressEscape();
@@ -222,7 +217,7 @@ public partial class NetTestRunner : Node
             $"from={store} to={to} server={view.ServerHotbarIndex} slot={view.Inventory[to]}");
 
         // Clicking clothes puts them on rather than moving them into the belt.
-        bool Wearable(int i) => view.Inventory[i] is { ItemId: {} id } && Wardrobe.SlotFor(id) is not null;
+        bool Wearable(int i) => view.Inventory[i] is { ItemId: {} id } && view.SlotOf(id) is not null;
         // Only bag slots 8 to 23 are searched. First throws if no wearable item is there.
         var shirt = Enumerable.Range(8, 16).First(Wearable);
         var shirtId = view.Inventory[shirt]!.Value.ItemId;
@@ -233,9 +228,9 @@ public partial class NetTestRunner : Node
                 && view.Hud.SelectedHotbarIndex == to
                 && !Enumerable.Range(0, 8).Any(Wearable),
             $"slot {shirt}={view.Inventory[shirt]} held={view.Hud.SelectedHotbarIndex}");
-        // Clicking the shirt dresses the avatar. Waiting for swatch 1 on the shirt makes sure the
+        // Clicking the shirt dresses the avatar. Waiting for the shirt on the avatar makes sure the
         // outfit has changed before the drop test reads the clothes slot.
-        await WaitFor(() => Equal(view.Avatar.Outfit.Shirt, Styles.Swatches(ClothingStyles.Shirt)[1]), 4.0);
+        await WaitFor(() => view.LocalAvatar.LookShown.Contains(shirtId), 4.0);
         await Seconds(0.3);
 
         // Clothes can still be dropped, through the same dialog.
@@ -397,7 +392,7 @@ public partial class NetTestRunner : Node
         await Seconds(0.3);
         // This sets a price of 1 that is not in gems. The buyer pays it in locks, which is why its
         // lock count drops to 0.
-        view.Hud.PriceVending(priceGems: false, 1);
+        view.Hud.PriceVending(perLock: true, 1);
         var priced = await WaitFor(() => view.Hud.ShownVending is { Stock: 1, Price: 1 }, 3.0);
         Check("vend_stocked_and_priced", priced, $"shown={view.Hud.ShownVending}");
 

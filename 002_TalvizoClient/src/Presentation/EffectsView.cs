@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Godot;
 using Talvizo.Core.Items;
-using Talvizo.Core.Items.Recipes;
 using Talvizo.Core.World;
 
 namespace Talvizo.Client.Presentation;

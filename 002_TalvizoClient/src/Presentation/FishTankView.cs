@@ -490,6 +490,60 @@ public partial class FishTankView : Node2D
     }
 
     /// <summary>
+    /// Paints the tank over its tiles' bounding box: the glass frame on every open side, the
+    /// water darkening with depth in dithered steps, and the sand on the bottom, with grass
+    /// along the sand and a stream of bubbles from every other bottom tile.
+    /// </summary>
+    private Water PaintWater(List<TileCoord> tiles)
+    {
+        var glass = tiles.ToHashSet();
+        int minX = tiles.Min(t => t.X), minY = tiles.Min(t => t.Y);
+        int width = (tiles.Max(t => t.X) - minX + 1) * 32, height = (tiles.Max(t => t.Y) - minY + 1) * 32;
+        var image = Image.CreateEmpty(width, height, false, Image.Format.Rgba8);
+        var wet = new HashSet<Vector2I>();
+        var bubbles = new List<Stream>();
+        var grass = new List<Blade>();
+        foreach (var tile in tiles)
+        {
+            bool Open(int dx, int dy) => !glass.Contains(new TileCoord(tile.X + dx, tile.Y + dy));
+            var (left, right, top, bottom) = (Open(-1, 0), Open(1, 0), Open(0, -1), Open(0, 1));
+            int ox = (tile.X - minX) * 32, oy = (tile.Y - minY) * 32;
+            for (var ly = 0; ly < 32; ly++)
+                for (var lx = 0; lx < 32; lx++)
+                {
+                    int px = ox + lx, py = oy + ly;
+                    // How far the pixel is from the nearest open side: the frame is the first three.
+                    var edge = Math.Min(Math.Min(left ? lx : 32, right ? 31 - lx : 32), Math.Min(top ? ly : 32, bottom ? 31 - ly : 32));
+                    Color colour;
+                    if (edge < Frame) colour = Teal[1 + edge * 2];
+                    else if (bottom && 31 - ly < Frame + SandHeight)
+                        colour = SandRamp[Mathf.Clamp((int)(Noise(px / 3f, py / 2f, 3) * 4f + Dither(px, py) - 0.5f), 0, 3)];
+                    else
+                    {
+                        var depth = (float)py / height + (Noise(px / 12f, py / 6f, 7) - 0.5f) * 0.15f;
+                        colour = WaterTop.Lerp(WaterDeep, Mathf.Clamp(Mathf.Floor(depth * 4f + Dither(px, py)), 0f, 4f) / 4f);
+                        wet.Add(new Vector2I(px, py));
+                    }
+                    image.SetPixel(px, py, colour);
+                }
+            if (!bottom) continue;
+            // The last row of water above the sand.
+            var bed = oy + 31 - Frame - SandHeight;
+            for (var x = ox + 2; x < ox + 30; x += 4)
+            {
+                var n = Noise(x * 0.37f, tile.Y, 11);
+                grass.Add(new Blade(x + (int)(n * 3), bed, 6 + (int)(n * 14), n * Mathf.Tau, (int)(n * 3) % 3));
+            }
+            if ((tile.X - minX) % 2 != 0) continue;
+            var up = tile.Y;
+            while (glass.Contains(new TileCoord(tile.X, up - 1))) up--;
+            var s = Noise(tile.X * 0.71f, tile.Y, 5);
+            bubbles.Add(new Stream(ox + 8 + (int)(s * 16), bed - 1, (up - minY) * 32 + Frame, 10f + s * 8f, s));
+        }
+        return new Water(ImageTexture.CreateFromImage(image), new Vector2(minX * 32, minY * 32), bubbles, wet, grass);
+    }
+
+    /// <summary>
     /// The grass, a pixel at a time from the root up. The sway grows toward the
     /// tip, and a blade stops where it leaves the water.
     /// </summary>

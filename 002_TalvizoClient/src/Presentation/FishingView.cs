@@ -79,11 +79,11 @@ public partial class FishingView : Node2D
 	/// reeling in. Everything else is silence.
 	static string SoundOf(FishingPhase phase) => phase switch
 	{
-		FishingPhase.Flying => "fish.cast",
-		FishingPhase.Hooking => "fish.plop",
-		FishingPhase.Waiting => "fish.nibble",
+		FishingPhase.Cast => "fish.cast",
+		FishingPhase.Waiting => "fish.plop",
+		FishingPhase.Nibble => "fish.nibble",
 		FishingPhase.Bite => "fish.bite",
-		FishingPhase.Fighting => "fish.tug",
+		FishingPhase.Fight => "fish.tug",
 		FishingPhase.Reeling => "fish.reel",
 		_ => null,
 	};
@@ -91,9 +91,9 @@ public partial class FishingView : Node2D
 	public void Show(FishingShown message)
 	{
 		var avatar = _avatarOf(message.PlayerId);
-		if (message.Phase == FishingPhase.Gone)
+		if (message.Phase == FishingPhase.None)
 		{
-			// Gone takes the line away whatever the phase; only a line that was not being
+			// None takes the line away whatever the phase; only a line that was not being
 			// reeled in snaps.
 			if (_lines.TryGetValue(message.PlayerId, out var last) && last.Phase != FishingPhase.Reeling)
 				_sounds?.PlayAt("fish.snap", last.Water, -3f, 0.05f);
@@ -133,7 +133,7 @@ public partial class FishingView : Node2D
 		if (SoundOf(message.Phase) is { } voice)
 		{
 			// The cast is heard at the avatar; every other phase sound comes from the water.
-			var noisy = message.Phase == FishingPhase.Flying && avatar is not null
+			var noisy = message.Phase == FishingPhase.Cast && avatar is not null
 				? ToLocal(avatar.GlobalPosition)
 				: shown.Water;
 			_sounds?.PlayAt(voice, noisy, -3f, 0.05f);
@@ -179,7 +179,7 @@ public partial class FishingView : Node2D
 			bool rippling = false;
 			switch (shown.Phase)
 			{
-				case FishingPhase.Flying:
+				case FishingPhase.Cast:
 					float t = Mathf.Clamp((float)shown.Since / FlightSeconds, 0f, 1f);
 					// Smoothstep easing: e is 0 at t 0, 0.5 at t 0.5, 1 at t 1, so the float
 					// starts and lands slowly.
@@ -188,7 +188,7 @@ public partial class FishingView : Node2D
 						+ new Vector2(0, -Mathf.Sin(Mathf.Pi * e) * 34f);
 					sag = 3f * e;
 					break;
-				case FishingPhase.Hooking:
+				case FishingPhase.Waiting:
 					// Alternates every half second between the float and bob sprites.
 					if ((int)((float)shown.Since * 2f) % 2 == 1)
 					{
@@ -197,7 +197,7 @@ public partial class FishingView : Node2D
 					}
 					rippling = true;
 					break;
-				case FishingPhase.Waiting:
+				case FishingPhase.Nibble:
 					sprite = "nibble";
 					end += new Vector2(0, 1);
 					rippling = true;
@@ -208,13 +208,13 @@ public partial class FishingView : Node2D
 					sag = 0;
 					rippling = true;
 					break;
-				case FishingPhase.Missed:
+				case FishingPhase.Tug:
 					sprite = "bite";
 					end += new Vector2(Mathf.Sin((float)shown.Since * 13) * 3, 5);
 					sag = 0;
 					rippling = true;
 					break;
-				case FishingPhase.Fighting:
+				case FishingPhase.Fight:
 					// Swaps sprites eight times a second while the fish fights.
 					sprite = (int)((float)shown.Since * 8) % 2 == 0 ? "splash" : "bite";
 					end += new Vector2(Mathf.Sin((float)shown.Since * 30) * 2, 6);

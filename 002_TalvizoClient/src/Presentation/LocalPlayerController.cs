@@ -169,7 +169,7 @@ public partial class LocalPlayerController : Node
             {
                 Hurt?.Invoke();
             }
-            else if (evt is PlayerTickEvent.Died or PlayerTickEvent.FellOut)
+            else if (evt is PlayerTickEvent.Died or PlayerTickEvent.Killed)
             {
                 // Respawn is a discontinuous move, so interpolation is reset before observers
                 // react to Died.
@@ -240,8 +240,8 @@ public partial class LocalPlayerController : Node
         if (mine is not { } m) return;
 
         _hurt = m.Flags.HasFlag(PlayerFlags.Hurt);
-        _seat = m.Flags.HasFlag(PlayerFlags.Chair) ? SeatKind.Chair
-              : m.Flags.HasFlag(PlayerFlags.Ladder) ? SeatKind.Ladder
+        _seat = m.Flags.HasFlag(PlayerFlags.Sitting) ? SeatKind.Sit
+              : m.Flags.HasFlag(PlayerFlags.Lying) ? SeatKind.Lie
               : SeatKind.None;
         // The latched get-up only lasts until the server confirms the seat is gone. A later sit
         // then shows the pose again.

@@ -53,7 +53,7 @@ public partial class MannequinsView : Node2D
 	{
 		bool mirrored = _blockAt(tile)?.MirrorOf is not null;
 		// The figure is centred on the tile and raised by Lift: tile 2,3 puts it at 80,108.
-		avatar.Present(tile.X * 32 + 16, tile.Y * 32 + 16 - Lift, 0, facingRight: true, mirrored);
+		avatar.Present(tile.X * 32 + 16, tile.Y * 32 + 16 - Lift, 0, onFloor: true, mirrored);
 	}
 
 	public override void _Process(double delta)

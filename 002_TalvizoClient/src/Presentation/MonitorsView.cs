@@ -77,10 +77,10 @@ public partial class MonitorsView : Node2D
 		// else, including a bar at the start, is shown whole with no role.
 		return split > 0 && byte.TryParse(text[..split], out byte role) && Enum.IsDefined((StaffRole)role)
 			? ((StaffRole)role, text[(split + 1)..])
-			: (StaffRole.None, text);
+			: (StaffRole.Player, text);
 	}
 
-	private bool IsMonitor(string? id) => _items?.Get(id)?.Text is TileTextKind.MonitorTo;
+	private bool IsMonitor(string? id) => _items?.Get(id)?.Text is TileTextKind.Monitor;
 
 	public override void _Process(double delta)
 	{

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Talvizo.Core.Fishing;
 using Talvizo.Core.Items;
-using Talvizo.Core.Worlds;
 
 namespace Talvizo.Client.Presentation;
 
@@ -138,7 +136,7 @@ public partial class PlayerAvatar
         }
         // A weapon counts as held in the hand only when HoldsStillOf says so; otherwise it goes to
         // the fist below.
-        var held = wanted.TryGetValue(WearSlot.Weapon, out var weapon) && (HoldsStillOf?.Invoke(weapon) ?? false) ? weapon : null;
+        var held = wanted.TryGetValue(WearSlot.Hand, out var weapon) && (HoldsStillOf?.Invoke(weapon) ?? false) ? weapon : null;
         ShowSign(held);
         var hidesLegs = HidesLegsOf;
         ShowLegs(hidesLegs != null && wanted.Values.Any(hidesLegs));
@@ -155,7 +153,7 @@ public partial class PlayerAvatar
         HangWornOnArms(wanted);
         // A weapon layer that isn't shown as held is drawn in the fist at half size; with no
         // weapon, the fist gets its own texture back.
-        var fistHolds = _layers.TryGetValue(WearSlot.Weapon, out var weaponLayer) && held == null;
+        var fistHolds = _layers.TryGetValue(WearSlot.Hand, out var weaponLayer) && held == null;
         _fist.Texture = fistHolds ? _assets?.GetSprite(weaponLayer.ItemId) : _fistTexture;
         _fist.Scale = fistHolds ? new Vector2(0.5f, 0.5f) : Vector2.One;
     }
@@ -510,7 +508,7 @@ public partial class PlayerAvatar
                 };
                 arm.AddChild(piece);
                 _armWear.Add(piece);
-                if (slot == WearSlot.Weapon && sheet == "front")
+                if (slot == WearSlot.Hand && sheet == "front")
                 {
                     // The held piece hides while a rod is cast.
                     _heldPiece = piece;
@@ -520,7 +518,7 @@ public partial class PlayerAvatar
                 }
                 // The piece's art before the skin tone is applied.
                 _armWearPlain[piece] = skin;
-                if (slot == WearSlot.Weapon && sheet == "front" && skin != null)
+                if (slot == WearSlot.Hand && sheet == "front" && skin != null)
                 {
                     // Where the shimmer plays: the blade's edge, not its whole bounding box.
                     var image = skin.GetImage();

@@ -83,9 +83,9 @@ public partial class PlayerAvatar : Node2D
     private static readonly string[] FrameNames = ["idle", "run_a", "run_b", "jump", "punch"];
     private static readonly string[] ExpressionNames = ["normal", "punch", "hurt", "talk", "happy", "sleep"];
     /// <summary>
-    /// The order worn layers are stacked in, from Head through Hand.
+    /// The order worn layers are stacked in, from Hat through Hand.
     /// </summary>
-    private static readonly WearSlot[] LayerOrder = [WearSlot.Head, WearSlot.Back, WearSlot.Wings, WearSlot.Gills, WearSlot.Extra, WearSlot.Top, WearSlot.Bottom, WearSlot.Feet, WearSlot.Hand];
+    private static readonly WearSlot[] LayerOrder = [WearSlot.Hat, WearSlot.Back, WearSlot.Hair, WearSlot.Face, WearSlot.Neck, WearSlot.Shirt, WearSlot.Pants, WearSlot.Feet, WearSlot.Hand];
 
     // The wing poses, from folded to spread.
     private static readonly string[] PoseNames = ["folded", "half", "up", "spread"];

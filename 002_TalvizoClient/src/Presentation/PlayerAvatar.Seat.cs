@@ -310,8 +310,8 @@ public partial class PlayerAvatar
         // first body frame; a clear pixel falls back to white or to the leg colour.
         var lin = PixelOf(_body[0], StackBand, 27) ?? Colors.White;
         var lsn = PixelOf(_body[0], StackBand, 29) ?? lin;
-        return (WornArt(WearSlot.Legs, 27) ?? lin,
-            WornArt(WearSlot.Feet, 29) ?? WornArt(WearSlot.Legs, 29) ?? lsn);
+        return (WornArt(WearSlot.Pants, 27) ?? lin,
+            WornArt(WearSlot.Feet, 29) ?? WornArt(WearSlot.Pants, 29) ?? lsn);
     }
     private static Color Lifted(Color c) =>
         new(c.R * LegTintLift, c.G * LegTintLift, c.B * LegTintLift, 1f);

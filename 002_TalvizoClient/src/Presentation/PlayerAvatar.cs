@@ -156,7 +156,7 @@ public partial class PlayerAvatar : Node2D
     Sprite2D? _seatFeet;
     Sprite2D? _seatCover;
     Sprite2D? _seatFront;
-    (Color, Color)? _seatColours;
+    (Color Legs, Color Feet)? _seatColours;
 
     bool _legless;
     Texture2D? _backArmPlain;
@@ -202,8 +202,6 @@ public partial class PlayerAvatar : Node2D
 
     public IReadOnlyList<Texture2D> ArmWearShown => [.. _armWear.Select(p => p.Texture)];
 
-    public float ArmSwingShown { get; private set; }
-
     public bool ArmDrawnTurned => _frontArm.Material != null;
 
     public (int Back, int Front) ArmLayersShown =>
@@ -235,15 +233,13 @@ public partial class PlayerAvatar : Node2D
         LayerOrder.Where(_layers.ContainsKey).Select(s => _layers[s].ItemId).ToList();
 
     public bool BackLayerBehindBlocks =>
-        _layers.TryGetValue(WearSlot.Legs, out var l) && !l.Sprite.ZAsRelative && l.Sprite.ZIndex == 0;
+        _layers.TryGetValue(WearSlot.Back, out var l) && !l.Sprite.ZAsRelative && l.Sprite.ZIndex == 0;
 
     void PutBehindBlocks(CanvasItem layer)
     {
         layer.ZAsRelative = false;
         layer.ZIndex = 0;
     }
-
-    public int TurnSnaps { get; private set; }
 
     public void Punch()
     {
@@ -577,7 +573,7 @@ public partial class PlayerAvatar : Node2D
         AddChild(_fist);
     }
 
-    public void Initialize(AssetRegistry assets, string? displayName)
+    public void Initialize(AssetRegistry assets, string? displayName = null)
     {
         _assets = assets;
         for (var f = 0; f < FrameNames.Length; f++)

@@ -327,14 +327,14 @@ public partial class RemotePlayers : Node2D
 
             remote.Avatar.Visible = true;
             remote.Avatar.Present(x, y, state.Vx,
-                state.Flags.HasFlag(PlayerFlags.FacingRight),
-                state.Flags.HasFlag(PlayerFlags.Grounded),
-                state.Flags.HasFlag(PlayerFlags.Swinging), delta,
-                state.Flags.HasFlag(PlayerFlags.Sitting),
-                state.Flags.HasFlag(PlayerFlags.OnSlab)
-                    ? SeatKind.Slab
-                    : state.Flags.HasFlag(PlayerFlags.OnCouch)
-                        ? SeatKind.Couch : SeatKind.None);
+                state.Flags.HasFlag(PlayerFlags.OnFloor),
+                state.Flags.HasFlag(PlayerFlags.FacingLeft),
+                state.Flags.HasFlag(PlayerFlags.Hurt), delta,
+                state.Flags.HasFlag(PlayerFlags.Frozen),
+                state.Flags.HasFlag(PlayerFlags.Lying)
+                    ? SeatKind.Lie
+                    : state.Flags.HasFlag(PlayerFlags.Sitting)
+                        ? SeatKind.Sit : SeatKind.None);
         }
     }
 

@@ -31,7 +31,7 @@ public partial class SequencesView : Node
     {
         if (_cellAt(tile) is not { } id) return;
         var seq = _catalog.SequenceFor(id);
-        if (seq is not null && seq.When == SequenceTrigger.Break) Start(tile, id, seq);
+        if (seq is not null && seq.When == SequenceTrigger.Hit) Start(tile, id, seq);
     }
 
     public void Changed(TileCoord tile, string? before, string? after)
@@ -42,7 +42,7 @@ public partial class SequencesView : Node
         // Placing on an empty cell or clearing one never starts a transition.
         if (after is null || before is null) return;
         var seq = _catalog.SequenceFor(after);
-        if (seq is not null && seq.When == SequenceTrigger.Transition && seq.From == before)
+        if (seq is not null && seq.When == SequenceTrigger.From && seq.From == before)
             Start(tile, after, seq);
     }
 

@@ -141,7 +141,7 @@ public partial class SoundPlayer : Node
 	/// and nothing plays. With nobody — the harness, a menu — this is exactly Play().
 	/// </summary>
 	public void PlayAt(string id, Vector2 where, float volumeDb = 0f,
-					   float pitchSpread = 0.08f)
+					   float pitchJitter = 0.08f)
 	{
 		var hearing = Hearing?.Invoke();
 		// With no Hearing callback, volume is passed through unchanged and TooFarCount never
@@ -167,10 +167,10 @@ public partial class SoundPlayer : Node
 			if (dist > 0f)
 				volumeDb += Mathf.Max(SilentDb, Mathf.LinearToDb(1f - dist / FadePixels));
 		}
-		Play(id, volumeDb, pitchSpread);
+		Play(id, volumeDb, pitchJitter);
 	}
 
-	public void Play(string id, float volumeDb = 0f, float pitchSpread = 0.08f)
+	public void Play(string id, float volumeDb = 0f, float pitchJitter = 0.08f)
 	{
 		if (!_streams.TryGetValue(id, out var stream))
 			return;
@@ -205,9 +205,9 @@ public partial class SoundPlayer : Node
 
 		p.Stream = stream;
 		p.VolumeDb = volumeDb;
-		// Pitch is 1 plus or minus pitchSpread, so the default 0.08 gives a scale between 0.92 and
+		// Pitch is 1 plus or minus pitchJitter, so the default 0.08 gives a scale between 0.92 and
 		// 1.08. PitchScale also changes playback speed, so a higher pitch plays a little shorter.
-		p.PitchScale = 1f + _rng.RandfRange(-pitchSpread, pitchSpread);
+		p.PitchScale = 1f + _rng.RandfRange(-pitchJitter, pitchJitter);
 		p.Play();
 	}
 }

@@ -38,7 +38,7 @@ public partial class CaseWeb : Control
         Vector2 field = Size / 2 - new Vector2(40, 34);
         // At least 1 so a case holding only the subject does not divide by zero when scaling ring
         // offsets.
-        int deepest = Math.Max(1, _case.Nodes.Max(n => n.Depth));
+        int deepest = Math.Max(1, (int)_case.Nodes.Max(n => n.Depth));
         _at = new Vector2[_case.Nodes.Count];
         foreach (var ring in _case.Nodes.Select((n, i) => (n, i)).GroupBy(x => x.n.Depth))
         {
@@ -82,10 +82,10 @@ public partial class CaseWeb : Control
                 ? Banned : Line;
             switch (link.Kind)
             {
-                case CaseLinkKind.Limit:
+                case CaseLinkKind.Computer:
                     DrawLine(from, to, colour, 2.5f, true);
                     break;
-                case CaseLinkKind.Trust:
+                case CaseLinkKind.HomeInternet:
                     DrawDashedLine(from, to, colour, 1.5f, 6, true, true);
                     break;
                 case CaseLinkKind.HandOff:

@@ -6,7 +6,7 @@ namespace Talvizo.Client.Ui;
 public readonly record struct ChatSpan(string Text, Godot.Color Colour);
 
 /// <param name="Tone">Optional colour tone for the whole line.</param>
-public sealed record ChatLine(IReadOnlyList<ChatSpan> Spans, string? Tone)
+public sealed record ChatLine(IReadOnlyList<ChatSpan> Spans, string? Tone = null)
 {
 	/// <summary>
 	/// Computed once at construction by joining span texts, so it reflects the spans given then.

@@ -67,7 +67,7 @@ public partial class Hud : CanvasLayer
         _runTarget.Text = "/ " + Clock(_runLimit, false);
         switch (state.Status)
         {
-            case HauntedRunStatus.Cleared:
+            case HauntedRunStatus.Won:
                 _runBanner.Text = frostpeak
                     ? Clock(_runElapsed, true) + "  —  You reached the Frost King!"
                     : Clock(_runElapsed, true) + "  —  You beat the Haunted Run!";
@@ -76,7 +76,7 @@ public partial class Hud : CanvasLayer
                 // The banner stays up for 5 seconds, counted down in ProcessRunClock.
                 _runBannerLeft = 5;
                 break;
-            case HauntedRunStatus.Failed:
+            case HauntedRunStatus.TimedOut:
                 _runBanner.Text = "Time's up!";
                 _runBanner.AddThemeColorOverride("font_color", new Color(1f, 0.45f, 0.35f));
                 _runBanner.Visible = true;
@@ -204,7 +204,7 @@ public partial class Hud : CanvasLayer
             // nothing is sent once the dialog is closed.
             if (open != null)
                 StaffCommandRequested?.Invoke(new StaffCommandRequest(
-                    StaffCommand.ReadLog, open.Target, (uint)System.Math.Min(2000,
+                    StaffCommand.History, open.Target, (uint)System.Math.Min(2000,
                         open.Actions + 300), ""));
         };
         box.AddChild(_historyMore);
@@ -243,6 +243,26 @@ public partial class Hud : CanvasLayer
     {
         _historyTab = tab;
         RefreshHistory();
+    }
+
+    /// <summary>Redraws the open history: its heading, the tabs, the rows of the chosen tab and Load more.</summary>
+    void RefreshHistory()
+    {
+        if (_staffHistory is not { } history) return;
+        _historyTitle.Text = history.Target;
+        _historyLine.Text = $"{(history.More ? "The last" : "All")} {history.Actions:N0} action{(history.Actions == 1 ? "" : "s")}";
+        Clear(_historyTabs);
+        foreach (var tab in HistoryTabs)
+        {
+            var button = new Button { Text = tab, ToggleMode = true, ButtonPressed = tab == _historyTab, FocusMode = Control.FocusModeEnum.None };
+            button.Pressed += () => ShowHistoryTab(tab);
+            _historyTabs.AddChild(button);
+        }
+        Clear(_historyRows);
+        foreach (var row in history.Rows.Where(InHistoryTab))
+            _historyRows.AddChild(HistoryRowView(row));
+        // Load more asks for at most 2000 actions, so it goes once that many are shown.
+        _historyMore.Visible = history.More && history.Actions < 2000;
     }
 
     /// <summary>One row of the log: when, where, and what it was worth — the offer's own name when a row

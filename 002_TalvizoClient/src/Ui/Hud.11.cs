@@ -227,6 +227,54 @@ public partial class Hud : CanvasLayer
         RefreshJournal();
     }
 
+    /// <summary>Redraws the journal: the book's progress, the chapter tabs, and one card per splice found in the open chapter.</summary>
+    private void RefreshJournal()
+    {
+        int found = _journal.Count(e => e.Result.Length > 0);
+        _journalCount.Text = $"{found:N0} of {_journal.Count:N0} splices found";
+        _journalBar.Value = _journal.Count > 0 ? (double)found / _journal.Count : 0;
+        SpliceJournal.Chapter chapter = SpliceJournal.Chapters[_journalChapter];
+        _journalChapterLine.Text = $"{chapter.Title}: {JournalShown.held} of {_journal.Count(InJournalChapter)} found here.";
+
+        Clear(_journalTabs);
+        for (int i = 0; i < SpliceJournal.Chapters.Count; i++)
+        {
+            int index = i;
+            Button tab = new() { Text = SpliceJournal.Chapters[i].Title, ToggleMode = true, ButtonPressed = i == _journalChapter, FocusMode = Control.FocusModeEnum.None };
+            tab.Pressed += () => ShowJournalChapter(index);
+            _journalTabs.AddChild(tab);
+        }
+
+        Clear(_journalGrid);
+        foreach (JournalEntry e in _journal.Where(e => InJournalChapter(e) && e.Result.Length > 0))
+        {
+            PanelContainer card = new() { CustomMinimumSize = new Vector2(JournalCardWidth, JournalCardHeight) };
+            card.AddThemeStyleboxOverride("panel", MakeStyle(UiTheme.Panel, SlotBorder, 1));
+            string grows = GrowsOf(e.Result);
+            card.TooltipText = $"{_nameOf(e.SeedA)} + {_nameOf(e.SeedB)}{(grows is null ? "" : $"\nGrows {_nameOf(grows)}")}\nRarity {e.Rarity}";
+            HBoxContainer row = new();
+            row.AddThemeConstantOverride("separation", 6);
+            row.AddChild(new TextureRect
+            {
+                Texture = _assets?.GetSprite(e.Result),
+                CustomMinimumSize = new Vector2(32, 32),
+                ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+                StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+                TextureFilter = CanvasItem.TextureFilterEnum.Nearest,
+                SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
+            });
+            VBoxContainer text = new() { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+            text.AddChild(new Label { Text = _nameOf(e.Result), ClipText = true, CustomMinimumSize = new Vector2(JournalCardWidth - 50, 0) });
+            Label recipe = new() { Text = $"{ShortName(_nameOf(e.SeedA))} + {ShortName(_nameOf(e.SeedB))}" };
+            recipe.AddThemeFontSizeOverride("font_size", 10);
+            recipe.AddThemeColorOverride("font_color", UiTheme.Muted);
+            text.AddChild(recipe);
+            row.AddChild(text);
+            card.AddChild(row);
+            _journalGrid.AddChild(card);
+        }
+    }
+
     /// <summary>"Edge Reprise" is long; a lock's owner line is narrow, so show the first word.</summary>
     private static string ShortName(string name) => name.Length > 8 ? name.Split(' ')[0] : name;
 
@@ -310,7 +358,7 @@ public partial class Hud : CanvasLayer
         {
             // Copies the loop variable so each Go button joins its own world.
             string target = world;
-            _myWorldsRows.AddChild(Row(world, "world lock", StaffRole.None, ("Go", () =>
+            _myWorldsRows.AddChild(Row(world, "world lock", StaffRole.Player, ("Go", () =>
             {
                 _myWorldsPanel.Visible = false;
                 JoinFriendRequested?.Invoke(target);

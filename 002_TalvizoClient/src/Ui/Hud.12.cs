@@ -94,7 +94,7 @@ public partial class Hud : CanvasLayer
                 var remove = new Godot.Button { Text = "Remove", FocusMode = Godot.Control.FocusModeEnum.None };
                 // Each row's handler gets its own copy of the name to hold on to.
                 var who = name;
-                remove.Pressed += () => RequestAccess(LockAccessOp.Revoke, who);
+                remove.Pressed += () => RequestAccess(LockAccessOp.Remove, who);
                 row.AddChild(remove);
             }
             _lockAccessRows.AddChild(row);
@@ -148,7 +148,7 @@ public partial class Hud : CanvasLayer
         PickingForLock = null;
         // The grant is sent before the reopen request, so the reopened panel can show the added
         // name once the server confirms it.
-        LockAccessRequested?.Invoke(x, y, LockAccessOp.Grant, name);
+        LockAccessRequested?.Invoke(x, y, LockAccessOp.Add, name);
         LockReopenRequested?.Invoke(x, y);
     }
 
@@ -167,7 +167,7 @@ public partial class Hud : CanvasLayer
     /// <summary>Asked when the window buys more room (upgrade index). The caller owns the transaction.</summary>
     public event System.Action<uint>? BackpackUpgradeRequested;
     public YourBackpack? Backpack { get; private set; }
-    public int BagSlots => Backpack?.Slots ?? Protocol.InitialSlots;
+    public int BagSlots => Backpack?.Slots ?? Inventory.BaseSlots;
 
     /// <summary>A gem flies from `from` into the gem counter.</summary>
     public void FlyGem(Godot.Texture2D texture, Godot.Vector2 from)
@@ -303,7 +303,7 @@ public partial class Hud : CanvasLayer
             foreach (var odd in roll.Odds.OrderByDescending(entry => entry.Value))
                 detail.Add($"  {_nameOf(odd.ItemId)} — {odd.Value / 10d:0.#}%");
         }
-        if (o.Section == StoreSection.ShowOff) summary.Add("a show-off item");
+        if (o.Section == StoreSection.Showpieces) summary.Add("a show-off item");
         return (string.Join(" + ", summary), string.Join("\n", detail));
     }
 
@@ -363,7 +363,7 @@ public partial class Hud : CanvasLayer
         _xpLabel.Text = l.NextLevelXp <= l.LevelStartXp
             ? $"{l.Xp:N0} XP (max level)"
             : $"{l.Xp - l.LevelStartXp:N0} / {l.NextLevelXp - l.LevelStartXp:N0} XP to Lv {l.Level + 1}";
-        if (_ownLevel is Godot.Label ownLevel) ownLevel.Text = $"Level {l.Level}";
+        if (OwnLevel is Godot.Label ownLevel) ownLevel.Text = $"Level {l.Level}";
         // The very first report never counts as a level-up, so logging in at an already raised
         // level gives no celebration; only a rise over an earlier report returns true.
         return l.Level > previousLevel && !first;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using static Godot.Control;
 using Talvizo.Core;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Protocol;
@@ -44,17 +45,15 @@ public partial class Hud : CanvasLayer
 
         var actions = new HFlowContainer();
         actions.AddThemeConstantOverride("h_separation", 6);
-        Helper("Go to", () => ChosenReportStaffCommand(StaffCommand.Goto, ForceAction.Goto));
+        Helper("Go to", () => { if (Chosen() is { } r) AskStaff(StaffCommand.GoReport, "", r.Number, ""); });
         Helper("Warn", () => { if (Chosen() is { } r) StaffCommandRequested?.Invoke(new StaffCommandRequest(StaffCommand.Warn, r.Target, 0, "")); });
         Helper("Mute 10 min", () => { if (Chosen() is { } r) StaffCommandRequested?.Invoke(new StaffCommandRequest(StaffCommand.Mute, r.Target, 10, r.Reason)); });
         _reportCase = Helper("Case", () =>
         {
             // Case creation is refused below Mod here as well as by hiding the button, since the
             // button state is only set when a list is shown.
-            if (OwnRole < StaffRole.Mod || Chosen() is not { } r) return;
-            var (w, x, y) = Here();
-            CreateErrand(new ErrandDraft(r.Target, r.TargetWorld, "Issue",
-                $"Report #{r.Number}: {r.Reporter} said {r.Target} said \"{r.Reason}\".", w, x, y));
+            if (OwnRole < StaffRole.Moderator || Chosen() is not { } r) return;
+            AskStaff(StaffCommand.Case, r.Target, 0, "");
         });
         _reportClose = Helper("Close report", CloseChosenReports);
         detail.AddChild(actions);
@@ -65,6 +64,22 @@ public partial class Hud : CanvasLayer
 
         root.AddChild(_reportsPanel);
         _reportsPanel.SetAnchorsAndOffsetsPreset(LayoutPreset.Center);
+
+        Label ReportLine(int fontSize, float alpha)
+        {
+            var line = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(330, 0), Modulate = new Color(1, 1, 1, alpha) };
+            line.AddThemeFontSizeOverride("font_size", fontSize);
+            detail.AddChild(line);
+            return line;
+        }
+
+        Button Helper(string text, Action pressed)
+        {
+            var button = new Button { Text = text, FocusMode = FocusModeEnum.None };
+            button.Pressed += pressed;
+            actions.AddChild(button);
+            return button;
+        }
     }
 
     public void ShowReports(StaffReports reports)
@@ -80,7 +95,7 @@ public partial class Hud : CanvasLayer
         _reportChosen ??= reports.Reports.Count == 0 ? null : reports.Reports.OrderBy(r => r.MinutesAgo).First().Number;
 
         _reportsTitle.Text = reports.Reports.Count == 0 ? "No open reports" : $"{reports.Reports.Count} open";
-        _reportCase.Visible = OwnRole >= StaffRole.Mod;
+        _reportCase.Visible = OwnRole >= StaffRole.Moderator;
         ShowReportCards();
         _reportsPanel.Visible = true;
     }
@@ -187,7 +202,7 @@ public partial class Hud : CanvasLayer
         // caption, which is capped at 10 the same way; the chosen report may fall outside those
         // 10.
         foreach (var r in _reports.Reports.Where(r => r.Target.Equals(report.Target, StringComparison.OrdinalIgnoreCase)).Take(10))
-            AskStaff(StaffCommand.ReportClose, "", r.Number, "");
+            AskStaff(StaffCommand.CloseReport, "", r.Number, "");
     }
 
     /// <summary>
@@ -257,7 +272,7 @@ public partial class Hud : CanvasLayer
             if (account.Banned) tags.Add(("Banned", new Color("dc6e6e")));
             // Copied into a local so each History button keeps the name of its own row.
             var name = account.Name;
-            _lookupRows.AddChild(LookupRow(name, account.Online, tags, ("History", () => StaffCommandRequested?.Invoke(new StaffCommandRequest(StaffCommand.Journal, name, 0, "")))));
+            _lookupRows.AddChild(LookupRow(name, account.Online, tags, ("History", () => StaffCommandRequested?.Invoke(new StaffCommandRequest(StaffCommand.History, name, 0, "")))));
         }
         // LookupNames follows the displayed row order.
         LookupNames = ordered.Select(a => a.Name).ToList();
@@ -271,18 +286,17 @@ public partial class Hud : CanvasLayer
         var names = new List<string>();
         // Adds a section heading and one row per world, skipping both when the section is empty;
         // every world listed is collected into names in display order.
-        void Add(string title, IEnumerable<(string World, uint Size, bool Mine)> rows, (string Label, Color Tone) kind)
+        void Add(string title, IEnumerable<string> rows, (string Label, Color Tone) kind)
         {
             var list = rows.ToList();
             if (list.Count == 0) return;
             _lookupRows.AddChild(new Label { Text = title, Modulate = new Color(1, 1, 1, 0.55f) });
-            foreach (var (world, size, mine) in list)
+            foreach (var world in list)
             {
                 names.Add(world);
                 var tags = new List<(string, Color)> { (kind.Label, kind.Tone) };
-                if (mine) tags.Add(("Theirs", new Color(1, 1, 1, 0.6f)));
                 _lookupRows.AddChild(LookupRow(world, false, tags, ("Go", () =>
-                    StaffCommandRequested?.Invoke(new StaffCommandRequest(StaffCommand.Goto, worlds.Target, 0, world)))));
+                    JoinFriendRequested?.Invoke(world))));
             }
         }
         Add("World Locks", worlds.WorldLocks, ("World Lock", new Color("f0c846")));
@@ -341,7 +355,7 @@ public partial class Hud : CanvasLayer
             var pill = new PanelContainer { SizeFlagsVertical = SizeFlags.ShrinkCenter };
             // The pill fill is the tag colour darkened to 28%, with the full colour for its border
             // and text.
-            pill.AddThemeStyleboxOverride("panel", UiTheme.Box(new Color(tone.R * 0.28f, tone.G * 0.28f, tone.B * 0.28f, 1f), tone, 2, vertical: 1));
+            pill.AddThemeStyleboxOverride("panel", UiTheme.Box(new Color(tone.R * 0.28f, tone.G * 0.28f, tone.B * 0.28f, 1f), tone, 2, padV: 1));
             var tag = new Label { Text = label };
             tag.AddThemeFontSizeOverride("font_size", 11);
             tag.AddThemeColorOverride("font_color", tone);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using static Godot.Control;
 using Talvizo.Client.Presentation;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Items;
@@ -85,7 +86,7 @@ public partial class Hud : CanvasLayer
         [
             ("History", StaffCommand.History),
             ("Alts", StaffCommand.Alts),
-            ("Go to", StaffCommand.GoTo),
+            ("Go to", StaffCommand.WarpTo),
         ];
         // Each lambda captures its own loop variable, so every button sends its own command; these
         // reads send no number and empty text.
@@ -98,7 +99,7 @@ public partial class Hud : CanvasLayer
                     AskStaff(command, _staffInfo.Name, 0, "");
             };
             // Go to is kept so ShowStaffPanel can disable it for offline players.
-            if (command == StaffCommand.GoTo) _staffGoTo = button;
+            if (command == StaffCommand.WarpTo) _staffGoTo = button;
             actions.AddChild(button);
         }
         side.AddChild(actions);
@@ -219,6 +220,17 @@ public partial class Hud : CanvasLayer
         ShowStaffChoice();
     }
 
+    /// <summary>Names the chosen bag slot, lets Take act only while one is chosen, and frames its cell.</summary>
+    void ShowStaffChoice()
+    {
+        var chosen = _staffInfo?.Bag.FirstOrDefault(IsStaffSlot).Stack;
+        _staffSelected.Text = chosen is { } s ? $"{_nameOf(s.ItemId)} ×{s.Quantity}" : "Nothing chosen";
+        _staffTake.Disabled = chosen is null;
+        foreach (var cell in _staffBag.GetChildren().OfType<PanelContainer>())
+            cell.AddThemeStyleboxOverride("panel", MakeStyle(SlotFill,
+                cell.GetMeta("slot").AsInt32() == _staffSlot && chosen is not null ? SelectedBorder : SlotBorder));
+    }
+
     public void TakeChosen()
     {
         // Looks the slot up again in the current reading rather than trusting a stored stack, so a
@@ -250,6 +262,17 @@ public partial class Hud : CanvasLayer
             // exists.
             if (_storePanel is not null) ApplyStoreLook();
         }
+    }
+
+    /// <summary>Repaints the store in the current look: the frame, the well, every inked label, then the tabs and shelf.</summary>
+    void ApplyStoreLook()
+    {
+        var look = Look;
+        _storePanel.AddThemeStyleboxOverride("panel", Rounded(look.Paper, look.Accent, 2, 8));
+        _storeWell.AddThemeStyleboxOverride("panel", Rounded(look.Well, look.Well.Darkened(0.1f), 1, 5));
+        foreach (var (label, role) in _storeInked)
+            label.AddThemeColorOverride("font_color", role == "muted" ? look.Muted : look.Text);
+        RebuildStoreTabs();
     }
 
     /// <summary>

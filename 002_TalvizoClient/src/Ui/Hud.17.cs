@@ -108,7 +108,7 @@ public partial class Hud : CanvasLayer
             pill.AddChild(priceLabel);
             pill.AddChild(new TextureRect
             {
-                Texture = _assets?.GetSprite(currency == Currency.Laurel ? "currency.laurel" : "currency.gem.10"),
+                Texture = _assets?.GetSprite(currency == Currency.Laurels ? "currency.laurel" : "currency.gem.10"),
                 CustomMinimumSize = new Vector2(11, 11),
                 ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                 StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
@@ -266,7 +266,7 @@ public partial class Hud : CanvasLayer
                 _storePickText.Text = what.Length > 0 ? $"You get: {what}."
                     : o.Quantity <= 1 ? $"One {_nameOf(o.ItemId)}." : $"{o.Quantity} × {_nameOf(o.ItemId)}.";
                 if (EndsInText(o.EndsAt, DateTimeOffset.UtcNow) is { } left) _storePickText.Text += $" {left}.";
-                _storePickCoin.Texture = _assets?.GetSprite(o.Currency == Currency.Laurel
+                _storePickCoin.Texture = _assets?.GetSprite(o.Currency == Currency.Laurels
                     ? "currency.laurel" : "currency.gem.10");
                 _storePickPrice.Text = $"{o.Price:N0}";
                 preview = HasArt(o) ? _assets.GetSprite(o.Art) : _assets?.GetTrimmedSprite(OfferIcon(o));
@@ -348,7 +348,7 @@ public partial class Hud : CanvasLayer
     {
         // Only laurel offers can be owned, and only with the sold-once check passing; without an
         // inventory snapshot nothing counts as owned.
-        if (o.Currency != Currency.Laurel || _shown == null || !_soldOnce(o.ItemId)) return false;
+        if (o.Currency != Currency.Laurels || _shown == null || !_soldOnce(o.ItemId)) return false;
         for (int i = 0; i < InventorySlots; i++)
             if (_shown[i]?.ItemId == o.ItemId) return true;
         return false;
@@ -363,7 +363,7 @@ public partial class Hud : CanvasLayer
         var p = Look;
         foreach (var (o, card, price) in _storeCards)
         {
-            uint wallet = o.Currency == Currency.Laurel ? Laurels : Gems;
+            uint wallet = o.Currency == Currency.Laurels ? Laurels : Gems;
             // Cards of tile height get theme colors; taller cards sit over pictures and use white
             // and a light red for contrast.
             bool plain = card.CustomMinimumSize.Y == TileHeight;
@@ -377,7 +377,7 @@ public partial class Hud : CanvasLayer
         {
             { Kind: "offer" } pk when pk.Offer is { } o =>
                 Owned(o) ? (false, "Owned")
-                : o.Currency == Currency.Laurel ? (Laurels >= o.Price, Laurels >= o.Price ? "Buy" : "Need more")
+                : o.Currency == Currency.Laurels ? (Laurels >= o.Price, Laurels >= o.Price ? "Buy" : "Need more")
                 : (Gems >= o.Price, Gems >= o.Price ? "Buy" : "Need more"),
             { Kind: "bag" } when Backpack is { NextPrice: > 0 } backpack => (Gems >= backpack.NextPrice, Gems >= backpack.NextPrice ? "Buy" : "Need more"),
             { Kind: "patron" } when Patron is { Price: > 0 } patron => (Gems >= patron.Price, Gems >= patron.Price ? "Buy" : "Need more"),

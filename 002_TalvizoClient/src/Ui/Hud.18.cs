@@ -280,8 +280,8 @@ public partial class Hud : CanvasLayer
         {
             TradeEndReason.Completed => "Trade complete!",
             TradeEndReason.Cancelled => "Trade cancelled.",
-            TradeEndReason.Declined => "They cancelled the trade.",
-            TradeEndReason.Aborted => "The trade ended: someone left.",
+            TradeEndReason.TheyCancelled => "They cancelled the trade.",
+            TradeEndReason.Left => "The trade ended: someone left.",
             _ => "The trade ended (nobody touched it for 2 minutes).",
         });
     }
@@ -379,12 +379,12 @@ public partial class Hud : CanvasLayer
             Btn(add, "Add chosen item", () => StockVending((int)(_vendStockAmount?.Value ?? 1)));
             // The stock box runs up to the size of the chosen stack, and is never less than 1 even
             // when nothing is chosen.
-            _vendStockAmount = Amount(add, 1, Math.Max(1, placeable), Math.Max(1, placeable));
+            _vendStockAmount = AddSpinBox(add, 1, Math.Max(1, placeable), Math.Max(1, placeable));
 
             var take = Row();
             Btn(take, "Take out", () => TakeFromVending((int)(_vendTakeAmount?.Value ?? 1)))
                 .Disabled = v.Stock == 0;
-            _vendTakeAmount = Amount(take, 1, Math.Max(1, (int)v.Stock), Math.Max(1, (int)v.Stock));
+            _vendTakeAmount = AddSpinBox(take, 1, Math.Max(1, (int)v.Stock), Math.Max(1, (int)v.Stock));
 
             var pricing = Row();
             _vendMode = new OptionButton { FocusMode = Control.FocusModeEnum.None };
@@ -393,7 +393,7 @@ public partial class Hud : CanvasLayer
             _vendMode.Selected = v.PerLock ? 1 : 0;
             pricing.AddChild(_vendMode);
             pricing.AddChild(new Label { Text = "N =" });
-            _vendPrice = Amount(pricing, 0, 5000, v.Price);
+            _vendPrice = AddSpinBox(pricing, 0, 5000, v.Price);
             Btn(pricing, "Set price", () => PriceVending(_vendMode.Selected == 1, (int)(_vendPrice?.Value ?? 0)));
 
             var income = Row();
@@ -420,7 +420,7 @@ public partial class Hud : CanvasLayer
                 buy.AddChild(new Label { Text = "How many?" });
                 // The box steps by the lot size, so a per-lock buyer can only pick whole lots from
                 // each up to max.
-                _vendQuantity = Amount(buy, each, max, each, each);
+                _vendQuantity = AddSpinBox(buy, each, max, each, each);
                 _vendTotal = new Label();
                 buy.AddChild(_vendTotal);
                 _vendQuantity.ValueChanged += _ => UpdateVendTotal();
@@ -517,7 +517,15 @@ public partial class Hud : CanvasLayer
         }
         // Falling back to the selected hotbar slot happens only with no tool held, so a held tool
         // is never stocked.
-        return (int)Tool == (int)ToolId.None && _shown?[SelectedHotbarIndex] is not null ? SelectedHotbarIndex : null;
+        return (int)Tool == (int)HandTool.Item && _shown?[SelectedHotbarIndex] is not null ? SelectedHotbarIndex : null;
+    }
+
+    public void TakeFromVending(int quantity)
+    {
+        if (_vend is not null)
+        {
+            VendWithdrawRequested?.Invoke(new VendWithdraw(_vend.X, _vend.Y, (ushort)quantity));
+        }
     }
 
     public void PriceVending(bool perLock, int price)

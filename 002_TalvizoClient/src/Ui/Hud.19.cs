@@ -63,7 +63,7 @@ public partial class Hud : CanvasLayer
     /// </summary>
     private static readonly string[] ChatLogTabs = { "All", "World", "Megaphone", "Private" };
 
-    private readonly List<(string E, string Slash, Button B)> _paletteItems = new();
+    private readonly List<(string Id, string Name, Button Button)> _paletteItems = new();
 
     /// <summary>
     /// These hooks default to answers that mark nothing as worn, legendary or convertible, so the
@@ -121,7 +121,7 @@ public partial class Hud : CanvasLayer
         (StoreSection.Weather, "Weather", "Change your world's sky"),
         (StoreSection.Seeds, "Seeds", "Seed bundles to grow"),
         (StoreSection.Crates, "Crates", "Clothes, a few at random"),
-        (StoreSection.Outfits, "Outfits", "Whole looks in one go"),
+        (StoreSection.Sets, "Outfits", "Whole looks in one go"),
         (StoreSection.Showpieces, "Showpieces", "Rare things to show off"),
         (StoreSection.Laurels, "Laurels", "Bought with Laurels"),
     };
@@ -193,7 +193,7 @@ public partial class Hud : CanvasLayer
     /// </summary>
     private System.Func<string, string> _nameOf = id => id;
 
-    private readonly List<(PanelContainer, ScrollContainer, Control)> _fitted = new();
+    private readonly List<(PanelContainer panel, ScrollContainer frame, Control narrow)> _fitted = new();
     private readonly List<(TextureButton, string)> _iconButtons = new();
 
     public int Level { get; private set; } = 1;
@@ -204,7 +204,7 @@ public partial class Hud : CanvasLayer
     private int _staffSlot = -1;
     private string _storeTheme = "default";
     public IReadOnlyList<string> StorePreviewWorn { get; private set; } = Array.Empty<string>();
-    private readonly List<(WireOffer, PanelContainer, Label)> _storeCards = new();
+    private readonly List<(WireOffer offer, PanelContainer card, Label price)> _storeCards = new();
     private readonly Dictionary<string, Texture2D> _storePatterns = new();
     private readonly List<(Control, string)> _storeInked = new();
     /// <summary>
@@ -221,7 +221,7 @@ public partial class Hud : CanvasLayer
     private double _patientBoxLeft = -1;
     private readonly List<TradeSlotView> _mySlots = new();
     private readonly List<TradeSlotView> _theirSlots = new();
-    private readonly List<(int, int)> _myOffer = new();
+    private readonly List<(int Slot, int Quantity)> _myOffer = new();
     private int _worldNameSlot = -1;
 
     /// <summary>

@@ -400,7 +400,7 @@ public partial class Hud : CanvasLayer
         // marks as staying in the bag and caps the list at 40 chips. Without ItemRules, nothing is
         // filtered out.
         var held = Enumerable.Range(0, InventorySlots)
-            .Select(n => SlotItem(n)).OfType<string>().Distinct()
+            .Select(n => ItemIdAt(n)).OfType<string>().Distinct()
             .Where(id => ItemRules?.Get(id) is not { StaysInBag: true })
             .Take(40).ToList();
         // The grid is still built, empty, and line 437 keeps it hidden in that case.

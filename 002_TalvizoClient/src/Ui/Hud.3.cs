@@ -1,4 +1,5 @@
 using Godot;
+using static Godot.Control;
 using Talvizo.Client.Presentation;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Protocol;
@@ -93,7 +94,7 @@ public partial class Hud : CanvasLayer
                     FocusMode = Control.FocusModeEnum.None,
                     SizeFlagsVertical = SizeFlags.ShrinkCenter,
                 };
-                remove.Pressed += () => ManageBoard(BoardOp.RemoveNote, note_);
+                remove.Pressed += () => ManageBoard(BoardOp.Remove, note_);
                 row.AddChild(remove);
             }
             _boardNotes.AddChild(row);
@@ -246,7 +247,7 @@ public partial class Hud : CanvasLayer
         buttons.AddThemeConstantOverride("h_separation", 6);
         var actions = new (string Label, StaffCommand Command)[]
         {
-            ("Watch", StaffCommand.Spectate),
+            ("Watch", StaffCommand.Watch),
             ("Go to", StaffCommand.Summon),
             ("History", StaffCommand.History),
         };
@@ -257,9 +258,9 @@ public partial class Hud : CanvasLayer
             buttons.AddChild(button);
         }
         var banAccount = new Button { Text = "Ban", FocusMode = Control.FocusModeEnum.None };
-        banAccount.Pressed += () => AskCaseBan(StaffCommand.BanPlayer);
+        banAccount.Pressed += () => AskCaseBan(StaffCommand.Ban);
         var banWhole = new Button { Text = "Ban computer", FocusMode = Control.FocusModeEnum.None };
-        banWhole.Pressed += () => AskCaseBan(StaffCommand.BanAccount);
+        banWhole.Pressed += () => AskCaseBan(StaffCommand.BanPc);
         _casePick = new Button
         {
             Text = "Pick and ban", ToggleMode = true,
@@ -423,7 +424,7 @@ public partial class Hud : CanvasLayer
         _caseWeb.Picked = null;
         _caseWeb.QueueRedraw();
         _caseBanKind = kind;
-        _caseBanWhat.Text = kind == StaffCommand.BanAccount
+        _caseBanWhat.Text = kind == StaffCommand.BanPc
             ? "Ban " + target + " and their computers for"
             : "Ban " + target + " for";
         _caseBanRow.Visible = true;
@@ -432,7 +433,7 @@ public partial class Hud : CanvasLayer
     private void ShowCaseBanRow()
     {
         // Picked bans are always per player. A picked set never bans computers.
-        _caseBanKind = StaffCommand.BanPlayer;
+        _caseBanKind = StaffCommand.Ban;
         // The row only shows while picking with at least one name. Emptying the pick hides it
         // again.
         _caseBanRow.Visible = _casePick.ButtonPressed && _casePicked.Count > 0;
@@ -613,24 +614,24 @@ public partial class Hud : CanvasLayer
     {
         switch (kind)
         {
-            case SystemMessageKind.Broadcast:
+            case SystemMessageKind.Notice:
                 AddLine("[Server] " + text, UiTheme.Chat.Server);
-                // The three broadcast kinds also flash on screen. Event, Moderation and the
+                // The three broadcast kinds also flash on screen. Achievement, StaffReply and the
                 // default kind only go to the log.
                 Flash(text);
                 return;
-            case SystemMessageKind.StaffBroadcast:
+            case SystemMessageKind.StaffNotice:
                 AddLine("[Staff] " + text, UiTheme.Chat.Staff);
                 Flash(text);
                 return;
-            case SystemMessageKind.EventBroadcast:
+            case SystemMessageKind.WorldEvent:
                 AddLine("[Event] " + text, UiTheme.Chat.Event);
                 Flash(text);
                 return;
-            case SystemMessageKind.Event:
+            case SystemMessageKind.Achievement:
                 AddLine(text, UiTheme.Chat.Event);
                 return;
-            case SystemMessageKind.Moderation:
+            case SystemMessageKind.StaffReply:
                 AddLine(text, UiTheme.Chat.Staff);
                 return;
             // A warning is logged as well as shown, so it is still in the chat after the dialog is

@@ -96,12 +96,12 @@ public partial class Hud : CanvasLayer
     }
 
     /// <param name="role">Coloured like their nametag.</param>
-    public void AddChat(string from, string text, StaffRole role = StaffRole.None,
+    public void AddChat(string from, string text, StaffRole role = StaffRole.Player,
         string? tone = null, Color? worldColour = null, string? title = null)
     {
         // A world colour applies only to players with no staff role; staff names always take their
         // role colour.
-        Color nameColour = role == StaffRole.None && worldColour is { } c
+        Color nameColour = role == StaffRole.Player && worldColour is { } c
             ? c : PlayerAvatar.NameColor(role);
         AddLine(new ChatLine(
         [
@@ -508,7 +508,7 @@ public partial class Hud : CanvasLayer
             // Does nothing when no staff log is showing.
             if (_staffChatLog is { } showing)
                 StaffCommandRequested?.Invoke(new StaffCommandRequest(
-                    StaffCommand.ShowChatLog, showing.Target,
+                    StaffCommand.ChatLog, showing.Target,
                     (uint)System.Math.Min(3000, showing.Lines.Count + 200), ""));
         };
         body.AddChild(_chatLogMore);
@@ -544,6 +544,26 @@ public partial class Hud : CanvasLayer
     {
         _chatLogTab = tab;
         RefreshChatLog();
+    }
+
+    /// <summary>Redraws the open chat log: its heading, the tabs, the lines of the chosen tab and Load more.</summary>
+    void RefreshChatLog()
+    {
+        if (_staffChatLog is not { } log) return;
+        _chatLogTitle.Text = log.Target;
+        _chatLogLine.Text = $"{log.Lines.Count:N0} line{(log.Lines.Count == 1 ? "" : "s")}";
+        Clear(_chatLogTabs);
+        foreach (var tab in ChatLogTabs)
+        {
+            var button = new Button { Text = tab, ToggleMode = true, ButtonPressed = tab == _chatLogTab, FocusMode = Control.FocusModeEnum.None };
+            button.Pressed += () => ShowChatLogTab(tab);
+            _chatLogTabs.AddChild(button);
+        }
+        Clear(_chatLogRows);
+        foreach (var line in log.Lines.Where(InChatLogTab))
+            _chatLogRows.AddChild(ChatLogRow(line));
+        // Load more asks for at most 3000 lines, so it goes once that many are shown.
+        _chatLogMore.Visible = log.More && log.Lines.Count < 3000;
     }
 
     Control ChatLogRow(ChatLogLine l)

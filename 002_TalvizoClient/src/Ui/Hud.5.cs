@@ -37,7 +37,7 @@ public partial class Hud : CanvasLayer
             Visible  = false,
             MouseFilter = Control.MouseFilterEnum.Stop
         };
-        _palette.AddThemeStyleboxOverride("panel", MakeStyle(UiTheme.Panel, SlotBorder, border: 2));
+        _palette.AddThemeStyleboxOverride("panel", MakeStyle(UiTheme.Panel, SlotBorder, width: 2));
         var margin = new MarginContainer();
         foreach (var side in new[] { "left", "top", "right", "bottom" })
             margin.AddThemeConstantOverride($"margin_{side}", 6);
@@ -231,7 +231,7 @@ public int? DropSlot()
 {
     if (PickedClothesSlot is int picked) return picked;
     // This assumes the selected hotbar index is also a bag slot index in the shown list.
-    return Tool == HandTool.None && _shown?[SelectedHotbarIndex] is not null
+    return Tool == HandTool.Item && _shown?[SelectedHotbarIndex] is not null
         ? SelectedHotbarIndex
         : null;
 }
@@ -242,14 +242,14 @@ public int? DropSlot()
     /// clothes being moved.</summary>
     public void SelectTool(HandTool tool)
     {
-        // Clothes are put down even when the chosen tool is None or already in hand.
+        // Clothes are put down even when the chosen tool is Item or already in hand.
         if (_pickedClothes is not null)
         {
             _pickedClothes = null;
             RefreshSelection();
         }
-        // None never replaces the current tool; it only puts down clothes.
-        if (tool == HandTool.None || tool == Tool) return;
+        // Item never replaces the current tool; it only puts down clothes.
+        if (tool == HandTool.Item || tool == Tool) return;
         Tool = tool;
         RefreshSelection();
         ShowToolName();

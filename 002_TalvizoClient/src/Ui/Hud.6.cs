@@ -120,7 +120,7 @@ public partial class Hud : CanvasLayer
         stack.AddChild(_inventoryClip);
         _root.AddChild(_drawer);
         // The drawer sits at the bottom centre and grows upward.
-        _drawer.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.CenterBottom, Control.LayoutPresetMode.MinSize);
+        _drawer.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.CenterBottom, Control.LayoutPresetMode.Minsize);
         _drawer.GrowVertical = Control.GrowDirection.Begin;
         _drawer.GrowHorizontal = Control.GrowDirection.Both;
         // Layout is deferred until the containers have sizes for their children.
@@ -414,6 +414,86 @@ public partial class Hud : CanvasLayer
     }
 
     public int LegendarySlotsShown { get; private set; }
+
+    /// <summary>
+    /// One slot: the panel with its icon, count and worn mark. A double click and a drop act on
+    /// <paramref name="index"/>; a click holds the stack only for a bag slot, the hotbar wires its own.
+    /// </summary>
+    private SlotView MakeSlot(int index, bool inventory = false)
+    {
+        var panel = new SlotPanel
+        {
+            SlotIndex = index,
+            CustomMinimumSize = new Vector2(SlotPixels, SlotPixels),
+            HasItem = i => _shown?[i] is not null,
+        };
+        panel.AddThemeStyleboxOverride("panel", MakeStyle(SlotFill, SlotBorder));
+        // Draw sets the icon's insets from these full-rect anchors.
+        var icon = new TextureRect
+        {
+            ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+            StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            TextureFilter = CanvasItem.TextureFilterEnum.Nearest,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
+        };
+        icon.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+        panel.AddChild(icon);
+        var count = new Label { HorizontalAlignment = HorizontalAlignment.Right, MouseFilter = Control.MouseFilterEnum.Ignore };
+        count.AddThemeFontSizeOverride("font_size", 10);
+        count.AddThemeConstantOverride("outline_size", 3);
+        count.AddThemeColorOverride("font_outline_color", Outline);
+        count.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.BottomRight, Control.LayoutPresetMode.Minsize, 2);
+        // Growing from the start keeps the count pinned to the corner as its text gets wider.
+        count.GrowHorizontal = Control.GrowDirection.Begin;
+        count.GrowVertical = Control.GrowDirection.Begin;
+        panel.AddChild(count);
+        var worn = new ColorRect
+        {
+            Color = WornColor,
+            Size = new Vector2(5, 5),
+            Position = new Vector2(3, 3),
+            Visible = false,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
+        };
+        panel.AddChild(worn);
+        panel.DoubleClicked += () => RequestDoubleClick(index);
+        panel.Dropped += (from, shift) => RequestMove(from, index, shift);
+        if (inventory) panel.Clicked += () => ClickInventorySlot(index);
+        return new SlotView(panel, icon, count, worn);
+    }
+
+    /// <summary>
+    /// Legendary stacks pulse their frame between the slot border and gold. The frame is one shared
+    /// style, so a colour change restyles every legendary slot at once.
+    /// </summary>
+    private void ShimmerLegendary(double delta)
+    {
+        // A slot whose stack stopped being legendary gets its plain frame back; RefreshSelection
+        // redraws every frame, the selection mark included.
+        if (_shimmering.RemoveWhere(p => !_legendaryPanels.Contains(p)) > 0) RefreshSelection();
+        LegendarySlotsShown = _legendaryPanels.Count(p => p.IsVisibleInTree());
+        _shimmer += delta;
+        _shimmerStep += delta;
+        // The frame changes colour about twenty times a second, not on every frame.
+        if (LegendarySlotsShown == 0 || _shimmerStep < 0.05) return;
+        _shimmerStep = 0;
+        _shimmerFrame ??= MakeStyle(SlotFill, LegendaryGold);
+        _shimmerFrame.BorderColor = SlotBorder.Lerp(LegendaryGold, 0.5f + 0.5f * Mathf.Sin((float)_shimmer * 4f));
+        var picked = PickedClothesSlot;
+        foreach (var panel in _legendaryPanels)
+        {
+            var index = panel is SlotPanel slot ? slot.SlotIndex : -1;
+            // The selected slot keeps its selection frame.
+            if (picked is { } s ? index == s : Tool == HandTool.Item && index == SelectedHotbarIndex)
+            {
+                _shimmering.Remove(panel);
+                continue;
+            }
+            if (!panel.IsVisibleInTree()) continue;
+            panel.AddThemeStyleboxOverride("panel", _shimmerFrame);
+            _shimmering.Add(panel);
+        }
+    }
 
     /// <summary>Where a slot's stack count sits on screen.</summary>
     public (Rect2 Count, Rect2 Slot, string Text) SlotCountLayout(int slot) => (_inventorySlots[slot].Count.GetGlobalRect(), _inventorySlots[slot].Panel.GetGlobalRect(), _inventorySlots[slot].Count.Text);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using static Godot.Control;
 using Talvizo.Client.Presentation;
 using Talvizo.Core.Items;
 using Talvizo.Core.Protocol;
@@ -12,7 +13,7 @@ namespace Talvizo.Client.Ui;
 /// <summary>The game's interface, drawn over the world.</summary>
 public partial class Hud : CanvasLayer
 {
-    private static StyleBoxFlat MakeStyle(Color fill, Color border, int width) => new StyleBoxFlat
+    private static StyleBoxFlat MakeStyle(Color fill, Color border, int width = 2) => new StyleBoxFlat
     {
         BgColor = fill,
         BorderColor = border,
@@ -355,7 +356,7 @@ public partial class Hud : CanvasLayer
     {
         // Putting needs the inventory tool and an item in the selected hotbar slot. That slot
         // index goes out as a byte.
-        if (Tool != Tool.Inventory || _shown?[SelectedHotbarIndex] is null)
+        if (Tool != HandTool.Item || _shown?[SelectedHotbarIndex] is null)
         {
             Flash("Click an item in your inventory first.");
             return;
@@ -483,11 +484,11 @@ public partial class Hud : CanvasLayer
     private void CloseStaleItemDialogs()
     {
         // An offer closes as soon as its slot stops holding the stamped item. A drop is judged by
-        // BagMoved instead.
+        // DropSlotStale instead.
         if (_dropDialog is { Visible: true }
-            && (_amountForTrade ? !(_dropSlot >= 0 && _shown?[_dropSlot]?.ItemId == _dropItem) : BagMoved(_dropSlot, _dropItem)))
+            && (_amountForTrade ? !(_dropSlot >= 0 && _shown?[_dropSlot]?.ItemId == _dropItem) : DropSlotStale(_dropSlot, _dropItem)))
             CloseDropDialog();
-        if (_recycleDialog is { Visible: true } && BagMoved(_recycleSlot, _recycleItem)) CloseRecycleDialog();
+        if (_recycleDialog is { Visible: true } && DropSlotStale(_recycleSlot, _recycleItem)) CloseRecycleDialog();
     }
 
     public void CloseDropDialog()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using static Godot.Control;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Items;
 using Talvizo.Core.Protocol;
@@ -129,7 +130,7 @@ public partial class Hud : CanvasLayer
         _emojiChoices.Clear();
         if (_emojiWord is { } word)
         {
-            string typed = text[word.start..word.end];
+            string typed = text[word.Start..word.End];
             string name = typed.Trim(':');
             // Admin-only emojis are offered only to admins; a lone ":" lists everything allowed.
             _emojiChoices.AddRange(ChatEmojis.All
@@ -187,7 +188,7 @@ public partial class Hud : CanvasLayer
         line.AddThemeConstantOverride("separation", 8);
         line.AddChild(new TextureRect
         {
-            Texture = EmojiArt.Texture(_assets, emoji),
+            Texture = EmojiArt.Texture(_assets, emoji, OwnLook?.Invoke().Tone ?? ""),
             CustomMinimumSize = new Vector2(20, 20),
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
@@ -262,6 +263,23 @@ public partial class Hud : CanvasLayer
         // wraps to the last.
         _emojiChosen = (_emojiChosen + by + _emojiChoices.Count) % _emojiChoices.Count;
         ShowEmojiChosen();
+    }
+
+    /// <summary>Marks the chosen suggestion and scrolls it into view.</summary>
+    private void ShowEmojiChosen()
+    {
+        // The rows of the last rebuild are freed only at the end of the frame, so they are skipped.
+        var rows = _emojiRows.GetChildren().OfType<Control>().Where(r => !r.IsQueuedForDeletion()).ToList();
+        for (int i = 0; i < rows.Count; i++)
+        {
+            rows[i].AddThemeStyleboxOverride("panel", i == _emojiChosen
+                ? UiTheme.Box(new Color(UiTheme.Accent, 0.25f), UiTheme.Accent, 1, 4, 0)
+                : new StyleBoxEmpty());
+        }
+        if (_emojiChosen < rows.Count)
+        {
+            _emojiScroll.EnsureControlVisible(rows[_emojiChosen]);
+        }
     }
 
     /// <summary>With suggestions open, Up/Down choose, Tab/Enter put in (web twin: the control block).</summary>

@@ -172,7 +172,7 @@ public partial class Hud : CanvasLayer
 		}
 
 		// Requests come first — they are waiting on you.
-		var requests = list.Entries.Where(e => e.Kind == FriendKind.Request).ToList();
+		var requests = list.Entries.Where(e => e.Kind == FriendKind.Incoming).ToList();
 		if (requests.Count > 0)
 		{
 			Heading("Friend requests");
@@ -206,7 +206,7 @@ public partial class Hud : CanvasLayer
 			_friendRows.AddChild(Row(e.Name, status, e.Role, buttons.ToArray()));
 		}
 
-		var asked = list.Entries.Where(e => e.Kind == FriendKind.Sent).ToList();
+		var asked = list.Entries.Where(e => e.Kind == FriendKind.Outgoing).ToList();
 		if (asked.Count > 0)
 		{
 			Heading("Waiting for them to accept");
@@ -372,17 +372,17 @@ public partial class Hud : CanvasLayer
 				AddAction("Message", () => StartMessage(name));
 				AddAction("Remove friend", () => FriendRemoved?.Invoke(name));
 				break;
-			case FriendKind.Request:
+			case FriendKind.Incoming:
 				AddAction("Accept friend request", () => FriendResponded?.Invoke(name, true));
 				break;
-			case FriendKind.Sent:
+			case FriendKind.Outgoing:
 				AddAction("Cancel friend request", () => FriendRemoved?.Invoke(name));
 				break;
 			default:
-				AddAction("Add friend", () => AddFriend(name));
+				AddAction("Add friend", () => FriendRequested?.Invoke(name));
 				break;
 		}
-		AddAction("Trade", () => OpenTrade(name));
+		AddAction("Trade", () => AskTrade(name));
 
 		// Wrenching a visitor out of your world — only its owner can, and only plain players.
 		// Checked against nothing: the server decides, and says no when it should.
@@ -405,7 +405,7 @@ public partial class Hud : CanvasLayer
 		// Staff may act on anyone below them. The server decides; this panel only offers.
 		else if (OwnRole >= StaffRole.Moderator && StaffRules.Outranks(OwnRole, role))
 		{
-			AddStaffAction("Mute 10 min", StaffCommand.Silence);
+			AddStaffAction("Mute 10 min", StaffCommand.Mute);
 			AddStaffAction("Freeze 10 s", StaffCommand.Freeze);
 			AddStaffAction("Pull to me", StaffCommand.Pull);
 			AddStaffAction("Kick from world", StaffCommand.Kick);
@@ -430,6 +430,32 @@ public partial class Hud : CanvasLayer
 			GetTree().CreateTimer(SelfPanelWaitSeconds).Timeout += ShowWaitingSelfPanel;
 		}
 		else { _selfPanelWaiting = false; _playerPanel.Visible = true; }
+	}
+
+	/// <summary>One button on the player panel.</summary>
+	private void AddAction(string text, Action pressed)
+	{
+		var button = new Button { Text = text, FocusMode = Control.FocusModeEnum.None };
+		button.Pressed += pressed;
+		_playerActions.AddChild(button);
+	}
+
+	/// <summary>A world owner's button, in its own colour; marked so OwnerButtonsShown finds it.</summary>
+	private void AddDangerAction(string text, StaffCommand cmd, Color colour)
+	{
+		var button = new Button { Text = text, FocusMode = Control.FocusModeEnum.None };
+		button.AddThemeColorOverride("font_color", colour);
+		button.SetMeta("owner", true);
+		button.Pressed += () => AskStaff(cmd, _playerShown ?? "", 0, "");
+		_playerActions.AddChild(button);
+	}
+
+	/// <summary>A staff button: the command goes to the player the panel shows.</summary>
+	private void AddStaffAction(string text, StaffCommand cmd, uint number = 0, string detail = "")
+	{
+		var button = new Button { Text = text, FocusMode = Control.FocusModeEnum.None };
+		button.Pressed += () => AskStaff(cmd, _playerShown ?? "", number, detail);
+		_playerActions.AddChild(button);
 	}
 
 	/// <summary>Open the own-character panel that was held back, if it still is.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using static Godot.Control;
 using Talvizo.Core.Items;
 using Talvizo.Core.Protocol;
 using Talvizo.Client.Presentation;
@@ -200,10 +201,10 @@ public partial class Hud
 
     private static string GoalText(WireGoal g) => g.Stat switch
     {
-        Stat.BlocksBroken => $"Break {g.Target:N0} blocks",
-        Stat.TreesHarvested => $"Harvest {g.Target:N0} trees",
-        Stat.SkewerSplices => $"Splice {g.Target:N0} trees",
-        Stat.GemsCollected => $"Collect {g.Target:N0} gems",
+        Stat.Breaks => $"Break {g.Target:N0} blocks",
+        Stat.Harvests => $"Harvest {g.Target:N0} trees",
+        Stat.Splices => $"Splice {g.Target:N0} trees",
+        Stat.Gems => $"Collect {g.Target:N0} gems",
         _ => g.Id,
     };
 

@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using static Godot.Control;
 using Talvizo.Core.Protocol;
 
 namespace Talvizo.Client.Ui;

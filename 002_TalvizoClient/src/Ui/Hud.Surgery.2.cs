@@ -95,7 +95,7 @@ public partial class Hud
         // With no inventory in view every tool counts as zero held.
         var totals = _shown?.Totals() ?? new Dictionary<string, int>();
         // A null operation counts as not ongoing, so every tool button is disabled.
-        bool open = _surgery?.Outcome == SurgeryOutcome.Ongoing;
+        bool open = _surgery?.Outcome == SurgeryOutcome.None;
         bool practice = _surgery?.Practice == true;
         foreach (var slot in _surgeryTools)
         {
@@ -131,13 +131,13 @@ public partial class Hud
             shown.Pulse == 0 || shown.Pain >= 3 ? Bad
                 : shown.Pulse == 2 && shown.Pain <= 1 ? Good
                 : Worrying);
-        // Any outcome not listed, including Ongoing, adds no ending.
+        // Any outcome not listed, including None, adds no ending.
         string end = shown.Outcome switch
         {
-            SurgeryOutcome.Finished => "  You're saved!",
-            SurgeryOutcome.Failed => "  The operation failed.",
-            SurgeryOutcome.Abandoned => "  Your surgeon gave up.",
-            SurgeryOutcome.Cancelled => "  The operation was called off.",
+            SurgeryOutcome.Saved => "  You're saved!",
+            SurgeryOutcome.Lost => "  The operation failed.",
+            SurgeryOutcome.GaveUp => "  Your surgeon gave up.",
+            SurgeryOutcome.CalledOff => "  The operation was called off.",
             _ => "",
         };
         // Trim drops the leading spaces of the ending when the result text is empty.
@@ -148,7 +148,7 @@ public partial class Hud
         // Shrinks the box to fit after the result line may have been hidden.
         _patientBox.ResetSize();
         // A live operation stays on screen; a finished one times out.
-        _patientBoxLeft = shown.Outcome == SurgeryOutcome.Ongoing ? -1 : 5.0;
+        _patientBoxLeft = shown.Outcome == SurgeryOutcome.None ? -1 : 5.0;
     }
 
     private void ProcessSurgery(double delta)

@@ -17,7 +17,7 @@ public partial class Hud
     /// With no case at all this is false, not true, so HideSurgery keeps nothing and closes nothing
     /// by mistake.
     /// </summary>
-    public bool SurgeryEnded => _surgery is not null && _surgery.Outcome is not SurgeryOutcome.InProgress;
+    public bool SurgeryEnded => _surgery is not null && _surgery.Outcome is not SurgeryOutcome.None;
 
     /// The last step's words, as the screen shows them.
     public string SurgerySubtitleShown => _surgerySubtitle!.Text;
@@ -61,8 +61,8 @@ public partial class Hud
         // using ordinal comparison, so the button order stays the same whatever order the catalog
         // lists them in. One tool can get several slots when several items share it.
         _surgeryToolItems = items.Items
-            .Where(i => i.Surgical != SurgeryTool.None)
-            .Select(i => (Tool: i.Surgical, Id: i.Id))
+            .Where(i => i.SurgeryTool is not null)
+            .Select(i => (Tool: i.SurgeryTool!.Value, Id: i.Id))
             .OrderBy(t => t.Tool).ThenBy(t => t.Id, System.StringComparer.Ordinal)
             .ToList();
         BuildSurgeryToolSlots();
@@ -287,7 +287,7 @@ public partial class Hud
             {
                 // A press only goes through while a case is in progress; after the end, or with no
                 // case at all, the buttons do nothing even if they still look enabled.
-                if (_surgery is { Outcome: SurgeryOutcome.InProgress }) SurgeryToolRequested?.Invoke(used);
+                if (_surgery is { Outcome: SurgeryOutcome.None }) SurgeryToolRequested?.Invoke(used);
             };
             _surgeryToolGrid!.AddChild(button);
             _surgeryTools.Add(new ToolSlot(tool, id, button, icon, count, label));
@@ -304,7 +304,7 @@ public partial class Hud
     public void ShowSurgery(SurgeryShown shown)
     {
         // A new case, an earlier step, or a screen opened afresh starts the seen lines over.
-        if (!_surgeryPanel!.Visible || _surgery is null || _surgery.Outcome != SurgeryOutcome.InProgress
+        if (!_surgeryPanel!.Visible || _surgery is null || _surgery.Outcome != SurgeryOutcome.None
             || _surgery.Patient != shown.Patient || _surgery.Case != shown.Case || shown.Step < _surgery.Step)
             _surgeryLines.Clear();
 
@@ -321,15 +321,15 @@ public partial class Hud
 
         FillSurgeryReadings(shown.Readings);
 
-        // Anything other than InProgress counts as ended, including outcomes the switch below does
+        // Anything other than None counts as ended, including outcomes the switch below does
         // not name, which show as "Called off".
-        var ended = shown.Outcome != SurgeryOutcome.InProgress;
+        var ended = shown.Outcome != SurgeryOutcome.None;
         _surgeryEnd!.Visible = ended;
         if (ended)
         {
             var (text, color) = shown.Outcome switch
             {
-                SurgeryOutcome.Cured => ("Saved!", Good),
+                SurgeryOutcome.Saved => ("Saved!", Good),
                 SurgeryOutcome.Lost => ("Lost", Bad),
                 SurgeryOutcome.GaveUp => ("Gave up", Worrying),
                 _ => ("Called off", UiTheme.Muted)
@@ -376,7 +376,7 @@ public partial class Hud
     {
         // The same X button means give up while the case runs and close once it is over; with no
         // case at all it just closes.
-        if (_surgery is { Outcome: SurgeryOutcome.InProgress }) SurgeryGiveUpRequested?.Invoke();
+        if (_surgery is { Outcome: SurgeryOutcome.None }) SurgeryGiveUpRequested?.Invoke();
         else HideSurgery();
     }
 
@@ -384,13 +384,13 @@ public partial class Hud
     private static string ToolBlurb(SurgeryTool tool) => tool switch
     {
         SurgeryTool.Gauze => "Press on a bleeding wound to slow it. Warm gauze helps frozen skin.",
-        SurgeryTool.Antiseptic => "Spray a dirty wound clean.",
-        SurgeryTool.Sedative => "Calm the patient: groggy and in a little less pain.",
+        SurgeryTool.Cleanse => "Spray a dirty wound clean.",
+        SurgeryTool.Calm => "Calm the patient: groggy and in a little less pain.",
         SurgeryTool.Suture => "Put a stitch in a clean cut.",
-        SurgeryTool.Excision => "Cut out what shouldn't be there. Calm them first.",
+        SurgeryTool.Scalpel => "Cut out what shouldn't be there. Calm them first.",
         SurgeryTool.Splint => "Set and splint a broken bone. Calm them first.",
-        SurgeryTool.Burncream => "Cool and soothe burns.",
-        SurgeryTool.Antitoxin => "Clear venom from the blood.",
+        SurgeryTool.BurnGel => "Cool and soothe burns.",
+        SurgeryTool.Antivenom => "Clear venom from the blood.",
         SurgeryTool.Paddles => "Start a stopped heart. Never on a beating one!",
         _ => ""
     };

@@ -91,10 +91,10 @@ public partial class Hud
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             });
             var take = new Button { Text = "Take", FocusMode = Control.FocusModeEnum.None };
-            // Each button captures its own fish, so a take asks for that fish's Seq rather than
-            // its position in the list.
+            // Each button captures its own fish, so a take asks for that fish's item and weight
+            // rather than its position in the list.
             WireFish which = f;
-            take.Pressed += () => TankTakeRequested?.Invoke(new TankTake(which.Seq));
+            take.Pressed += () => TankTakeRequested?.Invoke(new TankTake(_tankPort.X, _tankPort.Y, which.ItemId, which.Weight));
             row.AddChild(take);
             _tankRows.AddChild(row);
         }

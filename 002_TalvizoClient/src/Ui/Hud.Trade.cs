@@ -112,7 +112,7 @@ public partial class Hud
                         && index < _myOffer.Count)
                     {
                         // Setting the quantity to zero removes that item from the offer.
-                        SetOfferQuantity(_myOffer[index].Kind, 0);
+                        SetOfferQuantity(_myOffer[index].Slot, 0);
                     }
                 };
             }

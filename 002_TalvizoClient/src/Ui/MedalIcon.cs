@@ -21,9 +21,9 @@ public partial class MedalIcon : Control
     /// <summary>Core, rim and shade colours for a tier.</summary>
     public static (Color Core, Color Rim, Color Shade) Colours(AchievementTier tier) => tier switch
     {
-        AchievementTier.Platinum => (new(0.96f, 0.97f, 1.0f), new(0.75f, 0.79f, 0.86f), new(0.45f, 0.49f, 0.58f)),
+        AchievementTier.Silver => (new(0.96f, 0.97f, 1.0f), new(0.75f, 0.79f, 0.86f), new(0.45f, 0.49f, 0.58f)),
         AchievementTier.Gold => (new(1.0f, 0.94f, 0.60f), new(1.0f, 0.78f, 0.22f), new(0.66f, 0.42f, 0.08f)),
-        AchievementTier.Title => (new(1.0f, 0.92f, 1.0f), new(0.82f, 0.50f, 1.0f), new(0.42f, 0.18f, 0.62f)),
+        AchievementTier.Legendary => (new(1.0f, 0.92f, 1.0f), new(0.82f, 0.50f, 1.0f), new(0.42f, 0.18f, 0.62f)),
         _ => (new(1.0f, 0.84f, 0.66f), new(0.82f, 0.52f, 0.28f), new(0.48f, 0.26f, 0.12f)),
     };
 
@@ -49,9 +49,9 @@ public partial class MedalIcon : Control
         // ribbon: two tails peeking above the disc
         var ribbon = Tier switch
         {
-            AchievementTier.Platinum => new Color(0.25f, 0.45f, 0.85f),
+            AchievementTier.Silver => new Color(0.25f, 0.45f, 0.85f),
             AchievementTier.Gold => new Color(0.82f, 0.18f, 0.22f),
-            AchievementTier.Title => new Color(0.95f, 0.75f, 0.20f),
+            AchievementTier.Legendary => new Color(0.95f, 0.75f, 0.20f),
             _ => new Color(0.20f, 0.60f, 0.35f),
         };
         // Each tail runs from the top edge down to just above the disc; the second is the mirror

@@ -46,7 +46,7 @@ public static class GameBuild
         // A missing file gives the empty rules without parsing.
         if (!FileAccess.FileExists("res://data/achievements.json")) return AchievementRules.Empty;
         // Parse returns null rules on invalid input; errors are discarded here.
-        return AchievementRules.Parse(FileAccess.GetFileAsString("res://data/achievements.json")).rules
+        return AchievementRules.Parse(FileAccess.GetFileAsString("res://data/achievements.json")).Rules
             ?? AchievementRules.Empty; // a bad file → nothing to unlock, visibly
     }
 
@@ -56,7 +56,7 @@ public static class GameBuild
     /// empty when the file is missing or invalid.</summary>
     public static QuestRules Quests => _quests ??= !FileAccess.FileExists("res://data/quests.json")
         ? QuestRules.Empty
-        : QuestRules.Parse(FileAccess.GetFileAsString("res://data/quests.json")).rules
+        : QuestRules.Parse(FileAccess.GetFileAsString("res://data/quests.json")).Rules
             ?? QuestRules.Empty; // a bad file → no standing offers, visibly
 
     static LookRules _looks;
@@ -65,7 +65,7 @@ public static class GameBuild
     /// empty when the file is missing or invalid.</summary>
     public static LookRules Looks => _looks ??= !FileAccess.FileExists("res://data/looks.json")
         ? LookRules.Empty
-        : LookRules.Parse(FileAccess.GetFileAsString("res://data/looks.json")).rules
+        : LookRules.Parse(FileAccess.GetFileAsString("res://data/looks.json")).Rules
             ?? LookRules.Empty; // a bad catalog → no cosmetics, visibly
 
     /// <summary>
