@@ -25,7 +25,9 @@ public partial class LoginScreen : Control
     private Label _confirmLabel = null!;
     private Button _loginButton = null!;
     private Button _registerButton = null!;
-    private Label _status = null!;
+    // Made with the screen, so a message given before it enters the tree is already showing when
+    // _Ready decides whether to dial.
+    private readonly Label _status = new() { AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(280, 40) };
     private CheckBox _remember = null!;
     private PendingAction _pending = PendingAction.None;
     private string? _token;
@@ -138,7 +140,6 @@ public partial class LoginScreen : Control
         buttons.AddChild(_registerButton);
         box.AddChild(buttons);
 
-        _status = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(280, 40) };
         box.AddChild(_status);
 
         panel.AddChild(box);

@@ -342,8 +342,8 @@ public partial class Boot : Node
 
             ShowWorldSelect(null, joinAfter);
         };
-        Show(login);
         if (message is not null) login.ShowStatus(message);
+        Show(login);
     }
 
     /// <summary>

@@ -1,0 +1,82 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Godot;
+using Xunit;
+
+namespace Talvizo.Tests.Client;
+
+/// <summary>Runs of the game through its own start (the host and Boot), one at a time in this process.</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class Game
+{
+    public const string Name = "game";
+
+    public static readonly string Repo = FindRepo();
+    public static readonly string ClientDir = Path.Combine(Repo, "002_TalvizoClient");
+
+    /// <summary>A fresh user:// folder, as on a machine that never ran the game.</summary>
+    public static string NewUserDir() => Directory.CreateTempSubdirectory("talvizo-user-").FullName;
+
+    /// <summary>Starts the game with these steps for the player's hands and eyes; the exit code and what it printed.</summary>
+    public static (int Code, string Output) Run(string userDir, IEnumerable<string> steps, params string[] gameFlags)
+    {
+        var script = Path.GetTempFileName();
+        File.WriteAllLines(script, steps);
+        global::Godot.StandIn.UserDataDir = userDir;
+        var output = new StringWriter();
+        var code = GodotHost.Host.Run(["--path", ClientDir, "--script", script, "--", .. gameFlags], output, output);
+        return (code, output.ToString());
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static string FindRepo()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+            if (File.Exists(Path.Combine(dir.FullName, "Talvizo.sln"))) return dir.FullName;
+        throw new InvalidOperationException("Talvizo.sln not found above the tests.");
+    }
+}
+
+/// <summary>The game-server stand-in in a process of its own on a free loopback port.</summary>
+public sealed class Server : IDisposable
+{
+    private readonly Process _process;
+    public readonly int Port = Game.FreePort();
+    public string Url => $"ws://127.0.0.1:{Port}";
+
+    public Server(params string[] flags)
+    {
+        var dll = typeof(Talvizo.StandIn.Server.Program).Assembly.Location;
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Game.Repo, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in (string[])[dll, "--server", "--no-db", "--port", Port.ToString(), .. flags]) start.ArgumentList.Add(a);
+        _process = Process.Start(start)!;
+        var listening = new ManualResetEventSlim();
+        _process.OutputDataReceived += (_, e) => { if (e.Data?.Contains("listening") == true) listening.Set(); };
+        _process.ErrorDataReceived += (_, _) => { };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        if (!listening.Wait(TimeSpan.FromSeconds(30))) throw new InvalidOperationException("The server stand-in did not start.");
+    }
+
+    /// <summary>Stops it the way Ctrl+C does.</summary>
+    public void Stop()
+    {
+        Process.Start("kill", ["-INT", _process.Id.ToString()])!.WaitForExit();
+        _process.WaitForExit(10_000);
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) _process.Kill();
+        _process.Dispose();
+    }
+}
