@@ -9,7 +9,7 @@ using Talvizo.Core.World;
 
 namespace Talvizo.StandIn.Server;
 
-public sealed class Account
+public sealed partial class Account
 {
     public string Name;
     public byte[] Salt;

@@ -12,7 +12,7 @@ using Talvizo.Shared.Networking;
 
 namespace Talvizo.StandIn.Server;
 
-public sealed class Session
+public sealed partial class Session
 {
     public long Peer;
     public uint Sequence;
@@ -114,7 +114,9 @@ public partial class ServerBoot : Node
 
     private void Handle(Session s, uint sequence, IClientMessage message)
     {
-        if (Play(s, sequence, message)) return;
+        // Each area of the game answers its own messages in a file of its own.
+        if (Play(s, sequence, message) || Bag(s, sequence, message) || Social(s, sequence, message)
+            || Objects(s, sequence, message) || Staff(s, sequence, message) || Link(s, sequence, message)) return;
         switch (message)
         {
             case RegisterRequest r:

@@ -19,7 +19,7 @@ public sealed class Damage
     public ulong LastMs;
 }
 
-public sealed class World
+public sealed partial class World
 {
     public const int Width = 100, Height = 60;
     public readonly string Name;

@@ -29,6 +29,31 @@ public sealed class Game
         return (code, output.ToString());
     }
 
+    /// <summary>Starts the game and leaves it running, so a test can look inside it between steps.</summary>
+    public static Playing Start(string userDir, params string[] gameFlags)
+    {
+        global::Godot.StandIn.ResourceRoot = ClientDir;
+        global::Godot.StandIn.UserArgs = gameFlags;
+        global::Godot.StandIn.Export = false;
+        global::Godot.StandIn.UserDataDir = userDir;
+        var tree = new SceneTree();
+        return new Playing(tree, GodotHost.Host.StartBoot(tree));
+    }
+
+    /// <summary>Another player: the game in a process of its own, running these steps to the end.</summary>
+    public static Process Beside(string userDir, IEnumerable<string> steps, params string[] gameFlags)
+    {
+        var script = Path.GetTempFileName();
+        File.WriteAllLines(script, steps);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["XDG_DATA_HOME"] = userDir;
+        foreach (var a in (string[])[typeof(GodotHost.Host).Assembly.Location, "--path", ClientDir, "--script", script, "--", .. gameFlags])
+            start.ArgumentList.Add(a);
+        var process = Process.Start(start)!;
+        process.BeginErrorReadLine();
+        return process;
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -43,6 +68,38 @@ public sealed class Game
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
             if (File.Exists(Path.Combine(dir.FullName, "Talvizo.sln"))) return dir.FullName;
         throw new InvalidOperationException("Talvizo.sln not found above the tests.");
+    }
+}
+
+/// <summary>A game started in this process, its tree stepped only while steps run.</summary>
+public sealed class Playing(SceneTree tree, Node boot) : IDisposable
+{
+    public readonly SceneTree Tree = tree;
+    public readonly Node Boot = boot;
+
+    /// <summary>Runs these steps as the game runs; what they printed.</summary>
+    public string Steps(params string[] steps)
+    {
+        var output = new StringWriter();
+        var code = GodotHost.Host.RunSteps(Tree, steps, output, output);
+        Assert.True(code == 0, $"The steps ended with {code}:\n{output}");
+        return output.ToString();
+    }
+
+    public T Find<T>() where T : Node => Find<T>(Tree.Root);
+
+    private static T Find<T>(Node node) where T : Node
+    {
+        if (node is T found) return found;
+        foreach (var child in node.GetChildren())
+            if (Find<T>(child) is { } inner) return inner;
+        return null;
+    }
+
+    public void Dispose()
+    {
+        Tree.Quit();
+        Tree.Step(1.0 / 60);
     }
 }
 
