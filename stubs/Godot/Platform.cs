@@ -77,12 +77,22 @@ namespace Godot
 
         public static void Alert(string text, string title = "Alert!") => Console.Error.WriteLine($"{title}: {text}");
 
-        /// <summary>Starts the program for real; its process id, or -1.</summary>
+        /// <summary>
+        /// Starts the program for real; its process id, or -1. The engine's own executable starts as the same
+        /// game (the host's --path and --export go first), as an exported game finds its own pack again.
+        /// </summary>
         public static int CreateProcess(string path, string[] arguments, bool openConsole = false)
         {
             try
             {
                 var start = new ProcessStartInfo(path) { UseShellExecute = false };
+                if (path == GetExecutablePath())
+                {
+                    start.ArgumentList.Add("--path");
+                    start.ArgumentList.Add(StandIn.ResourceRoot);
+                    if (StandIn.Export)
+                        start.ArgumentList.Add("--export");
+                }
                 foreach (string argument in arguments ?? Array.Empty<string>())
                     start.ArgumentList.Add(argument);
                 using Process process = Process.Start(start);

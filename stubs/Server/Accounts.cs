@@ -21,7 +21,7 @@ public sealed partial class Account
     public List<string> Worn;
 }
 
-public sealed class Accounts
+public sealed partial class Accounts
 {
     private readonly Dictionary<string, Account> _byName = new();
     private readonly Dictionary<string, Account> _remember = new();

@@ -4,6 +4,7 @@
 // the Core's items and inventory; drops are picked up by walking over them; chat goes to everyone in
 // the world.
 using Godot;
+using Talvizo.Core.Auth;
 using Talvizo.Core.Items;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.Simulation;
@@ -58,6 +59,7 @@ public partial class ServerBoot
     {
         if (account.Inventory is not null) return;
         account.Inventory = new Inventory(_items);
+        account.Gems = StartingGems;
         account.Worn = StarterOutfit.Where(id => _items.Get(id) is not null).ToList();
         foreach (var id in account.Worn)
             if (account.Inventory.PlanAdd(id, 1) is { } plan) account.Inventory.Apply(plan);
@@ -116,7 +118,9 @@ public partial class ServerBoot
                 }
                 Move(s);
                 PickUp(s, world);
+                Watch(s, world);
             }
+            Dev(world);
             if (_tick % SnapshotEveryTicks == 0) SendSnapshots(world);
         }
     }
@@ -129,7 +133,7 @@ public partial class ServerBoot
         foreach (var chunk in world.Chunks) Send(s, world.Snapshot(chunk));
         foreach (var drop in world.Drops.Values) Send(s, Spawned(drop));
         var spawned = Spawned(s);
-        Send(s, spawned);
+        Send(s, spawned with { Role = s.Account.Role });
         foreach (var other in InWorld(world).Where(p => p != s))
         {
             Send(s, Spawned(other));
@@ -139,6 +143,9 @@ public partial class ServerBoot
         var gear = Gear.From(_items, s.Account.Worn);
         Send(s, new YourGear(s.Account.Worn, (byte)gear.AirJumps, gear.RunSpeedPermille, (byte)gear.BreakBonus,
             gear.SlowFall));
+        SendStatus(s);
+        ShowObjects(s);
+        SendProgress(s);
     }
 
     /// <summary>Runs the queued inputs, each one tick of the Core's simulation, as many as the ticks
@@ -148,7 +155,7 @@ public partial class ServerBoot
         s.Credit = Math.Min(s.Credit + 1, MaxQueuedInputs);
         while (s.Credit > 0 && s.Inputs.TryDequeue(out var input))
         {
-            s.Body.Step(input.Bits, s.World.Grid);
+            s.Body.Step(Frozen(s) ? InputBits.None : input.Bits, s.World.Grid);
             s.Ack = input.Sequence;
             s.Credit--;
         }
@@ -182,7 +189,7 @@ public partial class ServerBoot
         var b = p.Body.State;
         var flags = (b.OnFloor ? PlayerFlags.OnFloor : 0) | (b.FacingLeft ? PlayerFlags.FacingLeft : 0)
             | (b.JumpHeld ? PlayerFlags.JumpHeld : 0) | (b.AirJumpUsed ? PlayerFlags.AirJumpUsed : 0)
-            | (p.Body.HurtTicksLeft > 0 ? PlayerFlags.Hurt : 0);
+            | (p.Body.HurtTicksLeft > 0 ? PlayerFlags.Hurt : 0) | (Frozen(p) ? PlayerFlags.Frozen : 0) | Seated(p);
         return new PlayerSnapshotEntry(p.PlayerId, b.X, b.Y, b.Vx, b.Vy, b.KnockbackX, flags, p.Body.TeleportEpoch);
     }
 
@@ -193,6 +200,7 @@ public partial class ServerBoot
         if (Refused(s, world, sequence, tile)) return;
         foreach (var other in InWorld(world).Where(p => p != s))
             Send(other, new PlayerPunched(s.PlayerId, (ushort)tile.X, (ushort)tile.Y));
+        if (BreakObject(s, world, sequence, tile)) return;
         var layer = world.Grid.Get(tile) is not null ? TileLayer.Foreground : TileLayer.Background;
         var id = layer == TileLayer.Foreground ? world.Grid.Get(tile) : world.Grid.GetBackground(tile);
         if (id is null) return; // a swing at the air
@@ -215,6 +223,7 @@ public partial class ServerBoot
         }
         world.Hits.Remove(tile);
         Broadcast(world, world.Change(tile, layer, null));
+        Counted(s, Stat.Breaks, def.Rarity);
         // The block itself when it comes back whole or by its chance, and its seed beside it.
         float x = tile.X * TileGrid.TilePixels + 16f, y = tile.Y * TileGrid.TilePixels + 16f;
         if (def.ComesBackWhole || _options.DevAlwaysDrop || _random.NextDouble() < def.SelfDropChance)
@@ -228,6 +237,7 @@ public partial class ServerBoot
     /// layer, never a solid block into a body.</summary>
     private void Use(Session s, World world, uint sequence, TileCoord tile)
     {
+        if (UseObject(s, world, sequence, tile)) return;
         if (Refused(s, world, sequence, tile)) return;
         var inventory = s.Account.Inventory;
         int slot = inventory.SelectedHotbar;
@@ -250,6 +260,7 @@ public partial class ServerBoot
         }
         Broadcast(world, world.Change(tile, layer, def.Id));
         ChangeInventory(s, new[] { inventory.PlanRemove(slot, 1).Value });
+        Counted(s, Stat.Places, def.Rarity);
     }
 
     /// <summary>A tile outside the world, or out of the body's reach, is refused.</summary>
@@ -258,7 +269,7 @@ public partial class ServerBoot
         var body = s.Body.State;
         float dx = tile.X * TileGrid.TilePixels + 16f - body.X, dy = tile.Y * TileGrid.TilePixels + 16f - body.Y;
         const float reach = SharedRules.ReachPixels + ReachSlack;
-        if (world.Grid.Dimensions.Contains(tile) && dx * dx + dy * dy <= reach * reach) return false;
+        if (world.Grid.Dimensions.Contains(tile) && dx * dx + dy * dy <= reach * reach) return LockedOut(s, world, sequence, tile);
         Send(s, new ActionRejected(sequence,
             world.Grid.Dimensions.Contains(tile) ? RejectReason.OutOfReach : RejectReason.OutOfRange));
         return true;
@@ -289,7 +300,9 @@ public partial class ServerBoot
             Send(s, new ActionRejected(sequence, RejectReason.ChatInvalid));
             return;
         }
-        Broadcast(world, new ChatMessage(s.Account.Name, text, s.Account.Role));
+        if (Muted(s, sequence)) return;
+        LogChat(s.Account, world.Name, text);
+        Broadcast(world, new ChatMessage(s.Account.Name, text, StaffRules.Shown(s.Account.Role)));
     }
 
     /// <summary>The players the world has been sent to.</summary>
@@ -300,7 +313,7 @@ public partial class ServerBoot
         foreach (var p in InWorld(world)) Send(p, message);
     }
 
-    private static PlayerSpawned Spawned(Session p) => new(p.PlayerId, p.Account.Name, p.Account.Worn, p.Account.Role);
+    private PlayerSpawned Spawned(Session p) => new(p.PlayerId, p.Account.Name, LookOf(p.Account), StaffRules.Shown(p.Account.Role));
 
     private static DropSpawned Spawned(Drop d) => new(d.Id, d.ItemId, (ushort)d.Quantity, d.X, d.Y);
 

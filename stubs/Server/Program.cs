@@ -15,11 +15,15 @@ public static class Program
             Console.Error.WriteLine(parsed.Error ?? "The server starts with --server.");
             return 2;
         }
+        if (parsed.Options.IsSetRole) return ServerBoot.SetRole(parsed.Options);
         var tree = new SceneTree();
         var boot = new ServerBoot(parsed.Options);
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; boot.StopRequested = true; };
         using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(
             System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; boot.StopRequested = true; });
+        // SIGHUP: every client's connection is closed without a word (a dropped line); the server keeps running.
+        using var hangUp = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+            System.Runtime.InteropServices.PosixSignal.SIGHUP, c => { c.Cancel = true; boot.CallDeferred("HangUp"); });
         tree.Root.AddChild(boot);
         return tree.Run();
     }

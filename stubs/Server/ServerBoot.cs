@@ -60,11 +60,12 @@ public partial class ServerBoot : Node
             return;
         }
         _worlds = new Worlds(_items.ToBlockProperties());
+        Load();
         _net = new NetChannel { Name = NetChannel.NodeName };
         AddChild(_net);
         _net.FrameReceived += OnFrame;
         _peer = new WebSocketMultiplayerPeer();
-        var error = _peer.CreateServer(_options.Port, _options.BindAddress);
+        var error = _peer.CreateServer(_options.Port, _options.BindAddress, ServerTls());
         if (error != Error.Ok)
         {
             GD.PushError($"Can't listen on port {_options.Port}: {error}.");
@@ -95,7 +96,7 @@ public partial class ServerBoot : Node
 
     private void OnFrame(long peer, byte[] frame)
     {
-        if (!_sessions.TryGetValue(peer, out var s)) return;
+        if (!_sessions.TryGetValue(peer, out var s) || UpdateFrame(s, frame)) return;
         var decoded = MessageCodec.DecodeFromClient(frame);
         if (decoded.Error == DecodeError.VersionMismatch)
         {
@@ -147,7 +148,7 @@ public partial class ServerBoot : Node
             case JoinWorldRequest j:
                 Join(s, j.WorldName);
                 break;
-            case LeaveWorldRequest when s.World is not null:
+            case LeaveWorldRequest:
                 LeaveWorld(s);
                 Send(s, new LeftWorld(LeftWorldReason.Requested));
                 break;
@@ -161,6 +162,7 @@ public partial class ServerBoot : Node
             Send(s, LoginResult.Failed(AuthStatus.InvalidCredentials));
             return;
         }
+        if (Banned(s, account)) return;
         s.Account = account;
         GiveStarter(account);
         Send(s, new LoginResult(AuthStatus.Ok, account.Name, Guid.NewGuid(), _accounts.NewResumeToken(account),
@@ -171,8 +173,9 @@ public partial class ServerBoot : Node
     {
         if (s.Account is null) { Send(s, JoinWorldResult.Failed(JoinStatus.NotLoggedIn)); return; }
         if (WorldNames.Normalize(name) is not { } normalized) { Send(s, JoinWorldResult.Failed(JoinStatus.InvalidName)); return; }
+        if (KeptOut(s, normalized)) return;
         LeaveWorld(s);
-        var world = _worlds.Get(normalized);
+        var world = _worlds.Get(JailOr(s.Account, normalized));
         s.World = world;
         s.PlayerId = _worlds.NextPlayerId();
         s.EnterTick = _tick + EnterAfterTicks;
@@ -189,6 +192,7 @@ public partial class ServerBoot : Node
     private void LeaveWorld(Session s)
     {
         if (s.World is not { } world) return;
+        if (s.Trade is { } trade) EndTrade(trade, null, TradeEndReason.Left);
         world.Players.Remove(s);
         s.World = null;
         foreach (var other in world.Players) Send(other, new PlayerDespawned(s.PlayerId));

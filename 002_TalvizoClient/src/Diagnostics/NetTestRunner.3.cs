@@ -25,14 +25,19 @@ public partial class NetTestRunner : Node
     private async Task<ClientWorld?> JoinWorld(string name)
     {
         ClientWorld? view = null;
-        void observe(IServerMessage m) { if (m is ChunkSnapshot) _chunkSnapshots++; }
+        void observe(IServerMessage m)
+        {
+            if (m is ChunkSnapshot) _chunkSnapshots++;
+            // The view is made as the answer arrives, as Boot does, so the world that follows it in the
+            // same poll reaches the view.
+            if (m is JoinWorldResult { Status: JoinStatus.Ok } joined && view == null) { view = GetParent<Talvizo.Boot.Boot>().CreateWorld(joined); AddChild(view); }
+        }
         // Chunk snapshots are counted only while the join reply is awaited; the handler is
         // detached afterwards.
         _client.MessageReceived += observe;
         _client.Send(new JoinWorldRequest(name));
         var result = await Expect<JoinWorldResult>(TimeoutSeconds);
         _client.MessageReceived -= observe;
-        if (result is { Status: JoinStatus.Ok }) { view = GetParent<Talvizo.Boot.Boot>().CreateWorld(result); AddChild(view); }
         var drawn = view != null && await WaitFor(() => view.Mirror.Grid.Get(view.Spawn) == "block.spawn_door", TimeoutSeconds);
         Check("join_world", result is { Status: JoinStatus.Ok, WorldName: { } w } && w == name.ToUpperInvariant() && drawn, $"status={result?.Status} world={result?.WorldName} player={result?.YourPlayerId} chunks={view?.Mirror?.LoadedChunks.Count}");
         // Facts are recorded even on failure, falling back to 0 and "".

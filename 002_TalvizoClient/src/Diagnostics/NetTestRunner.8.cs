@@ -80,6 +80,8 @@ public partial class NetTestRunner
             $"confirming={confirming} enabled={view.Hud.ConfirmEnabled}");
 
         var withheld = await WaitFor(() => view.Hud.Trade?.Confirming == true, 5);
+        // Confirm opens only once the server's wait is up; a press before that does nothing.
+        await WaitFor(() => view.Hud.ConfirmEnabled, 5);
         view.Hud.ConfirmTrade();
         var closed = await WaitFor(() => view.Hud.Trade == null, TimeoutSeconds);
         // The inventory listing covers slots 0 to 23 and skips empty ones.

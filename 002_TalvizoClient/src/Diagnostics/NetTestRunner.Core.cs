@@ -142,6 +142,7 @@ public partial class NetTestRunner : Node
     {
         var block = view.Mirror.Grid.Get(new TileCoord(view.Spawn.X + 1, view.Spawn.Y + 1)) ?? "";
         await EarnGems(view, 1);
+        await WaitFor(() => SlotOf(view, block) >= 0, 3);
         var slot = await IntoHotbar(view, block);
         Check("collected_block", slot >= 0, $"block={block} slot={slot}");
         if (slot < 0) return;

@@ -24,6 +24,7 @@ public partial class NetTestRunner : Node
     private async Task RunInventory(ClientWorld view)
     {
         var spawn = view.Spawn;
+        var carried = view.Inventory[view.Hud.SelectedHotbarIndex]?.ItemId;
 
         // Breaking a few blocks beside the door leaves drops to gather.
         await Seconds(0.5);
@@ -54,12 +55,12 @@ public partial class NetTestRunner : Node
         // until the 4 seconds run out.
         var collected = await WaitFor(
             () => view.Drops.Count == 0 && Enumerable.Range(0, 24)
-                .Count(i => view.Inventory[i] is { } s && s.ItemId != view.Inventory[view.Hud.SelectedHotbarIndex]?.ItemId && s.Quantity >= 2) == 2,
+                .Count(i => view.Inventory[i] is { } s && s.ItemId != carried && s.Quantity >= 2) == 2,
             4.0);
         Input.ActionRelease("move_left");
 
         var two = string.Join(",", Enumerable.Range(0, 24)
-            .Where(i => view.Inventory[i] is { } s && s.ItemId != view.Inventory[view.Hud.SelectedHotbarIndex]?.ItemId && s.Quantity >= 2)
+            .Where(i => view.Inventory[i] is { } s && s.ItemId != carried && s.Quantity >= 2)
             .Select(i => $"{view.Inventory[i]!.Value.ItemId}x{view.Inventory[i]!.Value.Quantity}"));
         Check("collected_two", collected, $"slot={src} inventory=[{two}] drops={view.Drops.Count} pos={view.Controller.State.X:0},{view.Controller.State.Y:0}");
         if (src < 0) return;

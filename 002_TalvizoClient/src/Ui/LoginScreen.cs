@@ -317,9 +317,9 @@ public partial class LoginScreen : Control
         SetBusy(true);
         if (_client.State == NetClient.ConnectionState.Connected) { SendPending(); return; }
         _status.Text = "Connecting…";
-        // When ConnectTo fails at once, the buttons come back and "Connecting…" stays on screen as
-        // the last status.
-        if (_client.ConnectTo(_defaultUrl) != Error.Ok) Done(null);
+        // While the link is still opening, OnConnected sends the request. When ConnectTo fails at
+        // once, the buttons come back and "Connecting…" stays on screen as the last status.
+        if (_client.State == NetClient.ConnectionState.Disconnected && _client.ConnectTo(_defaultUrl) != Error.Ok) Done(null);
     }
 
     /// <summary>Test entry: what Create account does end to end (the two-step

@@ -109,6 +109,8 @@ public sealed class Server : IDisposable
     private readonly Process _process;
     public readonly int Port = Game.FreePort();
     public string Url => $"ws://127.0.0.1:{Port}";
+    /// <summary>Its process: for signals and what it prints.</summary>
+    public Process Running => _process;
 
     public Server(params string[] flags)
     {
