@@ -62,6 +62,9 @@ public partial class ServerBoot
             case PrivateMessageRequest pm:
                 Whisper(s, sequence, pm.To, pm.Text);
                 return true;
+            case GlobalChatRequest g:
+                Megaphone(s, sequence, g.Text);
+                return true;
             case PlayerReportRequest report:
                 if (_accounts.Find(report.Target) is not { } target)
                 {
@@ -151,6 +154,12 @@ public partial class ServerBoot
     private void Remove(Session s, SlotChange change)
     {
         ChangeInventory(s, new[] { change });
+        TakeOffGone(s);
+    }
+
+    /// <summary>Clothes of which none are left in the bag come off.</summary>
+    private void TakeOffGone(Session s)
+    {
         var inventory = s.Account.Inventory;
         var gone = s.Account.Worn.Where(id => !inventory.Snapshot().Any(c => c.Stack?.ItemId == id)).ToList();
         if (gone.Count == 0) return;
@@ -206,6 +215,27 @@ public partial class ServerBoot
         s.Body.Movement = gear.Movement(MovementSettings.Default);
         Send(s, new YourGear(s.Account.Worn, (byte)gear.AirJumps, gear.RunSpeedPermille, (byte)gear.BreakBonus, gear.SlowFall));
         foreach (var other in InWorld(world).Where(p => p != s)) Send(other, new PlayerLookChanged(s.PlayerId, LookOf(s.Account)));
+    }
+
+    /// <summary>A line to everyone online, cleaned by the Core's chat rules and paid with one megaphone
+    /// from the bag.</summary>
+    private void Megaphone(Session s, uint sequence, string raw)
+    {
+        if (Muted(s, sequence)) return;
+        var held = s.Account.Inventory.Snapshot().Where(c => c.Stack?.ItemId == "item.megaphone").Select(c => (int?)c.Slot).FirstOrDefault();
+        var text = ChatText.Clean(raw);
+        var refusal = held is null ? RejectReason.NeedMegaphone
+            : text is null ? RejectReason.ChatInvalid
+            : (RejectReason?)null;
+        if (refusal is { } why)
+        {
+            Send(s, new ActionRejected(sequence, why));
+            return;
+        }
+        Remove(s, s.Account.Inventory.PlanRemove(held.Value, 1)!.Value);
+        LogChat(s.Account, "megaphone", text);
+        var line = new GlobalChatMessage(s.Account.Name, s.World.Name, text, StaffRules.Shown(s.Account.Role));
+        foreach (var o in _sessions.Values.Where(o => o.Account is not null)) Send(o, line);
     }
 
     /// <summary>A private line to one player online anywhere, cleaned by the Core's chat rules; the

@@ -161,6 +161,8 @@ public partial class ServerBoot
         }
     }
 
+    private const string Gem = "currency.gem";
+
     /// <summary>A drop the body touches goes into the bag when there is room for it.</summary>
     private void PickUp(Session s, World world)
     {
@@ -169,12 +171,19 @@ public partial class ServerBoot
         foreach (var drop in world.Drops.Values.ToList())
         {
             if (Math.Abs(drop.X - body.X) >= size.HalfWidth + SharedRules.DropHalfSize
-                || Math.Abs(drop.Y - body.Y) >= size.HalfHeight + SharedRules.DropHalfSize
-                || s.Account.Inventory.PlanAdd(drop.ItemId, drop.Quantity) is not { } plan)
+                || Math.Abs(drop.Y - body.Y) >= size.HalfHeight + SharedRules.DropHalfSize)
                 continue;
+            // Gems go to the purse, anything else into the bag when it has room.
+            IReadOnlyList<SlotChange> plan = null;
+            if (drop.ItemId != Gem && (plan = s.Account.Inventory.PlanAdd(drop.ItemId, drop.Quantity)) is null) continue;
             world.Drops.Remove(drop.Id);
             Broadcast(world, new DropRemoved(drop.Id, DropRemovedReason.PickedUp));
-            ChangeInventory(s, plan);
+            if (plan is null)
+            {
+                s.Account.Gems += (uint)drop.Quantity;
+                Send(s, new GemBalance(s.Account.Gems));
+            }
+            else ChangeInventory(s, plan);
         }
     }
 
@@ -231,6 +240,9 @@ public partial class ServerBoot
         if (def.Seed is { } seed && _items.Get(seed) is not null
             && (_options.DevAlwaysSeed || _random.NextDouble() < (def.SeedChanceOverride ?? SeedChance)))
             Broadcast(world, Spawned(world.AddDrop(seed, 1, x + 6f, y)));
+        // Gems, up to the block's most.
+        if (def.GemsMax is > 0 and var most)
+            Broadcast(world, Spawned(world.AddDrop(Gem, _random.Next(1, most + 1), x, y - 6f)));
     }
 
     /// <summary>Places the block or background in the hand (the hotbar slot last confirmed) on an empty

@@ -56,9 +56,12 @@ public partial class ServerBoot
     private static readonly StoreOffer[] Offers =
     [
         Sold("megaphone", "item.megaphone", 1, 100, StoreSection.Items),
-        Sold("realm_lock", "block.lock_realm", 1, 100, StoreSection.Locks),
+        Sold("lock_latch", "block.lock_latch", 1, 1, StoreSection.Locks),
+        Sold("lock_realm", "block.lock_realm", 1, 100, StoreSection.Locks),
+        Sold("vending_machine", "block.vending_machine", 1, 100, StoreSection.Items),
+        Sold("splicers_kit", "seed.stone", 1, 20, StoreSection.Seeds),
         Sold("soil_seeds", "seed.soil", 10, 20, StoreSection.Seeds),
-        new StoreOffer("clothes_crate", "wear.tank_top", 1, 150)
+        new StoreOffer("clothing_crate", "wear.tank_top", 1, 150)
         {
             Name = "Clothes Crate", Section = StoreSection.Crates,
             Rolls = [new StoreRoll(2, [new PoolEntry("wear.tank_top", 3), new PoolEntry("wear.plain_briefs", 3), new PoolEntry("wear.backpack", 1)])],
@@ -392,6 +395,8 @@ public partial class ServerBoot
         }
         ChangeInventory(trade.A, a);
         ChangeInventory(trade.B, b);
+        TakeOffGone(trade.A);
+        TakeOffGone(trade.B);
         EndTrade(trade, null, TradeEndReason.Completed);
         Happened(trade.A, "trade");
         Happened(trade.B, "trade");

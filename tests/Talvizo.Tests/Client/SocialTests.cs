@@ -81,7 +81,7 @@ public class SocialTests
     {
         using var server = new Server();
         using var game = Enter(server, "alice", "ALICELAND");
-        Hud(game).RequestBuy("realm_lock");
+        Hud(game).RequestBuy("lock_realm");
         Until(game, () => game.Find<ClientWorld>().Inventory[0]?.ItemId == "block.lock_realm");
         game.Steps("action hotbar_3", "wait 0.3", "mouse 608 322", "click right", "wait 0.5", "action open_chat", "type /warp START", "key Enter", "wait 2");
         Until(game, () => game.Find<ClientWorld>()?.Joined?.WorldName == "START");
@@ -133,7 +133,7 @@ public class SocialTests
         using var game = Enter(server, "alice");
         var hud = Hud(game);
         Assert.Contains("Featured", game.Steps("action toggle_store", "wait 0.3", "dump"));
-        Assert.Equal(6, hud.Offers.Count);
+        Assert.Equal(9, hud.Offers.Count);
 
         hud.ShowStoreTab(StoreSection.Seeds);
         Assert.True(hud.PickStoreOffer("soil_seeds"));
@@ -195,9 +195,11 @@ public class SocialTests
 
         game.Steps(["key Escape", .. BreakGrass]);
         Until(game, () => hud.PathRowsShown.Any(r => r.Contains("claim")));
+        game.Steps("wait 0.5");
+        var gems = hud.Gems;
         game.Steps([.. Wrench, "press Paths", "wait 0.5", "press Claim 100 gems + 0 Laurels", "wait 0.5"]);
         Assert.Equal(2, hud.Level);
-        Assert.Equal(1100u, hud.Gems);
+        Assert.Equal(gems + 100, hud.Gems);
         Assert.Contains("level_two", hud.MyAchievements);
         Assert.Contains("The Miner 1/10 following", hud.PathRowsShown[0]);
     }
