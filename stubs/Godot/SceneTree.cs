@@ -271,23 +271,7 @@ namespace Godot
                     Root.StandInMousePosition = mouse.Position;
                 Root.StandInResetInputHandled();
 
-                List<Node> reversed = TreeOrder();
-                reversed.Reverse();
-                foreach (Node node in reversed)
-                {
-                    if (Root.IsInputHandled())
-                        break;
-                    if (node.StandInTree != this || (node.Overridden & Node.Callbacks.Input) == 0)
-                        continue;
-                    try
-                    {
-                        node._Input(@event);
-                    }
-                    catch (Exception e)
-                    {
-                        StandIn.ReportException(e);
-                    }
-                }
+                Offer(Node.Callbacks.Input, node => node._Input(@event));
                 if (!Root.IsInputHandled())
                 {
                     try
@@ -299,24 +283,29 @@ namespace Godot
                         StandIn.ReportException(e);
                     }
                 }
+                Offer(Node.Callbacks.UnhandledInput, node => node._UnhandledInput(@event));
+            }
+        }
+
+        /// <summary>One input stage: the nodes overriding that callback, in reverse tree order, until one
+        /// marks the input handled.</summary>
+        private void Offer(Node.Callbacks callback, Action<Node> call)
+        {
+            List<Node> reversed = TreeOrder();
+            reversed.Reverse();
+            foreach (Node node in reversed)
+            {
                 if (Root.IsInputHandled())
+                    break;
+                if (node.StandInTree != this || (node.Overridden & callback) == 0)
                     continue;
-                reversed = TreeOrder();
-                reversed.Reverse();
-                foreach (Node node in reversed)
+                try
                 {
-                    if (Root.IsInputHandled())
-                        break;
-                    if (node.StandInTree != this || (node.Overridden & Node.Callbacks.UnhandledInput) == 0)
-                        continue;
-                    try
-                    {
-                        node._UnhandledInput(@event);
-                    }
-                    catch (Exception e)
-                    {
-                        StandIn.ReportException(e);
-                    }
+                    call(node);
+                }
+                catch (Exception e)
+                {
+                    StandIn.ReportException(e);
                 }
             }
         }

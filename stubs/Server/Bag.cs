@@ -106,11 +106,7 @@ public partial class ServerBoot
     /// </summary>
     private static NewsShown LoadNews()
     {
-        var path = new[] { Path.Combine("data", "news.json") }
-            .Concat(new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory }
-                .SelectMany(d => Upwards(new DirectoryInfo(d)))
-                .Select(d => Path.Combine(d.FullName, "002_TalvizoClient", "data", "news.json")))
-            .FirstOrDefault(File.Exists);
+        var path = DataFile("news.json");
         var feed = path is null ? null : NewsFeed.Parse(File.ReadAllText(path)).Feed;
         return new NewsShown(feed?.OutBy(NewsFeed.ReleaseDay(DateTimeOffset.UtcNow)).Recent ?? Array.Empty<NewsEntry>());
     }
@@ -213,7 +209,7 @@ public partial class ServerBoot
     {
         var gear = Gear.From(_items, s.Account.Worn);
         s.Body.Movement = gear.Movement(MovementSettings.Default);
-        Send(s, new YourGear(s.Account.Worn, (byte)gear.AirJumps, gear.RunSpeedPermille, (byte)gear.BreakBonus, gear.SlowFall));
+        Send(s, GearOf(s.Account.Worn, gear));
         foreach (var other in InWorld(world).Where(p => p != s)) Send(other, new PlayerLookChanged(s.PlayerId, LookOf(s.Account)));
     }
 
@@ -222,7 +218,7 @@ public partial class ServerBoot
     private void Megaphone(Session s, uint sequence, string raw)
     {
         if (Muted(s, sequence)) return;
-        var held = s.Account.Inventory.Snapshot().Where(c => c.Stack?.ItemId == "item.megaphone").Select(c => (int?)c.Slot).FirstOrDefault();
+        var held = SlotOf(s, i => i.Id == "item.megaphone");
         var text = ChatText.Clean(raw);
         var refusal = held is null ? RejectReason.NeedMegaphone
             : text is null ? RejectReason.ChatInvalid
@@ -242,8 +238,7 @@ public partial class ServerBoot
     /// sender sees it as sent.</summary>
     private void Whisper(Session s, uint sequence, string to, string raw)
     {
-        var key = AccountNames.Normalize(to);
-        var them = _sessions.Values.Where(o => o.Account is { } a && AccountNames.Normalize(a.Name) == key).ToList();
+        var them = Online(to).ToList();
         var text = ChatText.Clean(raw);
         var refusal = them.Count == 0 ? RejectReason.FriendOffline
             : text is null ? RejectReason.ChatInvalid

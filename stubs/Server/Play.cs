@@ -40,14 +40,22 @@ public partial class ServerBoot
     /// </summary>
     private static ItemCatalog LoadItems()
     {
-        var path = new[] { Path.Combine("data", "items.json") }
-            .Concat(new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory }
-                .SelectMany(d => Upwards(new DirectoryInfo(d)))
-                .Select(d => Path.Combine(d.FullName, "002_TalvizoClient", "data", "items.json")))
-            .FirstOrDefault(File.Exists) ?? throw new InvalidOperationException("res://data/items.json not found.");
+        var path = DataFile("items.json") ?? throw new InvalidOperationException("res://data/items.json not found.");
         var (catalog, problems) = ItemCatalog.Parse(File.ReadAllText(path));
         return catalog ?? throw new InvalidOperationException($"{path} is invalid: " + string.Join("; ", problems));
     }
+
+    /// <summary>Where the client's res://data/NAME is found, as items.json is; null when it is nowhere.</summary>
+    private static string DataFile(string name) =>
+        new[] { Path.Combine("data", name) }
+            .Concat(new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory }
+                .SelectMany(d => Upwards(new DirectoryInfo(d)))
+                .Select(d => Path.Combine(d.FullName, "002_TalvizoClient", "data", name)))
+            .FirstOrDefault(File.Exists);
+
+    /// <summary>What the wearer hears of the gear worn.</summary>
+    private static YourGear GearOf(List<string> worn, Gear gear) =>
+        new(worn, (byte)gear.AirJumps, gear.RunSpeedPermille, (byte)gear.BreakBonus, gear.SlowFall);
 
     private static IEnumerable<DirectoryInfo> Upwards(DirectoryInfo d)
     {
@@ -140,9 +148,7 @@ public partial class ServerBoot
             Send(other, spawned);
         }
         Send(s, InventoryOf(s.Account));
-        var gear = Gear.From(_items, s.Account.Worn);
-        Send(s, new YourGear(s.Account.Worn, (byte)gear.AirJumps, gear.RunSpeedPermille, (byte)gear.BreakBonus,
-            gear.SlowFall));
+        Send(s, GearOf(s.Account.Worn, Gear.From(_items, s.Account.Worn)));
         SendStatus(s);
         ShowObjects(s);
         SendProgress(s);

@@ -85,11 +85,7 @@ public partial class ServerBoot
     /// <summary>A data file beside items.json, parsed by its Core rules; the empty rules when there is none.</summary>
     private static T Rules<T>(string name, Func<string, (T Rules, IReadOnlyList<string> Errors)> parse, T empty) where T : class
     {
-        var path = new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory }
-            .SelectMany(d => Upwards(new DirectoryInfo(d)))
-            .Select(d => Path.Combine(d.FullName, "002_TalvizoClient", "data", name))
-            .Prepend(Path.Combine("data", name))
-            .FirstOrDefault(File.Exists);
+        var path = DataFile(name);
         if (path is null) return empty;
         var (rules, errors) = parse(File.ReadAllText(path));
         return rules ?? throw new InvalidOperationException($"{path} is invalid: " + string.Join("; ", errors));
