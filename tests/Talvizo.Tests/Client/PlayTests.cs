@@ -1,4 +1,5 @@
 using Talvizo.Client;
+using Talvizo.Client.Presentation;
 using Talvizo.Core.Protocol;
 using Talvizo.Core.World;
 using Xunit;
@@ -182,5 +183,25 @@ public class PlayTests
         Assert.Null(game.Find<ClientWorld>());
         Assert.Contains("Left START.", shown);
         Assert.Contains("[Enter a world name]", shown);
+    }
+
+    [Fact]
+    public void The_menu_music_plays_a_broken_block_s_gems_sound_and_chat_emoji_show_as_pictures()
+    {
+        using var server = new Server();
+        using var game = Game.Start(Game.NewUserDir(), "--connect", server.Url);
+        game.Steps("wait 0.5");
+        var music = game.Find<MusicPlayer>();
+        Assert.True(music.Audible && music.Loops);
+
+        game.Steps([.. Register("gemmer"), .. EnterDigs]);
+        var world = game.Find<ClientWorld>();
+        world.HoveredTileOverride = new TileCoord(world.Spawn.X + 1, world.Spawn.Y + 1);
+        var shown = game.Steps("action primary_action 0.8", "action move_right 0.3", "wait 0.5",
+            "key Enter", "type hot :fire: :)", "key Enter", "wait 0.5", "dump");
+
+        Assert.False(music.Audible);
+        Assert.True(world.Sounds.PlayCount("gems") >= 1);
+        Assert.Contains("\"gemmer: hot \uFFFC \uFFFC\"", shown);
     }
 }
