@@ -158,13 +158,14 @@ public partial class ClientWorld : Node2D
 
 
     /// <summary>
-    /// Every frame: the info plate, the predictions, the bag, the wrench marks, a held punch,
+    /// Every frame: the info plate, a jump, the predictions, the bag, the wrench marks, a held punch,
     /// use or reel, and the samplers' reports.
     /// </summary>
     public override void _Process(double delta)
     {
         if (Controller is null) return;                     // _Ready quit before the world was built
         UpdateInfoBox();
+        NoticeJump();
         CheckPredictions();
         KeepBagSorted();
         UpdateWrenchMarks();

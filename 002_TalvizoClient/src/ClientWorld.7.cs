@@ -140,6 +140,16 @@ public partial class ClientWorld : Node2D
     private void SelectHotbar(int index) { Sounds.Play("click", -6f, 0f); Net.Send(new HotbarSelectRequest((byte)index)); }
     private void PlayHurt() => Sounds.Play("hurt", 0f, 0.08f);
     /// <summary>
+    /// Plays the jump sound when the body leaves the floor rising or spends its air jump; a landing
+    /// makes the next rise off the floor a jump again.
+    /// </summary>
+    private void NoticeJump()
+    {
+        var s = Controller!.State;
+        if (s.Vy < 0 && (_wasOnFloor && !s.OnFloor || s.AirJumpUsed && !_wasAirJumpUsed)) Sounds.Play("jump", 0f, 0.08f);
+        (_wasOnFloor, _wasAirJumpUsed) = (s.OnFloor, s.AirJumpUsed);
+    }
+    /// <summary>
     /// Both slots are cut to bytes and the quantity to ushort, as in the other bag messages.
     /// </summary>
     private void SendMoveStack(int from, int to, int quantity) => Net.Send(new MoveStackRequest((byte)from, (byte)to, (ushort)quantity));

@@ -67,6 +67,20 @@ public class PlayTests
     }
 
     [Fact]
+    public void A_jump_plays_the_jump_sound_once()
+    {
+        using var server = new Server();
+        using var game = Game.Start(Game.NewUserDir(), "--connect", server.Url);
+        game.Steps(["wait 0.5", .. Register("jumper"), .. EnterStart]);
+        var world = game.Find<ClientWorld>();
+        Assert.Equal(0, world.Sounds.PlayCount("jump"));
+
+        game.Steps("action jump 0.3", "wait 1");
+
+        Assert.Equal(1, world.Sounds.PlayCount("jump"));
+    }
+
+    [Fact]
     public void A_block_punched_until_it_breaks_is_gone_for_the_other_player_who_picks_up_its_drop()
     {
         using var server = new Server("--dev-always-drop");
