@@ -4,6 +4,114 @@ using System.Text;
 
 namespace Talvizo.Core.Protocol;
 
+#if false // Out of the build: a copy of PacketWriter; the one built is PacketWriter.cs.
+/// <summary>
+/// Writes a message body into a growable buffer. Little-endian throughout; every
+/// field occupies a fixed position except length-prefixed ones.
+/// </summary>
+public sealed class PacketWriter
+{
+    private readonly ArrayBufferWriter<byte> _buf = new();
+
+    public PacketWriter U8(byte value)
+    {
+        _buf.Write([value]);
+        return this;
+    }
+
+    public PacketWriter U16(ushort value)
+    {
+        BinaryPrimitives.WriteUInt16LittleEndian(_buf.GetSpan(2), value);
+        _buf.Advance(2);
+        return this;
+    }
+
+    public PacketWriter U32(uint value)
+    {
+        BinaryPrimitives.WriteUInt32LittleEndian(_buf.GetSpan(4), value);
+        _buf.Advance(4);
+        return this;
+    }
+
+    public PacketWriter I64(long value)
+    {
+        BinaryPrimitives.WriteInt64LittleEndian(_buf.GetSpan(8), value);
+        _buf.Advance(8);
+        return this;
+    }
+
+    public PacketWriter U64(ulong value)
+    {
+        BinaryPrimitives.WriteUInt64LittleEndian(_buf.GetSpan(8), value);
+        _buf.Advance(8);
+        return this;
+    }
+
+    public PacketWriter Bytes(ReadOnlySpan<byte> value)
+    {
+        var span = _buf.GetSpan(value.Length);
+        value.CopyTo(span);
+        _buf.Advance(value.Length);
+        return this;
+    }
+
+    public PacketWriter F32(float value)
+    {
+        if (!float.IsFinite(value))
+            throw new ProtocolException("Refusing to write a non-finite float.");
+        BinaryPrimitives.WriteSingleLittleEndian(_buf.GetSpan(4), value);
+        _buf.Advance(4);
+        return this;
+    }
+
+    /// <summary>A length-prefixed UTF-8 string, at most 255 bytes.</summary>
+    public PacketWriter String(string value)
+    {
+        var bytes = Encoding.UTF8.GetBytes(value);
+        // The limit is in bytes, not characters: a 200-character string of 2-byte characters (400
+        // bytes) is refused.
+        if (bytes.Length > byte.MaxValue)
+            throw new ProtocolException($"String of {bytes.Length} bytes does not fit a u8 length prefix.");
+
+        U8((byte)bytes.Length);
+        Bytes(bytes);
+        return this;
+    }
+
+    public PacketWriter Guid(Guid value)
+    {
+        // TryWriteBytes fills all 16 bytes of the span or returns false; the buffer only advances
+        // after a full write.
+        if (!value.TryWriteBytes(_buf.GetSpan(16)))
+            throw new ProtocolException("Failed to write a Guid.");
+        _buf.Advance(16);
+        return this;
+    }
+
+    public PacketWriter Bool(bool value) => U8(value ? (byte)1 : (byte)0);
+
+    /// <summary>
+    /// Length-prefixed UTF-8, capped at <paramref name="maxChars"/> characters and
+    /// therefore at most four times that many bytes, which must fit the u16 prefix.
+    /// </summary>
+    public PacketWriter String(string value, int maxChars)
+    {
+        var bytes = Encoding.UTF8.GetBytes(value);
+        // Both checks run because the byte limit alone would let through up to 4×maxChars one-byte
+        // characters. For maxChars 48, 48 characters may take up to 192 bytes.
+        if (value.Length > maxChars || bytes.Length > maxChars * 4)
+            throw new ProtocolException($"String exceeds {maxChars} characters.");
+        // The prefix is a u16, so the encoded length must stay at or below 65,535 bytes for the
+        // cast to hold.
+        U16((ushort)bytes.Length);
+        Bytes(bytes);
+        return this;
+    }
+
+    public byte[] ToArray() => _buf.WrittenSpan.ToArray();
+}
+#endif
+
 /// <summary>
 /// Reads fields from a message body, throwing instead of reading past the end.
 /// </summary>

@@ -21,6 +21,20 @@ public sealed record FishCaught(string ItemId, uint Weight) : IServerMessage
     }
 }
 
+#if false // Out of the build: a copy of FishingPhase; the one built is FishingPhase.cs.
+public enum FishingPhase : byte
+{
+    /// <summary>Line in, floater floating.</summary>
+    Waiting = 0,
+
+    /// <summary>Something is biting, not yet hooked.</summary>
+    Bite = 1,
+
+    /// <summary>Fish on the line.</summary>
+    Hooked = 2,
+}
+#endif
+
 /// <summary>A player's floater and line position changed.</summary>
 public sealed record FishingShown(uint PlayerId, FishingPhase Phase, ushort X, ushort Y) : IServerMessage
 {

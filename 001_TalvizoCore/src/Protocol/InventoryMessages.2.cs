@@ -134,6 +134,10 @@ public sealed record DropBatch(IReadOnlyList<string> Items, IReadOnlyList<Batche
 	public override int GetHashCode() => HashCode.Combine(Items.Count, Drops.Count);
 }
 
+#if false // Out of the build: a copy of DropRemovedReason; the one built is in Staff.2.cs.
+public enum DropRemovedReason : byte { PickedUp, Despawned }
+#endif
+
 /// <summary>Server -> client. A dropped item is gone (someone picked it up, or it despawned).</summary>
 public sealed record DropRemoved(uint DropId, DropRemovedReason Reason) : IServerMessage
 {

@@ -202,6 +202,10 @@ public partial class PlayerAvatar : Node2D
 
     public IReadOnlyList<Texture2D> ArmWearShown => [.. _armWear.Select(p => p.Texture)];
 
+#if false // Out of the build: a copy of ArmSwingShown; the one built is in PlayerAvatar.3.cs.
+    public float ArmSwingShown { get; private set; }
+#endif
+
     public bool ArmDrawnTurned => _frontArm.Material != null;
 
     public (int Back, int Front) ArmLayersShown =>
@@ -240,6 +244,10 @@ public partial class PlayerAvatar : Node2D
         layer.ZAsRelative = false;
         layer.ZIndex = 0;
     }
+
+#if false // Out of the build: a copy of TurnSnaps; the one built is in PlayerAvatar.3.cs.
+    public int TurnSnaps { get; private set; }
+#endif
 
     public void Punch()
     {

@@ -15,6 +15,58 @@ namespace Talvizo.Client.Ui;
 /// </summary>
 public partial class Hud : CanvasLayer
 {
+#if false // Out of the build: copies of Hud fields built in Hud.cs, Hud.6.cs and Hud.19.cs.
+    /// <summary>A player's panel names every achievement.</summary>
+    static Talvizo.Core.Items.AchievementRules AchievementList { get; }
+        = Talvizo.Core.Items.WorldRules.Achievements;
+    PanelContainer? _achievementsPanel;
+    VBoxContainer? _achievementRows;
+    VBoxContainer? _achievementTop;
+    string? _achievementCategory;
+
+    /// <summary>The Bell Tower panel: its state, a ring, and a bag to draw from.</summary>
+    PanelContainer? _towerPanel;
+    TextureRect? _towerIcon;
+    Label? _towerWhat;
+    Label? _towerHeld;
+    Label? _towerWhen;
+    Button? _towerRing;
+    Button? _towerTake;
+    Button? _towerChoose;
+    GridContainer? _towerChoices;
+    (ushort X, ushort Y) _towerTile;
+    double _towerReadyAt;
+
+    /// <summary>
+    /// The Offerings Board's panel: what the whole town has given, station by station.
+    /// </summary>
+    PanelContainer? _boardPanel;
+    /// <summary>Every slot of a player's bag, held and empty.</summary>
+    public const int InventorySlots = 128;
+
+    const float DrawerSeconds = 0.18f;
+
+    /// <summary>The art for this session; set before the Hud enters the tree.</summary>
+    AssetRegistry? _assets;
+
+    /// <summary>
+    /// Past this many pixels of drag the drawer just snaps shut. A click's press and release
+    /// rarely land on exactly the same pixel.
+    /// </summary>
+    const float DrawerSnapShut = 16f;
+
+    public Talvizo.Core.Items.ItemCatalog? ItemRules { get; set; }
+
+    VBoxContainer? _yourProfile;
+    readonly HashSet<string> _myAchievements = [];
+    IReadOnlyList<long> _myTotals;
+    Func<string, string> _nameOf;
+
+    /// <summary>How the completed and the untouched slots are framed apart at a glance.</summary>
+    static readonly Color SlotBorder = new(0.28f, 0.30f, 0.38f, 1f);
+    static readonly Color WornColor = new(0.35f, 0.78f, 0.50f, 1f);
+#endif
+
     void RefreshAchievementTop(IReadOnlyList<Achievement> all, List<string> categories)
     {
         Clear(_achievementTop!);

@@ -11,6 +11,19 @@ namespace Talvizo.Client.Ui;
 /// the readings and the last step's result, and how the case ended once it is over.
 public partial class Hud
 {
+#if false // Out of the build: a copy of ToolSlot; the one built is in Hud.20.cs.
+    /// One tool slot: the picture button and what the screen learns about it.
+    private sealed class ToolSlot(SurgeryTool tool, string id, Button button, TextureRect icon, Label count, Label name)
+    {
+        public SurgeryTool Tool { get; } = tool;
+        public string Id { get; } = id;
+        public Button Button { get; } = button;
+        public TextureRect Icon { get; } = icon;
+        public Label Count { get; } = count;
+        public Label Name { get; } = name;
+    }
+#endif
+
     // What the screen shows, read back as text.
     public bool SurgeryVisible => _surgeryPanel!.Visible;
     /// <summary>

@@ -386,6 +386,14 @@ public partial class Hud : CanvasLayer
     StoreSection? _storeTab;
     StorePick? _storePick;
 
+#if false // Out of the build: a copy of _boldFont; the one built is in Hud.16.cs.
+    static FontVariation _boldFont = new()
+    {
+        BaseFont = ThemeDB.FallbackFont,
+        OpentypeFeatures = new Godot.Collections.Dictionary { { "weight", 900 } }
+    };
+#endif
+
     const double PatientBoxSecondsAfterEnd = 5;
     PanelContainer _surgeryPanel = null!;
     TextureRect _surgeryIcon = null!;
