@@ -76,7 +76,7 @@ public sealed record PlayerSnapshot(uint ServerTick, uint AckInputSequence, IRea
             var vy = r.ReadF32();
             var kb = r.ReadF32();
             var flags = r.ReadU8();
-            // A snapshot with both ChargingHold and FiringMaxThrow set is rejected as malformed,
+            // A snapshot with both Sitting and Lying set is rejected as malformed,
             // not just one with bits outside KnownFlags.
             if ((flags & ~KnownFlags) != 0 || (flags & (int)(PlayerFlags.Sitting | PlayerFlags.Lying)) == (int)(PlayerFlags.Sitting | PlayerFlags.Lying))
             {
