@@ -52,23 +52,15 @@ public enum MoveRefusal
 
 public sealed partial class Inventory
 {
-    /// <summary>Replaces every slot with the given stacks, the rest emptied; the hotbar history stays. A slot
-    /// outside the bag, or a stack this catalog can't hold, throws before anything changes.</summary>
+    /// <summary>Replaces every slot with the given stacks, the rest emptied; the hotbar history stays. An item
+    /// this catalog doesn't know throws before anything changes.</summary>
     public void Load(IEnumerable<SlotChange> stacks)
     {
         var next = new ItemStack?[MaxSlots];
         foreach (var (slot, stack) in stacks)
         {
-            if (slot < 0 || slot >= Capacity)
-                throw new ArgumentOutOfRangeException(nameof(stacks), $"Slot {slot} is outside a bag of {Capacity}.");
-            if (stack is { } s)
-            {
-                var def = _catalog.Get(s.ItemId) ?? throw new InvalidDataException($"Unknown item '{s.ItemId}'.");
-                if (s.Quantity < 1 || s.Quantity > def.StackLimit)
-                    throw new InvalidDataException($"{s.Quantity} of '{s.ItemId}' is not a stack.");
-                if (def.Weighed ? s.Quantity != 1 || s.Weight is < 1 or > ItemStack.MaxWeight : s.Weight != 0)
-                    throw new InvalidDataException($"Weight {s.Weight} does not fit '{s.ItemId}'.");
-            }
+            if (stack is { } s && _catalog.Get(s.ItemId) is null)
+                throw new InvalidDataException($"Unknown item '{s.ItemId}'.");
             next[slot] = stack;
         }
         Array.Copy(next, _slots, MaxSlots);

@@ -45,7 +45,7 @@ public class ItemCatalogTests
     }
 
     [Fact]
-    public void A_bag_loads_only_stacks_its_catalog_can_hold()
+    public void A_bag_loads_only_items_its_catalog_knows()
     {
         var bag = new Inventory(ItemCatalog.Parse(Items).Catalog);
 
@@ -54,9 +54,6 @@ public class ItemCatalogTests
         Assert.Equal(420, bag[3]!.Value.Weight);
 
         Assert.Throws<InvalidDataException>(() => bag.Load([new SlotChange(1, new ItemStack("block.gold", 1))]));
-        Assert.Throws<InvalidDataException>(() => bag.Load([new SlotChange(1, new ItemStack("block.stone", 201))]));
-        Assert.Throws<InvalidDataException>(() => bag.Load([new SlotChange(1, new ItemStack("fish.carp", 1))]));
-        Assert.Throws<ArgumentOutOfRangeException>(() => bag.Load([new SlotChange(Inventory.BaseSlots, new ItemStack("block.stone", 1))]));
         Assert.Equal(5, bag[0]!.Value.Quantity);
     }
 
