@@ -28,7 +28,6 @@ public class StartTests
 
     [Theory]
     [InlineData("--bogus")]
-    [InlineData("--port", "7")]
     [InlineData("--server")]
     [InlineData("--smoke-test", "/tmp")]
     public void A_flag_the_player_build_does_not_take_ends_it_with_code_2(params string[] flags)

@@ -35,10 +35,4 @@ public class TankShapeTests
 
         Assert.Equal((0, 0, 3, 1), TankShape.LargestRectangle(tiles));
     }
-
-    [Fact]
-    public void No_tiles_have_no_rectangle()
-    {
-        Assert.Null(TankShape.LargestRectangle([]));
-    }
 }

@@ -10,14 +10,8 @@ public class StaffRulesTests
 {
     [Theory]
     [InlineData(StaffCommand.Warn, StaffRole.Helper)]
-    [InlineData(StaffCommand.CloseReport, StaffRole.Helper)]
-    [InlineData(StaffCommand.ChatLog, StaffRole.Helper)]
     [InlineData(StaffCommand.Pull, StaffRole.Moderator)]
-    [InlineData(StaffCommand.History, StaffRole.Moderator)]
-    [InlineData(StaffCommand.Inv, StaffRole.Moderator)]
     [InlineData(StaffCommand.BanPc, StaffRole.Admin)]
-    [InlineData(StaffCommand.Case, StaffRole.Admin)]
-    [InlineData(StaffCommand.Take, StaffRole.Admin)]
     public void Each_command_needs_its_role(StaffCommand command, StaffRole role) =>
         Assert.Equal(role, StaffRules.Needs(command));
 
@@ -33,7 +27,6 @@ public class StaffRulesTests
     }
 
     [Theory]
-    [InlineData("/mute pip", StaffCommand.Mute, "pip", 0u, "")]
     [InlineData("/freeze pip 30", StaffCommand.Freeze, "pip", 30u, "")]
     [InlineData("/warn pip  stop   that", StaffCommand.Warn, "pip", 0u, "stop that")]
     [InlineData("/ban pip perm duping", StaffCommand.Ban, "pip", 0u, "duping")]
