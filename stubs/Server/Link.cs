@@ -39,7 +39,15 @@ public partial class ServerBoot
     private void HangUp()
     {
         GD.Print($"Hanging up on {_sessions.Count} client(s).");
-        foreach (var id in _sessions.Keys.ToList()) _peer.DisconnectPeer((int)id);
+        // The sessions end here, not when each close is heard: nothing more goes to a connection being closed.
+        var closing = _sessions.Values.ToList();
+        _sessions.Clear();
+        foreach (var s in closing)
+        {
+            LeaveWorld(s);
+            WentOffline(s);
+        }
+        foreach (var s in closing) _peer.DisconnectPeer((int)s.Peer);
     }
 
     /// <summary>True for an update-channel frame, which is answered here and is no message of the game's.</summary>

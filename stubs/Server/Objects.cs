@@ -526,10 +526,11 @@ public partial class ServerBoot
         };
     }
 
-    /// <summary>A tile under a lock the player may not build on is refused (NoAccess); true when it was.</summary>
+    /// <summary>A tile under a lock the player may not build on, or any tile of a protected world for a player, is refused
+    /// (NoAccess); true when it was.</summary>
     private bool LockedOut(Session s, World world, uint sequence, TileCoord tile)
     {
-        if (world.LockOver(tile) is not { } l || l.Public || l.Has(s.Account.Name)) return false;
+        if (MayBuild(s, world, tile) && (world.Mode != 1 || s.Bypass || Rank(s) > StaffRole.Player)) return false;
         Send(s, new ActionRejected(sequence, RejectReason.NoAccess));
         return true;
     }
@@ -564,9 +565,9 @@ public partial class ServerBoot
 
     private static bool IsOwner(Session s, string owner) => string.Equals(owner, s.Account.Name, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Whether the player may build at the tile by the locks over it.</summary>
+    /// <summary>Whether the player may build at the tile by the locks over it (any, with /bypass).</summary>
     private static bool MayBuild(Session s, World world, TileCoord tile) =>
-        world.LockOver(tile) is not { } l || l.Public || l.Has(s.Account.Name);
+        s.Bypass || world.LockOver(tile) is not { } l || l.Public || l.Has(s.Account.Name);
 
     /// <summary>Puts the held block on an empty tile, as plain placing does; false (refused) when it can't go there.</summary>
     private bool Placed(Session s, World world, uint sequence, int slot, ItemDefinition def, TileCoord tile)
@@ -626,7 +627,7 @@ public partial class ServerBoot
 
     private void PlaceLock(Session s, World world, uint sequence, int slot, ItemDefinition def, TileCoord tile)
     {
-        if (WorldNames.Splits(WorldNames.BaseOf(world.Name)) || WorldNames.IsEventWorld(world.Name) || world.Name == WorldNames.Jail)
+        if (WorldNames.Splits(WorldNames.BaseOf(world.Name)) || WorldNames.IsEventWorld(world.Name) || world.Name == WorldNames.Jail || world.Mode == 2)
         {
             Send(s, new ActionRejected(sequence, RejectReason.NotUsable));
             return;
@@ -1498,7 +1499,7 @@ public partial class ServerBoot
     {
         if (s.Operation is { Outcome: SurgeryOutcome.None })
         {
-            Send(s, new ActionRejected(sequence, RejectReason.TradeBusy));
+            Send(s, new ActionRejected(sequence, RejectReason.NotUsable));
             return;
         }
         bool practice = patient is null;

@@ -144,8 +144,8 @@ public partial class ServerBoot
         Send(s, spawned with { Role = s.Account.Role });
         foreach (var other in InWorld(world).Where(p => p != s))
         {
-            Send(s, Spawned(other));
-            Send(other, spawned);
+            if (Sees(s, other)) Send(s, Spawned(other));
+            if (Sees(other, s)) Send(other, spawned);
         }
         Send(s, InventoryOf(s.Account));
         Send(s, GearOf(s.Account.Worn, Gear.From(_items, s.Account.Worn)));
@@ -188,6 +188,7 @@ public partial class ServerBoot
             {
                 s.Account.Gems += (uint)drop.Quantity;
                 Send(s, new GemBalance(s.Account.Gems));
+                Counted(s, Stat.Gems, 0, drop.Quantity);
             }
             else ChangeInventory(s, plan);
         }
@@ -195,8 +196,9 @@ public partial class ServerBoot
 
     private void SendSnapshots(World world)
     {
-        var players = InWorld(world).Select(Entry).ToList();
-        foreach (var p in InWorld(world)) Send(p, new PlayerSnapshot(_tick, p.Ack, players));
+        var players = InWorld(world).Select(p => (Session: p, Entry: Entry(p))).ToList();
+        foreach (var p in InWorld(world))
+            Send(p, new PlayerSnapshot(_tick, p.Ack, players.Where(o => Sees(p, o.Session)).Select(o => o.Entry).ToList()));
     }
 
     private static PlayerSnapshotEntry Entry(Session p)
@@ -320,7 +322,7 @@ public partial class ServerBoot
         }
         if (Muted(s, sequence)) return;
         LogChat(s.Account, world.Name, text);
-        Broadcast(world, new ChatMessage(s.Account.Name, text, StaffRules.Shown(s.Account.Role)));
+        Broadcast(world, new ChatMessage(s.Account.Name, text, StaffRules.Shown(s.Account.Role, s.Account.Hidden)));
     }
 
     /// <summary>The players the world has been sent to.</summary>
@@ -331,7 +333,7 @@ public partial class ServerBoot
         foreach (var p in InWorld(world)) Send(p, message);
     }
 
-    private PlayerSpawned Spawned(Session p) => new(p.PlayerId, p.Account.Name, LookOf(p.Account), StaffRules.Shown(p.Account.Role));
+    private PlayerSpawned Spawned(Session p) => new(p.PlayerId, p.Account.Name, LookOf(p.Account), StaffRules.Shown(p.Account.Role, p.Account.Hidden));
 
     private static DropSpawned Spawned(Drop d) => new(d.Id, d.ItemId, (ushort)d.Quantity, d.X, d.Y);
 

@@ -76,7 +76,9 @@ public partial class ServerBoot : Node
         Multiplayer.PeerConnected += id => _sessions[id] = new Session { Peer = id };
         Multiplayer.PeerDisconnected += id =>
         {
-            if (_sessions.Remove(id, out var s)) LeaveWorld(s);
+            if (!_sessions.Remove(id, out var s)) return;
+            LeaveWorld(s);
+            WentOffline(s);
         };
         GD.Print($"Server stand-in listening on {_options.BindAddress}:{_options.Port}.");
     }
@@ -164,6 +166,7 @@ public partial class ServerBoot : Node
         }
         if (Banned(s, account)) return;
         s.Account = account;
+        s.OnlineSince = DateTimeOffset.UtcNow;
         GiveStarter(account);
         Send(s, new LoginResult(AuthStatus.Ok, account.Name, Guid.NewGuid(), _accounts.NewResumeToken(account),
             remember ? _accounts.Remember(account) : ""));

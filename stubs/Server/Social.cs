@@ -12,6 +12,9 @@ public sealed partial class Account
 {
     public readonly Guid Id = Guid.NewGuid();
     public readonly DateTimeOffset JoinedAt = DateTimeOffset.UtcNow;
+    /// <summary>When the player was last online (null: never since the account was made), and the time played before.</summary>
+    public DateTimeOffset? SeenAt;
+    public TimeSpan Played;
     public CharacterProgress Progress = CharacterProgress.New(LaurelRules.WeekOf(DateTimeOffset.UtcNow));
     /// <summary>How often each achievement event has happened.</summary>
     public readonly Dictionary<string, long> Events = new();
@@ -26,6 +29,7 @@ public sealed partial class Session
     public Trade Trade;
     /// <summary>The players who asked this one to trade.</summary>
     public readonly HashSet<Session> TradeAsks = new();
+    public DateTimeOffset OnlineSince;
 }
 
 /// <summary>A trade between two players: what each offers and how far each has agreed.</summary>
@@ -137,7 +141,8 @@ public partial class ServerBoot
                     return true;
                 }
                 Send(s, new ProfileInfo(who.Name, who.Role, who.JoinedAt.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-                    (uint)(DateTimeOffset.UtcNow - who.JoinedAt).TotalMinutes, (ushort)Leveling.LevelOf(who.Xp)));
+                    (uint)(who.Played + (Online(who) is { } on ? DateTimeOffset.UtcNow - on.OnlineSince : TimeSpan.Zero)).TotalMinutes,
+                    (ushort)Leveling.LevelOf(who.Xp)));
                 if (who == me)
                 {
                     var areas = _worlds.All.Where(w => w.Locks.Values.Any(l => !l.Realm && l.Owns(me.Name))).ToList();
@@ -242,14 +247,22 @@ public partial class ServerBoot
 
     private Session Online(Account a) => _sessions.Values.FirstOrDefault(x => x.Account == a);
 
+    /// <summary>A player gone offline: when they were last seen, and the time they played.</summary>
+    private void WentOffline(Session s)
+    {
+        if (s.Account is not { } a) return;
+        a.SeenAt = DateTimeOffset.UtcNow;
+        a.Played += a.SeenAt.Value - s.OnlineSince;
+    }
+
     private FriendsList FriendsOf(Account a)
     {
         WireFriend Entry(Account f, FriendKind kind)
         {
-            var at = Online(f);
+            var at = f.StatusHidden ? null : Online(f);
             var world = at?.World is { } w && f.ShareLocation ? w.Name : "";
             return new WireFriend(f.Name, kind, at is not null, world, at is not null && !f.ShareLocation,
-                at is not null ? 0 : uint.MaxValue, f.Role);
+                at is not null ? 0 : f.SeenAt is { } seen ? (uint)(DateTimeOffset.UtcNow - seen).TotalMinutes : uint.MaxValue, f.Role);
         }
         return new FriendsList(a.ShareLocation, a.Friends.Select(f => Entry(f, FriendKind.Friend))
             .Concat(a.Incoming.Select(f => Entry(f, FriendKind.Incoming)))
@@ -376,7 +389,8 @@ public partial class ServerBoot
 
     private static WireTradeItem WireItem(ItemStack stack) => new(stack.ItemId, (ushort)stack.Quantity, (uint)stack.Weight);
 
-    /// <summary>Both confirmed: each gives what they offered and takes the other's, or, when a bag can't, neither.</summary>
+    /// <summary>Both confirmed: each gives what they offered and takes the other's, or, when an offered stack is gone or a
+    /// bag has no room, neither.</summary>
     private void CompleteTrade(Trade trade, uint sequence)
     {
         var a = Exchange(trade.A.Account.Inventory, trade.Offers[trade.A], trade.Offers[trade.B]);
@@ -385,7 +399,12 @@ public partial class ServerBoot
         {
             trade.Accepted.Clear();
             trade.Confirmed.Clear();
-            foreach (var side in new[] { trade.A, trade.B }) Send(side, new ActionRejected(sequence, RejectReason.InventoryFull));
+            // An offered stack no longer held, else a bag without room.
+            bool Holds(Session side) => trade.Offers[side].All(o => side.Account.Inventory[o.Slot] is { } held
+                && held.ItemId == o.Stack.ItemId && held.Quantity >= o.Stack.Quantity);
+            foreach (var side in new[] { trade.A, trade.B })
+                Send(side, new ActionRejected(sequence, !Holds(side) ? RejectReason.InvalidQuantity
+                    : !Holds(trade.Other(side)) ? RejectReason.TradeChanged : RejectReason.InventoryFull));
             SendTrade(trade);
             return;
         }

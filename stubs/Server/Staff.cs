@@ -1,7 +1,8 @@
 // A plain stand-in for the game server: the real one is not part of this repository. Staff tools:
 // the staff commands checked with the Core's StaffRules (who may use what, who outranks whom, the
 // limits) and kept as the Core's Sanctions; player reports and the staff's look-ups (case, history,
-// alts, worlds, chat log, a player's bag) from what this stand-in saw.
+// alts, worlds, chat log, a player's bag) from what this stand-in saw; the staff's own powers (ghost,
+// flying, lock bypass, personas, watching a player, a world's mode).
 using Godot;
 using Talvizo.Core.Auth;
 using Talvizo.Core.Items;
@@ -15,6 +16,12 @@ public sealed partial class Session
     /// <summary>The computer the client said it runs on (ClientDevice).</summary>
     public string Device = "";
     public ulong FrozenUntilMs;
+    /// <summary>/ghost: unseen by the players the staffer outranks. /bypass: locks don't stop them.</summary>
+    public bool Ghost, Bypass;
+    /// <summary>The player a /watch follows from world to world.</summary>
+    public Account Watching;
+    /// <summary>Where the player was before staff last moved them, for /back.</summary>
+    public (string World, float X, float Y)? Back;
 }
 
 public sealed partial class Account
@@ -26,12 +33,42 @@ public sealed partial class Account
     public List<ChatLogLine> ChatLog = new();
     /// <summary>The computers the account logged in from.</summary>
     public HashSet<string> Devices = new();
+    /// <summary>/unreveal: the staff role is shown as a player's. /hidestatus: friends see the account offline.</summary>
+    public bool Hidden, StatusHidden;
+    /// <summary>The staff account a persona belongs to, and a staff account's personas.</summary>
+    public Account PersonaOf;
+    public readonly List<Account> Personas = new();
+}
+
+public sealed partial class Accounts
+{
+    /// <summary>A persona of the staff account: it logs in only by the token of a switch.</summary>
+    public Account NewPersona(string name, Account of)
+    {
+        var persona = new Account { Name = name, Salt = Bytes(16), PasswordHash = Bytes(32), PersonaOf = of };
+        _byName[AccountNames.Normalize(name)] = persona;
+        of.Personas.Add(persona);
+        return persona;
+    }
+
+    private static byte[] Bytes(int count) => System.Security.Cryptography.RandomNumberGenerator.GetBytes(count);
+
+    public void Rename(Account account, string name)
+    {
+        _byName.Remove(AccountNames.Normalize(account.Name));
+        account.Name = name;
+        _byName[AccountNames.Normalize(name)] = account;
+    }
 }
 
 public sealed partial class World
 {
     /// <summary>Who was kicked out of the world, by account name, and until when.</summary>
     public readonly Dictionary<string, DateTimeOffset> KickedOut = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>/lock: players can't come in.</summary>
+    public bool Closed;
+    /// <summary>/worldmode: 0 normal, 1 protect (only staff build), 2 nolocks (no lock may be placed).</summary>
+    public uint Mode;
 }
 
 public partial class ServerBoot
@@ -81,14 +118,22 @@ public partial class ServerBoot
         (ban.BannedUntil >= Sanctions.Forever ? "You're banned for good" : $"You're banned until {ban.BannedUntil:yyyy-MM-dd HH:mm} UTC")
         + (string.IsNullOrEmpty(ban.BanReason) ? "." : ": " + ban.BanReason);
 
-    /// <summary>A player kicked out of the world within the hour is refused at its door; true when refused.</summary>
+    /// <summary>A player kicked out of the world within the hour, or any player at a world staff closed, is refused
+    /// at its door; true when refused.</summary>
     private bool KeptOut(Session s, string world)
     {
-        if (_worlds.All.FirstOrDefault(w => w.Name == world) is not { } w
-            || w.KickedOut.GetValueOrDefault(s.Account.Name) <= DateTimeOffset.UtcNow) return false;
-        Send(s, JoinWorldResult.Failed(JoinStatus.KickedOut));
+        if (_worlds.All.FirstOrDefault(w => w.Name == world) is not { } w) return false;
+        if (w.KickedOut.GetValueOrDefault(s.Account.Name) > DateTimeOffset.UtcNow) Send(s, JoinWorldResult.Failed(JoinStatus.KickedOut));
+        else if (w.Closed && Rank(s) == StaffRole.Player) Send(s, JoinWorldResult.Failed(JoinStatus.NoEntry));
+        else return false;
         return true;
     }
+
+    /// <summary>The role behind the player: a persona's is its staff account's.</summary>
+    private static StaffRole Rank(Session p) => (p.Account.PersonaOf ?? p.Account).Role;
+
+    /// <summary>A ghost is seen only by themselves and by those they don't outrank.</summary>
+    private static bool Sees(Session viewer, Session p) => viewer == p || !p.Ghost || !StaffRules.Outranks(Rank(p), Rank(viewer));
 
     /// <summary>A jailed player goes to the jail whatever world they ask for.</summary>
     private static string JailOr(Account account, string world) =>
@@ -148,7 +193,8 @@ public partial class ServerBoot
     /// <summary>A staff command: the Core's StaffRules say who may use it and on whom, and its limits.</summary>
     private void Command(Session s, uint sequence, StaffCommandRequest c)
     {
-        var me = s.Account;
+        // A staffer in a persona's disguise keeps their own role.
+        var me = s.Account.PersonaOf ?? s.Account;
         void Refuse(RejectReason reason) => Send(s, new ActionRejected(sequence, reason));
         // A world's owner may kick, pull and kill the plain players in it (ChatHelp's "In your own world").
         bool owner = me.Role < StaffRules.Needs(c.Command) && s.World?.Realm?.Owns(me.Name) == true
@@ -234,14 +280,12 @@ public partial class ServerBoot
                 if (s.World is null || c.Command == StaffCommand.Pull && online.World != s.World)
                 { Refuse(RejectReason.FriendOffline); return; }
                 Sanction(c.Command == StaffCommand.Pull ? "pull" : "summon", "");
-                if (online.World == s.World) online.Body.TeleportTo(s.Body.State.X, s.Body.State.Y);
-                else Transfer(online, here, $"A moderator brought you to {here}.");
+                GoTo(online, here, (s.Body.State.X, s.Body.State.Y), $"A moderator brought you to {here}.");
                 Reply(s, $"Brought {target.Name} to you.");
                 break;
             case StaffCommand.WarpTo:
                 if (Away()) return;
-                if (online.World == s.World) s.Body.TeleportTo(online.Body.State.X, online.Body.State.Y);
-                else Transfer(s, online.World.Name, $"Going to {target.Name} in {online.World.Name}…");
+                GoTo(s, online.World.Name, (online.Body.State.X, online.Body.State.Y), $"Going to {target.Name} in {online.World.Name}…");
                 break;
             case StaffCommand.Kill:
                 if (Away()) return;
@@ -305,9 +349,7 @@ public partial class ServerBoot
                 {
                     if (role == StaffRole.Player) Send(online, new SystemMessage(SystemMessageKind.Info, "You're a player again."));
                     else Send(online, new Promoted(role));
-                    if (online.World is { } world && online.EnterTick == 0)
-                        foreach (var p in InWorld(world))
-                            Send(p, p == online ? Spawned(online) with { Role = role } : Spawned(online));
+                    Respawn(online);
                 }
                 Reply(s, $"{target.Name} is now a {role}.");
                 break;
@@ -334,7 +376,10 @@ public partial class ServerBoot
                 Reply(s, $"Bug report #{c.Number} marked as helping.");
                 break;
             case StaffCommand.Give:
-                if (target.Inventory?.PlanAdd(text, (int)c.Number) is not { } added) { Refuse(RejectReason.InvalidCommand); return; }
+                // A weighed item (a fish) comes one at a time, each weighing what its tier runs to.
+                if ((_items.Get(text) is { Fish: { } tier } fish && target.Inventory is not null
+                        ? Give(target.Inventory.Copy(), Enumerable.Range(0, (int)c.Number).Select(_ => new ItemStack(fish.Id, 1, FishWeightOf(tier, _random))), new())
+                        : target.Inventory?.PlanAdd(text, (int)c.Number)) is not { } added) { Refuse(RejectReason.InvalidCommand); return; }
                 Sanction("give", $"{c.Number} {text}");
                 ChangeBag(target, online, added);
                 Reply(s, $"Gave {target.Name} {c.Number} {_items.Get(text).Name}.");
@@ -384,7 +429,7 @@ public partial class ServerBoot
                 { Refuse(RejectReason.NothingThere); return; }
                 var world = (_accounts.Find(report.Target) is { } reported ? OnlineAs(reported)?.World?.Name : null) ?? report.World;
                 if (world.Length == 0) { Refuse(RejectReason.FriendOffline); return; }
-                if (world != here) Transfer(s, world, $"Going to report #{report.Number} in {world}…");
+                if (world != here) GoTo(s, world, null, $"Going to report #{report.Number} in {world}…");
                 break;
             }
             case StaffCommand.History:
@@ -416,10 +461,250 @@ public partial class ServerBoot
             case StaffCommand.Case:
                 Send(s, CaseOf(target));
                 break;
+            case StaffCommand.Ghost:
+                s.Ghost = !s.Ghost;
+                Appear(s);
+                Reply(s, s.Ghost ? "You're a ghost: nobody below you sees you." : "You can be seen again.");
+                break;
+            case StaffCommand.Fly:
+                if (s.World is null || s.EnterTick != 0) { Refuse(RejectReason.InvalidCommand); return; }
+                s.Body.Flying = !s.Body.Flying;
+                Send(s, GearOf(s.Account.Worn, Gear.From(_items, s.Account.Worn)) with { Flying = s.Body.Flying });
+                Reply(s, s.Body.Flying ? "You fly: jump rises, down sinks." : "You walk again.");
+                break;
+            case StaffCommand.Bypass:
+                s.Bypass = !s.Bypass;
+                if (s.World is not null && s.EnterTick == 0) SendGatePasses(s);
+                Reply(s, s.Bypass ? "Locks don't stop you now." : "Locks stop you again.");
+                break;
+            case StaffCommand.HideStatus:
+                s.Account.StatusHidden = !s.Account.StatusHidden;
+                s.Account.SeenAt = now;
+                FriendsChanged(s.Account, null);
+                foreach (var friend in s.Account.Friends) if (OnlineAs(friend) is { } fs) Send(fs, FriendsOf(friend));
+                Reply(s, s.Account.StatusHidden ? "Your friends see you offline." : "Your friends see you online again.");
+                break;
+            case StaffCommand.Reveal:
+            case StaffCommand.Unreveal:
+            {
+                bool reveal = c.Command == StaffCommand.Reveal;
+                me.Hidden = !reveal;
+                if (reveal && s.Ghost) { s.Ghost = false; Appear(s); }
+                Respawn(s);
+                if (reveal && s.World is { } world && s.EnterTick == 0)
+                {
+                    var (x, y) = ((int)Math.Max(0, s.Body.State.X), (int)Math.Max(0, s.Body.State.Y));
+                    Broadcast(world, new RevealBurst((ushort)(x / TileGrid.TilePixels), (ushort)(y / TileGrid.TilePixels),
+                        (byte)(x % TileGrid.TilePixels), (byte)(y % TileGrid.TilePixels)));
+                }
+                Reply(s, reveal ? $"Everyone sees you as {StaffRules.Shown(s.Account.Role)}." : "You're shown as a player.");
+                break;
+            }
+            case StaffCommand.Grant:
+            {
+                if (AchievementRules.Get(text) is not { } won) { Refuse(RejectReason.InvalidCommand); return; }
+                if (target.Progress.Achievements.Contains(won.Id)) { Reply(s, $"{target.Name} already has {won.Name}."); return; }
+                target.Progress = target.Progress with
+                {
+                    Achievements = new HashSet<string>(target.Progress.Achievements) { won.Id },
+                    Laurels = Math.Min(LaurelRules.MaxBalance, target.Progress.Laurels + won.Laurels),
+                };
+                Sanction("grant", won.Id);
+                if (online is not null)
+                {
+                    Send(online, new AchievementUnlocked(won.Id));
+                    Send(online, new LaurelBalance((uint)target.Progress.Laurels));
+                }
+                Reply(s, $"Granted {won.Name} to {target.Name}.");
+                break;
+            }
+            case StaffCommand.Rename:
+            {
+                if (!AccountNames.IsValid(text) || NameFilter.IsOffensive(text) || _accounts.Find(text) is { } taken && taken != target)
+                { Refuse(RejectReason.InvalidCommand); return; }
+                var old = target.Name;
+                _accounts.Rename(target, text);
+                // What the old name owned in the worlds is the new name's.
+                string Now(string name) => string.Equals(name, old, StringComparison.OrdinalIgnoreCase) ? text : name;
+                foreach (var w in _worlds.All)
+                {
+                    foreach (var l in w.Locks.Values)
+                    {
+                        l.Owner = Now(l.Owner);
+                        for (int i = 0; i < l.Access.Count; i++) l.Access[i] = Now(l.Access[i]);
+                    }
+                    foreach (var v in w.Vends.Values) v.Owner = Now(v.Owner);
+                    foreach (var b in w.Boards.Values) b.Owner = Now(b.Owner);
+                    foreach (var t in w.Towers.Values) t.Owner = Now(t.Owner);
+                }
+                Sanction("rename", $"{old} to {text}");
+                if (online is not null)
+                {
+                    Send(online, new SystemMessage(SystemMessageKind.Info, $"An admin renamed you to {text}."));
+                    Respawn(online);
+                }
+                Reply(s, $"Renamed {old} to {text}.");
+                break;
+            }
+            case StaffCommand.Lock:
+            case StaffCommand.Unlock:
+                if (s.World is null) { Refuse(RejectReason.InvalidCommand); return; }
+                s.World.Closed = c.Command == StaffCommand.Lock;
+                Log(me, "staff." + StaffRules.Word(c.Command), here, "");
+                Reply(s, s.World.Closed ? $"{here} is closed: players can't come in." : $"{here} is open again.");
+                break;
+            case StaffCommand.UnlockWorld:
+            {
+                if (s.World is not { } world) { Refuse(RejectReason.InvalidCommand); return; }
+                if (world.Realm is not { } realm) { Reply(s, $"{here} has no world lock."); return; }
+                world.Locks.Remove(realm.At);
+                Broadcast(world, world.Change(realm.At, TileLayer.Foreground, null));
+                Broadcast(world, new LockRemoved((ushort)realm.At.X, (ushort)realm.At.Y));
+                SendWorldAccess(world);
+                Log(me, "staff.unlockworld", here, realm.Owner);
+                if (_accounts.Find(realm.Owner) is { } owned) Log(owned, "staff.unlockworld", here, $"by {me.Name}");
+                Reply(s, $"Took {realm.Owner}'s world lock off {here}.");
+                break;
+            }
+            case StaffCommand.WorldMode:
+            {
+                if (s.World is null || c.Number > 2) { Refuse(RejectReason.InvalidCommand); return; }
+                s.World.Mode = c.Number;
+                var mode = c.Number switch { 1 => "protected: only staff build here", 2 => "without locks: none can be placed", _ => "back to normal" };
+                Log(me, "staff.worldmode", here, mode);
+                Broadcast(s.World, new SystemMessage(SystemMessageKind.Info, $"{here} is {mode}."));
+                break;
+            }
+            case StaffCommand.ClearSign:
+            {
+                const float reach = SharedRules.ReachPixels + ReachSlack;
+                float Away2(TileCoord t) => MathF.Pow(t.X * TileGrid.TilePixels + 16f - s.Body.State.X, 2) + MathF.Pow(t.Y * TileGrid.TilePixels + 16f - s.Body.State.Y, 2);
+                if ((s.EnterTick == 0 ? s.World : null) is not { } world) { Refuse(RejectReason.InvalidCommand); return; }
+                if (world.Texts.Keys.Where(t => _items.Get(world.Grid.Get(t)) is { Text: TileTextKind.Sign } && Away2(t) <= reach * reach)
+                        .OrderBy(Away2).Select(t => (TileCoord?)t).FirstOrDefault() is not { } sign)
+                { Reply(s, "There's no sign within your reach."); return; }
+                Log(me, "staff.clearsign", here, world.Texts[sign]);
+                world.Texts.Remove(sign);
+                Broadcast(world, new TileText((ushort)sign.X, (ushort)sign.Y, ""));
+                Reply(s, "Cleared the sign.");
+                break;
+            }
+            case StaffCommand.Persona:
+                if (!AccountNames.IsValid(text) || NameFilter.IsOffensive(text) || _accounts.Find(text) is not null)
+                { Refuse(RejectReason.InvalidCommand); return; }
+                Log(me, "staff.persona", here, text);
+                SwitchTo(s, _accounts.NewPersona(text, me));
+                break;
+            case StaffCommand.Disguise:
+            {
+                var persona = text.Length == 0 ? me.Personas.Count == 1 ? me.Personas[0] : null
+                    : me.Personas.FirstOrDefault(p => string.Equals(p.Name, text, StringComparison.OrdinalIgnoreCase));
+                if (persona is null) { Refuse(text.Length == 0 ? RejectReason.InvalidCommand : RejectReason.NoSuchPlayer); return; }
+                SwitchTo(s, persona);
+                break;
+            }
+            case StaffCommand.Undisguise:
+                if (s.Account == me) { Reply(s, "You aren't in disguise."); return; }
+                SwitchTo(s, me);
+                break;
+            case StaffCommand.Personas:
+                Reply(s, me.Personas.Count == 0 ? "No personas yet: /persona NAME makes one."
+                    : "Your personas: " + string.Join(", ", me.Personas.Select(p => p.Name)));
+                break;
+            case StaffCommand.Stats:
+            {
+                var players = _sessions.Values.Where(p => p.Account is not null).ToList();
+                Reply(s, $"{players.Count} online, {players.Count(p => p.World is not null)} in {_worlds.All.Count(w => w.Players.Count > 0)} worlds; "
+                    + $"{_accounts.All.Count()} accounts ({_accounts.All.Count(a => a.Sanctions.IsBanned(now))} banned); {_worlds.All.Count()} worlds; "
+                    + $"{PlayerReports.Count(r => !_closedReports.Contains(r.Number))} open reports, {BugReports.Count} bug reports.");
+                break;
+            }
+            case StaffCommand.Suspects:
+            {
+                // Accounts that share a computer with a banned one and are not banned themselves.
+                var suspects = _accounts.All.Where(a => !a.Sanctions.IsBanned(now))
+                    .Select(a => (a.Name, Banned: AltsOf(a).Where(o => o.Sanctions.IsBanned(now)).Select(o => o.Name).ToList()))
+                    .Where(a => a.Banned.Count > 0).ToList();
+                Reply(s, suspects.Count == 0 ? "No suspects: nobody shares a computer with a banned account."
+                    : "Suspects: " + string.Join(", ", suspects.Select(a => $"{a.Name} (with {string.Join(", ", a.Banned)})")));
+                break;
+            }
+            case StaffCommand.Watch:
+                if (Away()) return;
+                Log(me, "staff.watch", here, target.Name);
+                if (!s.Ghost) { s.Ghost = true; Appear(s); }
+                bool tailing = s.Watching is not null;
+                s.Watching = target;
+                Reply(s, $"Watching {target.Name} as a ghost, from world to world. /unwatch {target.Name} stops.");
+                GoTo(s, online.World.Name, (online.Body.State.X, online.Body.State.Y), $"Going to {target.Name} in {online.World.Name}…");
+                if (!tailing) Tail(s);
+                break;
+            case StaffCommand.Unwatch:
+                if (s.Watching != target) { Reply(s, $"You aren't watching {target.Name}."); return; }
+                s.Watching = null;
+                Reply(s, $"Stopped watching {target.Name}." + (s.Ghost ? " You're still a ghost: /ghost shows you." : ""));
+                break;
+            case StaffCommand.Back:
+                if (Away()) return;
+                if (online.Back is not { } back) { Reply(s, $"{target.Name} wasn't moved by staff."); return; }
+                Sanction("back", back.World);
+                GoTo(online, back.World, (back.X, back.Y), $"A moderator sent you back to {back.World}.");
+                Reply(s, $"Sent {target.Name} back.");
+                break;
             default:
                 Reply(s, $"/{StaffRules.Word(c.Command)} does nothing on this server.");
                 return;
         }
+    }
+
+    /// <summary>The players the ghost outranks lose or get back its body.</summary>
+    private void Appear(Session s)
+    {
+        if (s.World is not { } world || s.EnterTick != 0) return;
+        foreach (var p in InWorld(world).Where(p => p != s && StaffRules.Outranks(Rank(s), Rank(p))))
+            Send(p, s.Ghost ? new PlayerDespawned(s.PlayerId) : Spawned(s));
+    }
+
+    /// <summary>Everyone in the world who sees the player gets them spawned again: a known id takes its new name and role.</summary>
+    private void Respawn(Session p)
+    {
+        if (p.World is not { } world || p.EnterTick != 0) return;
+        foreach (var o in InWorld(world).Where(o => Sees(o, p)))
+            Send(o, o == p ? Spawned(p) with { Role = p.Account.Role } : Spawned(p));
+    }
+
+    /// <summary>The client logs in again as the account, by a token of one use, and goes on to the same world.</summary>
+    private void SwitchTo(Session s, Account account) =>
+        Send(s, new AccountSwitch(_accounts.Remember(account), account.Name, s.World?.Name ?? ""));
+
+    /// <summary>A move by staff: to the spot in this world, else to the world and then the spot; /back returns.</summary>
+    private void GoTo(Session s, string world, (float X, float Y)? at, string why)
+    {
+        if (s.World is not null && s.EnterTick == 0) s.Back = (s.World.Name, s.Body.State.X, s.Body.State.Y);
+        if (s.World?.Name == world)
+        {
+            if (at is { } spot) s.Body.TeleportTo(spot.X, spot.Y);
+            return;
+        }
+        Transfer(s, world, why);
+        if (at is { } there) PutAt(s, world, there.X, there.Y, 50);
+    }
+
+    /// <summary>Once the player is in the world the body goes to the spot; given up after ten seconds.</summary>
+    private void PutAt(Session s, string world, float x, float y, int tries)
+    {
+        if (tries == 0 || !_sessions.ContainsKey(s.Peer)) return;
+        if (s.World?.Name == world && s.EnterTick == 0) s.Body.TeleportTo(x, y);
+        else GetTree().CreateTimer(0.2).Timeout += () => PutAt(s, world, x, y, tries - 1);
+    }
+
+    /// <summary>Each second of a /watch: the watcher follows the player into the world they went to.</summary>
+    private void Tail(Session s)
+    {
+        if (s.Watching is not { } target || !_sessions.ContainsKey(s.Peer)) return;
+        if (s.World is not null && s.EnterTick == 0 && OnlineAs(target)?.World is { } there && there != s.World)
+            Transfer(s, there.Name, $"Following {target.Name} to {there.Name}…");
+        GetTree().CreateTimer(1.0).Timeout += () => Tail(s);
     }
 
     /// <summary>Tells the player where they go, takes them out of their world and sends them there.</summary>
