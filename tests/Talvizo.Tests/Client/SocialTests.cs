@@ -72,7 +72,9 @@ public class SocialTests
 
         game.Steps("press Join", "wait 2");
         Until(game, () => game.Find<ClientWorld>()?.Joined?.WorldName == "BOBLAND");
-        game.Steps("action toggle_friends", "wait 0.3", "press Remove", "wait 0.5");
+        Until(game, () => { Look(); return Bob() is { Online: false }; }, 30);
+        Assert.Contains("offline, last online just now", game.Steps("dump"));
+        game.Steps("press Remove", "wait 0.5");
         Assert.Contains("No friends yet", game.Steps("dump"));
     }
 
@@ -174,12 +176,16 @@ public class SocialTests
     {
         using var server = new Server("--dev-always-drop");
         using var game = Enter(server, "alice");
+        var gems = Hud(game).Gems;
         var celebrated = game.Steps([.. BreakGrass, "dump"]);
         Assert.Contains("Achievement unlocked!", celebrated);
         Assert.Contains("First Break", celebrated);
         Assert.Contains("first_break", Hud(game).MyAchievements);
 
-        game.Steps([.. Wrench, "press Achievements (1 / 5)", "wait 0.3"]);
+        game.Steps(Wrench);
+        Assert.True(Hud(game).Gems > gems);
+        Assert.Contains($"Gems earned: {Hud(game).Gems - gems}", Hud(game).YourStatsShown);
+        game.Steps("press Achievements (1 / 5)", "wait 0.3");
         Assert.True(Hud(game).AchievementsPanelVisible);
         Assert.True(Hud(game).AchievementCardsShown > 0);
     }

@@ -178,6 +178,53 @@ public class StaffTests(StaffTests.Team team) : IClassFixture<StaffTests.Team>
         Output(boss);
     }
 
+    [Fact]
+    public void An_admin_flies_appears_in_a_burst_and_as_a_ghost_is_gone_for_the_player()
+    {
+        using var server = new StoredServer(team.Store);
+        using var pip = Game.Beside(Game.NewUserDir(), [.. LogIn("pip"), .. PlayTests.EnterStart, "wait 12", "dump", "quit"],
+            "--connect", server.Url);
+        var (game, world) = Enter(server, "boss");
+        using var _ = game;
+        Until(game, () => world.Remotes.Shown().Any());
+
+        game.Steps(Say("/fly"));
+        Assert.True(world.Controller.Flying && world.LocalAvatar.FlyingShown);
+        var y = world.LocalAvatar.Position.Y;
+        game.Steps("action jump 0.5", "wait 0.2");
+        Assert.True(world.LocalAvatar.Position.Y < y - 32, $"{y} to {world.LocalAvatar.Position.Y}");
+        game.Steps(Say("/reveal"));
+        Assert.Equal(1, world.Effects.RevealsShown);
+        game.Steps(Say("/ghost"));
+        Assert.Contains("You're a ghost: nobody below you sees you.", world.Hud.ChatLines);
+        var seen = Output(pip);
+        Assert.True(seen.IndexOf("boss left the world.") > seen.IndexOf("boss joined the world."), seen);
+    }
+
+    [Fact]
+    public void A_persona_switches_the_account_and_back_a_fish_is_given_and_a_player_watched_from_the_case_is_followed()
+    {
+        using var server = new StoredServer(team.Store);
+        var (game, _) = Enter(server, "boss");
+        using var __ = game;
+        ClientWorld World() => game.Find<ClientWorld>();
+
+        game.Steps(Say("/persona bossy"));
+        Until(game, () => World() is { OwnName: "bossy", Joined.WorldName: "START" });
+        game.Steps(Say("/undisguise"));
+        Until(game, () => World() is { OwnName: "boss", Joined.WorldName: "START" });
+        game.Steps([.. Say("/give pip fish.minnow 1"), .. Say("/inv pip")]);
+        Assert.Contains("Gave pip 1 Minnow.", World().Hud.ChatLines);
+        Assert.Single(World().Hud.StaffPanelShown.Bag, s => s.Stack?.ItemId == "fish.minnow");
+
+        using var pip = Game.Beside(Game.NewUserDir(), [.. LogIn("pip"), .. PlayTests.EnterStart, "wait 4", .. Say("/warp PIPS"),
+            "wait 10", "quit"], "--connect", server.Url);
+        Until(game, () => World().Remotes.Shown().Any());
+        game.Steps([.. Say("/case pip"), "press Watch", "wait 0.4"]);
+        Until(game, () => World()?.Joined?.WorldName == "PIPS");
+        Output(pip);
+    }
+
     /// <summary>The accounts, registered once on a stand-in that keeps them, then given their roles.</summary>
     public sealed class Team
     {
