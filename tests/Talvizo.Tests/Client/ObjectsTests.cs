@@ -342,6 +342,8 @@ public class ObjectsTests(ObjectsTests.Kits kits) : IClassFixture<ObjectsTests.K
 
         Wrench(game, w, dummy);
         Until(game, () => w.Hud.SurgeryVisible);
+        Wrench(game, w, dummy);
+        Until(game, () => w.Hud.LastFlash == "That can't be used here.");
         for (int step = 0; step < 30 && !w.Hud.SurgeryEnded; step++)
         {
             PressTool(game, Doctor(w.Hud.SurgeryReadingsShown));
