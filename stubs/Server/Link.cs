@@ -39,15 +39,17 @@ public partial class ServerBoot
     private void HangUp()
     {
         GD.Print($"Hanging up on {_sessions.Count} client(s).");
-        // The sessions end here, not when each close is heard: nothing more goes to a connection being closed.
-        var closing = _sessions.Values.ToList();
-        _sessions.Clear();
-        foreach (var s in closing)
-        {
-            LeaveWorld(s);
-            WentOffline(s);
-        }
-        foreach (var s in closing) _peer.DisconnectPeer((int)s.Peer);
+        foreach (var s in _sessions.Values.ToList()) Close(s);
+    }
+
+    /// <summary>The session ends now, not when the close is heard, so nothing more goes to a connection being closed;
+    /// what was sent before still reaches it.</summary>
+    private void Close(Session s)
+    {
+        _sessions.Remove(s.Peer);
+        LeaveWorld(s);
+        WentOffline(s);
+        _peer.DisconnectPeer((int)s.Peer);
     }
 
     /// <summary>True for an update-channel frame, which is answered here and is no message of the game's.</summary>

@@ -328,7 +328,7 @@ public partial class ServerBoot
                              || c.Command == StaffCommand.BanPc && p.Account is not null && target.Devices.Contains(p.Device)).ToList())
                 {
                     Send(p, new ServerNotice(NoticeCode.Kicked, BanText(target.Sanctions)));
-                    _peer.DisconnectPeer((int)p.Peer);
+                    Close(p);
                 }
                 Reply(s, c.Command == StaffCommand.Ban ? $"Banned {target.Name}." : $"Banned {target.Name} and their computers.");
                 break;
