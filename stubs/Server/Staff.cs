@@ -578,10 +578,11 @@ public partial class ServerBoot
             case StaffCommand.ClearSign:
             {
                 const float reach = SharedRules.ReachPixels + ReachSlack;
-                float Away2(TileCoord t) => MathF.Pow(t.X * TileGrid.TilePixels + 16f - s.Body.State.X, 2) + MathF.Pow(t.Y * TileGrid.TilePixels + 16f - s.Body.State.Y, 2);
+                // The square of a tile's distance from the body.
+                float Apart(TileCoord t) => MathF.Pow(t.X * TileGrid.TilePixels + 16f - s.Body.State.X, 2) + MathF.Pow(t.Y * TileGrid.TilePixels + 16f - s.Body.State.Y, 2);
                 if ((s.EnterTick == 0 ? s.World : null) is not { } world) { Refuse(RejectReason.InvalidCommand); return; }
-                if (world.Texts.Keys.Where(t => _items.Get(world.Grid.Get(t)) is { Text: TileTextKind.Sign } && Away2(t) <= reach * reach)
-                        .OrderBy(Away2).Select(t => (TileCoord?)t).FirstOrDefault() is not { } sign)
+                if (world.Texts.Keys.Where(t => _items.Get(world.Grid.Get(t)) is { Text: TileTextKind.Sign } && Apart(t) <= reach * reach)
+                        .OrderBy(Apart).Select(t => (TileCoord?)t).FirstOrDefault() is not { } sign)
                 { Reply(s, "There's no sign within your reach."); return; }
                 Log(me, "staff.clearsign", here, world.Texts[sign]);
                 world.Texts.Remove(sign);
