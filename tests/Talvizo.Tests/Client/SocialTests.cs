@@ -72,7 +72,9 @@ public class SocialTests
 
         game.Steps("press Join", "wait 2");
         Until(game, () => game.Find<ClientWorld>()?.Joined?.WorldName == "BOBLAND");
-        game.Steps("action toggle_friends", "wait 0.3", "press Remove", "wait 0.5");
+        Until(game, () => { Look(); return Bob() is { Online: false }; }, 30);
+        Assert.Contains("offline, last online just now", game.Steps("dump"));
+        game.Steps("press Remove", "wait 0.5");
         Assert.Contains("No friends yet", game.Steps("dump"));
     }
 
@@ -127,6 +129,35 @@ public class SocialTests
     }
 
     [Fact]
+    public void An_offered_stack_dropped_before_the_confirm_refuses_the_trade_for_its_reason()
+    {
+        using var server = new Server();
+        using var game = Enter(server, "alice", "SWAPS");
+        var world = game.Find<ClientWorld>();
+        world.Hud.RequestBuy("soil_seeds");
+        using var bob = Game.Beside(Game.NewUserDir(), ["wait 0.5", .. PlayTests.Register("bob"), "fill \"Enter a world name\" SWAPS",
+            "press Go!", "wait 1.5", "action open_chat", "type /trade alice", "key Enter", "wait 4", "press Accept", "wait 3",
+            "press Confirm", .. Enumerable.Repeat<string[]>(["wait 0.5", "dump"], 8).SelectMany(d => d), "quit"], "--connect", server.Url);
+
+        Until(game, () => world.Inventory[0] is not null);
+        world.Hud.ClickInventorySlot(0);
+        Until(game, () => world.Hud.PendingTradeFrom == "bob", 30);
+        game.Steps("press Trade");
+        Until(game, () => world.Hud.Trade is not null);
+        world.Hud.OfferSlot(0);
+        Until(game, () => world.Hud.Trade is { Mine.Count: 1 });
+        game.Steps("press Accept");
+        Until(game, () => world.Hud.ConfirmEnabled);
+        game.Steps("action drop_item", "wait 0.2", "key Enter");
+        Until(game, () => world.Inventory[0] is null);
+        // Read at once: the dropped seeds, picked up again, flash over it.
+        game.Steps("press Confirm");
+        for (int i = 0; i < 40 && world.Hud.LastFlash != "You don't have that many."; i++) game.Steps("wait 0.05");
+        Assert.Equal("You don't have that many.", world.Hud.LastFlash);
+        Assert.Contains("The trade changed: check it again.", OutputOf(bob));
+    }
+
+    [Fact]
     public void The_store_sells_for_gems_refuses_what_you_cannot_pay_and_grows_the_bag()
     {
         using var server = new Server();
@@ -174,12 +205,16 @@ public class SocialTests
     {
         using var server = new Server("--dev-always-drop");
         using var game = Enter(server, "alice");
+        var gems = Hud(game).Gems;
         var celebrated = game.Steps([.. BreakGrass, "dump"]);
         Assert.Contains("Achievement unlocked!", celebrated);
         Assert.Contains("First Break", celebrated);
         Assert.Contains("first_break", Hud(game).MyAchievements);
 
-        game.Steps([.. Wrench, "press Achievements (1 / 5)", "wait 0.3"]);
+        game.Steps(Wrench);
+        Assert.True(Hud(game).Gems > gems);
+        Assert.Contains($"Gems earned: {Hud(game).Gems - gems}", Hud(game).YourStatsShown);
+        game.Steps("press Achievements (1 / 5)", "wait 0.3");
         Assert.True(Hud(game).AchievementsPanelVisible);
         Assert.True(Hud(game).AchievementCardsShown > 0);
     }
