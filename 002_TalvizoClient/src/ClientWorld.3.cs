@@ -182,6 +182,8 @@ public partial class ClientWorld : Node2D
         if (_frames.Add(delta) is { } frames) Net?.Send(frames);
         if (_net.PingDue(delta, Time.GetTicksMsec()) is { } ping) Net?.Send(ping);
         if (_net.ReportDue(delta) is { } report) Net?.Send(report);
+        // A player with a panel or the menu up is busy: the others see the mark over the avatar.
+        if (Net is not null && (Hud.PanelOpen || Hud.MenuOpen) != _busySent) Net.Send(new BusyState(_busySent = !_busySent));
     }
 
 

@@ -174,6 +174,8 @@ public partial class ClientWorld : Node2D
             }
             case Season season:
                 SetSeason(season.Kind == SeasonKind.Winter ? "winter" : null);
+                // The winter sky over a world with no weather of its own, the first world of a session too.
+                if (season.Kind == SeasonKind.Winter && _worldWeather.Length == 0 && Hud.EventShown != WorldEventKind.Haunting) ShowSky("winter_day");
                 // The season colours the store's theme too.
                 Hud.StoreTheme = Hud.StoreThemeFor(DateTime.Now, season.Kind == SeasonKind.Winter);
                 break;

@@ -230,7 +230,7 @@ public partial class ServerBoot
         }
         Remove(s, s.Account.Inventory.PlanRemove(held.Value, 1)!.Value);
         LogChat(s.Account, "megaphone", text);
-        var line = new GlobalChatMessage(s.Account.Name, s.World.Name, text, StaffRules.Shown(s.Account.Role));
+        var line = new GlobalChatMessage(s.Account.Name, s.World.Name, Said(s, text), StaffRules.Shown(s.Account.Role));
         foreach (var o in _sessions.Values.Where(o => o.Account is not null)) Send(o, line);
     }
 

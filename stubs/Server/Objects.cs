@@ -352,6 +352,11 @@ public partial class ServerBoot
             PutInTank(s, world, sequence, slot, held, tile);
             return true;
         }
+        if (def.Paint is not null || def.Varnish)
+        {
+            PaintTile(s, world, sequence, slot, def, tile);
+            return true;
+        }
         if (def.Kind == ItemKind.Seed || def.GrowthMist is not null)
         {
             Garden(s, world, sequence, slot, def, tile);
@@ -408,6 +413,7 @@ public partial class ServerBoot
             Send(s, new ActionRejected(sequence, RejectReason.SupportsTree));
             return true;
         }
+        if (def.Oven) return PunchOven(s, world, tile, def);
         if (world.Locks.GetValueOrDefault(tile) is { } l)
         {
             if (!l.Owns(s.Account.Name)) Send(s, new ActionRejected(sequence, RejectReason.NotYourLock));
@@ -529,7 +535,9 @@ public partial class ServerBoot
     /// <summary>A tile under a lock the player may not build on is refused (NoAccess); true when it was.</summary>
     private bool LockedOut(Session s, World world, uint sequence, TileCoord tile)
     {
-        if (world.LockOver(tile) is not { } l || l.Public || l.Has(s.Account.Name)) return false;
+        // Crust gives way to anyone, under any lock.
+        if (world.LockOver(tile) is not { } l || l.Public || l.Has(s.Account.Name)
+            || _items.Get(world.Grid.Get(tile)) is { Crust: true }) return false;
         Send(s, new ActionRejected(sequence, RejectReason.NoAccess));
         return true;
     }
@@ -1389,6 +1397,7 @@ public partial class ServerBoot
         }
         ChangeInventory(s, plan);
         Send(s, new FishCaught(caught.Id, (uint)weight));
+        CountCatch(caught.Id, weight);
         Counted(s, Stat.Fish, caught.Rarity);
     }
 

@@ -127,6 +127,7 @@ public partial class ServerBoot
                 Move(s);
                 PickUp(s, world);
                 Watch(s, world);
+                Follow(s, world);
             }
             Dev(world);
             if (_tick % SnapshotEveryTicks == 0) SendSnapshots(world);
@@ -138,8 +139,9 @@ public partial class ServerBoot
     {
         var world = s.World;
         s.EnterTick = 0;
-        foreach (var chunk in world.Chunks) Send(s, world.Snapshot(chunk));
-        foreach (var drop in world.Drops.Values) Send(s, Spawned(drop));
+        SendNear(s, world);
+        foreach (var batch in DropBatch.Of(world.Drops.Values.Select(d => (d.Id, d.ItemId, (ushort)d.Quantity, d.X, d.Y))))
+            Send(s, batch);
         var spawned = Spawned(s);
         Send(s, spawned with { Role = s.Account.Role });
         foreach (var other in InWorld(world).Where(p => p != s))
@@ -151,6 +153,7 @@ public partial class ServerBoot
         Send(s, GearOf(s.Account.Worn, Gear.From(_items, s.Account.Worn)));
         SendStatus(s);
         ShowObjects(s);
+        ShowEffects(s, world);
         SendProgress(s);
     }
 
@@ -238,6 +241,7 @@ public partial class ServerBoot
         }
         world.Hits.Remove(tile);
         Broadcast(world, world.Change(tile, layer, null));
+        Unpaint(world, tile, layer);
         Counted(s, Stat.Breaks, def.Rarity);
         // The block itself when it comes back whole or by its chance, and its seed beside it.
         float x = tile.X * TileGrid.TilePixels + 16f, y = tile.Y * TileGrid.TilePixels + 16f;
@@ -320,7 +324,7 @@ public partial class ServerBoot
         }
         if (Muted(s, sequence)) return;
         LogChat(s.Account, world.Name, text);
-        Broadcast(world, new ChatMessage(s.Account.Name, text, StaffRules.Shown(s.Account.Role)));
+        Broadcast(world, new ChatMessage(s.Account.Name, Said(s, text), StaffRules.Shown(s.Account.Role)));
     }
 
     /// <summary>The players the world has been sent to.</summary>

@@ -117,7 +117,8 @@ public partial class ServerBoot : Node
     {
         // Each area of the game answers its own messages in a file of its own.
         if (Play(s, sequence, message) || Bag(s, sequence, message) || Social(s, sequence, message)
-            || Objects(s, sequence, message) || Staff(s, sequence, message) || Link(s, sequence, message)) return;
+            || Objects(s, sequence, message) || Staff(s, sequence, message) || Link(s, sequence, message)
+            || Effects(s, sequence, message)) return;
         switch (message)
         {
             case RegisterRequest r:
@@ -167,6 +168,7 @@ public partial class ServerBoot : Node
         GiveStarter(account);
         Send(s, new LoginResult(AuthStatus.Ok, account.Name, Guid.NewGuid(), _accounts.NewResumeToken(account),
             remember ? _accounts.Remember(account) : ""));
+        SendFishTops(s);
     }
 
     private void Join(Session s, string name)
@@ -184,6 +186,8 @@ public partial class ServerBoot : Node
         s.Inputs.Clear();
         s.LastQueued = s.Ack = 0;
         s.Credit = 0;
+        s.Busy = false;
+        s.Chunks.Clear();
         world.Players.Add(s);
         Send(s, new JoinWorldResult(JoinStatus.Ok, world.Name, World.Width, World.Height,
             (ushort)world.Spawn.X, (ushort)world.Spawn.Y, s.PlayerId));

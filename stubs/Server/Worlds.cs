@@ -49,7 +49,7 @@ public sealed partial class World
         Grid.Set(Spawn, BlockRules.SpawnDoor);
     }
 
-    /// <summary>Every chunk of the world; it is small enough that all of them are around the player.</summary>
+    /// <summary>Every chunk of the world.</summary>
     public IEnumerable<ChunkCoord> Chunks =>
         from y in Enumerable.Range(0, Grid.Dimensions.ChunkRows)
         from x in Enumerable.Range(0, Grid.Dimensions.ChunkColumns)

@@ -321,6 +321,7 @@ public class ObjectsTests(ObjectsTests.Kits kits) : IClassFixture<ObjectsTests.K
         Until(game, () => !w.OwnLineOut && Enumerable.Range(0, Inventory.BaseSlots).Any(i => w.Inventory[i]?.Weight > 0));
         var fish = Enumerable.Range(0, Inventory.BaseSlots).Select(i => w.Inventory[i]).First(s => s?.Weight > 0)!.Value;
         Assert.Contains(FishWeight.Format(fish.Weight), game.Steps("dump"));
+        Until(game, () => FishLook.IsTopWeight(fish.ItemId, fish.Weight));
 
         Use(game, w, port, fish.ItemId);
         Until(game, () => w.FishTanks.FishAt(port).SequenceEqual([new WireFish(fish.ItemId, (uint)fish.Weight)]));
