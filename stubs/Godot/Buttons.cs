@@ -1,5 +1,6 @@
 // A plain stand-in for the Godot engine: buttons. Signals are raised through EmitSignal as the engine does
-// on a click; the host presses a button with the internal EmulatePress.
+// on a click (a left press and release through the GUI input path); the host's press step uses the internal
+// EmulatePress.
 using System;
 using System.Collections.Generic;
 
@@ -53,6 +54,7 @@ namespace Godot
         private bool _pressed;
         private bool _toggleMode;
         private bool _disabled;
+        private bool _pressAttempt;
 
         public BaseButton()
         {
@@ -104,8 +106,7 @@ namespace Godot
             QueueRedraw();
         }
 
-        /// <summary>No pointer hovers anything in the stand-in.</summary>
-        public bool IsHovered() => false;
+        public bool IsHovered() => IsInsideTree() && GetViewport().GuiGetHoveredControl() == this;
 
         /// <summary>What a left click on the button does (the engine's release action mode): ButtonDown, then
         /// for a toggle button the flip and Toggled, then Pressed, then ButtonUp. A disabled button ignores
@@ -115,6 +116,29 @@ namespace Godot
             if (_disabled)
                 return false;
             EmitSignal(SignalName.ButtonDown);
+            StandInRelease();
+            return true;
+        }
+
+        /// <summary>A left press and release through the GUI input path do what EmulatePress does.</summary>
+        internal override void StandInGuiInputNative(InputEvent @event)
+        {
+            if (_disabled || !(@event is InputEventMouseButton { ButtonIndex: MouseButton.Left } mouse))
+                return;
+            if (mouse.Pressed)
+            {
+                _pressAttempt = true;
+                EmitSignal(SignalName.ButtonDown);
+            }
+            else if (_pressAttempt)
+            {
+                _pressAttempt = false;
+                StandInRelease();
+            }
+        }
+
+        private void StandInRelease()
+        {
             if (_toggleMode)
             {
                 _pressed = !_pressed;
@@ -124,7 +148,6 @@ namespace Godot
             EmitSignal(SignalName.Pressed);
             EmitSignal(SignalName.ButtonUp);
             QueueRedraw();
-            return true;
         }
 
         /// <summary>The button's own reaction to a press, before the Pressed signal.</summary>

@@ -1,5 +1,6 @@
 // A plain stand-in for the Godot engine: Control, a property holder (anchors, offsets, size, theme
-// overrides, focus, mouse filter, tooltip) without a layout engine. Key events reach the focused control.
+// overrides, focus, mouse filter, tooltip) without a layout engine. Key events reach the focused control;
+// mouse events the control the host points at, with drag and drop as the engine's viewport does it.
 using System;
 using System.Collections.Generic;
 
@@ -567,11 +568,20 @@ namespace Godot
         {
         }
 
+        /// <summary>Shows the control at the pointer while the drag lasts (it is freed when the drag ends);
+        /// outside a drag it is freed at once.</summary>
         public void SetDragPreview(Control control)
         {
-            // No drag is ever in progress without a pointer, so the preview is freed as the engine frees
-            // an unused one.
-            control?.QueueFree();
+            Viewport viewport = IsInsideTree() ? GetViewport() : null;
+            if (viewport == null || !viewport.GuiIsDragging())
+            {
+                GD.PushError("Drag preview must be set during drag.");
+                control?.QueueFree();
+                return;
+            }
+            if (IsInstanceValid(viewport.StandInDragPreview))
+                viewport.StandInDragPreview.QueueFree();
+            viewport.StandInDragPreview = control;
         }
 
         internal virtual void StandInFocusEntered()
@@ -597,9 +607,12 @@ namespace Godot
 
         /// <summary>Called by the SceneTree for an input event that _Input left unhandled: a key event goes to
         /// the viewport's focused control (GuiInput signal, _GuiInput, then its own handling, e.g. LineEdit
-        /// typing), then up its parent controls until one accepts it.</summary>
+        /// typing), then up its parent controls until one accepts it. A mouse event goes to the control
+        /// under the pointer (see StandInMouseInput).</summary>
         internal static void StandInGuiInput(Viewport viewport, InputEvent @event)
         {
+            if (viewport != null && @event is InputEventMouse mouse)
+                StandInMouseInput(viewport, mouse);
             if (viewport == null || !(@event is InputEventKey))
                 return;
             Control focus = viewport.StandInFocusOwner;
@@ -611,6 +624,144 @@ namespace Godot
                 if (!c.IsInsideTree() || viewport.IsInputHandled())
                     return;
             }
+        }
+
+        /// <summary>Viewport._gui_input_event for the mouse. The control under the pointer is the one the
+        /// host points at, or its nearest parent that doesn't ignore the mouse; motion makes it the hovered
+        /// control (MouseExited, MouseEntered). A left press goes to it and makes it the mouse focus (and the
+        /// first control up from it that takes focus grabs it); motion with the left button held past the
+        /// drag threshold asks the mouse focus and its parents for _GetDragData; the left release then drops
+        /// on the control under the pointer or its parents (_CanDropData, _DropData) instead of going on.</summary>
+        private static void StandInMouseInput(Viewport viewport, InputEventMouse mouse)
+        {
+            Control over = viewport.StandInPointed;
+            while (IsInstanceValid(over) && over.MouseFilter == MouseFilterEnum.Ignore)
+                over = over.TopLevel ? null : over.GetParent() as Control;
+            if (!IsInstanceValid(over) || !over.IsVisibleInTree())
+                over = null;
+            bool left = mouse is InputEventMouseButton { ButtonIndex: MouseButton.Left };
+            if (mouse is InputEventMouseMotion motion)
+            {
+                Control old = viewport.GuiGetHoveredControl();
+                viewport.StandInHovered = over;
+                if (old != over && old != null)
+                    old.EmitSignal(SignalName.MouseExited);
+                if (old != over && over != null)
+                    over.EmitSignal(SignalName.MouseEntered);
+                Control focus = viewport.StandInMouseFocus;
+                if (IsInstanceValid(focus) && !viewport.StandInDragAttempted)
+                {
+                    viewport.StandInDragAccum += motion.Relative;
+                    // Without a layout, controls may share a position: moving onto another control counts
+                    // as moving past the threshold too.
+                    if (viewport.StandInDragAccum.Length() > 10 || over != focus)
+                        StandInStartDrag(viewport, focus, mouse);
+                }
+                if (viewport.GuiIsDragging())
+                    return;
+                over = IsInstanceValid(focus) ? focus : over;
+            }
+            else if (mouse is InputEventMouseButton { Pressed: true } && over != null && left)
+            {
+                viewport.StandInMouseFocus = over;
+                viewport.StandInDragAccum = Vector2.Zero;
+                viewport.StandInDragAttempted = false;
+                for (Control c = over; c != null; c = c.TopLevel ? null : c.GetParent() as Control)
+                {
+                    if (c.FocusMode != FocusModeEnum.None)
+                    {
+                        c.GrabFocus();
+                        break;
+                    }
+                    if (c.MouseFilter == MouseFilterEnum.Stop)
+                        break;
+                }
+            }
+            else if (mouse is InputEventMouseButton { Pressed: false } && left)
+            {
+                if (viewport.GuiIsDragging())
+                {
+                    for (Control c = over; c != null; c = c.TopLevel ? null : c.GetParent() as Control)
+                    {
+                        Vector2 at = c.StandInGlobalTransform().AffineInverse() * mouse.GlobalPosition;
+                        if (c._CanDropData(at, viewport.StandInDragData))
+                        {
+                            c._DropData(at, viewport.StandInDragData);
+                            break;
+                        }
+                        if (c.MouseFilter == MouseFilterEnum.Stop)
+                            break;
+                    }
+                    if (IsInstanceValid(viewport.StandInDragPreview))
+                        viewport.StandInDragPreview.QueueFree();
+                    viewport.StandInDragPreview = null;
+                    viewport.StandInDragData = default;
+                    viewport.SetInputAsHandled();
+                    return;
+                }
+                if (IsInstanceValid(viewport.StandInMouseFocus))
+                    over = viewport.StandInMouseFocus;
+                viewport.StandInMouseFocus = null;
+            }
+            for (Control c = over; c != null; c = c.TopLevel ? null : c.GetParent() as Control)
+            {
+                if (c.MouseFilter != MouseFilterEnum.Ignore)
+                    c.StandInCallGuiInput(StandInLocal(mouse, c));
+                if (!c.IsInsideTree() || viewport.IsInputHandled())
+                    return;
+                if (c.MouseFilter == MouseFilterEnum.Stop)
+                {
+                    viewport.SetInputAsHandled();
+                    return;
+                }
+            }
+        }
+
+        /// <summary>The first of the control and its parents (up to one that stops the mouse) to give drag
+        /// data starts the drag; the mouse focus is let go.</summary>
+        private static void StandInStartDrag(Viewport viewport, Control from, InputEventMouse mouse)
+        {
+            viewport.StandInDragAttempted = true;
+            for (Control c = from; c != null; c = c.TopLevel ? null : c.GetParent() as Control)
+            {
+                // Dragging while _GetDragData runs, so that it may set a preview.
+                viewport.StandInDragData = Variant.From(true);
+                Variant data = c._GetDragData(c.StandInGlobalTransform().AffineInverse() * mouse.GlobalPosition);
+                viewport.StandInDragData = data;
+                if (data.VariantType != Variant.Type.Nil)
+                {
+                    viewport.StandInMouseFocus = null;
+                    return;
+                }
+                if (IsInstanceValid(viewport.StandInDragPreview))
+                    viewport.StandInDragPreview.QueueFree();
+                viewport.StandInDragPreview = null;
+                if (c.MouseFilter == MouseFilterEnum.Stop)
+                    return;
+            }
+        }
+
+        /// <summary>The mouse event as the control sees it: its position in the control's own coordinates.</summary>
+        private static InputEvent StandInLocal(InputEventMouse mouse, Control control)
+        {
+            InputEventMouse local = mouse switch
+            {
+                InputEventMouseButton b => new InputEventMouseButton
+                {
+                    ButtonIndex = b.ButtonIndex, Pressed = b.Pressed, DoubleClick = b.DoubleClick,
+                },
+                InputEventMouseMotion m => new InputEventMouseMotion { Relative = m.Relative },
+                _ => null,
+            };
+            if (local == null)
+                return mouse;
+            local.Position = control.StandInGlobalTransform().AffineInverse() * mouse.GlobalPosition;
+            local.GlobalPosition = mouse.GlobalPosition;
+            local.ShiftPressed = mouse.ShiftPressed;
+            local.CtrlPressed = mouse.CtrlPressed;
+            local.AltPressed = mouse.AltPressed;
+            local.MetaPressed = mouse.MetaPressed;
+            return local;
         }
 
         private void StandInCallGuiInput(InputEvent @event)

@@ -456,6 +456,19 @@ namespace Godot
         /// <summary>The last mouse position the host's input gave.</summary>
         internal Vector2 StandInMousePosition;
 
+        /// <summary>The control under the pointer. With no layout to find it from the mouse position, the
+        /// host names it as it points; null is none (the world).</summary>
+        internal Control StandInPointed;
+
+        /// <summary>The GUI's mouse state: the hovered control, the control a left press went to, and
+        /// the drag (its data, preview, the motion since the press and whether a drag was tried).</summary>
+        internal Control StandInHovered;
+        internal Control StandInMouseFocus;
+        internal Variant StandInDragData;
+        internal Control StandInDragPreview;
+        internal Vector2 StandInDragAccum;
+        internal bool StandInDragAttempted;
+
         internal Viewport()
         {
         }
@@ -497,9 +510,9 @@ namespace Godot
 
         public void GuiReleaseFocus() => StandInFocusOwner = null;
 
-        public Control GuiGetHoveredControl() => null;
+        public Control GuiGetHoveredControl() => IsInstanceValid(StandInHovered) ? StandInHovered : null;
 
-        public bool GuiIsDragging() => false;
+        public bool GuiIsDragging() => StandInDragData.VariantType != Variant.Type.Nil;
 
         public void SetInputAsHandled() => _inputHandled = true;
 

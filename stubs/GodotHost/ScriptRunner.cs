@@ -1,6 +1,8 @@
 // A plain stand-in for the Godot engine's start: the --script runner that stands in for the player's
 // hands and eyes. One step a line, run in order as the game runs: wait, action, key, mouse, click,
-// type, fill, press, dump, tree, quit. Input goes in through the engine's own Input API.
+// pick, drag, type, fill, press, dump, tree, quit. Input goes in through the engine's own Input API; as the
+// engine stand-in has no layout to find a control under a point, pick and drag tell it which control the
+// pointer is over.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Godot;
 
 namespace GodotHost;
@@ -146,8 +149,16 @@ public sealed class ScriptRunner
                     throw new ScriptException(Fail("usage: mouse X Y"));
                 break;
             case "click":
-                if (count > 1 || (count == 1 && step.Args[0] != "right"))
-                    throw new ScriptException(Fail("usage: click [right]"));
+                if (count > 1 || (count == 1 && ButtonOf(step.Args[0]) == MouseButton.None))
+                    throw new ScriptException(Fail("usage: click [right|wheelup|wheeldown]"));
+                break;
+            case "pick":
+                if (count < 1 || step.Args.Skip(1).Any(a => a != "double" && a != "right" && a != "shift"))
+                    throw new ScriptException(Fail("usage: pick TARGET [double] [right] [shift]"));
+                break;
+            case "drag":
+                if (count < 2 || count > 3 || (count == 3 && step.Args[2] != "shift"))
+                    throw new ScriptException(Fail("usage: drag FROM TO [shift]"));
                 break;
             case "fill":
                 if (count != 2)
@@ -243,31 +254,57 @@ public sealed class ScriptRunner
             }
 
             case "mouse":
-            {
-                var position = new Vector2(float.Parse(args[0], CultureInfo.InvariantCulture),
-                    float.Parse(args[1], CultureInfo.InvariantCulture));
-                Input.ParseInputEvent(new InputEventMouseMotion
-                {
-                    Position = position,
-                    GlobalPosition = position,
-                    Relative = position - (_mouse ?? tree.Root.GetMousePosition()),
-                });
-                _mouse = position;
+                // A point on the screen: no control is known to be under it.
+                MoveMouse(tree, null, new Vector2(float.Parse(args[0], CultureInfo.InvariantCulture),
+                    float.Parse(args[1], CultureInfo.InvariantCulture)));
                 return null;
-            }
 
             case "click":
             {
-                MouseButton button = args.Length > 0 ? MouseButton.Right : MouseButton.Left;
+                MouseButton button = args.Length > 0 ? ButtonOf(args[0]) : MouseButton.Left;
                 Vector2 position = _mouse ?? tree.Root.GetMousePosition();
-                Input.ParseInputEvent(new InputEventMouseButton
+                MouseButtonEvent(button, true, position, false);
+                Hold(0, () => MouseButtonEvent(button, false, position, false));
+                return null;
+            }
+
+            case "pick":
+            {
+                Control target = FindTarget(tree, args[0], out string problem);
+                if (target == null)
+                    return problem;
+                MouseButton button = args.Skip(1).Contains("right") ? MouseButton.Right : MouseButton.Left;
+                bool shift = args.Skip(1).Contains("shift");
+                Vector2 position = MoveMouse(tree, target, CenterOf(target));
+                ShiftKey(shift, true);
+                MouseButtonEvent(button, true, position, shift);
+                if (args.Skip(1).Contains("double"))
                 {
-                    ButtonIndex = button, Pressed = true, Position = position, GlobalPosition = position,
+                    MouseButtonEvent(button, false, position, shift);
+                    MouseButtonEvent(button, true, position, shift, doubleClick: true);
+                }
+                Hold(0, () =>
+                {
+                    MouseButtonEvent(button, false, position, shift);
+                    ShiftKey(shift, false);
                 });
-                Hold(0, () => Input.ParseInputEvent(new InputEventMouseButton
+                return null;
+            }
+
+            case "drag":
+            {
+                Control from = FindTarget(tree, args[0], out string problem);
+                Control to = from == null ? null : FindTarget(tree, args[1], out problem);
+                if (to == null)
+                    return problem;
+                bool shift = args.Length > 2;
+                ShiftKey(shift, true);
+                MouseButtonEvent(MouseButton.Left, true, MoveMouse(tree, from, CenterOf(from)), shift);
+                Hold(0, () =>
                 {
-                    ButtonIndex = button, Pressed = false, Position = position, GlobalPosition = position,
-                }));
+                    MouseButtonEvent(MouseButton.Left, false, MoveMouse(tree, to, CenterOf(to)), shift);
+                    ShiftKey(shift, false);
+                });
                 return null;
             }
 
@@ -286,25 +323,39 @@ public sealed class ScriptRunner
 
             case "fill":
             {
-                LineEdit field = FindField(tree, args[0]);
-                if (field == null)
-                    return $"no visible text field named \"{args[0]}\" (by its placeholder or the label before it)";
+                Control found = FindField(tree, args[0]);
+                if (found == null)
+                    return $"no visible text field, number box or slider named \"{args[0]}\" (by its placeholder or the label before it)";
+                if (found is Godot.Range range && !(found is SpinBox))
+                {
+                    // A slider: the hand drags it to the value.
+                    if (!double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                        return $"\"{args[1]}\" is not a number for the slider \"{args[0]}\"";
+                    range.Value = value;
+                    return null;
+                }
+                // A number box: typed into its field and entered.
+                LineEdit field = found as LineEdit ?? ((SpinBox)found).GetLineEdit();
                 field.EmulateClick();
                 field.Text = "";
-                return field.EmulateType(args[1]) || args[1].Length == 0
-                    ? null
-                    : $"the text field \"{args[0]}\" takes no typing";
+                if (!field.EmulateType(args[1]) && args[1].Length > 0)
+                    return $"the text field \"{args[0]}\" takes no typing";
+                if (found is SpinBox)
+                    field.EmulateEnter();
+                return null;
             }
 
             case "press":
             {
                 List<BaseButton> buttons = Visible(tree).OfType<BaseButton>().ToList();
-                // A text with line breaks is matched as dump shows it, with \n.
-                bool Reads(BaseButton b) => TextOf(b) == args[0] || OneLine(TextOf(b)) == args[0];
+                // A text with line breaks is matched as dump shows it, with \n; a button with no text by its tooltip.
+                bool Reads(BaseButton b) => TextOf(b) == args[0] || OneLine(TextOf(b)) == args[0]
+                    || (TextOf(b).Length == 0 && b.TooltipText == args[0]);
                 BaseButton target = buttons.FirstOrDefault(b => Reads(b) && !b.Disabled) ?? buttons.FirstOrDefault(Reads);
                 if (target == null)
                 {
-                    string seen = string.Join(", ", buttons.Select(TextOf).Where(t => t.Length > 0).Select(Quote));
+                    string seen = string.Join(", ", buttons.Select(b => TextOf(b).Length > 0 ? TextOf(b) : b.TooltipText)
+                        .Where(t => t.Length > 0).Select(Quote));
                     return $"no visible button \"{args[0]}\" (visible: {seen})";
                 }
                 if (target.Disabled)
@@ -334,6 +385,48 @@ public sealed class ScriptRunner
         _resumeFrame = _frame + 1;
         _resumeAt = _clock.Elapsed.TotalSeconds + seconds;
         _onResume = release;
+    }
+
+    private static MouseButton ButtonOf(string name) => name switch
+    {
+        "right" => MouseButton.Right,
+        "wheelup" => MouseButton.WheelUp,
+        "wheeldown" => MouseButton.WheelDown,
+        _ => MouseButton.None,
+    };
+
+    /// <summary>Moves the mouse to the position, over the given control (null: none known); returns the position.</summary>
+    private Vector2 MoveMouse(SceneTree tree, Control over, Vector2 position)
+    {
+        tree.Root.StandInPointed = over;
+        Input.ParseInputEvent(new InputEventMouseMotion
+        {
+            Position = position,
+            GlobalPosition = position,
+            Relative = position - (_mouse ?? tree.Root.GetMousePosition()),
+        });
+        _mouse = position;
+        return position;
+    }
+
+    private static void MouseButtonEvent(MouseButton button, bool pressed, Vector2 position, bool shift, bool doubleClick = false) =>
+        Input.ParseInputEvent(new InputEventMouseButton
+        {
+            ButtonIndex = button, Pressed = pressed, DoubleClick = doubleClick, Position = position,
+            GlobalPosition = position, ShiftPressed = shift,
+        });
+
+    /// <summary>Presses or lets go of Shift, when the step holds it.</summary>
+    private static void ShiftKey(bool held, bool pressed)
+    {
+        if (held)
+            Input.ParseInputEvent(new InputEventKey { Keycode = Key.Shift, PhysicalKeycode = Key.Shift, Pressed = pressed });
+    }
+
+    private static Vector2 CenterOf(Control control)
+    {
+        Rect2 rect = control.GetGlobalRect();
+        return rect.Position + rect.Size / 2;
     }
 
     private static long UnicodeOf(Key key)
@@ -381,8 +474,43 @@ public sealed class ScriptRunner
         }
     }
 
-    /// <summary>The visible LineEdit whose placeholder is the name, or that follows a Label reading it in the same container.</summary>
-    private static LineEdit FindField(SceneTree tree, string name)
+    /// <summary>The visible control the player means: `Type#N` (the Nth visible control of that type, from 1,
+    /// in dump's order), else the first that reads the text (a Label, Button or RichTextLabel: the click lands
+    /// on it or on the control around it that takes the mouse), else the first with that tooltip.</summary>
+    private static Control FindTarget(SceneTree tree, string target, out string problem)
+    {
+        List<Control> shown = Visible(tree).OfType<Control>().ToList();
+        problem = null;
+        Match numbered = Regex.Match(target, @"^(\w+)#(\d+)$");
+        if (numbered.Success)
+        {
+            List<Control> ofType = shown.Where(c => c.GetType().Name == numbered.Groups[1].Value).ToList();
+            int n = int.Parse(numbered.Groups[2].Value, CultureInfo.InvariantCulture);
+            if (n >= 1 && n <= ofType.Count)
+                return ofType[n - 1];
+            problem = $"there are {ofType.Count} visible {numbered.Groups[1].Value} controls, not {n}";
+            return null;
+        }
+        bool Reads(Control c)
+        {
+            string text = c switch
+            {
+                Label label => label.Text,
+                Button button => button.Text,
+                RichTextLabel rich => rich.StandInParsedText,
+                _ => null,
+            };
+            return text != null && (text == target || OneLine(text) == target);
+        }
+        Control found = shown.FirstOrDefault(Reads) ?? shown.FirstOrDefault(c => c.TooltipText == target);
+        if (found == null)
+            problem = $"no visible control reads \"{target}\" or has it as its tooltip";
+        return found;
+    }
+
+    /// <summary>The visible LineEdit whose placeholder is the name, or the LineEdit or Range (SpinBox, slider)
+    /// that follows a Label reading it in the same container.</summary>
+    private static Control FindField(SceneTree tree, string name)
     {
         foreach (Node node in Visible(tree))
         {
@@ -391,8 +519,8 @@ public sealed class ScriptRunner
             if (node is Label label && label.Text == name && node.GetParent() is Node parent)
             {
                 Node[] siblings = parent.GetChildren(true).ToArray();
-                LineEdit next = siblings.Skip(Array.IndexOf(siblings, node) + 1)
-                    .OfType<LineEdit>().FirstOrDefault(ShownItself);
+                Control next = siblings.Skip(Array.IndexOf(siblings, node) + 1)
+                    .OfType<Control>().FirstOrDefault(c => (c is LineEdit || c is Godot.Range) && ShownItself(c));
                 if (next != null)
                     return next;
             }
@@ -433,7 +561,9 @@ public sealed class ScriptRunner
                 string state = button.Disabled ? " (disabled)" : "";
                 if (button.ToggleMode)
                     state += button.ButtonPressed ? " (on)" : " (off)";
-                return $"{type} {Quote(button.Text)}{state}";
+                return button.Text.Length == 0 && button.TooltipText.Length > 0
+                    ? $"{type}{Tip(button)}{state}"
+                    : $"{type} {Quote(button.Text)}{state}";
             }
             case Label label:
                 return $"{type} {Quote(label.Text)}";
@@ -445,10 +575,16 @@ public sealed class ScriptRunner
                 return $"{type} {range.Value.ToString(CultureInfo.InvariantCulture)}";
             case Window window:
                 return $"{type} {Quote(window.Title)}";
+            case Control control:
+                return type + Tip(control);
             default:
                 return type;
         }
     }
+
+    /// <summary>A control's tooltip, shown where it shows no text.</summary>
+    private static string Tip(Control control) =>
+        string.IsNullOrEmpty(control.TooltipText) ? "" : $" tip={Quote(control.TooltipText)}";
 
     /// <summary>A text on one line, line breaks shown as \n.</summary>
     private static string OneLine(string text) => (text ?? "").Replace("\r", "").Replace("\n", "\\n");

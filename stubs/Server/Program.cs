@@ -9,6 +9,8 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        // --set-role is the server's own tool: it needs no --server beside it.
+        if (args.Contains("--set-role") && !args.Contains("--server")) args = ["--server", .. args];
         var parsed = LaunchOptionsParser.Parse(args);
         if (!parsed.Ok || parsed.Options.Mode != RunMode.Server)
         {
