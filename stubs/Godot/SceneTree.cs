@@ -510,7 +510,9 @@ namespace Godot
 
         public void GuiReleaseFocus() => StandInFocusOwner = null;
 
-        public Control GuiGetHoveredControl() => IsInstanceValid(StandInHovered) ? StandInHovered : null;
+        /// <summary>The hovered control, until it leaves the tree or hides (as the engine lets go of it then).</summary>
+        public Control GuiGetHoveredControl() =>
+            IsInstanceValid(StandInHovered) && StandInHovered.IsVisibleInTree() ? StandInHovered : null;
 
         public bool GuiIsDragging() => StandInDragData.VariantType != Variant.Type.Nil;
 

@@ -70,8 +70,9 @@ public class BagTests
         int soil = SlotOf(world, "block.soil");
         Assert.True(world.Inventory[soil]!.Value.Quantity >= 2);
 
-        // A whole stack dragged into the bag goes there, and the bag sorts it ahead of the clothes.
-        world.Hud.RequestMove(soil, 20, half: false);
+        // A whole stack dragged into the bag goes there, and the bag sorts it ahead of the clothes (the bag's
+        // slots come after the fist, the wrench and the hotbar's eight).
+        game.Steps($"drag SlotPanel#{11 + soil} SlotPanel#{11 + 20}");
         Until(game, () => world.Inventory[8]?.ItemId == "block.soil");
         Assert.Equal("block.soil", world.Inventory[8]?.ItemId);
         Assert.Equal(["wear.plain_briefs", "wear.tank_top"], [world.Inventory[9]?.ItemId, world.Inventory[10]?.ItemId]);
@@ -118,7 +119,7 @@ public class BagTests
         var world = Play(game, "bob", "WEAR");
         int shirt = SlotOf(world, "wear.tank_top");
 
-        world.Hud.RequestDoubleClick(shirt);
+        game.Steps("pick \"Tank Top (wearing — double-click to take off)\" double");
         Until(game, () => !world.Hud.SlotShowsWorn(shirt));
         Assert.False(world.Hud.SlotShowsWorn(shirt));
         Assert.DoesNotContain("wear.tank_top", world.LocalAvatar!.WornShown);
@@ -126,7 +127,7 @@ public class BagTests
         Until(watcher, () => seen.LookOf(world.Joined!.YourPlayerId).Count == 1);
         Assert.Equal(["wear.plain_briefs"], seen.LookOf(world.Joined!.YourPlayerId));
 
-        world.Hud.RequestDoubleClick(shirt);
+        game.Steps("pick \"Tank Top (double-click to wear)\" double");
         Until(game, () => world.Hud.SlotShowsWorn(shirt));
         Assert.True(world.Hud.SlotShowsWorn(shirt));
         Assert.Contains("wear.tank_top", world.LocalAvatar.WornShown);
@@ -217,11 +218,8 @@ public class BagTests
         {
             var world = Play(game, "alice", "ZOOM");
             Assert.Equal(1f, world.Zoom);
-            game.Steps("key Escape", "press Settings");
-            world.Hud.Menu!.SetMusicVolume(0.3f);
-            world.Hud.Menu.SetEffectsVolume(0.45f);
-            world.ZoomStep(1);
-            game.Steps("wait 0.2");
+            game.Steps("key Escape", "press Settings", "fill \"Music (menus)\" 0.3", "fill \"Effects volume\" 0.45", "press Back",
+                "key Escape", "mouse 576 200", "click wheelup", "wait 0.2");
         }
 
         using var again = Game.Start(userDir, "--connect", server.Url);
