@@ -456,7 +456,7 @@ public partial class Hud : CanvasLayer
             MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         panel.AddChild(worn);
-        panel.DoubleClicked += () => RequestDoubleClick(index);
+        panel.DoubleClicked += () => RequestDoubleClick(ClickedSlot(index));
         panel.Dropped += (from, shift) => RequestMove(from, index, shift);
         if (inventory) panel.Clicked += () => ClickInventorySlot(index);
         return new SlotView(panel, icon, count, worn);

@@ -74,9 +74,9 @@ public class EffectsTests(EffectsTests.Kits kits) : IClassFixture<EffectsTests.K
         using var _ = game;
         int Count(string item) => w.Inventory.Totals().GetValueOrDefault(item);
 
-        w.Hud.RequestDoubleClick(SlotOf(w, "block.lock_realm"));
+        game.Steps("action toggle_inventory", "wait 0.3", "pick \"Realm Lock (double-click to convert)\" double");
         Until(game, () => Count("block.lock_latch") == 100 && Count("block.lock_realm") == 0);
-        w.Hud.RequestDoubleClick(SlotOf(w, "block.lock_latch"));
+        game.Steps("pick \"Lock Latch ×100 (double-click to convert)\" double");
         Until(game, () => Count("block.lock_latch") == 0 && Count("block.lock_realm") == 1);
     }
 
