@@ -87,13 +87,14 @@ public partial class ServerBoot
             foreach (int i in Enumerable.Range(0, inventory.Capacity).OrderBy(i => i != slot))
                 if (left > 0 && inventory[i] is { } like && like.ItemId == stack.ItemId)
                 {
-                    spend.Add((i, Math.Min(left, like.Quantity)));
-                    left -= Math.Min(left, like.Quantity);
+                    int take = Math.Min(left, like.Quantity);
+                    spend.Add((i, take));
+                    left -= take;
                 }
             if (left == 0) plan = inventory.PlanExchange(spend, above.Id, 1);
         }
-        else if (!up && _items.Get(stack.ItemId)?.Worth is { } worth2)
-            plan = inventory.PlanExchange(new[] { (slot, 1) }, worth2.ItemId, worth2.Count);
+        else if (!up && _items.Get(stack.ItemId)?.Worth is { } below)
+            plan = inventory.PlanExchange(new[] { (slot, 1) }, below.ItemId, below.Count);
         if (plan is null) Send(s, new ActionRejected(sequence, RejectReason.CantConvert));
         else ChangeInventory(s, plan);
     }
