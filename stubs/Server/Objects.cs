@@ -352,6 +352,11 @@ public partial class ServerBoot
             PutInTank(s, world, sequence, slot, held, tile);
             return true;
         }
+        if (def.Paint is not null || def.Varnish)
+        {
+            PaintTile(s, world, sequence, slot, def, tile);
+            return true;
+        }
         if (def.Kind == ItemKind.Seed || def.GrowthMist is not null)
         {
             Garden(s, world, sequence, slot, def, tile);
@@ -408,6 +413,7 @@ public partial class ServerBoot
             Send(s, new ActionRejected(sequence, RejectReason.SupportsTree));
             return true;
         }
+        if (def.Oven) return PunchOven(s, world, tile, def);
         if (world.Locks.GetValueOrDefault(tile) is { } l)
         {
             if (!l.Owns(s.Account.Name)) Send(s, new ActionRejected(sequence, RejectReason.NotYourLock));
@@ -530,7 +536,9 @@ public partial class ServerBoot
     /// (NoAccess); true when it was.</summary>
     private bool LockedOut(Session s, World world, uint sequence, TileCoord tile)
     {
-        if (MayBuild(s, world, tile) && (world.Mode != 1 || s.Bypass || Rank(s) > StaffRole.Player)) return false;
+        // Crust gives way to anyone, under any lock.
+        if (_items.Get(world.Grid.Get(tile)) is { Crust: true }
+            || MayBuild(s, world, tile) && (world.Mode != 1 || s.Bypass || Rank(s) > StaffRole.Player)) return false;
         Send(s, new ActionRejected(sequence, RejectReason.NoAccess));
         return true;
     }
@@ -1390,6 +1398,7 @@ public partial class ServerBoot
         }
         ChangeInventory(s, plan);
         Send(s, new FishCaught(caught.Id, (uint)weight));
+        CountCatch(caught.Id, weight);
         Counted(s, Stat.Fish, caught.Rarity);
     }
 
