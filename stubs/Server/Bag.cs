@@ -180,7 +180,7 @@ public partial class ServerBoot
         }
         Remove(s, change);
         var drop = world.AddDrop(itemId, quantity, x, y);
-        Broadcast(world, new DropSpawned(drop.Id, drop.ItemId, (ushort)drop.Quantity, drop.X, drop.Y, s.PlayerId));
+        Broadcast(world, new DropSpawned(drop.Id, drop.ItemId, (ushort)drop.Quantity, drop.X, drop.Y, s.PlayerId, (ushort)FreshDropMs));
     }
 
     /// <summary>Wears the clothes in a bag slot in their place, or takes them off when already worn.</summary>

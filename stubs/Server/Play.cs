@@ -67,7 +67,6 @@ public partial class ServerBoot
     {
         if (account.Inventory is not null) return;
         account.Inventory = new Inventory(_items);
-        account.Gems = StartingGems;
         account.Worn = StarterOutfit.Where(id => _items.Get(id) is not null).ToList();
         foreach (var id in account.Worn)
             if (account.Inventory.PlanAdd(id, 1) is { } plan) account.Inventory.Apply(plan);
@@ -168,6 +167,10 @@ public partial class ServerBoot
     }
 
     private const string Gem = "currency.gem";
+    /// <summary>A fresh drop lies this long before a body takes it, as long as the client draws one coming
+    /// down (DropsView): one made under a player's feet is seen, with its count, first. The thrower of a
+    /// drop is told it as the drop's WaitMs, which the client waits out before it counts the drop landed.</summary>
+    private const ulong FreshDropMs = 350;
 
     /// <summary>A drop the body touches goes into the bag when there is room for it.</summary>
     private void PickUp(Session s, World world)
@@ -176,7 +179,8 @@ public partial class ServerBoot
         var size = s.Body.Movement;
         foreach (var drop in world.Drops.Values.ToList())
         {
-            if (Math.Abs(drop.X - body.X) >= size.HalfWidth + SharedRules.DropHalfSize
+            if (Time.GetTicksMsec() - drop.MadeMs < FreshDropMs
+                || Math.Abs(drop.X - body.X) >= size.HalfWidth + SharedRules.DropHalfSize
                 || Math.Abs(drop.Y - body.Y) >= size.HalfHeight + SharedRules.DropHalfSize)
                 continue;
             // Gems go to the purse, anything else into the bag when it has room.

@@ -42,8 +42,6 @@ public sealed class Trade
 
 public partial class ServerBoot
 {
-    /// <summary>The stand-in pays no gems for play: a new account starts with a purse to spend in the store.</summary>
-    public const uint StartingGems = 1000;
     /// <summary>Once both accepted, Confirm opens after this wait.</summary>
     private const int TradeConfirmWaitMs = 1000;
     /// <summary>A bigger bag: one row of this many slots a step, each step dearer by this many gems.</summary>
@@ -52,21 +50,22 @@ public partial class ServerBoot
     private const uint PatronPrice = 500;
     private const ushort PatronDays = 30;
 
-    /// <summary>The store's shelf, with the client's item ids.</summary>
+    /// <summary>The store's shelf, with the client's item ids. A new account has no gems: each gem offer costs
+    /// what breaking a block or two pays, and the golden pickaxe what an errand pays in laurels.</summary>
     private static readonly StoreOffer[] Offers =
     [
-        Sold("megaphone", "item.megaphone", 1, 100, StoreSection.Items),
+        Sold("megaphone", "item.megaphone", 1, 1, StoreSection.Items),
         Sold("lock_latch", "block.lock_latch", 1, 1, StoreSection.Locks),
-        Sold("lock_realm", "block.lock_realm", 1, 100, StoreSection.Locks),
-        Sold("vending_machine", "block.vending_machine", 1, 100, StoreSection.Items),
-        Sold("splicers_kit", "seed.stone", 1, 20, StoreSection.Seeds),
-        Sold("soil_seeds", "seed.soil", 10, 20, StoreSection.Seeds),
-        new StoreOffer("clothing_crate", "wear.tank_top", 1, 150)
+        Sold("lock_realm", "block.lock_realm", 1, 1, StoreSection.Locks),
+        Sold("vending_machine", "block.vending_machine", 1, 1, StoreSection.Items),
+        Sold("splicers_kit", "seed.stone", 1, 1, StoreSection.Seeds),
+        Sold("soil_seeds", "seed.soil", 10, 1, StoreSection.Seeds),
+        new StoreOffer("clothing_crate", "wear.tank_top", 1, 1)
         {
             Name = "Clothes Crate", Section = StoreSection.Crates,
-            Rolls = [new StoreRoll(2, [new PoolEntry("wear.tank_top", 3), new PoolEntry("wear.plain_briefs", 3), new PoolEntry("wear.backpack", 1)])],
+            Rolls = [new StoreRoll(3, [new PoolEntry("wear.tank_top", 3), new PoolEntry("wear.plain_briefs", 3), new PoolEntry("wear.backpack", 1)])],
         },
-        Sold("golden_pickaxe", "wear.golden_pickaxe", 1, 50_000, StoreSection.Showpieces),
+        Sold("golden_pickaxe", "wear.golden_pickaxe", 1, 1, StoreSection.Showpieces) with { Currency = Currency.Laurels },
         Sold("laurel_backpack", "wear.backpack", 1, 5, StoreSection.Laurels) with { Currency = Currency.Laurels },
     ];
 

@@ -7,8 +7,11 @@ using Talvizo.Core.World;
 
 namespace Talvizo.StandIn.Server;
 
-/// <summary>An item lying on the ground, at a pixel position.</summary>
-public sealed record Drop(uint Id, string ItemId, int Quantity, float X, float Y);
+/// <summary>An item lying on the ground, at a pixel position, since MadeMs.</summary>
+public sealed record Drop(uint Id, string ItemId, int Quantity, float X, float Y)
+{
+    public readonly ulong MadeMs = Godot.Time.GetTicksMsec();
+}
 
 /// <summary>The hits a tile has taken so far.</summary>
 public sealed class Damage

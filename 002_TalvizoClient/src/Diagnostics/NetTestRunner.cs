@@ -59,8 +59,11 @@ public partial class NetTestRunner : Node
             4.0);
         Input.ActionRelease("move_left");
 
-        var two = string.Join(",", Enumerable.Range(0, 24)
-            .Where(i => view.Inventory[i] is { } s && s.ItemId != carried && s.Quantity >= 2)
+        var stacks = Enumerable.Range(0, 24)
+            .Where(i => view.Inventory[i] is { } s && s.ItemId != carried && s.Quantity >= 2).ToList();
+        // The later steps place from it, so it is the stack of blocks.
+        if (collected) src = stacks.First(i => view.Items?.Get(view.Inventory[i]!.Value.ItemId)?.Kind == ItemKind.Block);
+        var two = string.Join(",", stacks
             .Select(i => $"{view.Inventory[i]!.Value.ItemId}x{view.Inventory[i]!.Value.Quantity}"));
         Check("collected_two", collected, $"slot={src} inventory=[{two}] drops={view.Drops.Count} pos={view.Controller.State.X:0},{view.Controller.State.Y:0}");
         if (src < 0) return;
@@ -71,7 +74,7 @@ public partial class NetTestRunner : Node
         var spare = FirstEmpty(view, 8, 24);
         view.Hud.RequestMove(src, spare, half: true);
         var noSplit = await WaitFor(
-            () => Held(view, src) == prior && view.Inventory[spare] is null, 3.0);
+            () => Held(view, spare) == prior && view.Inventory[src] is null, 3.0);
         Check("no_split_moves_whole", noSplit,
             $"src={Held(view, src)} spare={Held(view, spare)}");
 
@@ -248,7 +251,7 @@ public partial class NetTestRunner : Node
         await Seconds(0.6);
         view.Hud.ConfirmDrop();
         var dressShirt = await WaitFor(() => view.Drops.Count > shirtDropsBefore
-            && Count(view, shirtId) == shirtsHad + 1, 3.0);
+            && Count(view, shirtId) == shirtsHad - 1, 3.0);
         // Selecting the hotbar slot again gives the hand back, so the next step drops from it.
         view.Hud.SelectHotbar(to);
         Check("clothes_can_be_dropped",
@@ -276,12 +279,12 @@ public partial class NetTestRunner : Node
         var last = view.Hud.BagSlots - 1;
         var parked = false;
         // A stack is parked only when the last slot is free. If that slot is already taken, parked
-        // stays false and the sort check fails. The stack comes from the first empty hotbar index,
-        // and First throws if none is empty.
+        // stays false and the sort check fails. The stack comes from the first hotbar slot holding
+        // one, and First throws if none does.
         if (view.Inventory[last] is null)
         {
             var spot = Enumerable.Range(0, 8)
-                .First(i => view.Inventory[i] is null);
+                .First(i => view.Inventory[i] is not null);
             view.Hud.RequestMove(spot, last, half: false);
             parked = await WaitFor(() => view.Inventory[last] is not null, 3.0);
         }

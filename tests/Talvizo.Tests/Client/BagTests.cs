@@ -242,8 +242,8 @@ public class BagTests
         var hud = Play(game, "alice", "CORNER").Hud;
         var screen = game.Steps("dump");
 
-        Assert.Equal(ServerBoot.StartingGems, hud.Gems);
-        Assert.Contains($"Label \"{ServerBoot.StartingGems:N0}\"", screen);
+        Assert.Equal(0u, hud.Gems);
+        Assert.Contains("Label \"0\"", screen);
         Assert.Equal("0 / 100 XP to Lv 2", hud.XpShown);
     }
 }

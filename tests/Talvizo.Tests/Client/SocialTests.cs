@@ -40,6 +40,16 @@ public class SocialTests
 
     private static Hud Hud(Playing game) => game.Find<ClientWorld>().Hud;
 
+    /// <summary>A new player has no gems: breaking the grass and walking onto it earns the first.</summary>
+    private static void EarnGems(Playing game)
+    {
+        game.Steps(BreakGrass);
+        Until(game, () => Hud(game).Gems >= 1);
+    }
+
+    private static int SlotOf(Playing game, string item) =>
+        Enumerable.Range(0, 24).FirstOrDefault(i => game.Find<ClientWorld>().Inventory[i]?.ItemId == item, -1);
+
     private static string OutputOf(System.Diagnostics.Process other)
     {
         Assert.True(other.WaitForExit(60_000));
@@ -81,9 +91,11 @@ public class SocialTests
     {
         using var server = new Server();
         using var game = Enter(server, "alice", "ALICELAND");
+        EarnGems(game);
         Hud(game).RequestBuy("lock_realm");
-        Until(game, () => game.Find<ClientWorld>().Inventory[0]?.ItemId == "block.lock_realm");
-        game.Steps("action hotbar_3", "wait 0.3", "mouse 608 322", "click right", "wait 0.5", "action open_chat", "type /warp START", "key Enter", "wait 2");
+        Until(game, () => SlotOf(game, "block.lock_realm") >= 0);
+        game.Steps("key Escape", "press Respawn", "wait 1", $"action hotbar_{SlotOf(game, "block.lock_realm") + 3}", "wait 0.3",
+            "mouse 608 322", "click right", "wait 0.5", "action open_chat", "type /warp START", "key Enter", "wait 2");
         Until(game, () => game.Find<ClientWorld>()?.Joined?.WorldName == "START");
 
         var panel = game.Steps([.. Wrench, "dump"]);
@@ -99,7 +111,9 @@ public class SocialTests
         using var server = new Server();
         using var game = Enter(server, "alice");
         var world = game.Find<ClientWorld>();
+        EarnGems(game);
         world.Hud.RequestBuy("soil_seeds");
+        Until(game, () => SlotOf(game, "seed.soil") >= 0);
         using var bob = Game.Beside(Game.NewUserDir(), Beside("bob", ["wait 1", "action open_chat", "type /trade alice", "key Enter",
             "wait 4", "press Accept", "wait 3", "press Confirm", "wait 1", "dump",
             "action open_chat", "type /trade alice", "key Enter", "wait 3", "press Cancel", "wait 0.5", "dump", "quit"]), "--connect", server.Url);
@@ -107,13 +121,13 @@ public class SocialTests
         Until(game, () => world.Hud.PendingTradeFrom == "bob", 30);
         game.Steps("press Trade");
         Until(game, () => world.Hud.Trade is not null);
-        world.Hud.OfferSlot(0);
+        world.Hud.OfferSlot(SlotOf(game, "seed.soil"));
         Until(game, () => world.Hud.Trade is { Mine.Count: 1 });
         game.Steps("press Accept");
         Until(game, () => world.Hud.ConfirmEnabled);
         game.Steps("press Confirm");
         Until(game, () => world.Hud.Trade is null);
-        Assert.Null(world.Inventory[0]);
+        Assert.Equal(-1, SlotOf(game, "seed.soil"));
 
         Until(game, () => world.Hud.PendingTradeFrom == "bob");
         game.Steps("press Trade");
@@ -137,25 +151,31 @@ public class SocialTests
 
         hud.ShowStoreTab(StoreSection.Seeds);
         Assert.True(hud.PickStoreOffer("soil_seeds"));
+        Assert.Equal(("Need more", false), hud.StoreBuyShown);
+        hud.RequestBuy("soil_seeds");
+        Assert.Contains("Not enough gems.", game.Steps("wait 0.5", "dump"));
+
+        // The gems come from play: the miner's path pays 100 for the first block broken.
+        game.Steps(["action toggle_store", .. Wrench, "press Paths", "wait 0.5", "press Follow", "press Sure? No switching!", "wait 0.5",
+            "key Escape", .. BreakGrass]);
+        Until(game, () => hud.PathRowsShown.Any(r => r.Contains("claim")));
+        game.Steps([.. Wrench, "press Paths", "wait 0.5", "press Claim 100 gems + 0 Laurels", "wait 0.5", "key Escape",
+            "action toggle_store", "wait 0.3"]);
+        var gems = hud.Gems;
+        hud.ShowStoreTab(StoreSection.Seeds);
+        hud.PickStoreOffer("soil_seeds");
         game.Steps("press Buy");
         Until(game, () => hud.LastPurchaseText == "You got: Soil Seed x10");
-        Assert.Equal(980u, hud.Gems);
-        Assert.Equal(new ItemStack("seed.soil", 10), game.Find<ClientWorld>().Inventory[0]);
-
-        hud.ShowStoreTab(StoreSection.Showpieces);
-        hud.PickStoreOffer("golden_pickaxe");
-        Assert.Equal(("Need more", false), hud.StoreBuyShown);
-        hud.RequestBuy("golden_pickaxe");
-        Assert.Contains("Not enough gems.", game.Steps("wait 0.5", "dump"));
+        Assert.Equal(gems - 1, hud.Gems);
+        Assert.Equal(10, game.Find<ClientWorld>().Inventory[SlotOf(game, "seed.soil")]?.Quantity);
 
         hud.ShowStoreFront();
         PickCard(game, "Bigger Bag");
         game.Steps("press Buy");
         Until(game, () => hud.Backpack is { Slots: 32 });
         PickCard(game, "Patron");
-        game.Steps("press Buy");
-        Until(game, () => hud.PatronActive);
-        Assert.Equal(380u, hud.Gems);
+        Assert.Equal(("Need more", false), hud.StoreBuyShown);
+        Assert.Equal(gems - 101, hud.Gems);
     }
 
     /// <summary>A click on a storefront card, as the card takes it.</summary>
