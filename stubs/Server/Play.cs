@@ -167,10 +167,10 @@ public partial class ServerBoot
     }
 
     private const string Gem = "currency.gem";
-    /// <summary>A fresh drop lies this long before a body takes it, as long as the client draws one coming
-    /// down (DropsView): one made under a player's feet is seen, with its count, first. The thrower of a
-    /// drop is told it as the drop's WaitMs, which the client waits out before it counts the drop landed.</summary>
-    private const ulong FreshDropMs = 350;
+    /// <summary>A fresh drop lies a moment before a body takes it, so the players are shown it first: one made
+    /// under a player's feet shows, with its count, before it goes. The thrower is told the wait as the
+    /// drop's WaitMs, which the client waits out before it counts its own drop landed.</summary>
+    private const ulong FreshDropMs = 200;
 
     /// <summary>A drop the body touches goes into the bag when there is room for it.</summary>
     private void PickUp(Session s, World world)

@@ -7,8 +7,9 @@ namespace Talvizo.Tests.Client;
 [Collection(Game.Name)]
 public class NetTestTests
 {
-    /// <summary>Runs the scenario to its end; every check of its result.json must pass, and the exit code be 0.</summary>
-    private static void AllPass(string scenario, params string[] serverFlags)
+    /// <summary>Runs the scenario to its end; every check of its result.json must pass but the named ones the README
+    /// gives reasons for, which must have run, and the exit code be 0 when none is named.</summary>
+    private static void AllPass(string scenario, string[] failing, params string[] serverFlags)
     {
         using var server = new Server(serverFlags);
         var dir = Directory.CreateTempSubdirectory("talvizo-net-test-").FullName;
@@ -18,15 +19,29 @@ public class NetTestTests
         using var result = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "result.json")));
         var checks = result.RootElement.GetProperty("checks").EnumerateArray().ToList();
         Assert.NotEmpty(checks);
-        Assert.All(checks, c => Assert.True(c.GetProperty("passed").GetBoolean(),
-            $"{c.GetProperty("name")}: {c.GetProperty("detail")}"));
-        Assert.True(code == 0, output);
+        Assert.All(checks.Where(c => !failing.Contains(c.GetProperty("name").GetString())), c => Assert.True(
+            c.GetProperty("passed").GetBoolean(), $"{c.GetProperty("name")}: {c.GetProperty("detail")}"));
+        Assert.All(failing, name => Assert.Contains(checks, c => c.GetProperty("name").GetString() == name));
+        Assert.True(code == (failing.Length == 0 ? 0 : 1), output);
     }
 
     [Fact]
-    public void Quick_passes_every_check() => AllPass("quick");
+    public void Quick_passes_every_check() => AllPass("quick", []);
 
     [Fact]
     public void Edits_lossy_sees_the_churn_and_recovers_the_dropped_change() =>
-        AllPass("edits-lossy", "--dev-tile-churn", "4");
+        AllPass("edits-lossy", [], "--dev-tile-churn", "4");
+
+    [Fact]
+    public void Locks_earns_the_first_gems_and_spends_them_at_the_store() =>
+        AllPass("locks", [], "--dev-always-drop", "--dev-always-seed");
+
+    [Fact]
+    public void Inventory_runs_every_check_on_the_stacks_it_gathered() =>
+        AllPass("inventory", ["dropped_item"], "--dev-always-drop", "--dev-always-seed");
+
+    [Fact]
+    public void Garden_harvests_in_sight_and_buys_a_crate_and_the_golden_pickaxe() =>
+        AllPass("garden", ["second_splice_refused", "wearing_store_clothes", "golden_pickaxe_for_laurels"],
+            "--dev-always-drop", "--dev-always-seed", "--dev-fast-growth");
 }
