@@ -62,7 +62,8 @@ public partial class NetTestRunner : Node
         var stacks = Enumerable.Range(0, 24)
             .Where(i => view.Inventory[i] is { } s && s.ItemId != carried && s.Quantity >= 2).ToList();
         // The later steps place from it, so it is the stack of blocks.
-        if (collected) src = stacks.First(i => view.Items?.Get(view.Inventory[i]!.Value.ItemId)?.Kind == ItemKind.Block);
+        if (collected)
+            src = stacks.FirstOrDefault(i => view.Items?.Get(view.Inventory[i]!.Value.ItemId)?.Kind == ItemKind.Block, -1);
         var two = string.Join(",", stacks
             .Select(i => $"{view.Inventory[i]!.Value.ItemId}x{view.Inventory[i]!.Value.Quantity}"));
         Check("collected_two", collected, $"slot={src} inventory=[{two}] drops={view.Drops.Count} pos={view.Controller.State.X:0},{view.Controller.State.Y:0}");
