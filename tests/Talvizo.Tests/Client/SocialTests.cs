@@ -148,22 +148,25 @@ public class SocialTests
         using var server = new Server();
         using var game = Enter(server, "alice", "SWAPS");
         var world = game.Find<ClientWorld>();
+        EarnGems(game);
+        game.Steps("action jump 0.25", "action move_left 0.4", "wait 0.8");
         world.Hud.RequestBuy("soil_seeds");
         using var bob = Game.Beside(Game.NewUserDir(), ["wait 0.5", .. PlayTests.Register("bob"), "fill \"Enter a world name\" SWAPS",
             "press Go!", "wait 1.5", "action open_chat", "type /trade alice", "key Enter", "wait 4", "press Accept", "wait 3",
             "press Confirm", .. Enumerable.Repeat<string[]>(["wait 0.5", "dump"], 8).SelectMany(d => d), "quit"], "--connect", server.Url);
 
-        Until(game, () => world.Inventory[0] is not null);
-        world.Hud.ClickInventorySlot(0);
+        Until(game, () => SlotOf(game, "seed.soil") >= 0);
+        var slot = SlotOf(game, "seed.soil");
+        world.Hud.ClickInventorySlot(slot);
         Until(game, () => world.Hud.PendingTradeFrom == "bob", 30);
         game.Steps("press Trade");
         Until(game, () => world.Hud.Trade is not null);
-        world.Hud.OfferSlot(0);
+        world.Hud.OfferSlot(slot);
         Until(game, () => world.Hud.Trade is { Mine.Count: 1 });
         game.Steps("press Accept");
         Until(game, () => world.Hud.ConfirmEnabled);
         game.Steps("action drop_item", "wait 0.2", "key Enter");
-        Until(game, () => world.Inventory[0] is null);
+        Until(game, () => world.Inventory[slot] is null);
         // Read at once: the dropped seeds, picked up again, flash over it.
         game.Steps("press Confirm");
         for (int i = 0; i < 40 && world.Hud.LastFlash != "You don't have that many."; i++) game.Steps("wait 0.05");
