@@ -173,7 +173,7 @@ public partial class ServerBoot
     /// <summary>A fresh drop lies a moment before a body takes it, so the players are shown it first: one made
     /// under a player's feet shows, with its count, before it goes. The thrower is told the wait as the
     /// drop's WaitMs, which the client waits out before it counts its own drop landed.</summary>
-    private const ulong FreshDropMs = 200;
+    private const ulong FreshDropMs = 400;
 
     /// <summary>A drop the body touches goes into the bag when there is room for it.</summary>
     private void PickUp(Session s, World world)
