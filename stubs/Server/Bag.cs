@@ -209,7 +209,7 @@ public partial class ServerBoot
     {
         var gear = Gear.From(_items, s.Account.Worn);
         s.Body.Movement = gear.Movement(MovementSettings.Default);
-        Send(s, GearOf(s.Account.Worn, gear) with { Flying = s.Body.Flying });
+        Send(s, GearOf(s, gear));
         foreach (var other in InWorld(world).Where(p => p != s)) Send(other, new PlayerLookChanged(s.PlayerId, LookOf(s.Account)));
     }
 

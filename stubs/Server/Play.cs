@@ -53,9 +53,9 @@ public partial class ServerBoot
                 .Select(d => Path.Combine(d.FullName, "002_TalvizoClient", "data", name)))
             .FirstOrDefault(File.Exists);
 
-    /// <summary>What the wearer hears of the gear worn.</summary>
-    private static YourGear GearOf(List<string> worn, Gear gear) =>
-        new(worn, (byte)gear.AirJumps, gear.RunSpeedPermille, (byte)gear.BreakBonus, gear.SlowFall);
+    /// <summary>What the wearer hears of the gear worn, and whether the body flies.</summary>
+    private static YourGear GearOf(Session s, Gear gear) =>
+        new(s.Account.Worn, (byte)gear.AirJumps, gear.RunSpeedPermille, (byte)gear.BreakBonus, gear.SlowFall, s.Body.Flying);
 
     private static IEnumerable<DirectoryInfo> Upwards(DirectoryInfo d)
     {
@@ -149,7 +149,7 @@ public partial class ServerBoot
             if (Sees(other, s)) Send(other, spawned);
         }
         Send(s, InventoryOf(s.Account));
-        Send(s, GearOf(s.Account.Worn, Gear.From(_items, s.Account.Worn)));
+        Send(s, GearOf(s, Gear.From(_items, s.Account.Worn)));
         SendStatus(s);
         ShowObjects(s);
         ShowEffects(s, world);

@@ -469,7 +469,7 @@ public partial class ServerBoot
             case StaffCommand.Fly:
                 if (s.World is null || s.EnterTick != 0) { Refuse(RejectReason.InvalidCommand); return; }
                 s.Body.Flying = !s.Body.Flying;
-                Send(s, GearOf(s.Account.Worn, Gear.From(_items, s.Account.Worn)) with { Flying = s.Body.Flying });
+                Send(s, GearOf(s, Gear.From(_items, s.Account.Worn)));
                 Reply(s, s.Body.Flying ? "You fly: jump rises, down sinks." : "You walk again.");
                 break;
             case StaffCommand.Bypass:
