@@ -336,9 +336,13 @@ public partial class ServerBoot
     /// <summary>The players the world has been sent to.</summary>
     private static IEnumerable<Session> InWorld(World world) => world.Players.Where(p => p.EnterTick == 0);
 
+    /// <summary>To everyone in the world; a tile change only to those who hold its chunk, as the others get the
+    /// chunk whole when they come near it.</summary>
     private void Broadcast(World world, IServerMessage message)
     {
-        foreach (var p in InWorld(world)) Send(p, message);
+        foreach (var p in InWorld(world).Where(p => message is not TileChangeEvent t
+            || p.Chunks.Contains(new ChunkCoord(t.X / WorldDimensions.ChunkSize, t.Y / WorldDimensions.ChunkSize))))
+            Send(p, message);
     }
 
     private PlayerSpawned Spawned(Session p) => new(p.PlayerId, p.Account.Name, LookOf(p.Account), StaffRules.Shown(p.Account.Role, p.Account.Hidden));

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Talvizo.Client;
 using Talvizo.Client.Networking;
+using Talvizo.Client.Ui;
 using Talvizo.Core.Updates;
 using Xunit;
 
@@ -41,7 +42,8 @@ public class LinkTests
         game.Steps([.. PlayTests.Register("sam"), .. PlayTests.EnterStart]);
 
         server.Stop();
-        var reconnecting = game.Steps("wait 1", "dump");
+        Until(game, () => game.Find<ReconnectScreen>() is not null);
+        var reconnecting = game.Steps("dump");
         var login = game.Steps("press Cancel", "wait 0.3", "dump");
 
         Assert.Contains("Label \"Connection lost\"", reconnecting);
