@@ -292,10 +292,11 @@ public sealed class StoredServer : IDisposable
         return process.ExitCode;
     }
 
-    /// <summary>Stops it the way Ctrl+C does.</summary>
+    /// <summary>Stops it the way a service manager does (SIGTERM, handled as Ctrl+C is; a run started in the
+    /// background has SIGINT ignored).</summary>
     public void Stop()
     {
-        Process.Start("kill", ["-INT", _process.Id.ToString()])!.WaitForExit();
+        Process.Start("kill", ["-TERM", _process.Id.ToString()])!.WaitForExit();
         _process.WaitForExit(10_000);
     }
 
