@@ -340,9 +340,8 @@ public partial class ServerBoot
     /// chunk whole when they come near it.</summary>
     private void Broadcast(World world, IServerMessage message)
     {
-        foreach (var p in InWorld(world).Where(p => message is not TileChangeEvent t
-            || p.Chunks.Contains(new ChunkCoord(t.X / WorldDimensions.ChunkSize, t.Y / WorldDimensions.ChunkSize))))
-            Send(p, message);
+        ChunkCoord? chunk = message is TileChangeEvent t && world.Grid.Dimensions.TryGetChunk(new TileCoord(t.X, t.Y), out var c) ? c : null;
+        foreach (var p in InWorld(world).Where(p => chunk is not { } held || p.Chunks.Contains(held))) Send(p, message);
     }
 
     private PlayerSpawned Spawned(Session p) => new(p.PlayerId, p.Account.Name, LookOf(p.Account), StaffRules.Shown(p.Account.Role, p.Account.Hidden));
