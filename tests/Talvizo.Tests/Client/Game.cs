@@ -128,10 +128,13 @@ public sealed class Server : IDisposable
 
     /// <summary>Stops it the way a service manager does (SIGTERM, handled as Ctrl+C is; a run started in the
     /// background has SIGINT ignored).</summary>
-    public void Stop()
+    public void Stop() => Stop(_process);
+
+    /// <summary>Stops a server stand-in's process this way and waits up to ten seconds for it to end.</summary>
+    public static void Stop(Process process)
     {
-        Process.Start("kill", ["-TERM", _process.Id.ToString()])!.WaitForExit();
-        _process.WaitForExit(10_000);
+        Process.Start("kill", ["-TERM", process.Id.ToString()])!.WaitForExit();
+        process.WaitForExit(10_000);
     }
 
     public void Dispose()

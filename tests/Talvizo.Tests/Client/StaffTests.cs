@@ -292,13 +292,8 @@ public sealed class StoredServer : IDisposable
         return process.ExitCode;
     }
 
-    /// <summary>Stops it the way a service manager does (SIGTERM, handled as Ctrl+C is; a run started in the
-    /// background has SIGINT ignored).</summary>
-    public void Stop()
-    {
-        Process.Start("kill", ["-TERM", _process.Id.ToString()])!.WaitForExit();
-        _process.WaitForExit(10_000);
-    }
+    /// <summary>Stops it as the other server stand-in is stopped.</summary>
+    public void Stop() => Server.Stop(_process);
 
     public void Dispose()
     {
