@@ -248,7 +248,7 @@ public partial class ServerBoot
             Send(s, new ActionRejected(sequence, why));
             return;
         }
-        var line = new PrivateMessage(s.Account.Name, them[0].Account.Name, text);
+        var line = new PrivateMessage(s.Account.Name, them[0].Account.Name, Said(s, text));
         foreach (var o in them.Append(s).Distinct()) Send(o, line);
     }
 }
