@@ -312,11 +312,11 @@ public partial class ServerBoot
                 return true;
             // The Event Horn's menu asks as the staff's /event does: a held horn is used up, an admin needs none.
             case StaffCommandRequest { Command: StaffCommand.Event } r
-                when SlotOf(s, i => i.Tool == ToolEffect.Horn) is { } || s.Account.Role >= StaffRules.Needs(StaffCommand.Event):
+                when SlotOf(s, i => i.Tool == ToolEffect.Horn) is { } || Rank(s) >= StaffRules.Needs(StaffCommand.Event):
                 BlowHorn(s, world, sequence, r.Text);
                 return true;
             // Creative mode hands out the palette's blocks.
-            case StaffCommandRequest { Command: StaffCommand.Creative } when s.Account.Role >= StaffRules.Needs(StaffCommand.Creative):
+            case StaffCommandRequest { Command: StaffCommand.Creative } when Rank(s) >= StaffRules.Needs(StaffCommand.Creative):
                 s.Creative = !s.Creative;
                 Send(s, new YourCreative(s.Creative));
                 return true;
@@ -1396,9 +1396,9 @@ public partial class ServerBoot
             Send(s, new ActionRejected(0, RejectReason.InventoryFull));
             return;
         }
+        CountCatch(caught.Id, weight);
         ChangeInventory(s, plan);
         Send(s, new FishCaught(caught.Id, (uint)weight));
-        CountCatch(caught.Id, weight);
         Counted(s, Stat.Fish, caught.Rarity);
     }
 
