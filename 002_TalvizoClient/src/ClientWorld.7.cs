@@ -140,13 +140,13 @@ public partial class ClientWorld : Node2D
     private void SelectHotbar(int index) { Sounds.Play("click", -6f, 0f); Net.Send(new HotbarSelectRequest((byte)index)); }
     private void PlayHurt() => Sounds.Play("hurt", 0f, 0.08f);
     /// <summary>
-    /// Plays the jump sound when the body leaves the floor rising or spends its air jump; a landing
-    /// makes the next rise off the floor a jump again.
+    /// Plays the jump sound when the body leaves the floor rising or spends its air jump with jump held;
+    /// a body thrown upward by a punch makes none. A landing makes the next rise off the floor a jump again.
     /// </summary>
     private void NoticeJump()
     {
         var s = Controller!.State;
-        if (s.Vy < 0 && (_wasOnFloor && !s.OnFloor || s.AirJumpUsed && !_wasAirJumpUsed)) Sounds.Play("jump", 0f, 0.08f);
+        if (s.Vy < 0 && s.JumpHeld && (_wasOnFloor && !s.OnFloor || s.AirJumpUsed && !_wasAirJumpUsed)) Sounds.Play("jump", 0f, 0.08f);
         (_wasOnFloor, _wasAirJumpUsed) = (s.OnFloor, s.AirJumpUsed);
     }
     /// <summary>
