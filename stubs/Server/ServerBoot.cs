@@ -89,7 +89,7 @@ public partial class ServerBoot : Node
         StopRequested = false;
         foreach (var s in _sessions.Values)
             Send(s, new ServerNotice(NoticeCode.ShuttingDown, "The server is shutting down."));
-        foreach (var id in _sessions.Keys.ToList()) _peer.DisconnectPeer((int)id);
+        foreach (var s in _sessions.Values.ToList()) Close(s);
         GetTree().Quit();
     }
 

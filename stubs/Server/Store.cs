@@ -24,7 +24,7 @@ public sealed record SavedSlot(int Slot, string ItemId, int Quantity, int Weight
 
 public sealed record SavedAccount(string Name, byte[] Salt, byte[] PasswordHash, StaffRole Role, List<string> Worn,
     uint InventoryRevision, int Capacity, List<SavedSlot> Bag, Sanctions Sanctions, List<HistoryRow> History,
-    List<ChatLogLine> ChatLog, HashSet<string> Devices, uint Gems, long Xp);
+    List<ChatLogLine> ChatLog, HashSet<string> Devices, uint Gems, long Xp, string PersonaOf, DateTimeOffset? SeenAt, TimeSpan Played, List<string> Friends);
 
 /// <summary>A world's tiles row by row (null = empty) and its chunks' revisions as (x, y, revision).</summary>
 public sealed record SavedWorld(string Name, string[] Foreground, string[] Background, List<uint[]> Revisions);
@@ -77,7 +77,14 @@ public partial class ServerBoot
                         Name = a.Name, Salt = a.Salt, PasswordHash = a.PasswordHash, Role = a.Role, Worn = a.Worn,
                         Inventory = a.Worn is null ? null : inventory, InventoryRevision = a.InventoryRevision, Sanctions = a.Sanctions,
                         History = a.History, ChatLog = a.ChatLog, Devices = a.Devices, Gems = a.Gems, Xp = a.Xp,
+                        SeenAt = a.SeenAt, Played = a.Played,
                     });
+                }
+                foreach (var a in store.Accounts)
+                {
+                    var account = _accounts.Find(a.Name);
+                    if (a.PersonaOf is not null) (account.PersonaOf = _accounts.Find(a.PersonaOf)).Personas.Add(account);
+                    account.Friends.UnionWith(a.Friends?.Select(_accounts.Find) ?? []);
                 }
                 foreach (var w in store.Worlds) _worlds.Get(w.Name).Restore(w);
                 foreach (var (device, ban) in store.BannedDevices) _bannedDevices[device] = ban;
@@ -110,7 +117,8 @@ public partial class ServerBoot
             _accounts.All.Select(a => new SavedAccount(a.Name, a.Salt, a.PasswordHash, a.Role, a.Worn, a.InventoryRevision,
                 a.Inventory?.Capacity ?? Inventory.BaseSlots,
                 a.Inventory?.Snapshot().Select(c => new SavedSlot(c.Slot, c.Stack!.Value.ItemId, c.Stack.Value.Quantity, c.Stack.Value.Weight)).ToList() ?? new(),
-                a.Sanctions, a.History, a.ChatLog, a.Devices, a.Gems, a.Xp)).ToList(),
+                a.Sanctions, a.History, a.ChatLog, a.Devices, a.Gems, a.Xp, a.PersonaOf?.Name, a.SeenAt, a.Played,
+                a.Friends.Select(f => f.Name).ToList())).ToList(),
             _worlds.All.Select(w => w.Save()).ToList(), _bannedDevices));
         if (text == _stored) return;
         File.WriteAllText(StoreFile + ".new", text);
