@@ -41,8 +41,8 @@ public sealed partial class SpriteCatalog
     {
         var atlas = _atlases[c.AtlasId];
         // Mask picks the column and the row is fixed, so a 16-wide sheet gives mask 5 at 32px
-        // cells the region (160, Row*32, 32, 32). Height uses CellSize, not CellHeight.
-        return new SpriteRef($"{c.Id}@{mask}", atlas, new PixelRect(mask * atlas.CellSize, c.Row * atlas.CellSize, atlas.CellSize, atlas.CellSize));
+        // cells the region (160, Row*32, 32, 32). Height uses CellHeight, like plain sprites.
+        return new SpriteRef($"{c.Id}@{mask}", atlas, new PixelRect(mask * atlas.CellSize, c.Row * atlas.CellHeight, atlas.CellSize, atlas.CellHeight));
     }
 
     /// <summary>
@@ -107,7 +107,7 @@ public sealed partial class SpriteCatalog
                     int cell = GetInt(p.Value, "cellSize"), cols = GetInt(p.Value, "columns"), rows = GetInt(p.Value, "rows");
                     // cellHeight is optional and falls back to cellSize, which keeps square-cell
                     // atlases unchanged.
-                    int cellH = p.Value.TryGetProperty("cellHeight", out _) ? GetInt(p.Value, "cellHeight") : cell;
+                    int cellH = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("cellHeight", out _) ? GetInt(p.Value, "cellHeight") : cell;
                     if (cellH is < 1 or > 2048) diags.Add($"Atlas '{p.Name}': cellHeight must be 1..2048.");
                     if (string.IsNullOrWhiteSpace(path)) diags.Add($"Atlas '{p.Name}': 'path' is required.");
                     if (cell is < 1 or > 2048) diags.Add($"Atlas '{p.Name}': cellSize must be 1..2048.");
@@ -214,7 +214,7 @@ public sealed partial class SpriteCatalog
                 if (an1.ValueKind != JsonValueKind.Object) diags.Add("'animated' must be an object.");
                 else foreach (var p in an1.EnumerateObject())
                     {
-                        int frames = GetInt(p.Value, "frames"); double seconds = p.Value.TryGetProperty("seconds", out var s) && s.ValueKind == JsonValueKind.Number ? s.GetDouble() : -1;
+                        int frames = GetInt(p.Value, "frames"); double seconds = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("seconds", out var s) && s.ValueKind == JsonValueKind.Number ? s.GetDouble() : -1;
                         // The sprite marks the first frame, and the rest follow to its right along
                         // the same row.
                         if (!sprites.TryGetValue(p.Name, out var c)) diags.Add($"Animated '{p.Name}': needs a sprite (its first frame).");
@@ -244,7 +244,7 @@ public sealed partial class SpriteCatalog
                         if (trigger is null || (from is not null && from.Length == 0)) diags.Add($"{where}: when must be \"hit\" or \"from:<sprite id>\".");
                         if (!sprites.ContainsKey(p.Name)) diags.Add($"{where}: needs a sprite of its own (shown when it's done).");
                         var frames = new List<string>();
-                        if (p.Value.TryGetProperty("frames", out var fa) && fa.ValueKind == JsonValueKind.Array)
+                        if (p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("frames", out var fa) && fa.ValueKind == JsonValueKind.Array)
                             foreach (var f in fa.EnumerateArray())
                             {
                                 var id = f.ValueKind == JsonValueKind.String ? f.GetString() : null;
@@ -254,10 +254,10 @@ public sealed partial class SpriteCatalog
                         // Any frame that failed to resolve is reported, but the valid ones still
                         // count towards the 1..32 range.
                         if (frames.Count is < 1 or > 32) diags.Add($"{where}: needs 1..32 frames.");
-                        double seconds = p.Value.TryGetProperty("seconds", out var s1) && s1.ValueKind == JsonValueKind.Number ? s1.GetDouble() : -1;
+                        double seconds = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("seconds", out var s1) && s1.ValueKind == JsonValueKind.Number ? s1.GetDouble() : -1;
                         // lastSeconds defaults to seconds, so the final frame lasts as long as the
                         // others unless it is overridden.
-                        double last = p.Value.TryGetProperty("lastSeconds", out var l1) && l1.ValueKind == JsonValueKind.Number ? l1.GetDouble() : seconds;
+                        double last = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("lastSeconds", out var l1) && l1.ValueKind == JsonValueKind.Number ? l1.GetDouble() : seconds;
                         if (seconds is < 0.02 or > 5 || last is < 0.02 or > 5) diags.Add($"{where}: seconds and lastSeconds must be 0.02..5.");
                         // Without a valid trigger there is nothing to store, and the diagnostic
                         // above already rejects the catalog.
@@ -276,7 +276,7 @@ public sealed partial class SpriteCatalog
                         int sx = 0, sy = 0;
                         // TryGetInt32 rejects fractional or oversized numbers, and those get the
                         // same message as a wrong shape.
-                        if (p.Value.ValueKind != JsonValueKind.Object || !p.Value.TryGetProperty("shift", out var sa) || sa.ValueKind != JsonValueKind.Array || sa.GetArrayLength() != 2 || !sa[0].TryGetInt32(out sx) || !sa[1].TryGetInt32(out sy))
+                        if (p.Value.ValueKind != JsonValueKind.Object || !p.Value.TryGetProperty("shift", out var sa) || sa.ValueKind != JsonValueKind.Array || sa.GetArrayLength() != 2 || sa[0].ValueKind != JsonValueKind.Number || sa[1].ValueKind != JsonValueKind.Number || !sa[0].TryGetInt32(out sx) || !sa[1].TryGetInt32(out sy))
                             diags.Add($"{where}: shift must be [x, y], each -32..32.");
                         else if (sx is < -32 or > 32 || sy is < -32 or > 32) diags.Add($"{where}: shift must be [x, y], each -32..32.");
                         var cover = GetString(p.Value, "cover");
