@@ -30,14 +30,12 @@ public partial class NetTestRunner : Node
         var lastChangeMs = Godot.Time.GetTicksMsec();
         // The quiet timer restarts on every poll while the drop is still pending, so the wait ends
         // only after the drop has fired and 600 ms have passed with it spent, or after the 60
-        // timeout.
+        // timeout. The tile churn never stops, so the revision is only read, for the report.
         await WaitFor(() =>
         {
+            lastRev = view.Mirror.RevisionOf(chunk) ?? -1;
             if (view.DropTileChangesForTesting > 0)
-            {
-                lastRev = view.Mirror.RevisionOf(chunk) ?? -1;
                 lastChangeMs = Godot.Time.GetTicksMsec();
-            }
             return Godot.Time.GetTicksMsec() - lastChangeMs > 600;
         }, 60);
         var churn = RecordChurnChunk(view);
