@@ -155,7 +155,8 @@ public partial class NetTestRunner : Node
         // A used token does not work a second time, and the fresh one after it does.
         if (again is not null)
         {
-            again.QueueFree();
+            if (IsInstanceValid(again))
+                again.QueueFree();
             _client.DisconnectFromServer();
             await Seconds(0.3);
             Check("reconnect_after_resume", await Connect(url), url);
