@@ -97,9 +97,14 @@ public partial class Reconnector : Node
                     _token = result.ResumeToken;
                     _awaitingJoin = true;
                     _client.Send(new JoinWorldRequest(_world));
-                    return; // OnMessage finishes things from here.
+                    // OnMessage finishes things when the reply arrives; without one in time, retry.
+                    ulong joinDeadline = Time.GetTicksMsec() + (ulong)(StepTimeoutSeconds * 1000);
+                    while (_awaitingJoin && !_finished && Time.GetTicksMsec() < joinDeadline)
+                        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+                    if (_finished) return;
+                    _awaitingJoin = false;
                 }
-                if (result is not null && result.Status != AuthStatus.RateLimited)
+                else if (result is not null && result.Status != AuthStatus.RateLimited)
                 {
                     // The server says: not us (never, or no longer, logged in) - give up with a clear message.
                     // (RateLimited, though, may not be about resuming at all - it fires for logins too, and this
