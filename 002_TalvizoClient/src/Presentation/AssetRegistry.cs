@@ -175,7 +175,7 @@ public sealed class AssetRegistry
                     }
                 }
                 catch (System.Exception e) when (e is JsonException or System.Collections.Generic.KeyNotFoundException
-                    or System.InvalidOperationException)
+                    or System.InvalidOperationException or System.ArgumentException)
                 {
                     // A mistyped colour string (FromHtml throws) or a row missing a field
                     // must not take down the fresh-start screen at the menu root: fall
