@@ -77,7 +77,8 @@ public partial class SkyView : CanvasLayer
             var tween = scene.CreateTween();
             tween.TweenProperty(scene, "modulate:a", 1f, FadeSeconds);
             // The old sky may already be freed by a later swap, so it is checked before freeing.
-            tween.TweenCallback(Callable.From(() => { if (GodotObject.IsInstanceValid(old)) old.QueueFree(); }));
+            // The freeing tween belongs to this layer, so it still runs if the new sky is replaced mid-fade.
+            CreateTween().TweenCallback(Callable.From(() => { if (GodotObject.IsInstanceValid(old)) old.QueueFree(); })).SetDelay(FadeSeconds);
         }
         else _current?.QueueFree();
         _current = scene;

@@ -231,6 +231,9 @@ public class ObjectsTests(ObjectsTests.Kits kits) : IClassFixture<ObjectsTests.K
         Wrench(game, w, rain);
         game.Steps("press Save settings", "wait 0.2", "press Switch on / off", "wait 0.4");
         Until(game, () => w.Sky.Weather == "item_rain" && w.Sky.RainShown is { fall: 3, spin: 3 });
+        // The rain arrives during the crossfade; the sky faded out under it is still freed when the fade ends.
+        game.Steps("wait 1.6");
+        Assert.Single(w.Sky.GetChildren());
     }
 
     [Fact]
