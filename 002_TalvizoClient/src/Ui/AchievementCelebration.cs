@@ -209,7 +209,9 @@ public partial class AchievementCelebration : Control
         // Without clipping, the tilted band would draw outside the card as it sweeps from -30 to
         // size.X + 30.
         panel.ClipContents = true;
-        panel.AddChild(band);
+        var holder = new Control { MouseFilter = MouseFilterEnum.Ignore };
+        panel.AddChild(holder);
+        holder.AddChild(band);
         var t = band.CreateTween();
         t.TweenInterval(0.45f);
         t.TweenProperty(band, "position:x", size.X + 30, 0.5);
