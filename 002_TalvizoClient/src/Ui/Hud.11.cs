@@ -580,10 +580,10 @@ public partial class Hud : CanvasLayer
             // The bottom is kept at least DetailWidth below the top, so the area never has zero or
             // negative height when the drawer sits high on the screen.
             float screenBottom = Math.Max(top + DetailWidth, bottom - 8);
-            // The width is the screen width less DrawerSnapShut, counted from an 8-pixel inset on
-            // the left.
+            // The width is the screen width less an 8-pixel inset on each side, counted from the
+            // left inset.
             return new Rect2(screen.Position.X + 8, top,
-                screen.Size.X - DrawerSnapShut, screenBottom - top);
+                screen.Size.X - 16, screenBottom - top);
         }
     }
 
