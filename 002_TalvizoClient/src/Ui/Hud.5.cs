@@ -133,6 +133,8 @@ public partial class Hud : CanvasLayer
             // PickFirstInPalette presses.
             _paletteItems.Add((def.Id, def.Name, button));
         }
+        // A search set before the palette was filled applies to the new buttons too.
+        FilterPalette(_paletteSearch!.Text);
     }
 
     // Hides what does not match, never removes it: the buttons are
