@@ -330,7 +330,9 @@ public partial class WorldSelectScreen : Control
         // Redirected: enter the named world instead.
         if (message is WorldTransfer transfer)
         {
-            // A redirect goes through the same normalisation and pending guard as a typed name.
+            // A redirect answers the pending join, then goes through the same normalisation and
+            // pending guard as a typed name.
+            EndPending(status: null);
             JoinNow(transfer.WorldName);
             return;
         }
