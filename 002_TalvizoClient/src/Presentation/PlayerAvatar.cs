@@ -202,7 +202,7 @@ public partial class PlayerAvatar : Node2D
 
     public IReadOnlyList<Texture2D> ArmWearShown => [.. _armWear.Select(p => p.Texture)];
 
-#if false // Out of the build: a copy of ArmSwingShown; the one built is in PlayerAvatar.3.cs.
+#if false // Out of the build: a copy of ArmSwingShown; the one built is in PlayerAvatar.Shown.cs.
     public float ArmSwingShown { get; private set; }
 #endif
 
@@ -245,7 +245,7 @@ public partial class PlayerAvatar : Node2D
         layer.ZIndex = 0;
     }
 
-#if false // Out of the build: a copy of TurnSnaps; the one built is in PlayerAvatar.3.cs.
+#if false // Out of the build: a copy of TurnSnaps; the one built is in PlayerAvatar.Shown.cs.
     public int TurnSnaps { get; private set; }
 #endif
 

@@ -11,7 +11,7 @@ namespace Talvizo.Client.Ui;
 /// the readings and the last step's result, and how the case ended once it is over.
 public partial class Hud
 {
-#if false // Out of the build: a copy of ToolSlot; the one built is in Hud.20.cs.
+#if false // Out of the build: a copy of ToolSlot; the one built is in Hud.Records.cs.
     /// One tool slot: the picture button and what the screen learns about it.
     private sealed class ToolSlot(SurgeryTool tool, string id, Button button, TextureRect icon, Label count, Label name)
     {

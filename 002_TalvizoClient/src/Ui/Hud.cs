@@ -386,7 +386,7 @@ public partial class Hud : CanvasLayer
     StoreSection? _storeTab;
     StorePick? _storePick;
 
-#if false // Out of the build: a copy of _boldFont; the one built is in Hud.16.cs.
+#if false // Out of the build: a copy of _boldFont; the one built is in Hud.Store.cs.
     static FontVariation _boldFont = new()
     {
         BaseFont = ThemeDB.FallbackFont,

@@ -134,7 +134,7 @@ public sealed record DropBatch(IReadOnlyList<string> Items, IReadOnlyList<Batche
 	public override int GetHashCode() => HashCode.Combine(Items.Count, Drops.Count);
 }
 
-#if false // Out of the build: a copy of DropRemovedReason; the one built is in Staff.2.cs.
+#if false // Out of the build: a copy of DropRemovedReason; the one built is in ProtocolEnums.cs.
 public enum DropRemovedReason : byte { PickedUp, Despawned }
 #endif
 

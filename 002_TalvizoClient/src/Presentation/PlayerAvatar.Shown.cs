@@ -7,7 +7,7 @@ namespace Talvizo.Client.Presentation;
 /// from the side.</summary>
 public partial class PlayerAvatar : Node2D
 {
-#if false // Out of the build: copies of RunFrameSeconds (built in PlayerAvatar.4.cs) and ExpressionShown (PlayerAvatar.cs).
+#if false // Out of the build: copies of RunFrameSeconds (built in PlayerAvatar.Fields.cs) and ExpressionShown (PlayerAvatar.cs).
     /// <summary>How long one frame of the run lasts, in seconds; shorter is quicker.</summary>
     public float RunFrameSeconds = 0.15f;
 
@@ -18,7 +18,7 @@ public partial class PlayerAvatar : Node2D
     /// <summary>The arm motion that was on screen this frame (radians).</summary>
     public float ArmSwingShown => _armWalk;
 
-#if false // Out of the build: a copy of WingPoseShown; the one built is in PlayerAvatar.4.cs.
+#if false // Out of the build: a copy of WingPoseShown; the one built is in PlayerAvatar.Fields.cs.
     /// <summary>The wing pose the avatar is showing in flight.</summary>
     public string WingPoseShown { get; private set; }
 #endif
@@ -28,7 +28,7 @@ public partial class PlayerAvatar : Node2D
     /// </summary>
     public int TurnSnaps { get; private set; } = 1;
 
-#if false // Out of the build: copies of Camera, TitleShown, TitleIdShown (built in PlayerAvatar.cs) and WispPuffs (PlayerAvatar.2.cs).
+#if false // Out of the build: copies of Camera, TitleShown, TitleIdShown (built in PlayerAvatar.cs) and WispPuffs (PlayerAvatar.Look.cs).
     /// <summary>The camera attached to this avatar.</summary>
     public Camera2D Camera { get; private set; }
 
@@ -52,7 +52,7 @@ public partial class PlayerAvatar : Node2D
     /// </summary>
     public bool ClimbingShown { get; private set; }
 
-#if false // Out of the build: copies of SeatShown, ZombieShown (built in PlayerAvatar.Seat.cs), SkinToneShown and ScarShown (PlayerAvatar.4.cs).
+#if false // Out of the build: copies of SeatShown, ZombieShown (built in PlayerAvatar.Seat.cs), SkinToneShown and ScarShown (PlayerAvatar.Fields.cs).
     /// <summary>
     /// The kind of seat the avatar is shown sitting in.
     /// </summary>

@@ -15,7 +15,7 @@ namespace Talvizo.Client.Ui;
 /// </summary>
 public partial class Hud : CanvasLayer
 {
-#if false // Out of the build: copies of Hud fields built in Hud.cs, Hud.6.cs and Hud.19.cs.
+#if false // Out of the build: copies of Hud fields built in Hud.cs, Hud.Slots.cs and Hud.Fields.cs.
     /// <summary>A player's panel names every achievement.</summary>
     static Talvizo.Core.Items.AchievementRules AchievementList { get; }
         = Talvizo.Core.Items.WorldRules.Achievements;
