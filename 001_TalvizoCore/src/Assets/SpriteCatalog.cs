@@ -98,9 +98,9 @@ public sealed partial class SpriteCatalog
 
             // atlases
             var atlases = new Dictionary<string, AtlasDefinition>(StringComparer.Ordinal);
-            if (!root.TryGetProperty("atlases", out var at1) || at1.ValueKind != JsonValueKind.Object)
+            if (!root.TryGetProperty("atlases", out var atlasesJson) || atlasesJson.ValueKind != JsonValueKind.Object)
                 diags.Add("'atlases' object is required.");
-            else foreach (var p in at1.EnumerateObject())
+            else foreach (var p in atlasesJson.EnumerateObject())
                 {
                     if (!AtlasIdPattern().IsMatch(p.Name)) { diags.Add($"Atlas id '{p.Name}' is invalid (lowercase letters, digits, underscore)."); continue; }
                     var path = GetString(p.Value, "path");
@@ -121,9 +121,9 @@ public sealed partial class SpriteCatalog
 
             // sprites
             var sprites = new Dictionary<string, (string Atlas, int Col, int Row)>(StringComparer.Ordinal);
-            if (!root.TryGetProperty("sprites", out var sp1) || sp1.ValueKind != JsonValueKind.Object)
+            if (!root.TryGetProperty("sprites", out var spritesJson) || spritesJson.ValueKind != JsonValueKind.Object)
                 diags.Add("'sprites' object is required.");
-            else foreach (var p in sp1.EnumerateObject())
+            else foreach (var p in spritesJson.EnumerateObject())
                 {
                     if (!IsValidSpriteId(p.Name)) { diags.Add($"Sprite id '{p.Name}' is invalid (expected e.g. 'block.soil')."); continue; }
                     // JsonDocument keeps duplicate property names, so a repeated key shows up here
@@ -141,10 +141,10 @@ public sealed partial class SpriteCatalog
 
             // connected textures: name -> 16 sprites (one tile sheet of {id}@0 … {id}@15) in one atlas
             var connected = new Dictionary<string, ConnectedTexture>(StringComparer.Ordinal);
-            if (root.TryGetProperty("connected", out var cn1))
+            if (root.TryGetProperty("connected", out var connectedJson))
             {
-                if (cn1.ValueKind != JsonValueKind.Object) diags.Add("'connected' must be an object.");
-                else foreach (var p in cn1.EnumerateObject())
+                if (connectedJson.ValueKind != JsonValueKind.Object) diags.Add("'connected' must be an object.");
+                else foreach (var p in connectedJson.EnumerateObject())
                 {
                     var where = $"Connected '{p.Name}'";
                     const int SheetWidth = 16; // mask 0..15 across
@@ -160,11 +160,11 @@ public sealed partial class SpriteCatalog
                     if (atlas.Columns < SheetWidth || row < 0 || row >= atlas.Rows) diags.Add($"{where}: needs {SheetWidth} columns and row {row} inside atlas '{atlasId}'.");
                     bool joinsAny = false;
                     var joins = new HashSet<string>(StringComparer.Ordinal);
-                    if (p.Value.TryGetProperty("joins", out var j1))
+                    if (p.Value.TryGetProperty("joins", out var joinsJson))
                     {
-                        if (j1.ValueKind == JsonValueKind.String && j1.GetString() == "any") joinsAny = true;
-                        else if (j1.ValueKind == JsonValueKind.Array)
-                            foreach (var id in j1.EnumerateArray())
+                        if (joinsJson.ValueKind == JsonValueKind.String && joinsJson.GetString() == "any") joinsAny = true;
+                        else if (joinsJson.ValueKind == JsonValueKind.Array)
+                            foreach (var id in joinsJson.EnumerateArray())
                                 if (id.ValueKind == JsonValueKind.String && IsValidSpriteId(id.GetString()!)) joins.Add(id.GetString()!);
                                 else diags.Add($"{where}: joins must list ids or be \"any\".");
                         else diags.Add($"{where}: joins must list ids or be \"any\".");
@@ -177,7 +177,7 @@ public sealed partial class SpriteCatalog
                         count = GetInt(p.Value, "frames");
                         // A missing or non-numeric seconds becomes -1 so that the range check
                         // below reports it.
-                        seconds = p.Value.TryGetProperty("seconds", out var s1) && s1.ValueKind == JsonValueKind.Number ? s1.GetDouble() : -1;
+                        seconds = p.Value.TryGetProperty("seconds", out var secondsJson) && secondsJson.ValueKind == JsonValueKind.Number ? secondsJson.GetDouble() : -1;
                         // Animation frames stack downward, so frames 3 from row 4 occupies rows
                         // 4..6.
                         if (count is < 2 or > 32 || row + count > atlas.Rows) diags.Add($"{where}: frames must be 2..32 and their rows (below row {row}) inside atlas '{atlasId}'.");
@@ -209,12 +209,12 @@ public sealed partial class SpriteCatalog
 
             // animations + sequences + seats (validated against the parsed cells)
             var animated = new Dictionary<string, TileAnimation>(StringComparer.Ordinal);
-            if (root.TryGetProperty("animated", out var an1))
+            if (root.TryGetProperty("animated", out var animatedJson))
             {
-                if (an1.ValueKind != JsonValueKind.Object) diags.Add("'animated' must be an object.");
-                else foreach (var p in an1.EnumerateObject())
+                if (animatedJson.ValueKind != JsonValueKind.Object) diags.Add("'animated' must be an object.");
+                else foreach (var p in animatedJson.EnumerateObject())
                     {
-                        int frames = GetInt(p.Value, "frames"); double seconds = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("seconds", out var s) && s.ValueKind == JsonValueKind.Number ? s.GetDouble() : -1;
+                        int frames = GetInt(p.Value, "frames"); double seconds = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("seconds", out var secondsJson) && secondsJson.ValueKind == JsonValueKind.Number ? secondsJson.GetDouble() : -1;
                         // The sprite marks the first frame, and the rest follow to its right along
                         // the same row.
                         if (!sprites.TryGetValue(p.Name, out var c)) diags.Add($"Animated '{p.Name}': needs a sprite (its first frame).");
@@ -227,10 +227,10 @@ public sealed partial class SpriteCatalog
             }
 
             var sequences = new Dictionary<string, TileSequence>(StringComparer.Ordinal);
-            if (root.TryGetProperty("sequences", out var sq1))
+            if (root.TryGetProperty("sequences", out var sequencesJson))
             {
-                if (sq1.ValueKind != JsonValueKind.Object) diags.Add("'sequences' must be an object.");
-                else foreach (var p in sq1.EnumerateObject())
+                if (sequencesJson.ValueKind != JsonValueKind.Object) diags.Add("'sequences' must be an object.");
+                else foreach (var p in sequencesJson.EnumerateObject())
                     {
                         var where = $"Sequence '{p.Name}'";
                         var when = GetString(p.Value, "when");
@@ -254,10 +254,10 @@ public sealed partial class SpriteCatalog
                         // Any frame that failed to resolve is reported, but the valid ones still
                         // count towards the 1..32 range.
                         if (frames.Count is < 1 or > 32) diags.Add($"{where}: needs 1..32 frames.");
-                        double seconds = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("seconds", out var s1) && s1.ValueKind == JsonValueKind.Number ? s1.GetDouble() : -1;
+                        double seconds = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("seconds", out var secondsJson) && secondsJson.ValueKind == JsonValueKind.Number ? secondsJson.GetDouble() : -1;
                         // lastSeconds defaults to seconds, so the final frame lasts as long as the
                         // others unless it is overridden.
-                        double last = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("lastSeconds", out var l1) && l1.ValueKind == JsonValueKind.Number ? l1.GetDouble() : seconds;
+                        double last = p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("lastSeconds", out var lastSecondsJson) && lastSecondsJson.ValueKind == JsonValueKind.Number ? lastSecondsJson.GetDouble() : seconds;
                         if (seconds is < 0.02 or > 5 || last is < 0.02 or > 5) diags.Add($"{where}: seconds and lastSeconds must be 0.02..5.");
                         // Without a valid trigger there is nothing to store, and the diagnostic
                         // above already rejects the catalog.
@@ -266,10 +266,10 @@ public sealed partial class SpriteCatalog
             }
 
             var seats = new Dictionary<string, SeatArt>(StringComparer.Ordinal);
-            if (root.TryGetProperty("seats", out var se1))
+            if (root.TryGetProperty("seats", out var seatsJson))
             {
-                if (se1.ValueKind != JsonValueKind.Object) diags.Add("'seats' must be an object.");
-                else foreach (var p in se1.EnumerateObject())
+                if (seatsJson.ValueKind != JsonValueKind.Object) diags.Add("'seats' must be an object.");
+                else foreach (var p in seatsJson.EnumerateObject())
                     {
                         var where = $"Seat '{p.Name}'";
                         if (!sprites.ContainsKey(p.Name)) diags.Add($"{where}: must be a block sprite id in this catalog.");

@@ -152,8 +152,8 @@ public sealed partial class AchievementRules
                 var evt = Str(item, "event");
                 // GetInt32 throws if the number has a fraction or exceeds int range; that
                 // exception is not caught here.
-                var level = item.TryGetProperty("level", out var lv)
-                    && lv.ValueKind == JsonValueKind.Number ? lv.GetInt32() : (int?)null;
+                var level = item.TryGetProperty("level", out var levelJson)
+                    && levelJson.ValueKind == JsonValueKind.Number ? levelJson.GetInt32() : (int?)null;
                 // Stat names match case-insensitively, unlike tier and event names.
                 var stat = statName == null ? (Stat?)null
                     : Enum.GetValues<Stat>().Select(s => (Stat?)s)
@@ -171,15 +171,15 @@ public sealed partial class AchievementRules
 
                 // A missing target defaults to 0 for stat or level entries and -1 for event
                 // entries; both fail the range check unless level is set.
-                var target = item.TryGetProperty("target", out var tg) && tg.ValueKind == JsonValueKind.Number
-                    ? tg.GetInt64() : evt == null ? 0 : -1;
+                var target = item.TryGetProperty("target", out var targetJson) && targetJson.ValueKind == JsonValueKind.Number
+                    ? targetJson.GetInt64() : evt == null ? 0 : -1;
                 // Level achievements skip the target check because their goal is the level itself;
                 // their stored target is forced to 0.
                 if (level is null && target is < 1 or > 1_000_000_000)
                     errors.Add($"{where}: target must be 1..1000000000.");
 
-                var laurels = item.TryGetProperty("laurels", out var rs) && rs.ValueKind == JsonValueKind.Number
-                    ? rs.GetInt32() : -1;
+                var laurels = item.TryGetProperty("laurels", out var laurelsJson) && laurelsJson.ValueKind == JsonValueKind.Number
+                    ? laurelsJson.GetInt32() : -1;
                 if (laurels is < 0 or > MaxLaurels) errors.Add($"{where}: laurels must be 0..{MaxLaurels}.");
 
                 var title = Str(item, "title");

@@ -124,17 +124,17 @@ namespace Talvizo.Core.Items
             var from = HotbarAllows(def) ? 0 : HotbarSlots;
             // The search stops at Capacity, so slots past it are never filled even though the
             // array holds MaxSlots.
-            int i2 = from < Capacity ? Array.FindIndex(slots, from, Capacity - from, s => s == null) : -1;
-            if (i2 < 0) return left; // the bag is full (or had no room this kind could use)
-            int to = i2;
+            int emptySlot = from < Capacity ? Array.FindIndex(slots, from, Capacity - from, s => s == null) : -1;
+            if (emptySlot < 0) return left; // the bag is full (or had no room this kind could use)
+            int to = emptySlot;
             if (to >= HotbarSlots && HotbarAllows(def))
             {
                 // The empty backpack slot takes whatever the hotbar slot held, so an evicted stack
                 // moves rather than vanishes; if the hotbar had a free slot this copies null over
                 // null.
                 to = HotbarRoom(slots);
-                slots[i2] = slots[to];
-                touched.Add(i2);
+                slots[emptySlot] = slots[to];
+                touched.Add(emptySlot);
             }
             // A new stack holds at most StackLimit, so a pickup larger than one stack returns the
             // rest and the plan is refused; a new item never spreads over two slots.

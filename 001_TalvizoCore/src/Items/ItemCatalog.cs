@@ -134,13 +134,13 @@ public sealed partial class ItemCatalog
         var doubleJump = Bool(w, "doubleJump");
         // Bool alone reads anything but true as false, so a present value that is neither true nor
         // false is reported here rather than read silently as false.
-        if (w.TryGetProperty("doubleJump", out var dj) && dj.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+        if (w.TryGetProperty("doubleJump", out var doubleJumpJson) && doubleJumpJson.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
             errors.Add($"{where}: wear.doubleJump must be true or false.");
         var flair = Str(w, "flair");
         if (w.TryGetProperty("flair", out _) && (flair is null || !WearInfo.Flairs.Contains(flair)))
             errors.Add($"{where}: wear.flair must be one of {string.Join(", ", WearInfo.Flairs)}.");
         var slowFall = Bool(w, "slowFall");
-        if (w.TryGetProperty("slowFall", out var sflf) && sflf.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+        if (w.TryGetProperty("slowFall", out var slowFallJson) && slowFallJson.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
             errors.Add($"{where}: wear.slowFall must be true or false.");
         var holdsStill = Bool(w, "holdsStill");
         if (holdsStill && slot != WearSlot.Hand) errors.Add($"{where}: wear.holdsStill is for things held in the hand.");

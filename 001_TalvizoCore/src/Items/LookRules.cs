@@ -125,12 +125,12 @@ public sealed class LookRules
         return Array.Empty<JsonElement>();
     }
 
-    // An entry's id (checked with sanitise and against the ids before it) and its name.
+    // An entry's id (checked with IsValidId and against the ids before it) and its name.
     private static (string Id, string Name, string Where) Named(JsonElement e, string kind, IEnumerable<string> before, List<string> errors)
     {
         var id = Str(e, "id");
         var where = $"{kind} '{id}'";
-        if (!sanitise(id)) errors.Add($"{where}: id must be 1..20 of a-z and _.");
+        if (!IsValidId(id)) errors.Add($"{where}: id must be 1..20 of a-z and _.");
         else if (before.Contains(id)) errors.Add($"{where}: defined more than once.");
         var name = Str(e, "name");
         if (name.Length == 0) errors.Add($"{where}: name is required.");
@@ -184,7 +184,7 @@ public sealed class LookRules
     /// <summary>
     /// Accepts 1 to 20 lowercase ASCII letters or underscores. Digits, dots and empty strings fail.
     /// </summary>
-    internal static bool sanitise(string id) => Regex.IsMatch(id, "^[a-z_]{1,20}$");
+    internal static bool IsValidId(string id) => Regex.IsMatch(id, "^[a-z_]{1,20}$");
 }
 
 /// <summary>One changelog entry - a version, a date, a one-line headline and the changes under it.</summary>

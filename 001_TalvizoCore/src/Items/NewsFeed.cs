@@ -98,10 +98,10 @@ public sealed partial class NewsFeed
 
             foreach (var e in news.EnumerateArray())
             {
-                string V(string p) => Str(e, p);
-                var version = V("version");
-                var date = V("date");
-                var title = V("title");
+                string Field(string p) => Str(e, p);
+                var version = Field("version");
+                var date = Field("date");
+                var title = Field("title");
                 var items = new List<string>();
                 var tag = $"News '{version}'";
 
