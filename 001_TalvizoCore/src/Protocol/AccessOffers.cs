@@ -16,7 +16,7 @@ public sealed record AccessOffers(IReadOnlyList<AccessOfferInfo> Offers) : IServ
         // anything above MaxOffers.
         w.U8((byte)Offers.Count);
         foreach (var o in Offers)
-            w.Guid(o.Id).String(o.OwnerName, MaxOffers).String(o.World, 24).String(o.LockItemId, 48);
+            w.Guid(o.Id).String(o.OwnerName, 20).String(o.World, 24).String(o.LockItemId, 48);
     }
 
     internal static AccessOffers Read(ref PacketReader r)
@@ -26,7 +26,7 @@ public sealed record AccessOffers(IReadOnlyList<AccessOfferInfo> Offers) : IServ
 
         var offers = new List<AccessOfferInfo>(count);
         for (var i = 0; i < count; i++)
-            offers.Add(new AccessOfferInfo(r.ReadGuid(), r.ReadString(MaxOffers), r.ReadString(24), r.ReadString(48)));
+            offers.Add(new AccessOfferInfo(r.ReadGuid(), r.ReadString(20), r.ReadString(24), r.ReadString(48)));
         return new AccessOffers(offers);
     }
 

@@ -51,7 +51,7 @@ public static class UpdateChannel
     /// <summary>Decodes a frame that arrived as a REQUEST. Null for anything that is not one.</summary>
     public static IUpdateMessage? DecodeRequest(ReadOnlySpan<byte> frame)
     {
-        if (frame.Length > MaxBuildChars || !IsUpdateFrame(frame) || frame.Length < HeaderBytes)
+        if (frame.Length > 64 || !IsUpdateFrame(frame) || frame.Length < HeaderBytes)
             return null;
         try
         {
