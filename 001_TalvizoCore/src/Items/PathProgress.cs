@@ -44,7 +44,7 @@ public sealed record PathProgress(
         // the record stays reference-equal.
         if (amount <= 0 || id is null || rules.Get(id) is not { } path || !path.Stats.Contains(stat) || Maxed(id)) return this;
 
-        var mark = (long)path.Targets[RankOf(id)];
+        var mark = path.Targets[RankOf(id)];
         var now = CountOf(id);
         // A bar that is already full is not rewritten, even if the mark has since dropped below
         // the stored count.
