@@ -166,8 +166,8 @@ public sealed partial class AchievementRules
                 // of whether each one was valid.
                 if (((statName != null ? 1 : 0) + (level != null ? 1 : 0) + (evt != null ? 1 : 0)) != 1)
                     errors.Add($"{where}: needs exactly one of stat, level or event.");
-                if (level != null && level is < 2 or > 125)
-                    errors.Add($"{where}: level must be 2..{125}.");
+                if (level != null && level is < 2 or > Leveling.MaxLevel)
+                    errors.Add($"{where}: level must be 2..{Leveling.MaxLevel}.");
 
                 // A missing target defaults to 0 for stat or level entries and -1 for event
                 // entries; both fail the range check unless level is set.

@@ -128,9 +128,9 @@ public sealed partial class ItemCatalog
         // An absent breakBonus adds nothing; a mistyped or non-integer value reads as -1 and is
         // reported as out of the 0..25 band.
         var breakBonus = w.TryGetProperty("breakBonus", out _) ? Int(w, "breakBonus") : 0;
-        if (runSpeed < 0.7 || runSpeed > 1.35) errors.Add($"{where}: wear.runSpeed must be " +
-            $"{0.7}..{1.35}.");
-        if (breakBonus is not (>= 0 and <= 25)) errors.Add($"{where}: wear.breakBonus must be 0..{25}.");
+        if (runSpeed < Gear.MinRunSpeed || runSpeed > Gear.MaxRunSpeed) errors.Add($"{where}: wear.runSpeed must be " +
+            $"{Gear.MinRunSpeed}..{Gear.MaxRunSpeed}.");
+        if (breakBonus is not (>= 0 and <= Gear.MaxBreakBonus)) errors.Add($"{where}: wear.breakBonus must be 0..{Gear.MaxBreakBonus}.");
         var doubleJump = Bool(w, "doubleJump");
         // Bool alone reads anything but true as false, so a present value that is neither true nor
         // false is reported here rather than read silently as false.

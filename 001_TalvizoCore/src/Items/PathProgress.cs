@@ -19,7 +19,7 @@ public sealed record PathProgress(
     public int RankOf(string path) => Ranks.GetValueOrDefault(path);
     public long CountOf(string path) => Counts.GetValueOrDefault(path);
 
-    public bool Maxed(string path) => RankOf(path) >= 10;
+    public bool Maxed(string path) => RankOf(path) >= QuestRules.Ranks;
 
     /// <summary>
     /// The count of the path you take up has reached the mark for its rank.

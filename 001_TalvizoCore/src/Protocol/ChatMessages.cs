@@ -49,7 +49,7 @@ public sealed record WorldList(IReadOnlyList<WorldListEntry> Worlds) : IServerMe
         int count = r.ReadU8();
         // The count is checked before allocating, so a hostile count cannot size the list beyond
         // 24 entries.
-        if (count > 24) throw new ProtocolException($"Too many listed worlds ({count}).");
+        if (count > ProtocolConstants.MaxListedWorlds) throw new ProtocolException($"Too many listed worlds ({count}).");
         var worlds = new List<WorldListEntry>(count);
         for (int i = 0; i < count; i++)
         {

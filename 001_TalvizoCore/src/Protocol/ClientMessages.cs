@@ -7,8 +7,8 @@ public sealed record PathFollow(string PathId) : IClientMessage
     /// Path ids go on the wire with a limit of 24, and Read uses the same limit, so both sides must
     /// change together.
     /// </summary>
-    public void WriteBody(PacketWriter w) => w.String(PathId, 24);
-    internal static PathFollow Read(ref PacketReader r) => new(r.ReadString(24));
+    public void WriteBody(PacketWriter w) => w.String(PathId, ProtocolConstants.MaxPathIdChars);
+    internal static PathFollow Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxPathIdChars));
 }
 
 public sealed record PathClaim() : IClientMessage

@@ -140,8 +140,8 @@ public sealed record YourProfile(
 public sealed record ClientHello(string Build) : IClientMessage
 {
     public MessageType Type => MessageType.ClientHello;
-    public void WriteBody(PacketWriter w) => w.String(Build, 64);
-    internal static ClientHello Read(ref PacketReader r) => new(r.ReadString(64));
+    public void WriteBody(PacketWriter w) => w.String(Build, ProtocolConstants.MaxBuildChars);
+    internal static ClientHello Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxBuildChars));
 }
 
 // ✦18: client → server: toggle passage on the gate at tile (X, Y).

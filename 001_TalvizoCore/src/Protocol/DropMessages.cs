@@ -39,7 +39,7 @@ public sealed record DropSpawned(uint DropId, string ItemId, ushort Quantity,
 		var drop = new DropSpawned(dropId, item, r.ReadU16(), r.ReadF32(), r.ReadF32(), r.ReadU32(), r.ReadU16(), r.ReadU32());
 		// Weight is checked after the whole body is read, so the reader has consumed the message
 		// before rejecting it.
-		if (drop.Weight > 100000) throw new ProtocolException("A drop's weight is out of range.");
+		if (drop.Weight > Items.ItemStack.MaxWeight) throw new ProtocolException("A drop's weight is out of range.");
 		return drop;
 	}
 }

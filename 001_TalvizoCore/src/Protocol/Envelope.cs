@@ -17,14 +17,14 @@ public readonly record struct DecodeResult<TMessage>(
 /// keeping their own copy.</summary>
 public static class MessageCodec
 {
-    public static byte[] Encode(IMessage message, uint sequence, ushort version = 8)
+    public static byte[] Encode(IMessage message, uint sequence, ushort version = ProtocolConstants.Version)
     {
         // Header layout is version (2 bytes), type (2), sequence (4): 8 bytes ahead of the body,
         // matching the minimum Decode demands.
         var w = new PacketWriter().U16(version).U16((ushort)message.Type).U32(sequence);
         message.WriteBody(w);
         // Bigger than the reader's limit is a bug, not a slow network.
-        int limit = message is IServerMessage ? 262_144 : 16_384;
+        int limit = message is IServerMessage ? ProtocolConstants.MaxServerFrameBytes : ProtocolConstants.MaxClientFrameBytes;
         if (w.Length > limit)
             throw new InvalidOperationException($"{message.Type} frame of {w.Length} bytes exceeds the {limit}-byte limit.");
         return w.ToArray();
@@ -35,10 +35,10 @@ public static class MessageCodec
     /// frames.
     /// </summary>
     public static DecodeResult<IClientMessage> DecodeFromClient(ReadOnlySpan<byte> frame) =>
-        Decode(frame, 16_384, ReadClientBody);
+        Decode(frame, ProtocolConstants.MaxClientFrameBytes, ReadClientBody);
 
     public static DecodeResult<IServerMessage> DecodeFromServer(ReadOnlySpan<byte> frame) =>
-        Decode(frame, 262_144, ReadServerBody);
+        Decode(frame, ProtocolConstants.MaxServerFrameBytes, ReadServerBody);
 
     /// <summary>Checks the size, then the version, then the rest of the header, and hands
     /// the body to <paramref name="readBody"/>, which has to read it to the last byte.
@@ -61,11 +61,11 @@ public static class MessageCodec
         // The version is checked ahead of the type code: another version may number its
         // types differently, and that has to read as a version mismatch rather than as a
         // broken packet.
-        if (version != 8)
+        if (version != ProtocolConstants.Version)
             return new DecodeResult<TMessage>(null, DecodeError.VersionMismatch, version, null);
         // Only now is the full 8-byte header required; a 2 to 7 byte frame with our version is
         // TooShort, with the version it carried.
-        if (frame.Length < 8)
+        if (frame.Length < ProtocolConstants.HeaderBytes)
             return new DecodeResult<TMessage>(null, DecodeError.TooShort, version, null);
         var raw = r.ReadU16();
         // The sequence is read before the type is validated, since both belong to the fixed header

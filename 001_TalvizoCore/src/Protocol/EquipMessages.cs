@@ -82,13 +82,13 @@ public sealed record StorePurchased(string OfferId, IReadOnlyList<WireOfferItem>
     {
         // The count is written as one byte, so more than 255 items would wrap; the reader accepts
         // only 1 to 24.
-        w.String(OfferId, 32).U8((byte)Items.Count);
+        w.String(OfferId, ProtocolConstants.MaxOfferIdChars).U8((byte)Items.Count);
         foreach (var it in Items) w.String(it.ItemId, 48).U16(it.Value);
     }
 
     internal static StorePurchased Read(ref PacketReader r)
     {
-        string offer = r.ReadString(32);
+        string offer = r.ReadString(ProtocolConstants.MaxOfferIdChars);
         int count = r.ReadU8();
         if (count is 0 or > 24) throw new ProtocolException($"Invalid purchase size ({count}).");
         var items = new List<WireOfferItem>(count);

@@ -15,7 +15,7 @@ public sealed record FishCaught(string ItemId, uint Weight) : IServerMessage
         var weight = r.ReadU32();
         // Unlike tank fish, a catch of weight zero is accepted; only weights above 100,000 are
         // refused.
-        if (!World.ChunkCodec.IsValidId(item) || weight > 100_000)
+        if (!World.ChunkCodec.IsValidId(item) || weight > Items.ItemStack.MaxWeight)
             throw new ProtocolException($"Invalid catch '{item}' {weight}.");
         return new FishCaught(item, weight);
     }

@@ -74,7 +74,7 @@ internal static class WireSlots
             if (id.Length == 0 && (q != 0 || weight != 0))
                 throw new ProtocolException("Empty slot with a quantity or weight.");
             // Weight is per piece, bounded at 100000 regardless of quantity.
-            if (weight > 100000u)
+            if (weight > Items.ItemStack.MaxWeight)
                 throw new ProtocolException($"Weight {weight} out of range.");
             slots[i] = new WireSlot(slot, id.Length == 0 ? null : id,
                                     id.Length == 0 ? (ushort)0 : q, weight);

@@ -16,9 +16,9 @@ public sealed record ActionRejected(uint RequestSequence, RejectReason Reason) :
 public sealed record ServerNotice(NoticeCode Code, string Text) : IServerMessage
 {
     public MessageType Type => MessageType.ServerNotice;
-    public void WriteBody(PacketWriter w) => w.Enum(Code).String(Text, 200);
+    public void WriteBody(PacketWriter w) => w.Enum(Code).String(Text, ProtocolConstants.MaxNoticeChars);
     internal static ServerNotice Read(ref PacketReader r)
-        => new(r.ReadEnum<NoticeCode>(), r.ReadString(200));
+        => new(r.ReadEnum<NoticeCode>(), r.ReadString(ProtocolConstants.MaxNoticeChars));
 }
 
 // ---- Movement ------------------------------------------------------------------
@@ -30,8 +30,8 @@ public sealed record MoveInput(uint FirstSequence, IReadOnlyList<InputBits> Inpu
     {
         // Mirrors the check in Read so a sender fails locally instead of producing a body the peer
         // would refuse.
-        if (Inputs.Count is < 1 or > 8)
-            throw new ArgumentException($"1..{8} inputs per message.");
+        if (Inputs.Count is < 1 or > ProtocolConstants.MaxInputsPerMessage)
+            throw new ArgumentException($"1..{ProtocolConstants.MaxInputsPerMessage} inputs per message.");
         w.U32(FirstSequence).U8((byte)Inputs.Count);
         foreach (InputBits bits in Inputs) w.U8((byte)bits);
     }
@@ -42,8 +42,8 @@ public sealed record MoveInput(uint FirstSequence, IReadOnlyList<InputBits> Inpu
         int count = r.ReadU8();
         // Zero inputs is rejected too, so a decoded message always covers FirstSequence through
         // FirstSequence + count - 1, e.g. first 100 with 3 inputs covers 100..102.
-        if (count is < 1 or > 8)
-            throw new ProtocolException($"MoveInput carries {count} inputs (1..{8}).");
+        if (count is < 1 or > ProtocolConstants.MaxInputsPerMessage)
+            throw new ProtocolException($"MoveInput carries {count} inputs (1..{ProtocolConstants.MaxInputsPerMessage}).");
 
         var list = new InputBits[count];
         for (int i = 0; i < count; i++)

@@ -121,7 +121,7 @@ public sealed record DisplayShown(ushort X, ushort Y, string ItemId, uint Weight
         // An empty id means the display is empty; any other id must be a valid id.
         if (item.Length > 0 && !ChunkCodec.IsValidId(item)) throw new ProtocolException("Invalid display item.");
         // An empty display must have a weight of zero, and any weight may be at most 100,000.
-        if (weight > 100000 || (item.Length == 0 && weight != 0)) throw new ProtocolException("Invalid display weight.");
+        if (weight > ItemStack.MaxWeight || (item.Length == 0 && weight != 0)) throw new ProtocolException("Invalid display weight.");
         return new DisplayShown(x, y, item, weight);
     }
 }

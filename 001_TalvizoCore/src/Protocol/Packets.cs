@@ -21,8 +21,8 @@ public sealed record EmoteRequest(Emote Emote) : IClientMessage
 public sealed record AccountSwitch(string Token, string Name, string World) : IServerMessage
 {
     public MessageType Type => MessageType.AccountSwitch;
-    public void WriteBody(PacketWriter w) => w.String(Token, 64).String(Name, 20).String(World, 24);
-    internal static AccountSwitch Read(ref PacketReader r) => new(r.ReadString(64), r.ReadString(20), r.ReadString(24));
+    public void WriteBody(PacketWriter w) => w.String(Token, ProtocolConstants.MaxResumeTokenChars).String(Name, 20).String(World, 24);
+    internal static AccountSwitch Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxResumeTokenChars), r.ReadString(20), r.ReadString(24));
     /// <summary>
     /// Leaves out Token so it does not show up where the message is printed.
     /// </summary>

@@ -4,8 +4,8 @@ namespace Talvizo.Core.Protocol;
 public sealed record JoinWorldRequest(string WorldName) : IClientMessage
 {
     public MessageType Type => MessageType.JoinWorldRequest;
-    public void WriteBody(PacketWriter w) => w.String(WorldName, 32);
-    internal static JoinWorldRequest Read(ref PacketReader r) => new(r.ReadString(32));
+    public void WriteBody(PacketWriter w) => w.String(WorldName, ProtocolConstants.MaxWorldNameInputChars);
+    internal static JoinWorldRequest Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxWorldNameInputChars));
 }
 
 /// <summary>C2S. Step back out to the menu.</summary>
@@ -61,7 +61,7 @@ public sealed record PlayerSnapshot(uint ServerTick, uint AckInputSequence, IRea
         var ack = r.ReadU32();
         var count = r.ReadU16();
         // Caps the entry count before allocating, so a malformed count cannot force a large array.
-        if (count > 128)
+        if (count > ProtocolConstants.MaxPlayersPerSnapshot)
         {
             throw new ProtocolException($"Snapshot lists {count} players.");
         }

@@ -7,8 +7,8 @@ public sealed record RegisterRequest(string Username, string Password) : IClient
     /// Field order and widths (20, 128) must match Read exactly, since the body is fixed-size and
     /// carries no field tags.
     /// </summary>
-    public void WriteBody(PacketWriter w) => w.String(Username, 20).String(Password, 128);
-    internal static RegisterRequest Read(ref PacketReader r) => new(r.ReadString(20), r.ReadString(128));
+    public void WriteBody(PacketWriter w) => w.String(Username, 20).String(Password, ProtocolConstants.MaxPasswordChars);
+    internal static RegisterRequest Read(ref PacketReader r) => new(r.ReadString(20), r.ReadString(ProtocolConstants.MaxPasswordChars));
     /// <summary>
     /// ToString is overridden so the password never appears in logs or debugger text; only the
     /// username is printed.
@@ -22,8 +22,8 @@ public sealed record LoginRequest(string Username, string Password, bool Remembe
     /// <summary>
     /// Remember comes after the two strings; Read must take them in this same order.
     /// </summary>
-    public void WriteBody(PacketWriter w) => w.String(Username, 20).String(Password, 128).Bool(Remember);
-    internal static LoginRequest Read(ref PacketReader r) => new(r.ReadString(20), r.ReadString(128), r.ReadBool());
+    public void WriteBody(PacketWriter w) => w.String(Username, 20).String(Password, ProtocolConstants.MaxPasswordChars).Bool(Remember);
+    internal static LoginRequest Read(ref PacketReader r) => new(r.ReadString(20), r.ReadString(ProtocolConstants.MaxPasswordChars), r.ReadBool());
     public override string ToString() => $"LoginRequest {{ Username = {Username}, Remember = {Remember} }}";
 }
 
@@ -34,8 +34,8 @@ public sealed record TokenLoginRequest(string Token) : IClientMessage
     /// The 64 width must match the ResumeToken and RememberToken widths the server writes in
     /// LoginResult.
     /// </summary>
-    public void WriteBody(PacketWriter w) => w.String(Token, 64);
-    internal static TokenLoginRequest Read(ref PacketReader r) => new(r.ReadString(64));
+    public void WriteBody(PacketWriter w) => w.String(Token, ProtocolConstants.MaxResumeTokenChars);
+    internal static TokenLoginRequest Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxResumeTokenChars));
     /// <summary>
     /// Prints no token, because the token alone is enough to log in.
     /// </summary>

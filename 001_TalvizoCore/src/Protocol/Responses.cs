@@ -22,9 +22,9 @@ public sealed record LoginResult(
     /// misaligned.
     /// </summary>
     public void WriteBody(PacketWriter w) => w.Enum(Status).String(DisplayName, 20).Guid(SessionId)
-        .String(ResumeToken, 64).String(RememberToken, 64);
+        .String(ResumeToken, ProtocolConstants.MaxResumeTokenChars).String(RememberToken, ProtocolConstants.MaxResumeTokenChars);
     internal static LoginResult Read(ref PacketReader r) => new(
-        r.ReadEnum<AuthStatus>(), r.ReadString(20), r.ReadGuid(), r.ReadString(64), r.ReadString(64));
+        r.ReadEnum<AuthStatus>(), r.ReadString(20), r.ReadGuid(), r.ReadString(ProtocolConstants.MaxResumeTokenChars), r.ReadString(ProtocolConstants.MaxResumeTokenChars));
     /// <summary>
     /// Both tokens are left out so session credentials stay out of text output.
     /// </summary>
@@ -39,8 +39,8 @@ public sealed record LoginResult(
 public sealed record ResumeSessionRequest(string Token) : IClientMessage
 {
     public MessageType Type => MessageType.ResumeSessionRequest;
-    public void WriteBody(PacketWriter w) => w.String(Token, 64);
-    internal static ResumeSessionRequest Read(ref PacketReader r) => new(r.ReadString(64));
+    public void WriteBody(PacketWriter w) => w.String(Token, ProtocolConstants.MaxResumeTokenChars);
+    internal static ResumeSessionRequest Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxResumeTokenChars));
     /// <summary>
     /// Hides the token, which is enough to take over the session.
     /// </summary>

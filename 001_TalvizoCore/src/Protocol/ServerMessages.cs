@@ -19,7 +19,7 @@ public sealed record PathsState(string Active, IReadOnlyList<WirePath> Paths) : 
         int n = r.ReadU8();
         // The reader rejects more than 16 paths even though the byte allows up to 255; writers
         // must stay within 16.
-        if (n > 16) throw new ProtocolException($"{n} paths");
+        if (n > ProtocolConstants.MaxPaths) throw new ProtocolException($"{n} paths");
         var paths = new List<WirePath>(n);
         for (int i = 0; i < n; i++)
             paths.Add(new WirePath(r.ReadString(24), r.ReadU8(), r.ReadU32(), r.ReadU32()));

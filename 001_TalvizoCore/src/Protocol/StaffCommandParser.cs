@@ -83,7 +83,7 @@ public static class StaffCommandParser
                 {
                     return (new StaffCommandRequest(command, "", 0, ""), null);
                 }
-                return parts.Length == 2 && uint.TryParse(parts[1], out var howMany) && howMany is > 0 and <= 30
+                return parts.Length == 2 && uint.TryParse(parts[1], out var howMany) && howMany is > 0 and <= StaffRules.MaxBugs
                     ? (new StaffCommandRequest(command, "", howMany, ""), null)
                     : (null, UsageHint());
             }
@@ -97,7 +97,7 @@ public static class StaffCommandParser
             {
                 // Zero is allowed here and cancels, unlike the counts elsewhere, which must be
                 // above zero.
-                return parts.Length == 2 && uint.TryParse(parts[1], out var mins) && mins <= 30
+                return parts.Length == 2 && uint.TryParse(parts[1], out var mins) && mins <= StaffRules.MaxRestartMinutes
                     ? (new StaffCommandRequest(command, "", mins, ""), null)
                     : (null, UsageHint());
             }
@@ -232,7 +232,7 @@ public static class StaffCommandParser
 
             case StaffCommand.History:
                 if (parts.Length > 3 ||
-                    (parts.Length == 3 && (!uint.TryParse(parts[2], out minutes) || minutes == 0 || minutes > 2000)))
+                    (parts.Length == 3 && (!uint.TryParse(parts[2], out minutes) || minutes == 0 || minutes > StaffRules.MaxHistory)))
                 {
                     return (null, UsageHint());
                 }
@@ -240,7 +240,7 @@ public static class StaffCommandParser
 
             case StaffCommand.ChatLog:
                 if (parts.Length > 3 ||
-                    (parts.Length == 3 && (!uint.TryParse(parts[2], out minutes) || minutes == 0 || minutes > 3000)))
+                    (parts.Length == 3 && (!uint.TryParse(parts[2], out minutes) || minutes == 0 || minutes > StaffRules.MaxChatLog)))
                 {
                     return (null, UsageHint());
                 }
@@ -284,9 +284,9 @@ public static class StaffCommandParser
 
         // Free text is cut to 200 characters rather than refused, so an overlong reason still goes
         // through.
-        if (detail.Length > 200)
+        if (detail.Length > StaffCommandRequest.MaxTextChars)
         {
-            detail = detail[..200];
+            detail = detail[..StaffCommandRequest.MaxTextChars];
         }
         return (new StaffCommandRequest(command, target, minutes, detail), null);
 

@@ -10,6 +10,6 @@ public sealed record StoreBuyRequest(string OfferId) : IClientMessage
     /// The 32 here must match the 32 passed to ReadString in Read, or the two sides disagree on the
     /// string.
     /// </summary>
-    public void WriteBody(PacketWriter w) => w.String(OfferId, 32);
-    internal static StoreBuyRequest Read(ref PacketReader r) => new(r.ReadString(32));
+    public void WriteBody(PacketWriter w) => w.String(OfferId, ProtocolConstants.MaxOfferIdChars);
+    internal static StoreBuyRequest Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxOfferIdChars));
 }

@@ -39,7 +39,7 @@ public sealed record WireOffer(string OfferId, string ItemId, ushort Quantity, u
     {
         // Field order and string limits here must match Read exactly, since the format carries no
         // field tags.
-        w.String(OfferId, 32).String(ItemId, 48).U16(Quantity).U32(Price)
+        w.String(OfferId, ProtocolConstants.MaxOfferIdChars).String(ItemId, 48).U16(Quantity).U32(Price)
             .String(Name, 32).U8((byte)Section).U8((byte)Currency).String(Art, 48);
         WriteItems(w, Fixed);
         // Counts are written as one byte, so more than 255 rolls or items would wrap; the reader
@@ -51,7 +51,7 @@ public sealed record WireOffer(string OfferId, string ItemId, ushort Quantity, u
 
     internal static WireOffer Read(ref PacketReader r)
     {
-        var id = r.ReadString(32);
+        var id = r.ReadString(ProtocolConstants.MaxOfferIdChars);
         var item = r.ReadString(48);
         if (!World.ChunkCodec.IsValidId(item)) throw new ProtocolException($"Invalid offer item '{item}'.");
         var quantity = r.ReadU16();
@@ -66,7 +66,7 @@ public sealed record WireOffer(string OfferId, string ItemId, ushort Quantity, u
         if (art.Length > 0 && !World.ChunkCodec.IsValidId(art)) throw new ProtocolException($"Invalid offer art '{art}'.");
         var fixed_ = ReadItems(ref r);
         var rollCount = r.ReadU8();
-        if (rollCount > 4) throw new ProtocolException($"Too many rolls ({rollCount}).");
+        if (rollCount > StoreCatalog.MaxRolls) throw new ProtocolException($"Too many rolls ({rollCount}).");
         var rolls = new List<WireRoll>(rollCount);
         for (var i = 0; i < rollCount; i++)
         {
@@ -131,7 +131,7 @@ public sealed record StoreOffers(IReadOnlyList<WireOffer> Offers) : IServerMessa
     internal static StoreOffers Read(ref PacketReader r)
     {
         var count = r.ReadU8();
-        if (count > 64) throw new ProtocolException($"Too many store offers ({count}).");
+        if (count > ProtocolConstants.MaxStoreOffers) throw new ProtocolException($"Too many store offers ({count}).");
         var offers = new List<WireOffer>(count);
         for (var i = 0; i < count; i++) offers.Add(WireOffer.Read(ref r));
         return new StoreOffers(offers);

@@ -20,7 +20,7 @@ public sealed record TankTake(ushort X, ushort Y, string ItemId, uint Weight) : 
         var weight = r.ReadU32();
         // Weight must be between 1 and 100,000, and the item must be an identifier ChunkCodec
         // accepts.
-        if (!World.ChunkCodec.IsValidId(item) || weight is 0 or > 100_000)
+        if (!World.ChunkCodec.IsValidId(item) || weight is 0 or > Items.ItemStack.MaxWeight)
             throw new ProtocolException($"Invalid tank fish '{item}' {weight}.");
 
         return new TankTake(x, y, item, weight);
@@ -56,7 +56,7 @@ public sealed record TankShown(ushort X, ushort Y, IReadOnlyList<WireFish> Fish)
         {
             var item = r.ReadString(48);
             var weight = r.ReadU32();
-            if (!World.ChunkCodec.IsValidId(item) || weight is 0 or > 100_000)
+            if (!World.ChunkCodec.IsValidId(item) || weight is 0 or > Items.ItemStack.MaxWeight)
                 throw new ProtocolException($"Invalid tank fish '{item}' {weight}.");
             fish.Add(new WireFish(item, weight));
         }

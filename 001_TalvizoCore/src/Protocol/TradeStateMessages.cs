@@ -8,7 +8,7 @@ static void Write(PacketWriter w,IReadOnlyList<WireTradeItem> items){w.U8((byte)
 /// stack with nonzero weight must also have quantity 1. For example, weight 500 with quantity 2 is
 /// rejected.
 /// </summary>
-static IReadOnlyList<WireTradeItem> ReadItems(ref PacketReader r){int n=r.ReadU8();if(n>4)throw new ProtocolException($"Too many trade stacks ({n}).");var l=new List<WireTradeItem>(n);for(int i=0;i<n;i++){string id=r.ReadString(48);ushort q=r.ReadU16();uint weight=r.ReadU32();if(!ChunkCodec.IsValidId(id)||q==0||weight>100000u||(weight>0&&q!=1))throw new ProtocolException("Invalid trade item.");l.Add(new WireTradeItem(id,q,weight));}return l;}
+static IReadOnlyList<WireTradeItem> ReadItems(ref PacketReader r){int n=r.ReadU8();if(n>TradeOffer.MaxStacks)throw new ProtocolException($"Too many trade stacks ({n}).");var l=new List<WireTradeItem>(n);for(int i=0;i<n;i++){string id=r.ReadString(48);ushort q=r.ReadU16();uint weight=r.ReadU32();if(!ChunkCodec.IsValidId(id)||q==0||weight>Items.ItemStack.MaxWeight||(weight>0&&q!=1))throw new ProtocolException("Invalid trade item.");l.Add(new WireTradeItem(id,q,weight));}return l;}
 /// <summary>
 /// The fields are read in the order WriteBody writes them. The partner name is checked before
 /// either item list is read.

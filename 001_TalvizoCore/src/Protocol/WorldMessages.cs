@@ -32,7 +32,7 @@ public sealed record LockState(ushort X, ushort Y, string ItemId, string OwnerNa
         int count = r.ReadU16();
         // This is checked before the list is allocated, so a forged count cannot size the list or
         // drive the loop past 1000 pairs.
-        if (count > 1000) throw new ProtocolException($"Too many lock tiles ({count}).");
+        if (count > ProtocolConstants.MaxLockTiles) throw new ProtocolException($"Too many lock tiles ({count}).");
         var tiles = new List<(ushort X, ushort Y)>(count);
         for (int i = 0; i < count; i++) tiles.Add((r.ReadU16(), r.ReadU16()));
         // YouHaveAccess is the final byte, after the tile list, so it is read last.
@@ -90,7 +90,7 @@ public sealed record LockInfo(ushort X, ushort Y, string ItemId, string OwnerNam
         var hasAccess = r.ReadBool();
         int n = r.ReadU8();
         // Like the tile limit, this cap is applied before any name is read.
-        if (n > 25) throw new ProtocolException($"Too many access names ({n}).");
+        if (n > ProtocolConstants.MaxLockAccess) throw new ProtocolException($"Too many access names ({n}).");
         var names = new List<string>(n);
         for (int i = 0; i < n; i++) names.Add(r.ReadString(20));
         return new LockInfo(x, y, item, owner, pub, realm, tiles, ownsIt, hasAccess, names, r.ReadBool());

@@ -39,7 +39,7 @@ namespace Talvizo.Core.Updates
 
             string build = File.ReadAllText(stampFile).Trim();
             // The stamp must be 1 to 64 characters once surrounding whitespace is trimmed.
-            if (build.Length is 0 or > 64)
+            if (build.Length is 0 or > UpdateChannel.MaxBuildChars)
                 throw new InvalidOperationException($"{stampFile} doesn't hold a build stamp.");
 
             // Paths use '/' on every platform and are sorted ordinally, so a file's index is the
@@ -51,8 +51,8 @@ namespace Talvizo.Core.Updates
                 .ToList();
             // The cap keeps the count within the ushort that Page sends and ReadAsync takes as an
             // index.
-            if (entries.Count > 4096)
-                throw new InvalidOperationException($"{root} has {entries.Count} files; at most 4096 can be handed out.");
+            if (entries.Count > UpdateChannel.MaxFiles)
+                throw new InvalidOperationException($"{root} has {entries.Count} files; at most {UpdateChannel.MaxFiles} can be handed out.");
 
             var files = entries.Select(e => new UpdateFile(e.rel, new FileInfo(e.full).Length, UpdatePaths.Sha256Of(e.full))).ToList();
             return new UpdateCatalog(build, files, entries.Select(e => e.full).ToArray());
@@ -73,7 +73,7 @@ namespace Talvizo.Core.Updates
                 // SHA-256. For example, "game.pck" costs 2 + 8 + 8 + 32 = 50 bytes against the
                 // 163840-byte (160 KiB) budget.
                 int size = 2 + Encoding.UTF8.GetByteCount(Files[i].Path) + 8 + 32;
-                if (bytes + size > 163840)
+                if (bytes + size > UpdateChannel.ManifestPageBytes)
                     break;
                 taken.Add(Files[i]);
                 bytes += size;
@@ -98,7 +98,7 @@ namespace Talvizo.Core.Updates
 
             // A chunk is at most 131072 bytes (128 KiB). For example, a 300000-byte file read at
             // offset 262144 gives 37856 bytes.
-            int length = (int)Math.Min(131072L, Files[index].Size - offset);
+            int length = (int)Math.Min(UpdateChannel.ChunkBytes, Files[index].Size - offset);
             var data = new byte[length];
             await using var stream = new FileStream(_fullPaths[index], FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
             stream.Position = offset;

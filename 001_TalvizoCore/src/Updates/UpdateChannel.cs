@@ -66,8 +66,8 @@ public static class UpdateChannel
                 UpdateManifestRequest.TypeId => new UpdateManifestRequest(reader.ReadU16()),
                 UpdateChunkRequest.TypeId => new UpdateChunkRequest(reader.ReadU16(), reader.ReadI64()),
                 // The platform-asking forms: one platform's manifest / one chunk of it.
-                3 => new UpdateManifestRequestFor(reader.ReadU8(), reader.ReadU16()),
-                4 => new UpdateChunkRequestFor(reader.ReadU8(), reader.ReadU16(), reader.ReadI64()),
+                UpdateManifestRequestFor.TypeId => new UpdateManifestRequestFor(reader.ReadU8(), reader.ReadU16()),
+                UpdateChunkRequestFor.TypeId => new UpdateChunkRequestFor(reader.ReadU8(), reader.ReadU16(), reader.ReadI64()),
                 _ => null,
             };
             // An unknown id returns null before the leftover check, so it is never confused with a
@@ -100,9 +100,9 @@ public static class UpdateChannel
             reader.ReadU32();
             IUpdateMessage? decoded = id switch
             {
-                101 => UpdateManifest.Read(ref reader),
-                102 => UpdateChunk.Read(ref reader),
-                103 => new UpdateUnavailable(reader.ReadString(MaxReasonChars)),
+                UpdateManifest.TypeId => UpdateManifest.Read(ref reader),
+                UpdateChunk.TypeId => UpdateChunk.Read(ref reader),
+                UpdateUnavailable.TypeId => new UpdateUnavailable(reader.ReadString(MaxReasonChars)),
                 _ => null,
             };
             if (decoded is null)

@@ -58,24 +58,24 @@ public sealed record UpdateManifest(
     {
         // These string limits must match the ones in Read. A longer Build or Path would not
         // decode.
-        w.String(Build, 64).U16(TotalFiles).U16(FirstIndex)
+        w.String(Build, UpdateChannel.MaxBuildChars).U16(TotalFiles).U16(FirstIndex)
             .U16((ushort)Files.Count);
         foreach (var f in Files)
-            w.String(f.Path, 240).I64(f.Size).Bytes(f.Sha256);
+            w.String(f.Path, UpdateChannel.MaxPathChars).I64(f.Size).Bytes(f.Sha256);
     }
 
     internal static UpdateManifest Read(ref PacketReader r)
     {
-        var build = r.ReadString(64);
+        var build = r.ReadString(UpdateChannel.MaxBuildChars);
         ushort total = r.ReadU16(), first = r.ReadU16(), count = r.ReadU16();
         // first + count is summed as int, so a page such as 65535+2 cannot wrap past the check.
         // The 4096 cap also bounds the list capacity allocated below.
-        if (total > 4096 || first + count > total)
+        if (total > UpdateChannel.MaxFiles || first + count > total)
             throw new ProtocolException($"manifest page {first}+{count} of {total}");
         var list = new List<UpdateFile>(count);
         for (var i = 0; i < count; i++)
         {
-            var path = r.ReadString(240);
+            var path = r.ReadString(UpdateChannel.MaxPathChars);
             var size = r.ReadI64();
             // Sizes must be non-negative. Zero is allowed for an empty file.
             if (size < 0) throw new ProtocolException("negative file size");
@@ -102,7 +102,7 @@ public sealed record UpdateChunk(ushort FileIndex, long Offset, byte[] Data)
         var length = r.ReadU32();
         // The cap keeps a forged chunk from making the client buffer more than
         // one chunk's worth.
-        if (offset < 0 || length > 131072)
+        if (offset < 0 || length > UpdateChannel.ChunkBytes)
             throw new ProtocolException($"chunk at {offset} of {length} bytes");
         // The length is at most 131072 by the check above, so the cast to int cannot go negative.
         return new UpdateChunk(index, offset, r.ReadBytes((int)length));
@@ -115,7 +115,7 @@ public sealed record UpdateUnavailable(string Reason) : IUpdateMessage
     public const ushort TypeId = 103;
     public ushort Type => TypeId;
 
-    public void Write(PacketWriter w) => w.String(Reason, 200);
+    public void Write(PacketWriter w) => w.String(Reason, UpdateChannel.MaxReasonChars);
 }
 
 /// <summary>
@@ -144,7 +144,7 @@ public static class UpdatePaths
     /// </summary>
     public static bool IsSafe(string path)
     {
-        if (path.Length > 240 || path.Length == 0 || path.StartsWith('/') || path.EndsWith('/'))
+        if (path.Length > UpdateChannel.MaxPathChars || path.Length == 0 || path.StartsWith('/') || path.EndsWith('/'))
             return false;
         foreach (char c in path)
         {
