@@ -2,7 +2,7 @@ using Talvizo.Core.Items;
 
 namespace Talvizo.Core.Protocol;
 
-// Stage 3 — leveling & progression: a player reached a new level.
+// Leveling & progression: a player reached a new level.
 public sealed record LevelUp(uint PlayerId, ushort Level) : IServerMessage
 {
     public MessageType Type => MessageType.LevelUp;
@@ -10,7 +10,7 @@ public sealed record LevelUp(uint PlayerId, ushort Level) : IServerMessage
     internal static LevelUp Read(ref PacketReader r) => new(r.ReadU32(), r.ReadU16());
 }
 
-// ✦10: a reorganise request — no body.
+// A reorganise request — no body.
 public sealed record SortInventoryRequest : IClientMessage
 {
     public MessageType Type => MessageType.SortInventoryRequest;
@@ -24,7 +24,7 @@ public sealed record SortInventoryRequest : IClientMessage
     internal static SortInventoryRequest Read(ref PacketReader r) => new();
 }
 
-// ✦14: achievements. The server announces fresh unlocks, shows an achievement tier
+// Achievements. The server announces fresh unlocks, shows an achievement tier
 // over a player, and sends the full id list.
 public sealed record AchievementUnlocked(string Id) : IServerMessage
 {
@@ -74,7 +74,7 @@ public sealed record YourAchievements(IReadOnlyList<string> Ids) : IServerMessag
     public override int GetHashCode() => Ids.Count;
 }
 
-// ✦16: runner profile. Every total is a nonnegative count.
+// Runner profile. Every total is a nonnegative count.
 //  - Totals: per-stat counts, capped at MaxStats.
 //  - Worlds: names visited, capped at MaxWorlds.
 //  - AreaLocks: barrier crossings; AreaWorlds are the worlds crossed through.
@@ -136,7 +136,7 @@ public sealed record YourProfile(
     public override int GetHashCode() => HashCode.Combine(Totals.Count, Worlds.Count, AreaLocks);
 }
 
-// ✦17: client → server: the running build, up to 64 characters.
+// Client → server: the running build, up to 64 characters.
 public sealed record ClientHello(string Build) : IClientMessage
 {
     public MessageType Type => MessageType.ClientHello;
@@ -144,7 +144,7 @@ public sealed record ClientHello(string Build) : IClientMessage
     internal static ClientHello Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxBuildChars));
 }
 
-// ✦18: client → server: toggle passage on the gate at tile (X, Y).
+// Client → server: toggle passage on the gate at tile (X, Y).
 public sealed record GateToggle(ushort X, ushort Y) : IClientMessage
 {
     public MessageType Type => MessageType.GateToggle;
@@ -152,7 +152,7 @@ public sealed record GateToggle(ushort X, ushort Y) : IClientMessage
     internal static GateToggle Read(ref PacketReader r) => new(r.ReadU16(), r.ReadU16());
 }
 
-// ✦18: server → one client: the gate tiles they're currently allowed through.
+// Server → one client: the gate tiles they're currently allowed through.
 public sealed record GatePasses(IReadOnlyList<(ushort X, ushort Y)> Tiles) : IServerMessage
 {
     public const int MaxTiles = 2048;

@@ -5,8 +5,8 @@ using Talvizo.Core.World;
 
 namespace Talvizo.Core.Protocol;
 
-/// <summary>Ask for a fresh snapshot (Rev 19). Self-only, a no-op when the
-/// character is elsewhere (§10.1): that is how a reconnected client gets its
+/// <summary>Ask for a fresh snapshot. Self-only, a no-op when the
+/// character is elsewhere: that is how a reconnected client gets its
 /// backpack-as-saved alongside the location-as-saved WorldEntered.</summary>
 public sealed record RequestInventory : IClientMessage
 {
@@ -18,16 +18,16 @@ public sealed record RequestInventory : IClientMessage
     internal static RequestInventory Read(ref PacketReader r) => new();
 }
 
-/// <summary>A slot's content as carried on the wire (Rev 20d): one slot, field
+/// <summary>A slot's content as carried on the wire: one slot, field
 /// by field. Not the server's <c>ItemStack</c>: the protocol library knows
 /// nothing of the simulation's types, and these are the things that must stay
-/// frozen as the simulation gains fields (§21).</summary>
+/// frozen as the simulation gains fields.</summary>
 public readonly record struct WireSlot
     (byte Slot, string? ItemId, ushort Quantity, uint Weight = 0);
 
-/// <summary>Bounded slot lists shared by the inventory messages (Rev 20d).
+/// <summary>Bounded slot lists shared by the inventory messages.
 /// A count says how many slots follow, then each slot's index, content,
-/// quantity and weight (Rev 20k added the weight, 0 for empty and unweighted
+/// quantity and weight (0 for empty and unweighted
 /// slots).</summary>
 internal static class WireSlots
 {
@@ -42,7 +42,7 @@ internal static class WireSlots
         foreach (var s in slots)
             w.U8(s.Slot).String(s.ItemId ?? "", 48)
              .U16(s.ItemId == null ? (ushort)0 : s.Quantity)
-             // A loose item still carries its weight (per piece, §11.2),
+             // A loose item still carries its weight (per piece),
              // however many it stacks to; only an empty slot has none.
              .U32(s.ItemId == null ? 0u : s.Weight);
     }
@@ -83,9 +83,9 @@ internal static class WireSlots
     }
 }
 
-/// <summary>The character's backpack in full (Rev 20d), revision-stamped so a
-/// client can tell a later view from this one (§11.5 named consumers retarget
-/// on it, §10.1 outgoing actions clear on it).</summary>
+/// <summary>The character's backpack in full, revision-stamped so a
+/// client can tell a later view from this one (named consumers retarget
+/// on it, outgoing actions clear on it).</summary>
 public sealed record InventorySnapshot
     (uint Revision, IReadOnlyList<WireSlot> Slots) : IServerMessage
 {

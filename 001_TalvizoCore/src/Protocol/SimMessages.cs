@@ -2,8 +2,8 @@ using Talvizo.Core.World;
 
 namespace Talvizo.Core.Protocol;
 
-/// <summary>A tile changed (Rev 19). Carries the tile's new revision so the
-/// client's chunk can pass the §22.2 conflict check.</summary>
+/// <summary>A tile changed. Carries the tile's new revision so the
+/// client's chunk can pass the conflict check.</summary>
 public sealed record TileChangeEvent
     (ushort X, ushort Y, TileLayer Layer, string? TileId, uint ChunkRevision)
     : IServerMessage
@@ -37,8 +37,8 @@ public sealed record TileChangeEvent
     }
 }
 
-/// <summary>A chunk left the client's interest set (Rev 19). The client drops
-/// it and every outgoing action touching it clears from the ledger (§10.1).</summary>
+/// <summary>A chunk left the client's interest set. The client drops
+/// it and every outgoing action touching it clears from the ledger.</summary>
 public sealed record ChunkUnloaded(ushort ChunkX, ushort ChunkY) : IServerMessage
 {
     public MessageType Type => MessageType.ChunkUnloaded;
@@ -50,9 +50,9 @@ public sealed record ChunkUnloaded(ushort ChunkX, ushort ChunkY) : IServerMessag
         => new(r.ReadU16(), r.ReadU16());
 }
 
-/// <summary>The server ended this client's world session (Rev 19). Explicit
+/// <summary>The server ended this client's world session. Explicit
 /// rather than a silent EOF: a character whose prefab registry no longer
-/// contains their class is shown a clear error (§39.3) instead of looking
+/// contains their class is shown a clear error instead of looking
 /// like a timeout.</summary>
 public sealed record LeftWorld(LeftWorldReason Reason)
     : IServerMessage

@@ -1,7 +1,7 @@
 namespace Talvizo.Core.Protocol;
 
-/// <summary>Break a part (main OR detail, §20.7). The main resolves the whole
-/// composite; a detail breaks only itself. No client timestamp (Rev 19, §10.3).</summary>
+/// <summary>Break a part (main OR detail). The main resolves the whole
+/// composite; a detail breaks only itself. No client timestamp.</summary>
 public sealed record TileBreakRequest(ushort X, ushort Y) : IClientMessage
 {
     public MessageType Type => MessageType.TileBreakRequest;
@@ -13,9 +13,9 @@ public sealed record TileBreakRequest(ushort X, ushort Y) : IClientMessage
         => new(r.ReadU16(), r.ReadU16());
 }
 
-/// <summary>Place the build's tile (§20.11, Rev 18). Rotation rides the build
+/// <summary>Place the build's tile. Rotation rides the build
 /// rather than the request: the client places at the build it has selected.
-/// No client timestamp (Rev 19, §10.3).</summary>
+/// No client timestamp.</summary>
 public sealed record TilePlaceRequest(ushort X, ushort Y, byte Slot)
     : IClientMessage
 {
