@@ -326,9 +326,9 @@ public partial class AchievementCelebration : Control
         stage.AddChild(rays);
         // The rays fade in and turn a sixth of a circle over 3.6 s, in parallel.
         rays.Modulate = new Color(1, 1, 1, 0);
-        var rt = rays.CreateTween().SetParallel();
-        rt.TweenProperty(rays, "modulate:a", 1f, 0.5);
-        rt.TweenProperty(rays, "rotation", Mathf.Pi / 3, 3.6f);
+        var raysTween = rays.CreateTween().SetParallel();
+        raysTween.TweenProperty(rays, "modulate:a", 1f, 0.5);
+        raysTween.TweenProperty(rays, "rotation", Mathf.Pi / 3, 3.6f);
 
         var medal = new MedalIcon
         {
@@ -338,11 +338,11 @@ public partial class AchievementCelebration : Control
             Position = centre - new Vector2(60, 70), Scale = Vector2.Zero,
         };
         stage.AddChild(medal);
-        var mt = medal.CreateTween();
-        mt.TweenProperty(medal, "scale", new Vector2(1.25f, 1.25f), 0.35f)
+        var medalTween = medal.CreateTween();
+        medalTween.TweenProperty(medal, "scale", new Vector2(1.25f, 1.25f), 0.35f)
             .SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out)
             .SetDelay(0.25);
-        mt.TweenProperty(medal, "scale", Vector2.One, 0.15f);
+        medalTween.TweenProperty(medal, "scale", Vector2.One, 0.15f);
 
         var label = Text("LEGENDARY ACHIEVEMENT", 16, hi, 5);
         label.Size = new Vector2(view.X, 24);

@@ -260,12 +260,12 @@ public partial class Hud : CanvasLayer
             }
             else if (a.Event == null && !hide)
             {
-                var (have1, of) = Progress(a);
-                status = $"{Math.Min(have1, of):N0} / {of:N0}";
+                var (soFar, of) = Progress(a);
+                status = $"{Math.Min(soFar, of):N0} / {of:N0}";
                 // The count and the bar are clamped at the goal. For example, 150 of 100 shows
                 // "100 / 100" and a full bar, and a zero goal gives an empty bar instead of
                 // dividing by zero.
-                part = of > 0 ? Math.Min(1, (double)have1 / of) : 0;
+                part = of > 0 ? Math.Min(1, (double)soFar / of) : 0;
             }
             // The text list covers every achievement in every category, while cards are built only
             // for the selected category.

@@ -79,12 +79,12 @@ public partial class Hud : CanvasLayer
                 };
                 bar.AddThemeStyleboxOverride("fill", UiTheme.Box(colour, colour, 0, 3, 0));
                 body.AddChild(bar);
-                var pc = new Label { Text = following
+                var progressLabel = new Label { Text = following
                     ? $"{w.Count:N0} / {w.Target:N0}"
                     : $"{w.Count:N0} / {w.Target:N0}  (counts while you follow it)" };
-                pc.AddThemeFontSizeOverride("font_size", 11);
-                pc.Modulate = new Color(1, 1, 1, 0.7f);
-                body.AddChild(pc);
+                progressLabel.AddThemeFontSizeOverride("font_size", 11);
+                progressLabel.Modulate = new Color(1, 1, 1, 0.7f);
+                body.AddChild(progressLabel);
             }
             row.AddChild(body);
 

@@ -79,10 +79,10 @@ public partial class Hud : CanvasLayer
 		root.AddChild(_friendsPanel);
 		_friendsPanel.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.Center);
 
-		_playerPanel = MakePanel("Player", out var pbox, () => _playerPanel.Visible = false);
+		_playerPanel = MakePanel("Player", out var playerBox, () => _playerPanel.Visible = false);
 		_playerTitle = (Label)_playerPanel.FindChild("Title", recursive: true, owned: false)!;
 		_playerRole = new Label();
-		pbox.AddChild(_playerRole);
+		playerBox.AddChild(_playerRole);
 		var levels = new HBoxContainer();
 		levels.AddThemeConstantOverride("separation", 8);
 		_playerLevel = new Label { Modulate = new Color(0.86f, 0.90f, 1f) };
@@ -92,15 +92,15 @@ public partial class Hud : CanvasLayer
 		_ownLevelRow.AddChild(_levelBar);
 		_ownLevelRow.AddChild(_xpLabel);
 		levels.AddChild(_ownLevelRow);
-		pbox.AddChild(levels);
+		playerBox.AddChild(levels);
 		_playerProfile = new Label { Modulate = new Color(0.86f, 0.90f, 1f) };
-		pbox.AddChild(_playerProfile);
-		BuildAccessOffers(pbox);
+		playerBox.AddChild(_playerProfile);
+		BuildAccessOffers(playerBox);
 		_yourProfile = new VBoxContainer { Visible = false };
 		_yourProfile.AddThemeConstantOverride("separation", 2);
-		pbox.AddChild(_yourProfile);
+		playerBox.AddChild(_yourProfile);
 		_playerActions = new VBoxContainer();
-		pbox.AddChild(_playerActions);
+		playerBox.AddChild(_playerActions);
 		root.AddChild(_playerPanel);
 		_playerPanel.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.Center);
 	}

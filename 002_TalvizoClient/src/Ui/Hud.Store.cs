@@ -278,16 +278,16 @@ public partial class Hud
         // that were just removed.
         EmptyNow(_storeGrid);
         _storeCards.Clear();
-        if (_storeTab is { } section2)
+        if (_storeTab is { } openTab)
         {
             // First throws if a section has offers but no entry in StoreTabs; every section that
             // can be set here must be listed there.
-            var info = StoreTabs.First(t => t.Section == section2);
+            var info = StoreTabs.First(t => t.Section == openTab);
             _storeHeading.Text = info.Title;
             _storeSubheading.Text = info.Blurb;
             // Tab shelves use four narrow tiles a row; the storefront below uses two wide cards.
             _storeGrid.Columns = 4;
-            foreach (var offer in _offers.Where(o => o.Section == section2))
+            foreach (var offer in _offers.Where(o => o.Section == openTab))
                 _storeGrid.AddChild(OfferTile(offer, look));
         }
         else

@@ -163,9 +163,9 @@ public partial class Hud : CanvasLayer
                     new Vector2I(12, (70 - part.GetHeight()) / 2));
             }
         }
-        var made1 = ImageTexture.CreateFromImage(img);
-        _storePatterns[key] = made1;
-        return made1;
+        var texture = ImageTexture.CreateFromImage(img);
+        _storePatterns[key] = texture;
+        return texture;
     }
 
     /// A card's ground: the tray's color with the given pictures laid across it in
@@ -202,9 +202,9 @@ public partial class Hud : CanvasLayer
                 var at = new Vector2I(x + (32 - pic.GetWidth()) / 2, y + (32 - pic.GetHeight()) / 2);
                 img.BlendRect(pic, new Rect2I(Vector2I.Zero, pic.GetSize()), at);
             }
-        var made1 = ImageTexture.CreateFromImage(img);
-        _storePatterns[key] = made1;
-        return made1;
+        var texture = ImageTexture.CreateFromImage(img);
+        _storePatterns[key] = texture;
+        return texture;
     }
 
     private void Pick(StorePick pick)
@@ -224,8 +224,8 @@ public partial class Hud : CanvasLayer
             : [];
         // If nothing fixed is wearable, one possible rolled item per slot is previewed, so rolls
         // for the same slot don't overwrite each other.
-        if (shade.Count == 0 && _storePick is { Kind: "offer" } p2 && p2.Offer is { } o2 && SlotOfItem is { } slotOfRolled)
-            shade = o2.Rolls.SelectMany(r => r.Odds).Where(t => slotOfRolled(t.ItemId) != null)
+        if (shade.Count == 0 && _storePick is { Kind: "offer" } rolledPick && rolledPick.Offer is { } rolledOffer && SlotOfItem is { } slotOfRolled)
+            shade = rolledOffer.Rolls.SelectMany(r => r.Odds).Where(t => slotOfRolled(t.ItemId) != null)
                 .GroupBy(t => slotOfRolled(t.ItemId)).Select(g => g.First().ItemId).ToList();
         _storePreviewBox.Visible = shade.Count > 0 && _assets != null;
         // Kept empty whenever the preview is hidden so nothing stale is reported as worn.
@@ -298,7 +298,7 @@ public partial class Hud : CanvasLayer
         _storeWellPicture.Texture = _storePreviewBox.Visible ? null : preview;
         // Wide pictures such as offer art fill the well; small icons stay at native size,
         // centered.
-        _storeWellPicture.StretchMode = preview is { } p2 && p2.GetWidth() > 48
+        _storeWellPicture.StretchMode = preview is { } picture && picture.GetWidth() > 48
             ? TextureRect.StretchModeEnum.KeepAspectCovered : TextureRect.StretchModeEnum.KeepAspectCentered;
     }
     /// The details panel's buy button: the offer, the backpack's next step, or the

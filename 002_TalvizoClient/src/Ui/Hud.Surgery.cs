@@ -115,14 +115,14 @@ public partial class Hud
         _surgerySubtitle.AddThemeColorOverride("font_color", UiTheme.Muted);
         titles.AddChild(_surgerySubtitle);
         head.AddChild(titles);
-        var defineClose = new Button
+        var closeButton = new Button
         {
             Text = "X",
             FocusMode = Control.FocusModeEnum.None,
             SizeFlagsVertical = Control.SizeFlags.ShrinkBegin,
             TooltipText = "Give up (or close, once it's over)"
         };
-        defineClose.Pressed += CloseOrGiveUpSurgery;
+        closeButton.Pressed += CloseOrGiveUpSurgery;
         // The hint is built here but placed in the bottom row further down, not in the head.
         _surgeryHint = new Label
         {
@@ -133,7 +133,7 @@ public partial class Hud
         };
         _surgeryHint.AddThemeFontSizeOverride("font_size", 10);
         _surgeryHint.AddThemeColorOverride("font_color", UiTheme.Muted);
-        head.AddChild(defineClose);
+        head.AddChild(closeButton);
         column.AddChild(head);
 
         _surgeryStory = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(380, 0) };

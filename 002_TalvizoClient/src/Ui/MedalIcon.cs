@@ -91,8 +91,8 @@ public partial class MedalIcon : Control
             // Ten points start straight up and step 36 degrees; even ones are outer tips at 55% of
             // r, odd ones inner corners at 23%.
             float a = -Mathf.Pi / 2 + i * Mathf.Pi / 5;
-            float rr = i % 2 == 0 ? r * 0.55f : r * 0.23f;
-            pts[i] = c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * rr;
+            float pointRadius = i % 2 == 0 ? r * 0.55f : r * 0.23f;
+            pts[i] = c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * pointRadius;
         }
         DrawColoredPolygon(pts, rim);
         for (int i = 0; i < 10; i++)
