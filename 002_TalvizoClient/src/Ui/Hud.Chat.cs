@@ -72,7 +72,7 @@ public partial class Hud : CanvasLayer
         {
             Text = "World",
             FocusMode = Control.FocusModeEnum.None,
-            CustomMinimumSize = new Vector2(JournalCardHeight, 0),
+            CustomMinimumSize = new Vector2(56f, 0),
             TooltipText = "Switch between your world and a Megaphone message to everyone "
                 + "(/sb also works)",
         };
@@ -579,7 +579,7 @@ public partial class Hud : CanvasLayer
         var whenLabel = new Label
         {
             Text = receivedAt.ToString("MMM d HH:mm"),
-            CustomMinimumSize = new Vector2(StoreWellHeight, 0),
+            CustomMinimumSize = new Vector2(84f, 0),
             Modulate = new Color(1f, 1f, 1f, 0.7f),
             TooltipText = receivedAt.ToString("yyyy-MM-dd HH:mm:ss"),
         };
@@ -589,7 +589,7 @@ public partial class Hud : CanvasLayer
         var (placeName, placeColour, _) = ChatPlace(l.Where);
         var placeWidget = new PanelContainer
         {
-            CustomMinimumSize = new Vector2(TabsWidth, 0),
+            CustomMinimumSize = new Vector2(96f, 0),
             SizeFlagsVertical = Control.SizeFlags.ShrinkBegin,
         };
         placeWidget.AddThemeStyleboxOverride("panel", UiTheme.Box(

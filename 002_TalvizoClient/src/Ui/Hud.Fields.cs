@@ -279,7 +279,7 @@ public partial class Hud : CanvasLayer
             MaxValue = Math.Max(min, max),
             Step = step,
             Value = value,
-            CustomMinimumSize = new Vector2(StoreWellHeight, 0),
+            CustomMinimumSize = new Vector2(84f, 0),
         };
         row.AddChild(box);
         return box;

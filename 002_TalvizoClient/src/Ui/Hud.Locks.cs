@@ -177,7 +177,7 @@ public partial class Hud : CanvasLayer
         var gem = new TextureRect
         {
             Texture = texture,
-            Size = new Vector2(DrawerSnapShut, DrawerSnapShut),
+            Size = new Vector2(16f, 16f),
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
             MouseFilter = Godot.Control.MouseFilterEnum.Ignore,

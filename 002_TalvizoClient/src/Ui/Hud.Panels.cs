@@ -18,7 +18,7 @@ public partial class Hud : CanvasLayer
     {
         HBoxContainer row = new();
         row.AddThemeConstantOverride("separation", 8);
-        row.AddChild(new Label { Text = name, CustomMinimumSize = new Vector2(TileHeight, 0) });
+        row.AddChild(new Label { Text = name, CustomMinimumSize = new Vector2(80f, 0) });
         HSlider slider = new()
         {
             MinValue = 1,
@@ -31,7 +31,7 @@ public partial class Hud : CanvasLayer
         };
         // RainSpeeds is indexed value − 1, so slider values 1..5 map to entries 0..4; the default
         // value 3 matches RainSpeeds[2]. RainSpeeds must hold at least five entries.
-        Label readout = new() { Text = RainSpeeds[2], CustomMinimumSize = new Vector2(StorePreviewWidth, 0) };
+        Label readout = new() { Text = RainSpeeds[2], CustomMinimumSize = new Vector2(64f, 0) };
         // The slider's step of 1 keeps value a whole number within 1..5, so the index stays in
         // range.
         slider.ValueChanged += value => readout.Text = RainSpeeds[(int)value - 1];
@@ -577,9 +577,9 @@ public partial class Hud : CanvasLayer
             float bottom = _drawerTab is { } tab && tab.IsVisibleInTree()
                 ? Math.Min(BagRect.Position.Y, tab.GetGlobalRect().Position.Y)
                 : BagRect.Position.Y;
-            // The bottom is kept at least DetailWidth below the top, so the area never has zero or
+            // The bottom is kept at least 160 below the top, so the area never has zero or
             // negative height when the drawer sits high on the screen.
-            float screenBottom = Math.Max(top + DetailWidth, bottom - 8);
+            float screenBottom = Math.Max(top + 160f, bottom - 8);
             // The width is the screen width less an 8-pixel inset on each side, counted from the
             // left inset.
             return new Rect2(screen.Position.X + 8, top,
@@ -605,10 +605,10 @@ public partial class Hud : CanvasLayer
 
             Vector2 need = content.GetCombinedMinimumSize();
             // The 24 leaves room for the panel's margins and border; the floors of 120 wide and
-            // TileHeight high keep a panel usable on a tiny window, even if it then spills past
+            // 80 high keep a panel usable on a tiny window, even if it then spills past
             // the area.
             float maxWidth = Math.Max(120f, area.Size.X - 24);
-            float maxHeight = Math.Max(TileHeight, area.Size.Y - 24);
+            float maxHeight = Math.Max(80f, area.Size.Y - 24);
             // The vertical bar appears only when the content is taller than the area allows, so
             // that case is decided first and the width and height both depend on it.
             bool needsV = need.Y > maxHeight;

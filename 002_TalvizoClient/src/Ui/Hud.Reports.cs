@@ -344,7 +344,7 @@ public partial class Hud : CanvasLayer
         bar.AddChild(dot);
         // The name column uses a fixed minimum width with clipping so tag pills line up across
         // rows whatever the name length.
-        var who = new Label { Text = name, CustomMinimumSize = new Vector2(JournalCardWidth, 0), ClipText = true };
+        var who = new Label { Text = name, CustomMinimumSize = new Vector2(150f, 0), ClipText = true };
         who.AddThemeFontSizeOverride("font_size", 14);
         who.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         bar.AddChild(who);

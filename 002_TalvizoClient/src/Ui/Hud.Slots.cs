@@ -100,7 +100,7 @@ public partial class Hud : CanvasLayer
         _bagSearch = new LineEdit
         {
             PlaceholderText = "Search", ClearButtonEnabled = true, MaxLength = 24,
-            CustomMinimumSize = new Vector2(StorePreviewWidth, 0f),
+            CustomMinimumSize = new Vector2(64f, 0f),
         };
         _bagSearch.AddThemeFontSizeOverride("font_size", 11);
         _bagSearch.TextChanged += _ => ApplyBagSearch();

@@ -421,7 +421,7 @@ public partial class Hud : CanvasLayer
             {
                 Size = new Vector2(20, 20), ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                 StretchMode = TextureRect.StretchModeEnum.Scale,
-                Position = new Vector2(rng.RandfRange(0, 90), rng.RandfRange(0, TileHeight)),
+                Position = new Vector2(rng.RandfRange(0, 90), rng.RandfRange(0, 80f)),
                 PivotOffset = new Vector2(10, 10), RotationDegrees = rng.RandfRange(0, 360),
                 TextureFilter = CanvasItem.TextureFilterEnum.Nearest,
             };

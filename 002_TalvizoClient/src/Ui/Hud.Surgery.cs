@@ -276,7 +276,7 @@ public partial class Hud
                 HorizontalAlignment = HorizontalAlignment.Center,
                 AutowrapMode = TextServer.AutowrapMode.WordSmart,
                 MouseFilter = Control.MouseFilterEnum.Ignore,
-                CustomMinimumSize = new Vector2(TileWidth, 0)
+                CustomMinimumSize = new Vector2(68f, 0)
             };
             label.AddThemeFontSizeOverride("font_size", 9);
             stack.AddChild(label);

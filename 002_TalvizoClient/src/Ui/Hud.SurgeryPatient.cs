@@ -68,7 +68,7 @@ public partial class Hud
             // pattern.
             var heading = new Label { Text = row.HeadingX, CustomMinimumSize = new Vector2(100, 0) };
             heading.AddThemeColorOverride("font_color", UiTheme.Muted);
-            var body = new Label { Text = row.Body, CustomMinimumSize = new Vector2(JournalCardWidth, 0) };
+            var body = new Label { Text = row.Body, CustomMinimumSize = new Vector2(150f, 0) };
             body.AddThemeColorOverride("font_color", row.Colour);
             _surgeryReadings.AddChild(heading);
             _surgeryReadings.AddChild(body);

@@ -156,7 +156,7 @@ public partial class Hud
         _tradeStatus = new Label
         {
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
-            CustomMinimumSize = new Vector2(BoardScrollHeight, 0),
+            CustomMinimumSize = new Vector2(230f, 0),
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         _tradeStatus.AddThemeFontSizeOverride("font_size", 11);
