@@ -136,8 +136,7 @@ public partial class Hud : CanvasLayer
             // The content fills the button after it is added. A Button does not lay out its
             // children, so the anchors place them.
             inner.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
-            var pick = category;
-            tab.Pressed += () => ShowAchievementCategory(pick);
+            tab.Pressed += () => ShowAchievementCategory(category);
             tabs.AddChild(tab, false, InternalMode.Disabled);
         }
         _achievementTop.AddChild(tabs, false, InternalMode.Disabled);
@@ -477,10 +476,9 @@ public partial class Hud : CanvasLayer
                 OffsetLeft = 4, OffsetTop = 4, OffsetRight = -4, OffsetBottom = -4,
                 MouseFilter = Control.MouseFilterEnum.Ignore,
             }, false, InternalMode.Disabled);
-            var chosen = item;
             chip.Pressed += () =>
             {
-                BellTowerRequested?.Invoke(new BellTowerChoose(_towerTile.X, _towerTile.Y, chosen));
+                BellTowerRequested?.Invoke(new BellTowerChoose(_towerTile.X, _towerTile.Y, item));
                 // The grid folds as soon as the request is sent, without waiting for a reply.
                 _towerChoices.Visible = false;
                 _towerPanel!.ResetSize();

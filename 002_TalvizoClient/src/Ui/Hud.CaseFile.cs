@@ -29,8 +29,7 @@ public partial class Hud : CanvasLayer
         // the tile last passed to AskedForBoard, or it is dropped without a trace.
         if (!reopening)
         {
-            var expected = _boardAsked;
-            if (expected != (board.X, board.Y))
+            if (_boardAsked != (board.X, board.Y))
             {
                 return;
             }

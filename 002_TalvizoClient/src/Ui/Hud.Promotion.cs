@@ -26,7 +26,7 @@ public partial class Hud : CanvasLayer
         // QueueFree is deferred, so the old cards stay children until the frame ends. New cards
         // are added after them.
         foreach (var child in _pathRows.GetChildren())
-            ((Node)child).QueueFree();
+            child.QueueFree();
         PathRowsShown.Clear();
         var quests = GameBuild.Quests;
         foreach (var w in state.Paths)

@@ -517,7 +517,7 @@ public partial class Hud : CanvasLayer
         }
         // Falling back to the selected hotbar slot happens only with no tool held, so a held tool
         // is never stocked.
-        return (int)Tool == (int)HandTool.Item && _shown?[SelectedHotbarIndex] is not null ? SelectedHotbarIndex : null;
+        return Tool == HandTool.Item && _shown?[SelectedHotbarIndex] is not null ? SelectedHotbarIndex : null;
     }
 
     public void TakeFromVending(int quantity)
