@@ -367,7 +367,7 @@ public partial class Hud : CanvasLayer
         var chosen = shown.ItemId.Length > 0;
         _towerIcon!.Texture = chosen ? _assets?.GetTrimmedSprite(shown.ItemId) : _assets?.GetSprite("block.bell_tower");
         _towerWhat!.Text = chosen ? "Gathers: " + _nameOf(shown.ItemId) : "Choose what it gathers.";
-        _towerHeld!.Text = $"Holds {shown.Quantity:N0} / {30000:N0}";
+        _towerHeld!.Text = $"Holds {shown.Quantity:N0} / {BellTowerShown.MaxQuantity:N0}";
         // The server sends a relative wait, and this turns it into an absolute time on the
         // engine's clock so each refresh can recompute what is left. For example, at 120 000 ms on
         // the clock with 90 s to go, the ready time is 210. Zero means ready now.

@@ -100,7 +100,7 @@ public partial class Hud : CanvasLayer
         }
         // Fifty notes is the limit both here and in the status line. A full board refuses new
         // notes even for a manager.
-        var full = board.Notes.Count >= 50;
+        var full = board.Notes.Count >= BoardState.MaxNotes;
         // A closed board still takes notes from a manager. Other players only get a read-only box.
         var postable = !full && (!board.Closed || board.CanManage);
         _boardStatus.Text = $"{board.Notes.Count} / 50 messages"
@@ -113,7 +113,7 @@ public partial class Hud : CanvasLayer
         _boardClose.Text = board.Closed ? "Open to messages" : "Close to messages";
         // Up to four notes the list grows with its content. From five notes on it becomes a
         // fixed-height scroll area.
-        var scroll = board.Notes.Count > 4;
+        var scroll = board.Notes.Count > BoardNotesUnscrolled;
         _boardScroll.VerticalScrollMode = scroll
             ? ScrollContainer.ScrollMode.Auto : ScrollContainer.ScrollMode.Disabled;
         _boardScroll.CustomMinimumSize = new Vector2(0, scroll ? BoardScrollHeight : 0);
@@ -209,7 +209,7 @@ public partial class Hud : CanvasLayer
         postRow.AddThemeConstantOverride("separation", 6);
         _boardEdit = new LineEdit
         {
-            MaxLength = 50,
+            MaxLength = BoardPost.MaxChars,
             PlaceholderText = "Write a message (signed with your name)",
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
         };
@@ -293,13 +293,13 @@ public partial class Hud : CanvasLayer
         // hours (30 days).
         var hours = new SpinBox
         {
-            MinValue = 1, MaxValue = 24 * 365, Value = 720, Suffix = "h",
+            MinValue = 1, MaxValue = StaffRules.MaxBanHours, Value = 720, Suffix = "h",
             CustomMinimumSize = new Vector2(110, 0),
         };
         _caseBanHours = hours;
         _caseBanReason = new LineEdit
         {
-            PlaceholderText = "Reason", MaxLength = 200,
+            PlaceholderText = "Reason", MaxLength = StaffRules.MaxReasonChars,
             CustomMinimumSize = new Vector2(200, 0),
         };
         var confirm = new Button { Text = "Confirm", FocusMode = Control.FocusModeEnum.None };
@@ -393,7 +393,7 @@ public partial class Hud : CanvasLayer
         // always works, but at most ten accounts can be picked.
         if (_casePick.ButtonPressed)
         {
-            if (!_casePicked.Remove(name) && _casePicked.Count < 10)
+            if (!_casePicked.Remove(name) && _casePicked.Count < MaxPickedBans)
             {
                 _casePicked.Add(name);
             }

@@ -60,7 +60,7 @@ public partial class Hud : CanvasLayer
         _chatInput = new LineEdit
         {
             Visible = false,
-            MaxLength = 120,
+            MaxLength = ChatText.MaxChars,
             PlaceholderText = "Say something (Enter to send, Esc to close)",
             CustomMinimumSize = new Vector2(ChatLogSize.X - 60, 0),
         };
@@ -113,7 +113,7 @@ public partial class Hud : CanvasLayer
     static StyleBoxFlat MakeChatLineBacking()
     {
         var style = new StyleBoxFlat { BgColor = UiTheme.Chat.Backing };
-        style.ContentMarginLeft = style.ContentMarginRight = 4;
+        style.ContentMarginLeft = style.ContentMarginRight = ChatLinePadding;
         style.ContentMarginTop = style.ContentMarginBottom = 1;
         return style;
     }
@@ -509,7 +509,7 @@ public partial class Hud : CanvasLayer
             if (_staffChatLog is { } showing)
                 StaffCommandRequested?.Invoke(new StaffCommandRequest(
                     StaffCommand.ChatLog, showing.Target,
-                    (uint)System.Math.Min(3000, showing.Lines.Count + 200), ""));
+                    (uint)System.Math.Min(StaffRules.MaxChatLog, showing.Lines.Count + StaffRules.DefaultChatLog), ""));
         };
         body.AddChild(_chatLogMore);
         root.AddChild(_chatLogPanel);
@@ -563,7 +563,7 @@ public partial class Hud : CanvasLayer
         foreach (var line in log.Lines.Where(InChatLogTab))
             _chatLogRows.AddChild(ChatLogRow(line));
         // Load more asks for at most 3000 lines, so it goes once that many are shown.
-        _chatLogMore.Visible = log.More && log.Lines.Count < 3000;
+        _chatLogMore.Visible = log.More && log.Lines.Count < StaffRules.MaxChatLog;
     }
 
     Control ChatLogRow(ChatLogLine l)

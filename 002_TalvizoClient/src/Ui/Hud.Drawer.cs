@@ -551,7 +551,7 @@ public int? DropSlot()
         _drawerTween?.Kill();
         _drawerTween = CreateTween();
         _drawerTween.TweenProperty(_inventoryClip, "custom_minimum_size:y",
-            open ? FullDrawerHeight : 0f, 0.18f)
+            open ? FullDrawerHeight : 0f, DrawerSeconds)
             .SetTrans(Tween.TransitionType.Cubic)
             .SetEase(Tween.EaseType.Out);
         // Once the drawer settles, the cursor is refreshed for whatever
@@ -611,13 +611,13 @@ public int? DropSlot()
         var grid = _bagGrid!.GetCombinedMinimumSize();
         // Rows are rounded up from the owned slot count: 33 bag slots give (33 + 7) / 8 = 5 rows,
         // and zero slots still count as one row so the division below never divides by zero.
-        var rows = Math.Max(1, (BagSlots + 8 - 1) / 8);
+        var rows = Math.Max(1, (BagSlots + InventoryColumns - 1) / InventoryColumns);
         // Each row's share of the grid counts one 4-pixel gap, so adding one gap back spreads the
         // grid height evenly over the rows.
         var rowHeight = (grid.Y + 4f) / rows;
         // Four rows' worth, less the one trailing gap: with a 30-pixel row and 4-pixel gaps that
         // is 34 * 4 - 4 = 132. A shorter grid keeps its own height.
-        var height = Math.Min(grid.Y, rowHeight * 4f - 4f);
+        var height = Math.Min(grid.Y, rowHeight * BagRowsShown - 4f);
         _bagScroll!.CustomMinimumSize = new Vector2(
             grid.X + (grid.Y > height + 1f ? ScrollBarRoom : 0f), height);
         // A running drawer tween would keep animating toward a height measured before the refit,

@@ -161,7 +161,7 @@ public partial class Hud : CanvasLayer
             _emojiRows.AddChild(EmojiRow(_emojiChoices[i], i));
         }
         // Each row is 24 px and the height stops at six rows, so seven or more choices scroll.
-        _emojiScroll.CustomMinimumSize = new Vector2(190, Math.Min(_emojiChoices.Count, 6) * 24);
+        _emojiScroll.CustomMinimumSize = new Vector2(190, Math.Min(_emojiChoices.Count, EmojiRowsShown) * EmojiRowHeight);
         _emojiSuggest.Visible = true;
         // Right above the chat field, close to the word — the plain panel floats in
         // screen space (TopLevel), so the chat box's other children keep their place

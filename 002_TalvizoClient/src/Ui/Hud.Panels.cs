@@ -21,8 +21,8 @@ public partial class Hud : CanvasLayer
         row.AddChild(new Label { Text = name, CustomMinimumSize = new Vector2(80f, 0) });
         HSlider slider = new()
         {
-            MinValue = 1,
-            MaxValue = 5,
+            MinValue = ItemRainSet.MinSpeed,
+            MaxValue = ItemRainSet.MaxSpeed,
             Step = 1,
             Value = 3,
             CustomMinimumSize = new Vector2(110, 0),
@@ -572,18 +572,18 @@ public partial class Hud : CanvasLayer
         get
         {
             Rect2 screen = ScreenRect;
-            float top = screen.Position.Y + 8;
+            float top = screen.Position.Y + PanelGap;
             // The bottom is the drawer's screen-top edge: its top when shut, its tab's when open.
             float bottom = _drawerTab is { } tab && tab.IsVisibleInTree()
                 ? Math.Min(BagRect.Position.Y, tab.GetGlobalRect().Position.Y)
                 : BagRect.Position.Y;
             // The bottom is kept at least 160 below the top, so the area never has zero or
             // negative height when the drawer sits high on the screen.
-            float screenBottom = Math.Max(top + 160f, bottom - 8);
+            float screenBottom = Math.Max(top + 160f, bottom - PanelGap);
             // The width is the screen width less an 8-pixel inset on each side, counted from the
             // left inset.
-            return new Rect2(screen.Position.X + 8, top,
-                screen.Size.X - 16, screenBottom - top);
+            return new Rect2(screen.Position.X + PanelGap, top,
+                screen.Size.X - 2 * PanelGap, screenBottom - top);
         }
     }
 
@@ -604,11 +604,11 @@ public partial class Hud : CanvasLayer
             }
 
             Vector2 need = content.GetCombinedMinimumSize();
-            // The 24 leaves room for the panel's margins and border; the floors of 120 wide and
+            // PanelChrome leaves room for the panel's margins and border; the floors of 120 wide and
             // 80 high keep a panel usable on a tiny window, even if it then spills past
             // the area.
-            float maxWidth = Math.Max(120f, area.Size.X - 24);
-            float maxHeight = Math.Max(80f, area.Size.Y - 24);
+            float maxWidth = Math.Max(120f, area.Size.X - PanelChrome);
+            float maxHeight = Math.Max(80f, area.Size.Y - PanelChrome);
             // The vertical bar appears only when the content is taller than the area allows, so
             // that case is decided first and the width and height both depend on it.
             bool needsV = need.Y > maxHeight;

@@ -22,7 +22,7 @@ public partial class Hud : CanvasLayer
         RefreshCustomize();
 
         // Key states off the active path; for the others, just say how close they are.
-        var active = state.Paths.Where(p => p.Id == state.Active && p.Rank < 10).Select(p => p.Id).FirstOrDefault();
+        var active = state.Paths.Where(p => p.Id == state.Active && p.Rank < QuestRules.Ranks).Select(p => p.Id).FirstOrDefault();
         // QueueFree is deferred, so the old cards stay children until the frame ends. New cards
         // are added after them.
         foreach (var child in _pathRows.GetChildren())
@@ -34,7 +34,7 @@ public partial class Hud : CanvasLayer
             var path = quests.Get(w.Id);
             if (path is null) continue;
             var following = state.Active == path.Id;
-            var mastered = w.Rank >= 10;
+            var mastered = w.Rank >= QuestRules.Ranks;
             // A Target of 0 never counts as ready, so a path with no target set shows no Claim
             // button.
             var ready = !mastered && w.Target > 0 && w.Count >= w.Target;
@@ -61,9 +61,9 @@ public partial class Hud : CanvasLayer
 
             var body = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             body.AddThemeConstantOverride("separation", 2);
-            // The maximum rank of 10 is written in several places in this method (active,
-            // mastered, labels). All of them must change together.
-            var name = new Label { Text = $"{path.Name}   Rank {w.Rank}/{10}{(following ? "   · following" : "")}" };
+            // The maximum rank, QuestRules.Ranks, is used in several places in this method (active,
+            // mastered, labels).
+            var name = new Label { Text = $"{path.Name}   Rank {w.Rank}/{QuestRules.Ranks}{(following ? "   · following" : "")}" };
             name.AddThemeColorOverride("font_color", colour);
             body.AddChild(name);
             var quest = mastered
@@ -156,7 +156,7 @@ public partial class Hud : CanvasLayer
             _pathRows.AddChild(card);
             // This is a plain-text copy of each row for the harness. Its "locked" test matches the
             // Locked label: not following, not mastered, and some other path still active.
-            PathRowsShown.Add($"{path.Name} {w.Rank}/{10} " +
+            PathRowsShown.Add($"{path.Name} {w.Rank}/{QuestRules.Ranks} " +
                 (following ? "following " : "") + (ready ? "claim " : "") +
                 (!following && !mastered && active is not null ? "locked " : "") +
                 $"{quest} {w.Count}/{w.Target}");

@@ -192,7 +192,7 @@ public partial class Hud : CanvasLayer
         var count = CountAbout(report.Target);
         // The count includes the chosen report itself, so 3 reports about one target reads "Close
         // all 3"; 14 reads "Close all 10".
-        _reportClose.Text = count > 1 ? $"Close all {Math.Min(count, 10)}" : "Close report";
+        _reportClose.Text = count > 1 ? $"Close all {Math.Min(count, MaxReportsClosed)}" : "Close report";
     }
 
     public void CloseChosenReports()
@@ -201,7 +201,7 @@ public partial class Hud : CanvasLayer
         // Closes at most 10 reports about the same target per press, matching the "Close all N"
         // caption, which is capped at 10 the same way; the chosen report may fall outside those
         // 10.
-        foreach (var r in _reports.Reports.Where(r => r.Target.Equals(report.Target, StringComparison.OrdinalIgnoreCase)).Take(10))
+        foreach (var r in _reports.Reports.Where(r => r.Target.Equals(report.Target, StringComparison.OrdinalIgnoreCase)).Take(MaxReportsClosed))
             AskStaff(StaffCommand.CloseReport, "", r.Number, "");
     }
 

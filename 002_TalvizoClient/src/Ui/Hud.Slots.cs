@@ -31,7 +31,7 @@ public partial class Hud : CanvasLayer
         _wrenchSlot.Panel.TooltipText = "Wrench: edit locks, see what something is (2)";
         _wrenchSlot.Panel.Clicked += () => SelectTool(HandTool.Wrench);
         hotbar.AddChild(_wrenchSlot.Panel);
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < HotbarSize; i++)
         {
             var view = MakeSlot(i);
             var index = i;
@@ -71,7 +71,7 @@ public partial class Hud : CanvasLayer
         // The bag: the first 24 slots are visible; the other 104 start hidden.
         _inventoryPanel = new PanelContainer();
         _inventoryPanel.AddThemeStyleboxOverride("panel", new StyleBoxEmpty());
-        var bagGrid = new GridContainer { Columns = 8, SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter };
+        var bagGrid = new GridContainer { Columns = InventoryColumns, SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter };
         bagGrid.AddThemeConstantOverride("h_separation", 4);
         bagGrid.AddThemeConstantOverride("v_separation", 4);
         for (var i = 0; i < InventorySlots; i++)
@@ -169,7 +169,7 @@ public partial class Hud : CanvasLayer
             Draw(_inventorySlots[i], inventory[i]);
             // The first eight inventory slots are also drawn into the hotbar, so both views show
             // the same stacks.
-            if (i < 8) Draw(_hotbarSlots[i], inventory[i]);
+            if (i < HotbarSize) Draw(_hotbarSlots[i], inventory[i]);
         }
         ShowSelectedName(force: false);
         // When clothes are picked up, the selection is marked again, because the picked slot's
@@ -311,7 +311,7 @@ public partial class Hud : CanvasLayer
             GetViewport().SetInputAsHandled();
             return;
         }
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < HotbarSize; i++)
             if (@event.IsActionPressed($"hotbar_{i + 3}")) { SelectHotbar(i); GetViewport().SetInputAsHandled(); return; }
         if (@event.IsActionPressed("toggle_inventory"))
         {
@@ -327,7 +327,7 @@ public partial class Hud : CanvasLayer
         _clickedItem = null; _movedTo = null;
         // The picked clothes and the clicked item are cleared above even when the index is out of
         // range or already selected, so every click on a hotbar slot drops them.
-        if (index < 0 || index >= 8 || (index == SelectedHotbarIndex && Tool == HandTool.Item)) return;
+        if (index < 0 || index >= HotbarSize || (index == SelectedHotbarIndex && Tool == HandTool.Item)) return;
         var changed = index != SelectedHotbarIndex;
         Tool = HandTool.Item;
         SelectedHotbarIndex = index;
@@ -345,7 +345,7 @@ public partial class Hud : CanvasLayer
     /// <summary>Moves the selection without emitting a change signal.</summary>
     public void ConfirmHotbar(int index)
     {
-        if (index is < 0 or >= 8) return;
+        if (index is < 0 or >= HotbarSize) return;
         SelectedHotbarIndex = index;
         RefreshSelection();
     }
@@ -363,7 +363,7 @@ public partial class Hud : CanvasLayer
         StackMoveRequested?.Invoke(from, to, amount);
         // The selection follows the selected stack only on a full move into the hotbar; a split
         // leaves part behind, so the old slot stays selected.
-        if (amount == 0 && Tool == HandTool.Item && from == SelectedHotbarIndex && to < 8)
+        if (amount == 0 && Tool == HandTool.Item && from == SelectedHotbarIndex && to < HotbarSize)
             SelectHotbar(to);
     }
 
@@ -388,7 +388,7 @@ public partial class Hud : CanvasLayer
         var green = _worn.Contains(item.ItemId);
         view.Icon.Texture = _assets?.GetTrimmedSprite(SeasonalIcon(item.ItemId));
         // Seed icons get a larger inset, so they draw smaller inside the slot.
-        var inset = item.ItemId.StartsWith("seed.") ? 9f : 2f;
+        var inset = item.ItemId.StartsWith("seed.") ? SeedIconInset : 2f;
         view.Icon.OffsetLeft = view.Icon.OffsetTop = inset;
         view.Icon.OffsetRight = view.Icon.OffsetBottom = -inset;
         view.Count.Text = item.Weight > 0 ? FishLook.Short(item.Weight) : item.Quantity > 1 ? item.Quantity.ToString() : "";
@@ -544,11 +544,11 @@ public partial class Hud : CanvasLayer
         var inHotbar = slot;
         // Bag slots from 8 on sit outside the hotbar, so the stack must first move into it before
         // it can be held.
-        if (slot >= 8)
+        if (slot >= HotbarSize)
         {
             // First free hotbar slot, else the least recently selected one.
             inHotbar = -1;
-            for (var i = 0; i < 8 && inHotbar < 0; i++) if (_shown[i] is null) inHotbar = i;
+            for (var i = 0; i < HotbarSize && inHotbar < 0; i++) if (_shown[i] is null) inHotbar = i;
             // The hotbar is full, so the stack goes to the slot selected least recently. This
             // index only exists once a hotbar slot has been selected at least once.
             if (inHotbar < 0) inHotbar = _recentHotbar[^1];

@@ -204,8 +204,8 @@ public partial class Hud : CanvasLayer
             // nothing is sent once the dialog is closed.
             if (open != null)
                 StaffCommandRequested?.Invoke(new StaffCommandRequest(
-                    StaffCommand.History, open.Target, (uint)System.Math.Min(2000,
-                        open.Actions + 300), ""));
+                    StaffCommand.History, open.Target, (uint)System.Math.Min(StaffRules.MaxHistory,
+                        open.Actions + StaffRules.DefaultHistory), ""));
         };
         box.AddChild(_historyMore);
         root.AddChild(_historyPanel);
@@ -262,7 +262,7 @@ public partial class Hud : CanvasLayer
         foreach (var row in history.Rows.Where(InHistoryTab))
             _historyRows.AddChild(HistoryRowView(row));
         // Load more asks for at most 2000 actions, so it goes once that many are shown.
-        _historyMore.Visible = history.More && history.Actions < 2000;
+        _historyMore.Visible = history.More && history.Actions < StaffRules.MaxHistory;
     }
 
     /// <summary>One row of the log: when, where, and what it was worth — the offer's own name when a row

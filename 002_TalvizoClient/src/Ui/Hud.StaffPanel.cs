@@ -27,10 +27,10 @@ public partial class Hud : CanvasLayer
         bagColumn.AddChild(new Label { Text = "Bag (click an item)", Modulate = new Color(1, 1, 1, 0.75f) });
         var frame = new ScrollContainer
         {
-            CustomMinimumSize = new Vector2(8 * 44, 220),
+            CustomMinimumSize = new Vector2(StaffBagColumns * 44, 220),
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
         };
-        _staffBag = new GridContainer { Columns = 8 };
+        _staffBag = new GridContainer { Columns = StaffBagColumns };
         _staffBag.AddThemeConstantOverride("h_separation", 4);
         _staffBag.AddThemeConstantOverride("v_separation", 4);
         frame.AddChild(_staffBag);

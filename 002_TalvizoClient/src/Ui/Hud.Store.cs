@@ -54,7 +54,7 @@ public partial class Hud
         _storeTabList.AddThemeConstantOverride("separation", 3);
         content.AddChild(_storeTabList);
         _storeShelf = new ScrollContainer { HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled, CustomMinimumSize = new Vector2(152, 240) };
-        _storeGrid = new GridContainer { Columns = 4 };
+        _storeGrid = new GridContainer { Columns = TileColumns };
         _storeGrid.AddThemeConstantOverride("h_separation", 4);
         _storeGrid.AddThemeConstantOverride("v_separation", 4);
         _storeShelf.AddChild(_storeGrid);
@@ -286,7 +286,7 @@ public partial class Hud
             _storeHeading.Text = info.Title;
             _storeSubheading.Text = info.Blurb;
             // Tab shelves use four narrow tiles a row; the storefront below uses two wide cards.
-            _storeGrid.Columns = 4;
+            _storeGrid.Columns = TileColumns;
             foreach (var offer in _offers.Where(o => o.Section == openTab))
                 _storeGrid.AddChild(OfferTile(offer, look));
         }

@@ -336,7 +336,7 @@ public partial class Hud : CanvasLayer
     {
         if (!_storePanel.Visible) return;
         // The shelf takes the height the drawer leaves, within fixed bounds.
-        float shelf = Mathf.Clamp(PanelArea.Size.Y - Mathf.Max(0, FullDrawerHeight - InventoryCover) - 24 - 44, 164, 268);
+        float shelf = Mathf.Clamp(PanelArea.Size.Y - Mathf.Max(0, FullDrawerHeight - InventoryCover) - PanelChrome - StoreChrome, 164, 268);
         // Set only on change so resizing doesn't trigger a relayout every call.
         if (_storeShelf.CustomMinimumSize.Y != shelf)
             _storeShelf.CustomMinimumSize = _storeShelf.CustomMinimumSize with { Y = shelf };

@@ -148,7 +148,7 @@ public partial class Hud
         // Shrinks the box to fit after the result line may have been hidden.
         _patientBox.ResetSize();
         // A live operation stays on screen; a finished one times out.
-        _patientBoxLeft = shown.Outcome == SurgeryOutcome.None ? -1 : 5.0;
+        _patientBoxLeft = shown.Outcome == SurgeryOutcome.None ? -1 : PatientBoxSecondsAfterEnd;
     }
 
     private void ProcessSurgery(double delta)

@@ -72,8 +72,8 @@ public partial class Hud
         // The fixed figures shown are 25 fish and a weight cap of 50000.
         _tankText.Text = fish.Count == 0
             ? "No fish yet. As the world's owner, hold a fish and click the Fishport to put it in."
-            : $"{fish.Count} of {25} fish, {FishWeight.Format((int)weight)} "
-                + $"of {FishWeight.Format(50000)}.";
+            : $"{fish.Count} of {SharedRules.TankMaxFish} fish, {FishWeight.Format((int)weight)} "
+                + $"of {FishWeight.Format(SharedRules.TankMaxWeight)}.";
         foreach (WireFish f in fish)
         {
             var row = new HBoxContainer();

@@ -62,7 +62,7 @@ public partial class Hud
                 ? "The world this door leads to (stand in it and punch it to go):"
                 : "What the sign says (anyone can read it):";
         // Door targets are world names, capped at 24 characters; portals and signs allow 120.
-        _textEdit.MaxLength = door ? 24 : 120;
+        _textEdit.MaxLength = door ? ProtocolConstants.MaxWorldNameChars : 120;
         // Text longer than the new cap is loaded as given; LineEdit applies its own limit.
         _textEdit.Text = current;
         _textPanel.Visible = true;

@@ -65,7 +65,7 @@ public partial class Hud
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 4);
         // Both sides get four slots; index fixes each slot to one offer position.
-        for (int n = 0; n < 4; n++)
+        for (int n = 0; n < TradeOffer.MaxStacks; n++)
         {
             // Copied per pass so each click handler keeps its own slot number, not the final loop
             // value.
@@ -74,7 +74,7 @@ public partial class Hud
             column.AddThemeConstantOverride("separation", 2);
             var box = new PanelContainer
             {
-                CustomMinimumSize = new Vector2(44, 44),
+                CustomMinimumSize = new Vector2(TradeSlotSize, TradeSlotSize),
                 MouseFilter = Control.MouseFilterEnum.Stop,
             };
             box.AddThemeStyleboxOverride("panel", MakeStyle(new Color(0, 0, 0, 0.35f), SlotBorder, 1));

@@ -135,7 +135,7 @@ public partial class Hud : CanvasLayer
         }
         // The four-stack limit applies only to adding a new slot; changing a slot already offered
         // is always let through.
-        if (_myOffer.Count >= 4)
+        if (_myOffer.Count >= TradeOffer.MaxStacks)
         {
             Flash("You can offer up to 4 stacks.");
             return;
@@ -153,7 +153,7 @@ public partial class Hud : CanvasLayer
         }
         // The limit is checked before the amount dialog opens, so nobody picks a quantity for a
         // slot that could not be added.
-        if (_myOffer.FindIndex(o => o.Slot == slot) < 0 && _myOffer.Count >= 4)
+        if (_myOffer.FindIndex(o => o.Slot == slot) < 0 && _myOffer.Count >= TradeOffer.MaxStacks)
         {
             Flash("You can offer up to 4 stacks.");
             return;
@@ -556,7 +556,7 @@ public partial class Hud : CanvasLayer
         _worldNameTitle = (Label)_worldNamePanel.FindChild("Title", recursive: true, owned: false);
         _worldNameHint = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(280, 0) };
         body.AddChild(_worldNameHint);
-        _worldNameInput = new LineEdit { MaxLength = 24, PlaceholderText = "World name" };
+        _worldNameInput = new LineEdit { MaxLength = ProtocolConstants.MaxWorldNameChars, PlaceholderText = "World name" };
         _worldNameInput.TextSubmitted += _ => ConfirmWorldName();
         body.AddChild(_worldNameInput);
         var row = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.End };

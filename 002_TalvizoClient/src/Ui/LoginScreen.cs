@@ -96,17 +96,17 @@ public partial class LoginScreen : Control
         box.AddThemeConstantOverride("separation", 6);
 
         _username = Field(box, "Username", _rememberedName ?? "");
-        _username.MaxLength = 20;
+        _username.MaxLength = AccountNames.MaxLength;
         _password = Field(box, "Password", "");
         _password.Secret = true;
-        _password.MaxLength = 128;
+        _password.MaxLength = PasswordRules.MaxLength;
         _password.TextSubmitted += _ => OnLogin();
 
         _confirmLabel = new Label { Text = "Password again", Visible = false };
         box.AddChild(_confirmLabel);
         // Submitting the confirm box is the same as pressing Create account:
         // the second click only checks the two boxes and does the work.
-        _confirm = new LineEdit { Secret = true, MaxLength = 128, Visible = false };
+        _confirm = new LineEdit { Secret = true, MaxLength = PasswordRules.MaxLength, Visible = false };
         _confirm.TextSubmitted += _ => OnRegister();
         box.AddChild(_confirm);
 

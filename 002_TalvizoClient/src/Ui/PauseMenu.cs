@@ -139,7 +139,7 @@ public partial class PauseMenu : Control
         _bugSteps = Box("e.g. I stood on the water, jumped, and fell through the floor.");
         _report.AddChild(_bugSteps);
         _report.AddChild(new Label { Text = "When did it happen?" });
-        _bugWhen = new LineEdit { PlaceholderText = "e.g. just now, or yesterday evening", MaxLength = 80 };
+        _bugWhen = new LineEdit { PlaceholderText = "e.g. just now, or yesterday evening", MaxLength = BugReportRequest.MaxWhen };
         _report.AddChild(_bugWhen);
         _bugHint = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(380, 0) };
         _bugHint.AddThemeColorOverride("font_color", UiTheme.Accent);
@@ -252,7 +252,7 @@ public partial class PauseMenu : Control
 
         // What and steps are cut to 600 characters; the when field is already held to 80 by its
         // LineEdit MaxLength, so it is only trimmed.
-        const int max = 600;
+        const int max = BugReportRequest.MaxText;
         // Keeps the first 600 characters, so a 1000-character description arrives as its first
         // 600.
         string Cut(string s) => s.Length <= max ? s : s[..max];

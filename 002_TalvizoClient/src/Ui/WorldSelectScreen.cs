@@ -135,7 +135,7 @@ public partial class WorldSelectScreen : Control
         var panelFrame = new PanelContainer();
         var entry = new HBoxContainer();
         entry.AddThemeConstantOverride("separation", 8);
-        _world = new LineEdit { PlaceholderText = "Enter a world name", MaxLength = 24, SizeFlagsHorizontal = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(0, 40) };
+        _world = new LineEdit { PlaceholderText = "Enter a world name", MaxLength = WorldNames.MaxLength, SizeFlagsHorizontal = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(0, 40) };
         _world.AddThemeFontSizeOverride("font_size", 22);
         _world.TextChanged += t =>
         {
