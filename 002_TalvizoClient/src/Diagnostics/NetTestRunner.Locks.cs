@@ -28,9 +28,8 @@ public partial class NetTestRunner : Node
         var hole = new TileCoord(spawn.X + 1, spawn.Y + 1);
         await Seconds(0.5);
 
-        const string ck = "store_offers";
         var o = await WaitFor(() => view.Hud.Offers.Count >= 4, 3);
-        Check(ck, o, $"offers={view.Hud.Offers.Count} first={view.Hud.Offers.FirstOrDefault()}");
+        Check("store_offers", o, $"offers={view.Hud.Offers.Count} first={view.Hud.Offers.FirstOrDefault()}");
 
         var hits = 0;
         // The tile at spawn +1,+1 is mined for at most 12 hits, giving the gem drop a place to
@@ -43,17 +42,14 @@ public partial class NetTestRunner : Node
         Input.ActionRelease("move_right");
 
         var earned = await WaitFor(() => view.Hud.Gems >= 1, 4);
-        const string ce = "earned_gems";
-        Check(ce, earned, $"gems={view.Hud.Gems}");
-        const string cf = "gem_feedback";
+        Check("earned_gems", earned, $"gems={view.Hud.Gems}");
         Check(
-            cf,
+            "gem_feedback",
             view.Sounds.PlayCount("gems") >= 1 && view.Effects.TextsShown >= 1,
             $"gemsSound={view.Sounds.PlayCount("gems")} texts={view.Effects.TextsShown}");
         var happy = await WaitFor(
             () => view.LocalAvatar.ExpressionShown == PlayerAvatar.Expression.Happy, 1);
-        const string cg = "happy_face_on_gems";
-        Check(cg, happy, $"face={view.LocalAvatar.ExpressionShown}");
+        Check("happy_face_on_gems", happy, $"face={view.LocalAvatar.ExpressionShown}");
         // The rest needs gems to spend, so without any the scenario stops here.
         if (!earned) return;
 
@@ -65,8 +61,7 @@ public partial class NetTestRunner : Node
         // e.g. 3 gems -> 2.
         var bought = await WaitFor(
             () => SlotOf(view, "block.lock_latch") >= 0 && view.Hud.Gems == gemsBefore - 1, 3);
-        const string ch = "bought_lock";
-        Check(ch, bought, $"gems {gemsBefore}->{view.Hud.Gems} slot={SlotOf(view, "block.lock_latch")}");
+        Check("bought_lock", bought, $"gems {gemsBefore}->{view.Hud.Gems} slot={SlotOf(view, "block.lock_latch")}");
 
         _client.Send(new StoreBuyRequest("free_stuff"));
         // An offer id the store does not know must be refused by the server with UnknownOffer.
@@ -85,13 +80,11 @@ public partial class NetTestRunner : Node
         view.RequestUse(spot);
         var placed = await WaitFor(() => view.Locks.LockAt(spot) is not null, 3);
         var lk = view.Locks.LockAt(spot);
-        const string ci = "lock_placed";
         // With the null-forgiving operator, lk is assumed set whenever placed is true; a lock
         // placed here is expected to cover 10 tiles and not be a realm lock.
-        Check(ci, placed && lk!.Tiles.Count == 10 && !lk.Realm, $"tiles={lk?.Tiles.Count}");
-        const string cj = "own_lock_outlined_green";
+        Check("lock_placed", placed && lk!.Tiles.Count == 10 && !lk.Realm, $"tiles={lk?.Tiles.Count}");
         Check(
-            cj,
+            "own_lock_outlined_green",
             lk?.YouHaveAccess == true && view.Locks.OutlineColour(spot) == LocksView.Yours,
             $"access={lk?.YouHaveAccess} colour={view.Locks.OutlineColour(spot)}");
 
@@ -103,8 +96,7 @@ public partial class NetTestRunner : Node
 
         view.RequestLockInfo(spot);
         var shown = await WaitFor(() => view.Hud.LockPanelVisible && view.Hud.ShownLock is { YouOwn: true }, 3);
-        const string ck2 = "lock_panel_opens";
-        Check(ck2, shown, $"owner={view.Hud.ShownLock?.OwnerName} tiles={view.Hud.ShownLock?.TileCount}");
+        Check("lock_panel_opens", shown, $"owner={view.Hud.ShownLock?.OwnerName} tiles={view.Hud.ShownLock?.TileCount}");
 
         view.Hud.HideLock();
         view.Hud.ShowPlayerPanel(view.OwnName, view.Hud.OwnRole, self: true, ownsWorld: false);
@@ -134,10 +126,8 @@ public partial class NetTestRunner : Node
         // in the world.
         while (view.Locks.LockAt(spot) is not null && hits < 20) { await Hit(view, spot); await Seconds(0.05); hits++; }
         var freed = await WaitFor(() => view.Locks.LockAt(spot) is null && SlotOf(view, "block.lock_latch") >= 0, 3);
-        const string cl = "lock_removed_to_inventory";
-        Check(cl, freed && view.Drops.Count == dropsBefore, $"drops {dropsBefore}->{view.Drops.Count}");
-        const string cm = "inventory_in_sync";
-        Check(cm, view.InventoryResyncs == 0, $"resyncs={view.InventoryResyncs}");
+        Check("lock_removed_to_inventory", freed && view.Drops.Count == dropsBefore, $"drops {dropsBefore}->{view.Drops.Count}");
+        Check("inventory_in_sync", view.InventoryResyncs == 0, $"resyncs={view.InventoryResyncs}");
 
         var below = new TileCoord(hole.X, hole.Y + 1);
         hits = 0;
@@ -147,8 +137,7 @@ public partial class NetTestRunner : Node
         hits = 0;
         while (hits < 6) { await ToSignal(GetTree(), SceneTree.SignalName.PhysicsFrame); hits++; }
         Input.ActionRelease("move_right");
-        const string cn = "earned_megaphone_gem";
-        Check(cn, await WaitFor(() => view.Hud.Gems >= 1, 4), $"gems={view.Hud.Gems}");
+        Check("earned_megaphone_gem", await WaitFor(() => view.Hud.Gems >= 1, 4), $"gems={view.Hud.Gems}");
         await Seconds(0.3);
 
         view.Hud.RequestBuy("megaphone");
@@ -156,9 +145,8 @@ public partial class NetTestRunner : Node
         view.Hud.SendChat("/sb hello-everyone from the locks test");
         var heard = await WaitFor(
             () => view.Hud.ChatLines.Any(l => l.StartsWith("[Megaphone]") && l.Contains("@" + _joined!.WorldName + ": hello-everyone")), 3);
-        const string co = "megaphone_broadcast";
         // The megaphone must also have been used up, so its slot is gone after the broadcast.
-        Check(co, got && heard && SlotOf(view, "item.megaphone") < 0,
+        Check("megaphone_broadcast", got && heard && SlotOf(view, "item.megaphone") < 0,
             $"bought={got} lines={string.Join(" | ", view.Hud.ChatLines)}");
     }
 
