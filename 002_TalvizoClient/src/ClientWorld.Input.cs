@@ -114,7 +114,7 @@ public partial class ClientWorld : Node2D
 
             && GetViewport().GuiGetHoveredControl() is null && WorldTakesClicks
 
-            && HoveredTile() is { } archetypeTile)
+            && HoveredTile() is { } hoveredTile)
 
         {
 
@@ -122,7 +122,7 @@ public partial class ClientWorld : Node2D
 
             // A tile named from elsewhere (HoveredTileOverride) carries no cursor position, so the
             // wrench then looks only at the tile and not at a player under the mouse.
-            Wrench(archetypeTile, HoveredTileOverride is null
+            Wrench(hoveredTile, HoveredTileOverride is null
 
                 ? GetGlobalMousePosition() : null);
 

@@ -272,10 +272,10 @@ public partial class ClientWorld : Node2D
         // it.
         float halfWidth = Controller.Movement.HalfWidth + 1f;
         float halfHeight = Controller.Movement.HalfHeight + 1f;
-        const float t = 32f;
+        const float tilePixels = 32f;
         // Tiles are 32 px, so tile (2, 0) spans x from 64 up to 96.
-        return state.X - halfWidth < (tile.X + 1) * t && state.X + halfWidth > tile.X * t &&
-            state.Y - halfHeight < (tile.Y + 1) * t && state.Y + halfHeight > tile.Y * t;
+        return state.X - halfWidth < (tile.X + 1) * tilePixels && state.X + halfWidth > tile.X * tilePixels &&
+            state.Y - halfHeight < (tile.Y + 1) * tilePixels && state.Y + halfHeight > tile.Y * tilePixels;
     }
 
     /// <summary>True in split worlds, event worlds and the jail.</summary>

@@ -165,17 +165,17 @@ public static class GameReports
             if ((_sinceReport += delta) < GameReports.PerformanceEverySeconds) return null;
             _sinceReport = 0;
             var report = new NetReport(
-                avp(_rttCount == 0 ? 0.0 : (double)_rttTotal / _rttCount),
-                avp(_rttMax),
-                avp(_rttCount),
-                avp(_corrections),
-                avp(_largest));
+                ClampToUShort(_rttCount == 0 ? 0.0 : (double)_rttTotal / _rttCount),
+                ClampToUShort(_rttMax),
+                ClampToUShort(_rttCount),
+                ClampToUShort(_corrections),
+                ClampToUShort(_largest));
             (_rttTotal, _rttCount, _rttMax, _corrections, _largest) = (0, 0, 0, 0, 0);
             return report;
         }
         /// <summary>
         /// Rounds and clamps to 0..65535 so a value like 70000 or -3 cannot wrap when cast.
         /// </summary>
-        internal static ushort avp(double v) => (ushort)System.Math.Clamp(System.Math.Round(v), 0, ushort.MaxValue);
+        internal static ushort ClampToUShort(double v) => (ushort)System.Math.Clamp(System.Math.Round(v), 0, ushort.MaxValue);
     }
 }

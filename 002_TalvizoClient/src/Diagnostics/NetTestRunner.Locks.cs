@@ -28,8 +28,8 @@ public partial class NetTestRunner : Node
         var hole = new TileCoord(spawn.X + 1, spawn.Y + 1);
         await Seconds(0.5);
 
-        var o = await WaitFor(() => view.Hud.Offers.Count >= 4, 3);
-        Check("store_offers", o, $"offers={view.Hud.Offers.Count} first={view.Hud.Offers.FirstOrDefault()}");
+        var offersShown = await WaitFor(() => view.Hud.Offers.Count >= 4, 3);
+        Check("store_offers", offersShown, $"offers={view.Hud.Offers.Count} first={view.Hud.Offers.FirstOrDefault()}");
 
         var hits = 0;
         // The tile at spawn +1,+1 is mined for at most 12 hits, giving the gem drop a place to
@@ -79,14 +79,14 @@ public partial class NetTestRunner : Node
         await Seconds(0.3);
         view.RequestUse(spot);
         var placed = await WaitFor(() => view.Locks.LockAt(spot) is not null, 3);
-        var lk = view.Locks.LockAt(spot);
-        // With the null-forgiving operator, lk is assumed set whenever placed is true; a lock
+        var placedLock = view.Locks.LockAt(spot);
+        // With the null-forgiving operator, placedLock is assumed set whenever placed is true; a lock
         // placed here is expected to cover 10 tiles and not be a realm lock.
-        Check("lock_placed", placed && lk!.Tiles.Count == 10 && !lk.Realm, $"tiles={lk?.Tiles.Count}");
+        Check("lock_placed", placed && placedLock!.Tiles.Count == 10 && !placedLock.Realm, $"tiles={placedLock?.Tiles.Count}");
         Check(
             "own_lock_outlined_green",
-            lk?.YouHaveAccess == true && view.Locks.OutlineColour(spot) == LocksView.Yours,
-            $"access={lk?.YouHaveAccess} colour={view.Locks.OutlineColour(spot)}");
+            placedLock?.YouHaveAccess == true && view.Locks.OutlineColour(spot) == LocksView.Yours,
+            $"access={placedLock?.YouHaveAccess} colour={view.Locks.OutlineColour(spot)}");
 
         view.Hud.SelectTool(Hud.HandTool.Wrench);
         var lockMarked = await WaitFor(() => view.Locks.WrenchShown, 2);

@@ -135,8 +135,8 @@ public partial class NetTestRunner : Node
         // This sends a raw use request for the same tile, so the server's answer comes through
         // NextRejection.
         _client.Send(new UseItemRequest((ushort)target.X, (ushort)target.Y));
-        var nohand = await NextRejection();
-        Check("use_empty_slot_refused", nohand == RejectReason.NothingThere, $"reason={nohand}");
+        var emptyUseRefusal = await NextRejection();
+        Check("use_empty_slot_refused", emptyUseRefusal == RejectReason.NothingThere, $"reason={emptyUseRefusal}");
 
         // Now take something into the hand and place it.
         view.Hud.RequestMove(src, hot, half: false);

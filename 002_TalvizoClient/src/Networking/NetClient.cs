@@ -288,7 +288,7 @@ public partial class NetClient : Node
         }
         var message = decoded.Envelope.Value.Message;
         // A notice is remembered so a later disconnect can report it as the reason.
-        if (message is ServerNotice snot) { _lastNotice = snot.Text; LastNoticeCode = snot.Code; }
+        if (message is ServerNotice notice) { _lastNotice = notice.Text; LastNoticeCode = notice.Code; }
         else if (message is ProtocolVersionMismatch)
         {
             // Only the text is set here; LastNoticeCode keeps whatever an earlier notice left.

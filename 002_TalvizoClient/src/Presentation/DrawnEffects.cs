@@ -181,16 +181,16 @@ public static class DrawnEffects
             var life = U(rng, 0.8f, 1.1f);
             // Upright wisps lean their height so they read as chimneys rather than
             // parcels; every third one is a plain cloud.
-            var why = index % 3 != 0;
+            var isSteam = index % 3 != 0;
             // Indices 0, 3, 6, … draw a cloud, and the rest draw steam. Next's upper bound is
             // exclusive, so shapes are 1 to 3.
-            var tex = assets.GetSprite(why ? $"fx.p.steam.{steamShape}" : $"fx.p.cloud.{rng.Next(1, 4)}");
-            var varStretch = why ? new Vector2(1f, U(rng, 1f, 1.6f)) : Vector2.One;
+            var tex = assets.GetSprite(isSteam ? $"fx.p.steam.{steamShape}" : $"fx.p.cloud.{rng.Next(1, 4)}");
+            var stretch = isSteam ? new Vector2(1f, U(rng, 1f, 1.6f)) : Vector2.One;
             // Negative y gravity pushes the wisps upward, faster as they age.
             parts.Add(Part(
                 tex, delay, life, launch, velocity, new Vector2(0, -46),
                 2.2f, Colors.White, (0.7f, 1.5f),
-                varStretch, U(rng, -60f, 60f), U(rng, -70f, 70f),
+                stretch, U(rng, -60f, 60f), U(rng, -70f, 70f),
                 new[] { (0f, 0.95f), (0.45f, 0.85f), (1f, 0f) }));
         }
         // 1.25 covers the latest delay plus the longest life, 0.08 + 1.1 = 1.18.

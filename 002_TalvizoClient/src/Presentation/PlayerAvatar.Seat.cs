@@ -308,10 +308,10 @@ public partial class PlayerAvatar
         }
         // Row 27 gives the legs' colour and row 29 the feet's, sampled at column StackBand of the
         // first body frame; a clear pixel falls back to white or to the leg colour.
-        var lin = PixelOf(_body[0], StackBand, 27) ?? Colors.White;
-        var lsn = PixelOf(_body[0], StackBand, 29) ?? lin;
-        return (WornArt(WearSlot.Pants, 27) ?? lin,
-            WornArt(WearSlot.Feet, 29) ?? WornArt(WearSlot.Pants, 29) ?? lsn);
+        var legColour = PixelOf(_body[0], StackBand, 27) ?? Colors.White;
+        var feetColour = PixelOf(_body[0], StackBand, 29) ?? legColour;
+        return (WornArt(WearSlot.Pants, 27) ?? legColour,
+            WornArt(WearSlot.Feet, 29) ?? WornArt(WearSlot.Pants, 29) ?? feetColour);
     }
     private static Color Lifted(Color c) =>
         new(c.R * LegTintLift, c.G * LegTintLift, c.B * LegTintLift, 1f);
