@@ -561,7 +561,7 @@ public static class DrawnEffects
         {
             var rng = new Random(8700 + index2);
             // They arrive one after another over the opening of the reveal.
-            var delay = 0.1f + (TrickleInterval * (index2 + U(rng, 0f, 0.9f)) / 60f);
+            var delay = 0.1f + (1.2f * (index2 + U(rng, 0f, 0.9f)) / 60f);
             var life = U(rng, 0.45f, 0.7f);
             var angle = Mathf.DegToRad((index2 * 137.5f) + U(rng, -25f, 25f));
             // The square root spreads them evenly over the disc.
@@ -624,7 +624,7 @@ public static class DrawnEffects
                 var angle = baseAngle + (turn * age);
                 var position = centre + new Vector2(
                     radius * MathF.Cos(angle), (radius * 0.7f * MathF.Sin(angle)) - (4f * age));
-                var grow = Lerp(TrickleInterval, 1.8f, u);
+                var grow = Lerp(1.2f, 1.8f, u);
                 return new Wisp(
                     tex,
                     position,

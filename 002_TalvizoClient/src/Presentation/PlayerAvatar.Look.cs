@@ -202,7 +202,7 @@ public partial class PlayerAvatar
                     Amount = 9, Lifetime = 0.6,
                     Direction = new Vector2(0, 1), Spread = 10,
                     InitialVelocityMin = 4, InitialVelocityMax = 8,
-                    Gravity = new Vector2(0, ArmFallSpeed),
+                    Gravity = new Vector2(0, 40f),
                     EmissionShape = CpuParticles2D.EmissionShapeEnum.Points,
                     Texture = TwinkleTexture(),
                     Material = new CanvasItemMaterial { ParticlesAnimation = true, ParticlesAnimHFrames = 5, ParticlesAnimVFrames = 1, ParticlesAnimLoop = false },
@@ -211,7 +211,7 @@ public partial class PlayerAvatar
                     ColorRamp = new Gradient
                     {
                         Colors = [Colors.White, Colors.White, new Color(1, 1, 1, 0)],
-                        Offsets = [0f, TypingAlpha, 1f],
+                        Offsets = [0f, 0.7f, 1f],
                     },
                 },
                 // Fairy wisps drifting up from the feet.
@@ -225,7 +225,7 @@ public partial class PlayerAvatar
                     ScaleAmountMin = 2f, ScaleAmountMax = 3f,
                     ColorRamp = new Gradient
                     {
-                        Colors = [new Color(0.85f, 1f, 0.9f, 0.9f), new Color(0.49f, 1f, FishArmRadians, TypingAlpha), new Color(0.3f, 0.8f, 0.5f, 0f)],
+                        Colors = [new Color(0.85f, 1f, 0.9f, 0.9f), new Color(0.49f, 1f, 0.6f, 0.7f), new Color(0.3f, 0.8f, 0.5f, 0f)],
                         Offsets = [0f, 0.4f, 1f],
                     },
                 },
@@ -237,11 +237,11 @@ public partial class PlayerAvatar
                     EmissionShape = CpuParticles2D.EmissionShapeEnum.Rectangle,
                     EmissionRectExtents = new Vector2(3, 3),
                     Texture = SnowflakeTexture(),
-                    ScaleAmountMin = 0.18f, ScaleAmountMax = ArmSwingRadians,
+                    ScaleAmountMin = 0.18f, ScaleAmountMax = 0.45f,
                     AngularVelocityMin = -90, AngularVelocityMax = 90,
                     ColorRamp = new Gradient
                     {
-                        Colors = [new Color(0.92f, 0.96f, 1f, 0f), new Color(0.92f, 0.96f, 1f, FishArmRadians), new Color(0.75f, 0.88f, 1f, 0f)],
+                        Colors = [new Color(0.92f, 0.96f, 1f, 0f), new Color(0.92f, 0.96f, 1f, 0.6f), new Color(0.75f, 0.88f, 1f, 0f)],
                         Offsets = [0f, 0.15f, 1f],
                     },
                 },
@@ -257,7 +257,7 @@ public partial class PlayerAvatar
                     ColorRamp = new Gradient
                     {
                         Colors = [Colors.White, Colors.White, new Color(1, 1, 1, 0)],
-                        Offsets = [0f, FishArmRadians, 1f],
+                        Offsets = [0f, 0.6f, 1f],
                     },
                 },
                 _ => new CpuParticles2D
@@ -290,7 +290,7 @@ public partial class PlayerAvatar
                 Explosiveness = 1f,
                 Emitting = false,
                 Direction = new Vector2(0, -1), Spread = 80, InitialVelocityMin = 20, InitialVelocityMax = 45,
-                Gravity = new Vector2(0, ArmFallSpeed),
+                Gravity = new Vector2(0, 40f),
                 ScaleAmountMin = 2f, ScaleAmountMax = 3f,
                 LocalCoords = false, ZIndex = -2,
                 ColorRamp = new Gradient
@@ -340,9 +340,9 @@ public partial class PlayerAvatar
             for (int i = 1; i <= armLengths[f]; i++)
             {
                 // Arm pixel 1 is fully lit only at the widest frame (reach 2), 0.55 otherwise, and
-                // pixel 2 uses FishArmRadians; every value is then scaled by the frame's
+                // pixel 2 uses 0.6; every value is then scaled by the frame's
                 // brightness.
-                var alpha = (i == 1 ? armLengths[f] == 2 ? 1f : 0.55f : FishArmRadians) * brightness[f];
+                var alpha = (i == 1 ? armLengths[f] == 2 ? 1f : 0.55f : 0.6f) * brightness[f];
                 foreach (var (dx, dy) in new[] { (i, 0), (-i, 0), (0, i), (0, -i) })
                     img.SetPixel(cx + dx, 2 + dy, hot with { A = alpha });
             }
