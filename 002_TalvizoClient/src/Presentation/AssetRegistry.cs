@@ -131,7 +131,7 @@ public sealed class AssetRegistry
                     trimmed = new AtlasTexture
                     {
                         Atlas = atlas.Atlas,
-                        Region = new Rect2(atlas.Region.Position + (Vector2)used.Position, used.Size),
+                        Region = new Rect2(atlas.Region.Position + used.Position, used.Size),
                     };
                 }
             }

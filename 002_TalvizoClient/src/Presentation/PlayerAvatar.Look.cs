@@ -525,7 +525,7 @@ public partial class PlayerAvatar
                     // With no readable image, the whole texture stands in for the used area, and
                     // no edge points are made.
                     _heldArea = image != null
-                        ? new Rect2((Vector2)image.GetUsedRect().Position, (Vector2)image.GetUsedRect().Size)
+                        ? new Rect2(image.GetUsedRect().Position, image.GetUsedRect().Size)
                         : new Rect2(Vector2.Zero, skin.GetSize());
                     _heldEdge = image != null ? EdgeOf(image, _heldArea.Value.GetCenter()) : System.Array.Empty<Godot.Vector2>();
                 }

@@ -243,10 +243,10 @@ public partial class PlayerAvatar
                 }
             }
         var lying = seat == SeatKind.Lie;
-        ((CanvasItem)_backArm!).Visible = !lying;
+        _backArm!.Visible = !lying;
         // The front arm is only hidden here and never shown again in this method, because leaving
         // the lying pose goes through HideSeatParts, which shows only the back arm.
-        if (lying) ((CanvasItem)_frontArm!).Visible = false;
+        if (lying) _frontArm!.Visible = false;
         EnsureSeatParts();
         var art = _seatArt ?? (lying ? DefaultLie : DefaultSit);
         var port = TileMiddle - new Vector2(
@@ -321,7 +321,7 @@ public partial class PlayerAvatar
         if (_seatLegs == null) return;
         _seatLegs.Visible = _seatFeet!.Visible =
             _seatCover!.Visible = _seatFront!.Visible = false;
-        ((CanvasItem)_backArm!).Visible = true;
+        _backArm!.Visible = true;
     }
     /// <summary>One pixel's colour from a sprite its own texture, or <c>null</c> past the art.</summary>
     private Color? PixelOf(Texture2D sprite, int x, int y)

@@ -230,7 +230,7 @@ public partial class PlayerAvatar : Node2D
     public string? SignShown => _sign?.Texture != null ? _signItem : null;
 
     public Vector2 SignAt =>
-        ((Node2D?)_sign)?.Position ?? Vector2.Zero;
+        _sign?.Position ?? Vector2.Zero;
     public bool SignMirrored => _sign?.FlipH ?? false;
 
     public IReadOnlyList<string> LookShown =>
