@@ -225,7 +225,7 @@ public partial class ClientWorld : Node2D
 
             // Squared distances skip the root: 112 px is 3.5 tiles of 32 px, so a player 100 px
             // right and 50 px down (100² + 50² = 12 500 ≤ 12 544) is hit.
-            if (dx * dx + dy * dy <= 112f * 112f
+            if (dx * dx + dy * dy <= SharedRules.ReachPixels * SharedRules.ReachPixels
 
                 && Time.GetTicksMsec() - _lastHitMs >= (HitIntervalForTesting ?? HitIntervalMs))
 
@@ -1264,7 +1264,7 @@ public partial class ClientWorld : Node2D
         }
 
         // No request is sent unless the plan would move at least one stack.
-        if (bag.PlanSort(8).Count == 0) return;
+        if (bag.PlanSort(Talvizo.Core.Items.Inventory.HotbarSlots).Count == 0) return;
 
         _sortAskedMs = Time.GetTicksMsec();
 
@@ -1335,7 +1335,7 @@ public partial class ClientWorld : Node2D
 
         // Gems are summed as long so a total past int's range can't overflow before it is checked
         // against the cap.
-        if (itemId == "currency.gem") return (long)Hud.Gems + quantity <= 2_000_000_000L;
+        if (itemId == "currency.gem") return (long)Hud.Gems + quantity <= Gems.MaxBalance;
 
         var item = Items?.Get(itemId);
 

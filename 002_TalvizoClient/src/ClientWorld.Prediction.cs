@@ -89,7 +89,7 @@ public partial class ClientWorld : Node2D
         ulong now = Time.GetTicksMsec();
         // The map has to contain this chunk before the one-second throttle can apply. The very
         // first miss for a chunk always sends.
-        if (_lastChunkRequestMs.TryGetValue(chunk, out ulong then) && now - then < 1000)
+        if (_lastChunkRequestMs.TryGetValue(chunk, out ulong then) && now - then < ChunkRequestCooldownMs)
         {
             return;
         }
@@ -272,7 +272,7 @@ public partial class ClientWorld : Node2D
         // it.
         float halfWidth = Controller.Movement.HalfWidth + 1f;
         float halfHeight = Controller.Movement.HalfHeight + 1f;
-        const float tilePixels = 32f;
+        const float tilePixels = TileGrid.TilePixels;
         // Tiles are 32 px, so tile (2, 0) spans x from 64 up to 96.
         return state.X - halfWidth < (tile.X + 1) * tilePixels && state.X + halfWidth > tile.X * tilePixels &&
             state.Y - halfHeight < (tile.Y + 1) * tilePixels && state.Y + halfHeight > tile.Y * tilePixels;

@@ -200,7 +200,7 @@ public partial class ClientWorld : Node2D
             // The sprite works out where in its lookup region it sits, and says which slot and
             // what clock values this time - the world does not track either.
             Hud.ItemRainSaveRequested += (x, y, slot, fall, spin) =>
-                Net.Send(new ItemRainSet((ushort)x, (ushort)y, slot < 0 ? byte.MaxValue : (byte)slot, (byte)fall, (byte)spin));
+                Net.Send(new ItemRainSet((ushort)x, (ushort)y, slot < 0 ? ItemRainSet.KeepItem : (byte)slot, (byte)fall, (byte)spin));
             Hud.ItemRainToggleRequested += (x, y) => Net.Send(new WeatherToggle((ushort)x, (ushort)y));
             // The shared wire and whose id by-id broadcasts are filtered against, so a visitor is
             // redrawn at what it moves and its own conditions ride a frame late relative to it.

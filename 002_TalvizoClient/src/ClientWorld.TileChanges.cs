@@ -108,7 +108,7 @@ public partial class ClientWorld : Node2D
         // 16).
         var deltaX = (tile.X * 32) + 16f - player.X;
         var deltaY = (tile.Y * 32) + 16f - player.Y;
-        const float reach = 112f;
+        const float reach = SharedRules.ReachPixels;
         // Squared distances are compared to avoid a square root; 112px is three and a half tiles.
         return (deltaX * deltaX) + (deltaY * deltaY) <= reach * reach;
     }
@@ -119,7 +119,7 @@ public partial class ClientWorld : Node2D
         // Time.GetTicksMsec counts up from engine start, so the first request always goes through
         // because the stamp starts at zero; a call within 1000 ms of the last send is dropped, not
         // queued.
-        if (now - _lastInventoryRequestMs < 1000)
+        if (now - _lastInventoryRequestMs < InventoryRequestCooldownMs)
         {
             return;
         }

@@ -65,7 +65,7 @@ public static class GameReports
         // Deleted before the report is built so a crash while sending it is not read again next
         // time.
         DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(CrashFile));
-        return text.Length == 0 ? null : new ClientReport(ClientReportKind.Crash, 0, 0, 0, text.Length > 2000 ? text[..2000] : text);
+        return text.Length == 0 ? null : new ClientReport(ClientReportKind.Crash, 0, 0, 0, text.Length > ClientReport.MaxText ? text[..ClientReport.MaxText] : text);
     }
 
     /// <summary>

@@ -113,15 +113,15 @@ public partial class NetTestRunner : Node
         if (view.Hud.BagSlots > bag.Capacity) bag.Grow(view.Hud.BagSlots);
         bag.Load(Enumerable.Range(0, bag.Capacity).Where(i => view.Inventory[i] is not null)
             .Select(i => new SlotChange(i, view.Inventory[i])));
-        return bag.PlanSort(8).Count == 0;
+        return bag.PlanSort(Inventory.HotbarSlots).Count == 0;
     }
 
     /// <summary>Moves an item from the bag into the first empty hotbar slot; its hotbar slot, or -1.</summary>
     private async Task<int> IntoHotbar(ClientWorld view, string item)
     {
         var slot = SlotOf(view, item);
-        if (slot < 8) return slot;
-        var to = FirstEmpty(view, 0, 8);
+        if (slot < Inventory.HotbarSlots) return slot;
+        var to = FirstEmpty(view, 0, Inventory.HotbarSlots);
         view.Hud.RequestMove(slot, to, false);
         return await WaitFor(() => SlotOf(view, item) == to, 3) ? to : -1;
     }
@@ -158,7 +158,7 @@ public partial class NetTestRunner : Node
     /// <summary>The crowded world again, timed: frames run while all of it is there.</summary>
     private async Task RunPerf(ClientWorld view)
     {
-        await WaitFor(() => view.Trees.Count >= TreeCountTarget && view.Drops.Count >= 10000, 30);
+        await WaitFor(() => view.Trees.Count >= TreeCountTarget && view.Drops.Count >= SharedRules.DevCrowdDrops, 30);
         var frames = Engine.GetProcessFrames();
         await Seconds(5);
         var fps = (Engine.GetProcessFrames() - frames) / 5.0;

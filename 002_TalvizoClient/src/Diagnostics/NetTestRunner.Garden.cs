@@ -59,7 +59,7 @@ public partial class NetTestRunner : Node
         int seedSlot = SlotOf(view, "seed.grass_soil");
         // Slots 0 to 7 are the toolbar; a seed in any later slot is moved into the first empty
         // toolbar slot before selecting it.
-        if (seedSlot >= 8)
+        if (seedSlot >= Talvizo.Core.Items.Inventory.HotbarSlots)
         {
             int to = FirstEmpty(view, 0, 8);
             view.Hud.RequestMove(seedSlot, to, false);

@@ -12,7 +12,7 @@ namespace Talvizo.Client.Diagnostics;
 
 public partial class NetTestRunner : Node
 {
-    private const int TreeCountTarget = 900;
+    private const int TreeCountTarget = SharedRules.DevCrowdTrees;
 
     private async Task RunTest()
     {
@@ -234,9 +234,9 @@ public partial class NetTestRunner : Node
                 // Both thresholds must hold within 30 seconds: at least 900 trees and 10000 drops.
                 // A partial world is reported with its counts.
                 var crowded = await WaitFor(() => view.Trees.Count >= TreeCountTarget
-                    && view.Drops.Count >= 10000, 30);
+                    && view.Drops.Count >= SharedRules.DevCrowdDrops, 30);
                 Check("crowded_world_arrives_whole", crowded,
-                    $"trees={view.Trees.Count}/{TreeCountTarget} drops={view.Drops.Count}/10000");
+                    $"trees={view.Trees.Count}/{TreeCountTarget} drops={view.Drops.Count}/{SharedRules.DevCrowdDrops}");
                 break;
             case NetTestScenario.Hold:
                 File.WriteAllText(Path.Combine(Dir, "ready"), "");

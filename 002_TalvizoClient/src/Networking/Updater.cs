@@ -226,7 +226,7 @@ public partial class Updater : Node
             _waiting.Add(_nextOffset);
             // The file is named by its index in the full list, not its place in _needed.
             _net.SendUpdate(UpdateRequests.Chunk((ushort)_needed[_current], _nextOffset, UpdateRequests.Current));
-            _nextOffset += 131072;
+            _nextOffset += UpdateChannel.ChunkBytes;
         }
         _quietFor = 0;
     }
@@ -249,7 +249,7 @@ public partial class Updater : Node
             var file = _files[piece.FileIndex];
             // Every piece is full size except the last: at offset 262144 of a 300000-byte file,
             // 37856 bytes are expected.
-            var expected = Math.Min(131072L, file.Size - piece.Offset);
+            var expected = Math.Min(UpdateChannel.ChunkBytes, file.Size - piece.Offset);
             if (piece.Data.Length != expected) { Fail($"{file.Path} arrived the wrong size."); return; }
             try
             {

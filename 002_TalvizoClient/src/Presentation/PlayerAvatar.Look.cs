@@ -205,7 +205,7 @@ public partial class PlayerAvatar
                     Gravity = new Vector2(0, 40f),
                     EmissionShape = CpuParticles2D.EmissionShapeEnum.Points,
                     Texture = TwinkleTexture(),
-                    Material = new CanvasItemMaterial { ParticlesAnimation = true, ParticlesAnimHFrames = 5, ParticlesAnimVFrames = 1, ParticlesAnimLoop = false },
+                    Material = new CanvasItemMaterial { ParticlesAnimation = true, ParticlesAnimHFrames = TwinkleFrames, ParticlesAnimVFrames = 1, ParticlesAnimLoop = false },
                     AnimSpeedMin = 1f, AnimSpeedMax = 1f,
                     TextureFilter = CanvasItem.TextureFilterEnum.Nearest,
                     ColorRamp = new Gradient
@@ -331,7 +331,7 @@ public partial class PlayerAvatar
         // Per frame: how far the arms reach, and how bright the sparkle is.
         int[] armLengths = [0, 1, 2, 1, 0];
         float[] brightness = [0.8f, 1f, 1f, 1f, 0.65f];
-        for (int f = 0; f < 5; f++)
+        for (int f = 0; f < TwinkleFrames; f++)
         {
             // Frames are 5 pixels wide in a 25-pixel strip, so frame f is centred at x = f*5 + 2;
             // for example, frame 3 is centred at x 17.
@@ -552,7 +552,7 @@ public partial class PlayerAvatar
         {
             Texture = sprite,
             Centered = true,
-            Offset = new Godot.Vector2(0, -sprite.GetHeight() / 2f + 3f),   // grip at the hand
+            Offset = new Godot.Vector2(0, -sprite.GetHeight() / 2f + SignGripDepth),   // grip at the hand
         };
         AddChild(_sign);
         // Putting it at the back arm's index places it just under the back arm, so the back arm
