@@ -257,8 +257,8 @@ public partial class ClientWorld : Node2D
         LocalAvatar.AttachCamera(dimensions);
         // Everything below the bottom edge is bedrock, including space the camera can never reach.
         _worldBottom = dimensions.Height * 32;
-        // A boot-only pass bakes the world's bottom in: issue-156's live-rebake no-ops on a frame
-        // where every player is below the bottom edge (issue-161).
+        // A boot-only pass bakes the world's bottom in: the live-rebake no-ops on a frame
+        // where every player is below the bottom edge.
         AddBedrockBelow(dimensions);
         // Must come after Settings is loaded above, or the zoom the player left with would not be
         // applied.
@@ -266,9 +266,9 @@ public partial class ClientWorld : Node2D
         if (Locks is not null) Locks.WrenchIcon = Assets.GetSprite("tool.wrench");
         Hud.DropRequested += (slot, quantity) => RequestDrop(slot, quantity);
         Hud.RecycleRequested += (slot, quantity) => Net.Send(new RecycleRequest((byte)slot, (ushort)quantity));
-        // The composite's saleable-item check - the rule 12-14 leg. Not DroppableItemHere: a
+        // The composite's saleable-item check. Not DroppableItemHere: a
         // SalesTax gem has an effective price, and a gem slot ships out through the currency
-        // balance rather than the bag, which would take them all (issue-127).
+        // balance rather than the bag, which would take them all.
         Hud.CanRecycle = id => Items?.Get(id) is not { StaysInBag: true };
         AddDropShadow();
         Controller = new LocalPlayerController { Name = "LocalPlayerController" };
@@ -279,7 +279,7 @@ public partial class ClientWorld : Node2D
             Controller.Corrected += _net.Corrected;
         }
         else Controller.InitializeOffline(LocalAvatar, Offline.Grid, Spawn, new Random());
-        // No interpolation on the frame the scene is entered (issue-53).
+        // No interpolation on the frame the scene is entered.
         LocalAvatar.ResetPhysicsInterpolation();
         if (Mirror is not null)
         {
@@ -340,8 +340,7 @@ public partial class ClientWorld : Node2D
             Hud.DisplayPutRequested += m => Net!.Send(m);
             Hud.DisplayTakeRequested += m => Net!.Send(m);
             // Buy and equip are one message: the bag grows its piece and the case stocks its mount
-            // after the charge (rule 92), saying why in one line - the charge's refusals included
-            // (issue-151).
+            // after the charge, saying why in one line - the charge's refusals included.
             Hud.StoreBuyRequested += offer => Net!.Send(new StoreBuyRequest(offer));
             // `reply` in the prompt means "PM whoever pinged me" (chat_and_pings.md section 2.7).
             Hud.ChatSendRequested += text => Net!.Send(new ChatSendRequest(text));
@@ -351,12 +350,12 @@ public partial class ClientWorld : Node2D
             // goes through ShowEmote below, once, for the local avatar as for every other client.
             Hud.EmoteRequested += emote => Net!.Send(new EmoteRequest(emote));
             Hud.WorldNameItemUsed += use => Net!.Send(use);
-            // The server writes the names (rule 106); this is the client's copy of each book, for
+            // The server writes the names; this is the client's copy of each book, for
             // the hotbar's labels and the UI item info panel.
             Hud.SetItemNames(id => Items?.Get(id)?.Name ?? id);
             // A buy-many seed can be bought over and over, so the store offers the four tiles;
             // everything else is already owned one by one, and buying it again is asking the
-            // server to refuse (issue-155).
+            // server to refuse.
             Hud.SetSoldOnce(id => Items?.Get(id)?.BuyMany != true);
             // Surgery's four tools and its card, from the item file's own entries rather than a
             // list written in the UI (surgery.md section 4.3) - the store theme's rule.

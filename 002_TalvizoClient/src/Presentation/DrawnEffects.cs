@@ -7,8 +7,8 @@ using Talvizo.Core.World;
 namespace Talvizo.Client.Presentation;
 
 /// <summary>
-/// The non-ink crumble effects - Smoke Puff (FX13.1), Steam (FX13.2), Crumble Rubble
-/// (FX13.3) and Dust (FX13.4). Their look is baked into the cloud and steam sprites, so
+/// The non-ink crumble effects - Smoke Puff, Steam, Crumble Rubble
+/// and Dust. Their look is baked into the cloud and steam sprites, so
 /// every particle carries a Godot texture rather than being a drawn ink line.
 ///
 /// Every variation loop here runs for a whole number of runs, so when the caller repeats
@@ -203,7 +203,7 @@ public static class DrawnEffects
     public static double TrickleLoop => TrickleInterval * TrickleVariety;
 
     /// <summary>
-    /// The trickle of smoke held over a tile (FX13.5).
+    /// The trickle of smoke held over a tile.
     /// The loop is the trickle interval times the variety, so every tail is back at its
     /// own launch in the same frame it left off in; the caller repeats it that many times
     /// before pinning to the last frame.
@@ -254,7 +254,7 @@ public static class DrawnEffects
         }
         return tails;
     }
-    // FX13.3 - Crumble Rubble
+    // Crumble Rubble
     public static (List<WispAt> Parts, double Length) BreakClouds(
         AssetRegistry assets, Vector2 centre, Color blockColour, bool broken, int seed)
     {

@@ -19,7 +19,7 @@ namespace Talvizo.Client.Presentation;
 ///
 /// `Hearing` is null in the console harness and nothing connects to it. No
 /// player, no rule, and the harness measures exactly the loudness the listener
-/// would hear — which is what the smoke test (#226) asserts on.
+/// would hear — which is what the smoke test asserts on.
 /// </summary>
 public partial class SoundPlayer : Node
 {
