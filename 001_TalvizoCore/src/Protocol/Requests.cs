@@ -7,8 +7,8 @@ public sealed record RegisterRequest(string Username, string Password) : IClient
     /// Field order and widths (20, 128) must match Read exactly, since the body is fixed-size and
     /// carries no field tags.
     /// </summary>
-    public void WriteBody(PacketWriter w) => w.String(Username, 20).String(Password, ProtocolConstants.MaxPasswordChars);
-    internal static RegisterRequest Read(ref PacketReader r) => new(r.ReadString(20), r.ReadString(ProtocolConstants.MaxPasswordChars));
+    public void WriteBody(PacketWriter w) => w.String(Username, ProtocolConstants.MaxUsernameChars).String(Password, ProtocolConstants.MaxPasswordChars);
+    internal static RegisterRequest Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxUsernameChars), r.ReadString(ProtocolConstants.MaxPasswordChars));
     /// <summary>
     /// ToString is overridden so the password never appears in logs or debugger text; only the
     /// username is printed.
@@ -22,8 +22,8 @@ public sealed record LoginRequest(string Username, string Password, bool Remembe
     /// <summary>
     /// Remember comes after the two strings; Read must take them in this same order.
     /// </summary>
-    public void WriteBody(PacketWriter w) => w.String(Username, 20).String(Password, ProtocolConstants.MaxPasswordChars).Bool(Remember);
-    internal static LoginRequest Read(ref PacketReader r) => new(r.ReadString(20), r.ReadString(ProtocolConstants.MaxPasswordChars), r.ReadBool());
+    public void WriteBody(PacketWriter w) => w.String(Username, ProtocolConstants.MaxUsernameChars).String(Password, ProtocolConstants.MaxPasswordChars).Bool(Remember);
+    internal static LoginRequest Read(ref PacketReader r) => new(r.ReadString(ProtocolConstants.MaxUsernameChars), r.ReadString(ProtocolConstants.MaxPasswordChars), r.ReadBool());
     public override string ToString() => $"LoginRequest {{ Username = {Username}, Remember = {Remember} }}";
 }
 
