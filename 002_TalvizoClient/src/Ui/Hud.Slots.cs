@@ -549,8 +549,8 @@ public partial class Hud : CanvasLayer
             // First free hotbar slot, else the least recently selected one.
             inHotbar = -1;
             for (var i = 0; i < HotbarSize && inHotbar < 0; i++) if (_shown[i] is null) inHotbar = i;
-            // The hotbar is full, so the stack goes to the slot selected least recently. This
-            // index only exists once a hotbar slot has been selected at least once.
+            // The hotbar is full, so the stack goes to the slot selected least recently. The list
+            // starts with every hotbar slot in order, so it is never empty.
             if (inHotbar < 0) inHotbar = _recentHotbar[^1];
             StackMoveRequested?.Invoke(slot, inHotbar, 0);
             _movedTo = inHotbar;
