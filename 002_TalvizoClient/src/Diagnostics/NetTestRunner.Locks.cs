@@ -64,7 +64,7 @@ public partial class NetTestRunner : Node
         Check("bought_lock", bought, $"gems {gemsBefore}->{view.Hud.Gems} slot={SlotOf(view, "block.lock_latch")}");
 
         _client.Send(new StoreBuyRequest("free_stuff"));
-        // An offer id the store does not know must be refused by the server with UnknownOffer.
+        // An offer id the store does not know must be refused by the server with NoSuchOffer.
         Check("unknown_offer_refused", await NextRejection() is RejectReason.NoSuchOffer, "");
         view.Hud.HideStore();
 

@@ -51,7 +51,7 @@ public partial class NetTestRunner : Node
         _facts["connectionId"] = _client.ConnectionId;
 
         // This header carries the correct version but message id 999, so the connection stays up
-        // and the server answers with UnknownMessage instead of a version rejection.
+        // and the server answers with InvalidMessage instead of a version rejection.
         _client.SendRawForTesting(new PacketWriter()
             .U16(ProtocolConstants.Version).U16(999).U32(1).ToArray());
         var rejected = await Expect<ActionRejected>();
@@ -111,7 +111,7 @@ public partial class NetTestRunner : Node
                 $"status={dupe?.Status}");
         }
 
-        // Appending one character to the password keeps the name valid, so BadCredentials here can
+        // Appending one character to the password keeps the name valid, so InvalidCredentials here can
         // only come from the password.
         _client.Send(new LoginRequest(user, pass + "x", false));
         var badLogin = await Expect<LoginResult>();

@@ -105,7 +105,7 @@ public partial class NetTestRunner : Node
         // Asking for more than the stack holds moves nothing.
         await Seconds(0.3);
         // This asks for 50 more than the stack holds, so a stack of 3 asks for 53. The server
-        // answers NothingToMove and both slots stay as they were.
+        // answers InvalidQuantity and both slots stay as they were.
         _client.Send(new MoveStackRequest((byte)src, (byte)spare, (ushort)(prior + 50)));
         refused = await NextRejection();
         Check("over_ask_refused", refused == RejectReason.InvalidQuantity, "");
