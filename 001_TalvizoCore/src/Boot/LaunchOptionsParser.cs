@@ -159,8 +159,8 @@ public static class LaunchOptionsParser
         // Mode checks run only after the whole line is read, because --server may come after the
         // options it rules out.
         if (mode == RunMode.Server && (smokeDir is not null || connectUrl is not null || netTest is not null ||
-            trustCert is not null || afterUpdate))
-            return new(null, "--smoke-test, --connect, --net-test, --trust-cert and --after-update are " +
+            trustCert is not null))
+            return new(null, "--smoke-test, --connect, --net-test and --trust-cert are " +
                 "client-only options.");
         if (mode == RunMode.Server && setRoleName is not null && noDb)
             return new(null, "--set-role changes the saved account: it can't be used with --no-db.");

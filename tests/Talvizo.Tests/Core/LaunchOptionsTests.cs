@@ -16,6 +16,15 @@ public class LaunchOptionsTests
         Assert.Equal(NetTestScenario.Quick, result.Options.NetTest);
     }
 
+    [Fact]
+    public void The_server_relaunched_to_finish_an_update_is_accepted()
+    {
+        var result = LaunchOptionsParser.Parse(["--server", "--no-db", "--after-update"]);
+
+        Assert.True(result.Ok, result.Error);
+        Assert.True(result.Options!.AfterUpdate);
+    }
+
     [Theory]
     [InlineData("--bogus")]
     [InlineData("--port", "7")]
